@@ -1,0 +1,4 @@
+using System.Text.Json.Nodes;
+using Renretec.Core.Kapi;
+
+namespace Renretec.Core.Sorgu;
