@@ -40,7 +40,7 @@ public static class KapiRaporDosyasi
         // Walks from the newest line backwards so reading can stop after n objects. Blank,
         // malformed or non-object lines are skipped and do not count toward n; n of zero or less
         // returns an empty list.
-        foreach (var s in satirlar.Reverse())
+        foreach (var s in Enumerable.Reverse(satirlar))
         {
             if (liste.Count >= n) break;
             try { if (JsonNode.Parse(s) is JsonObject o) liste.Add(o); } // nesne olmayan satır atlanır

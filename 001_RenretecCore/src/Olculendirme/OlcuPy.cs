@@ -323,14 +323,14 @@ public static class OlcuPy
                                               (v.GetValueKind() == JsonValueKind.True || v.GetValueKind() == JsonValueKind.False);
 
     // Python isinstance(x, (int,float)): bool de sayı sayılır (True + 1 = 2).
-    public static bool SayiMi(JsonNode? n) => BmJson.SayiMi(n, out _) || BoolMu(n);
+    public static bool SayiMi(JsonNode? n) => BmJson.SayiMi(n, out PySayi _) || BoolMu(n);
 
     /// <summary>Python isinstance(x, int) — bool da int.</summary>
-    public static bool IntMi(JsonNode? n) => BmJson.SayiMi(n, out var s) && s.Tam || BoolMu(n);
+    public static bool IntMi(JsonNode? n) => BmJson.SayiMi(n, out PySayi s) && s.Tam || BoolMu(n);
 
     public static double F(JsonNode? n)
     {
-        if (BmJson.SayiMi(n, out var s)) return s.Deger;
+        if (BmJson.SayiMi(n, out PySayi s)) return s.Deger;
         // JSON booleans count as 1 and 0, matching Python where bool is an int.
         if (n is JsonValue v && v.GetValueKind() == JsonValueKind.True) return 1;
         if (n is JsonValue v2 && v2.GetValueKind() == JsonValueKind.False) return 0;
@@ -393,7 +393,7 @@ public static class OlcuPy
 
     private static string SayiRepr(JsonValue v)
     {
-        BmJson.SayiMi(v, out var s);
+        BmJson.SayiMi(v, out PySayi s);
         return s.Tam ? s.TamDeger.ToString(CultureInfo.InvariantCulture) : BmJson.PyRepr(s.Deger);
     }
 

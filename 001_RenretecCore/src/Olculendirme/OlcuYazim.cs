@@ -132,7 +132,7 @@ public static class OlcuYazim
     /// rejected.
     /// </summary>
     private static double Sayi(JsonNode? n, string ne) =>
-        n is JsonValue v && v.GetValueKind() == JsonValueKind.Number && BmJson.SayiMi(n, out var d) && double.IsFinite(d)
+        n is JsonValue v && v.GetValueKind() == JsonValueKind.Number && BmJson.SayiMi(n, out double d) && double.IsFinite(d)
             ? d : throw new AracHatasi(-32602, $"plan: {ne} sayı olmalı.");
     private static List<double> Sayilar(JsonNode? n, string ne) =>
         n is JsonArray a ? a.Select(x => Sayi(x, ne)).ToList() : throw new AracHatasi(-32602, $"plan: {ne} dizi olmalı.");
@@ -264,7 +264,7 @@ public static class OlcuYazim
                 // positive id. Coordinates are compared in order only, with no reversal.
                 var rs = S(mr[i]) ?? ""; var j = rs.IndexOf(':');
                 ayni = (j < 0 ? rs : rs[..j]) == c.Refs[i].Eleman.ToString(Inv)
-                    && BmJson.SayiMi(mk[i], out var kd) && Math.Abs(kd - c.Refs[i].Koord) <= tol;
+                    && BmJson.SayiMi(mk[i], out double kd) && Math.Abs(kd - c.Refs[i].Koord) <= tol;
             }
             // A match without an id still counts as a duplicate and is reported as '?'.
             if (ayni) return (S(o["id"]) ?? "?");
@@ -334,7 +334,7 @@ public static class OlcuYazim
     public static string GorunusMetni(string? ad, JsonNode? olcek)
     {
         // For example, 50 gives "1:50" and 12.5 gives "1:12.5".
-        var ol = BmJson.SayiMi(olcek, out var d) ? "1:" + d.ToString("0.##", Inv) : "ölçek ?";
+        var ol = BmJson.SayiMi(olcek, out double d) ? "1:" + d.ToString("0.##", Inv) : "ölçek ?";
         return (ad is { Length: > 0 } ? "Görünüş '" + ad + "'" : "Verilen girdi") + " (" + ol + ")";
     }
 
@@ -362,7 +362,7 @@ public static class OlcuYazim
     {
         // 9007199254740991 is 2^53−1, the largest integer a double holds exactly, so the cast to
         // long is exact. The Floor test rejects fractions.
-        if (!(n is JsonValue v && v.GetValueKind() == JsonValueKind.Number && BmJson.SayiMi(n, out var d) && d == Math.Floor(d) && d >= 1 && d <= 9007199254740991))
+        if (!(n is JsonValue v && v.GetValueKind() == JsonValueKind.Number && BmJson.SayiMi(n, out double d) && d == Math.Floor(d) && d >= 1 && d <= 9007199254740991))
             throw new AracHatasi(-32602, ad + " pozitif tam sayı (ElementId değeri) olmalı.");
         return (long)d;
     }

@@ -44,7 +44,7 @@ public static class PaftaPy
 
     public static PySayi PSayi(JsonNode? n)
     {
-        if (BmJson.SayiMi(n, out var s))
+        if (BmJson.SayiMi(n, out PySayi s))
         {
             return s;
         }

@@ -90,7 +90,7 @@ public sealed class GazCihaziAraci : SorguAraci
     var cihazlar = new List<(ElemanBilgisi E, Tur Tur, string Ad)>();
     // Elements are visited in Id order so the violation and unclear lists come out in the same
     // order on every run for the same model.
-    foreach (var e in o.Elemanlar("OST_MechanicalEquipment", "OST_PlumbingFixtures").OrderBy(e => e.Id))
+    foreach (var e in o.Elemanlar(["OST_MechanicalEquipment", "OST_PlumbingFixtures"]).OrderBy(e => e.Id))
     {
       // The classifiers below match lowercase words with ordinal comparison, so the family and
       // type names go through Kategoriler.Normallestir first and are joined with a space.

@@ -95,14 +95,14 @@ public sealed class KolonKesitAraci : OnBolgeAraciTemeli
         if (p[ad] is not JsonArray a)
         {
             if (p[ad] is not null)
-                throw new AracHatasi(JsonRpc.GecersizParametre,
+                throw new AracHatasi(RpcHataKodu.GecersizParametre,
                     ad + " en cok 10 parametre adindan olusan dizi olmali.");
             return varsayilan.ToList();
         }
         // An empty array passes here and means "no names of this kind"; more than ten names is
         // rejected before any item is read.
         if (a.Count > 10)
-            throw new AracHatasi(JsonRpc.GecersizParametre,
+            throw new AracHatasi(RpcHataKodu.GecersizParametre,
                 ad + " en cok 10 parametre adindan olusan dizi olmali.");
         return a.Select(x => AdOku(x, ad)).ToList();
     }
@@ -116,7 +116,7 @@ public sealed class KolonKesitAraci : OnBolgeAraciTemeli
             string.IsNullOrWhiteSpace(s) ||
             s.Length > 100 ||
             s != s.Trim())
-            throw new AracHatasi(JsonRpc.GecersizParametre,
+            throw new AracHatasi(RpcHataKodu.GecersizParametre,
                 ad + " ogeleri bos olmayan, basi/sonu bosluksuz, en cok " +
                 "100 karakterlik parametre adi olmali.");
         return s;
@@ -134,7 +134,7 @@ public sealed class KolonKesitAraci : OnBolgeAraciTemeli
             // Only a JSON boolean is accepted; a string such as "true" or a number is rejected
             // rather than coerced.
             if (syNode is not JsonValue syV || !syV.TryGetValue(out bool sy))
-                throw new AracHatasi(JsonRpc.GecersizParametre,
+                throw new AracHatasi(RpcHataKodu.GecersizParametre,
                     "sunekligiYuksek true ya da false olmali.");
             kolonSunekligiYuksek = sy;
         }
@@ -149,7 +149,7 @@ public sealed class KolonKesitAraci : OnBolgeAraciTemeli
         else
         {
             if (p["boyutParametreleri"] is not JsonArray ba || ba.Count > 10)
-                throw new AracHatasi(JsonRpc.GecersizParametre,
+                throw new AracHatasi(RpcHataKodu.GecersizParametre,
                     "boyutParametreleri en cok 10 ciftten olusan dizi olmali.");
             var liste = new List<(string Genislik, string Derinlik)>();
             foreach (var x in ba)
@@ -157,7 +157,7 @@ public sealed class KolonKesitAraci : OnBolgeAraciTemeli
                 // Each entry must be exactly a two-name array, read as (width, depth) in that
                 // order.
                 if (x is not JsonArray cift || cift.Count != 2)
-                    throw new AracHatasi(JsonRpc.GecersizParametre,
+                    throw new AracHatasi(RpcHataKodu.GecersizParametre,
                         "boyutParametreleri ogeleri iki adli dizi olmali, orn. [\"b\",\"h\"].");
                 liste.Add((AdOku(cift[0], "boyutParametreleri"),
                     AdOku(cift[1], "boyutParametreleri")));
@@ -167,7 +167,7 @@ public sealed class KolonKesitAraci : OnBolgeAraciTemeli
         // With both lists empty no column could be measured, so the request is refused instead of
         // reporting every column as unmeasurable.
         if (capAdlari.Count == 0 && boyutAdlari.Count == 0)
-            throw new AracHatasi(JsonRpc.GecersizParametre,
+            throw new AracHatasi(RpcHataKodu.GecersizParametre,
                 "capParametreleri ve boyutParametreleri birlikte bos olamaz.");
 
         var katlar = SorguAraci.KatSozlugu(o);

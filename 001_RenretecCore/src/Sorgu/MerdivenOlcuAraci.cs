@@ -155,7 +155,7 @@ public sealed class MerdivenOlcuAraci : OnBolgeAraciTemeli
             // rejected instead of being treated as absent.
             if (ham is not JsonValue deger || !deger.TryGetValue<bool>(out var dogru))
             {
-                throw new AracHatasi(JsonRpcHata.GecersizParametre,
+                throw new AracHatasi(RpcHataKodu.GecersizParametre,
                     "asansorVar true ya da false olmali.");
             }
             asansorVar = dogru;
@@ -169,14 +169,14 @@ public sealed class MerdivenOlcuAraci : OnBolgeAraciTemeli
             || !sY.TryGetValue<string>(out yapi)
             || (yapi != "konut" && yapi != "konut_disi")))
         {
-            throw new AracHatasi(JsonRpcHata.GecersizParametre,
+            throw new AracHatasi(RpcHataKodu.GecersizParametre,
                 "yapi 'konut' ya da 'konut_disi' olmali.");
         }
         // An inner-stair list only has meaning for the width rule, so it is refused without yapi
         // and is never silently ignored.
         if (icIdleri.Count > 0 && yapi is null)
         {
-            throw new AracHatasi(JsonRpcHata.GecersizParametre,
+            throw new AracHatasi(RpcHataKodu.GecersizParametre,
                 "icMerdivenler yalniz yapi ile verilir.");
         }
         var yanginIdleri = KapiOlcuAraci.KimlikListesi(p, "yanginMerdivenleri");

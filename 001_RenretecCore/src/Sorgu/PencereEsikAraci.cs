@@ -72,7 +72,7 @@ public sealed class PencereEsikAraci : OnBolgeAraciTemeli
             // 300 mm out from the wall line.
             var (min, max) = OnBolge.Kutu(w.Konum, w.DuvarYonu,
                 gen / 2, w.DuvarKalinlikMm / 2 + 300,
-                yukari: kot + 10, derinlikMm: derinlik);
+                zAlt: kot + 10, zUst: derinlik);
             var kork = o.KutuyaGirenler(ImarKurallari.KorkulukKategorileri, min, max)
                 .Select(e => e.Id).OrderBy(x => x).ToList();
 

@@ -1,5 +1,3 @@
-using Renretec.Core.Sema;
-
 namespace Renretec.Core.Sunucu;
 
 /// <summary>

@@ -4,7 +4,7 @@ namespace Renretec.Core.Yonetmelik;
 
 public interface IOnKosulDegerlendirici
 {
-    (OnKosulSonucu, IReadOnlyList<string>) Degerlendir(string onKosul, JsonObject bina);
+    (OnKosulSonucu Sonuc, IReadOnlyList<string> Eksikler) Degerlendir(string onKosul, JsonObject bina);
     bool Hazir { get; }
 }
 

@@ -299,7 +299,7 @@ public sealed class OnKosulDegerlendirici : IOnKosulDegerlendirici
     }
 
     /// <inheritdoc />
-    public (OnKosulSonucu Sonuç, IReadOnlyList<string> Açıklamalar) Degerlendir(string onKosul, JsonObject bina)
+    public (OnKosulSonucu Sonuc, IReadOnlyList<string> Eksikler) Degerlendir(string onKosul, JsonObject bina)
     {
         var açıklamalar = new List<string>();
         // The result starts as "rule stays". Any single clause that is not met makes it

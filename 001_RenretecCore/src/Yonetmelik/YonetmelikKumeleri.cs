@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Renretec.Core.Muhendislik;
 using Renretec.Core.Soru;
 
 namespace Renretec.Core.Yonetmelik;

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using Renretec.Core.Muhendislik;
 using Renretec.Core.Soru;
 
 namespace Renretec.Core.Yonetmelik;

@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Renretec.Core.Dz;
 
 namespace Renretec.Core.Duzeltme.Plan;
 

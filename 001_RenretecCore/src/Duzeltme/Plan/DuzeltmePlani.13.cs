@@ -4,7 +4,7 @@
  * D-14'ün eleme filtreleri. Yerleşim denetimleri projeksiyon tabanlı.
  */
 using System.Text.Json.Nodes;
-using static Renretec.Core.Duzeltme.DzPy;
+using static Renretec.Core.Duzeltme.Plan.DzPy;
 
 namespace Renretec.Core.Duzeltme.Plan;
 

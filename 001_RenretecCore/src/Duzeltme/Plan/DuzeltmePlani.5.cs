@@ -1,7 +1,6 @@
 #pragma warning disable CS8618, CS8632, CS8602, CS8600, CS8604, CS8607, CS0162
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using Renretec.Core.Planlama.Girdi;
 
 namespace Renretec.Core.Duzeltme.Plan;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
-using static Renretec.Core.Duzeltme.DzPy;
+using static Renretec.Core.Duzeltme.Plan.DzPy;
 using static Renretec.Core.Duzeltme.DzSabit;
 
 namespace Renretec.Core.Duzeltme.Plan

@@ -3,17 +3,6 @@ using System.Text.Json;
 
 namespace Renretec.Core.Lisans.Keygen;
 
-public enum MakineDosyasiDurumu
-{
-    Gecerli,
-    Degistirilmis,
-    ImzaGecersiz,
-    BaskaMakine,
-    Suresi_Gecmis,
-    Bozuk,
-    Okunamadi
-}
-
 public sealed record MakineDosyasiSonucu(
     MakineDosyasiDurumu Durum,
     string          Aciklama,

@@ -37,5 +37,5 @@ public static class BmHata
     }
 
     /// <summary>Geçersiz parametre (-32602, sebepli).</summary>
-    public static AracHatasi Parametre(string sebep) => Yeni(JsonRpc.GecersizParametre, sebep);
+    public static AracHatasi Parametre(string sebep) => Yeni(RpcHataKodu.GecersizParametre, sebep);
 }

@@ -161,7 +161,7 @@ public static class Zaman
         // With no soft input, the default is the smaller of 45 and the hard limit minus 15
         // seconds. When the hard limit is 15 or less this gives null, meaning no soft limit.
         if (yumusakGirdi is null) return Math.Min(45, sert - 15) >= 1 ? Math.Min(45, sert - 15) : null;
-        var y = BmJson.TamSayi(yumusakGirdi, "yumusakSn", 1, 600);
+        var y = BmJson.TamSayi(yumusakGirdi, "yumusakSn", 1, 600, null);
         // The soft limit must leave at least 15 seconds before the hard timeout.
         if (y > sert - 15) throw BmHata.Parametre("yumusak_sinir_cok_yakin");
         return y;

@@ -182,14 +182,14 @@ public static class Toplama
     private static readonly Comparer<JsonNode?> SiraKarsilastirici = Comparer<JsonNode?>.Create(BmJson.SiraKarsilastir);
     private static int Karsilastir((List<JsonNode> anahtar, Birikim) x, (List<JsonNode> anahtar, Birikim) y)
         => BmJson.SiraListeKarsilastir(x.anahtar, y.anahtar);
-    private static double? OlcuDegeri(JsonObject o, string anahtar) => BmJson.SayiMi(o[anahtar], out var v) ? v : null;
+    private static double? OlcuDegeri(JsonObject o, string anahtar) => BmJson.SayiMi(o[anahtar], out double v) ? v : null;
     private static void Ekle(Birikim b, JsonObject s, List<string> alanlar)
     {
         b.Sayi++; b.Idler.Add(BmJson.Al(s, "id"));
         foreach (var a in alanlar)
         {
             var d = b.Degerler[a];
-            if (!BmJson.SayiMi(BmJson.Al(s, a), out var v)) { d.Bos++; continue; }
+            if (!BmJson.SayiMi(BmJson.Al(s, a), out double v)) { d.Bos++; continue; }
             d.Toplam += v; d.Dolu++;
             if (d.Min is null || v < d.Min) d.Min = v;
             if (d.Maks is null || v > d.Maks) d.Maks = v;

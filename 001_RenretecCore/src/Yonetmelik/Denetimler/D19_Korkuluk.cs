@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using static Renretec.Core.Yonetmelik.Denetimler.DenetimKurali;
+using static Renretec.Core.Yonetmelik.DenetimKurali;
 
 namespace Renretec.Core.Yonetmelik.Denetimler;
 
