@@ -406,6 +406,9 @@ public sealed class WindowsMakineKimligi : IMakineKimligi
 {
     public string HamKimlik()
     {
+        // Windows disinda (Revit yerine gecen barindirici) MachineGuid'in yerini /etc/machine-id tutar.
+        if (!OperatingSystem.IsWindows())
+            return "machine-id:" + File.ReadAllText("/etc/machine-id").Trim().ToLowerInvariant();
         // MachineGuid ilk kurulumda olusur ve normalde sabittir.
         using var key = Microsoft.Win32.RegistryKey.OpenBaseKey(
             Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64)

@@ -52,6 +52,24 @@ public static class KodKaydi
         ["sureMs"]   = (long)sure.TotalMilliseconds,
     };
 
+    /// <summary>Tek JSON satırı ekler; dosya <see cref="DondurmeBayt"/> değerini aşarsa önce
+    /// <c>.1</c> güdüğüne döndürülür. Yazılamazsa hata metnini, yazılırsa null döner.</summary>
+    public static string? Yaz(string dosya, JsonObject satir)
+    {
+        lock (Kilit)
+        {
+            try
+            {
+                var bilgi = new FileInfo(dosya);
+                if (bilgi.Exists && bilgi.Length > DondurmeBayt)
+                    File.Move(dosya, dosya + ".1", true);
+                File.AppendAllText(dosya, satir.ToJsonString() + "\n", new UTF8Encoding(false));
+                return null;
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return e.Message; }
+        }
+    }
+
     public static List<JsonObject> Son(string dosya, int n)
     {
         var ustteki = new List<JsonObject>();

@@ -30,6 +30,10 @@ public interface IArac
 
 public static class Sema
 {
+    /// <summary>Tek alan: <see cref="Nesne"/> için (ad, tip, açıklama, zorunlu) dörtlüsü.</summary>
+    public static (string Ad, string Tip, string Aciklama, bool Zorunlu) S(string ad, string tip, string aciklama, bool zorunlu)
+        => (ad, tip, aciklama, zorunlu);
+
     /// <summary>Düz nesne şeması.</summary>
     public static JsonObject Nesne(params (string Ad, string Tip, string Aciklama, bool Zorunlu)[] alanlar)
     {

@@ -72,7 +72,7 @@ public sealed class KotOlusturAraci : RevitAraci
             var level = Level.Create(d, FiteCevir(kotMm));
             level.Name = ad;
             yeniId = level.Id.Value;
-        }, onizleme: onizle);
+        }, onizle: onizle);
         sonuc["yeniKotId"] = yeniId;
         // Written with the invariant culture so the decimal separator does not depend on the host
         // locale.
