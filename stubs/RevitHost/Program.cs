@@ -1,0 +1,99 @@
+// RevitHost — stand-in for Autodesk Revit as the add-in's host, written for this project (not Autodesk code).
+// It plays Revit's part and no more: reads an .addin manifest the way Revit does, loads each Application
+// add-in's assembly from the manifest's folder and creates its class through IExternalApplication, opens
+// the model file in the stand-in Document (stubs/RevitAPI, format in ModelDosyasi.cs), calls OnStartup and
+// prints its result and the server port from the add-in's settings, runs the external-event loop (Revit's
+// idle loop, on this "main" thread) until Ctrl+C, SIGTERM or stdin closing, then calls OnShutdown.
+//
+//   dotnet run --project stubs/RevitHost -- <path to Renretec.addin> <model.json>
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Xml.Linq;
+using Autodesk.Revit.UI;
+using RevitStandIn;
+
+if (args.Length != 2)
+{
+    Console.Error.WriteLine("kullanim: RevitHost <eklenti.addin> <model.json>");
+    return 2;
+}
+
+var eklentiler = Eklenti.Yukle(args[0]);
+var oturum = new RevitOturumu(ModelDosyasi.Yukle(args[1]));
+Console.WriteLine($"Model: {oturum.Belge.Title} ({args[1]}), Revit {oturum.Kontrollu.ControlledApplication.VersionNumber}");
+
+var baslayanlar = new List<IExternalApplication>();
+foreach (var (ad, uygulama) in eklentiler)
+{
+    Result sonuc;
+    // Revit catches what an add-in throws from OnStartup and counts it as a failed start.
+    try { sonuc = uygulama.OnStartup(oturum.Kontrollu); }
+    catch (Exception ex) { Console.WriteLine($"{ad}: OnStartup hata: {ex}"); sonuc = Result.Failed; }
+    Console.WriteLine($"{ad}: OnStartup {sonuc}");
+    if (sonuc == Result.Succeeded) baslayanlar.Add(uygulama);
+}
+if (baslayanlar.Count == 0) return 1;
+
+var veriKlasoru = Eklenti.VeriKlasoru();
+Console.WriteLine($"Port {Eklenti.Port(Path.Combine(veriKlasoru, "ayarlar.json"))} (ayarlar: {Path.Combine(veriKlasoru, "ayarlar.json")}, gunluk: {Path.Combine(veriKlasoru, "gunluk.txt")})");
+Console.WriteLine("Calisiyor; Ctrl+C, SIGTERM ya da stdin kapaninca durur.");
+
+using var dur = new CancellationTokenSource();
+Console.CancelKeyPress += (_, e) => { e.Cancel = true; dur.Cancel(); };
+using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; dur.Cancel(); });
+new Thread(() =>
+{
+    try { while (Console.In.ReadLine() != null) { } }
+    catch (IOException) { }
+    dur.Cancel();
+}) { IsBackground = true }.Start();
+
+oturum.Calistir(dur.Token);
+
+foreach (var uygulama in baslayanlar)
+    Console.WriteLine($"OnShutdown {uygulama.OnShutdown(oturum.Kontrollu)}");
+return 0;
+
+/// <summary>Revit'in eklenti bulma adımları: manifest, derleme, sınıf.</summary>
+public static class Eklenti
+{
+    /// <summary>
+    /// Manifestteki her <c>AddIn Type="Application"</c> için: derleme manifestin klasörüne göre
+    /// (Revit gibi) yüklenir, <c>FullClassName</c> sınıfı oluşturulur.
+    /// </summary>
+    public static List<(string Ad, IExternalApplication Uygulama)> Yukle(string manifest)
+    {
+        var klasor = Path.GetDirectoryName(Path.GetFullPath(manifest))!;
+        var liste = new List<(string, IExternalApplication)>();
+        foreach (var a in XDocument.Load(manifest).Root!.Elements("AddIn")
+                     .Where(a => (string?)a.Attribute("Type") == "Application"))
+        {
+            var yol = Path.Combine(klasor, ((string)a.Element("Assembly")!).Trim().Replace('\\', Path.DirectorySeparatorChar));
+            // LoadFrom, as Revit 2025 does: the default context, dependencies from the assembly's folder.
+            var tip = Assembly.LoadFrom(yol).GetType(((string)a.Element("FullClassName")!).Trim(), throwOnError: true)!;
+            var uygulama = Activator.CreateInstance(tip) as IExternalApplication
+                ?? throw new InvalidOperationException(tip.FullName + " IExternalApplication degil.");
+            liste.Add(((string?)a.Element("Name") ?? tip.FullName!, uygulama));
+        }
+        return liste;
+    }
+
+    /// <summary>Eklentinin veri klasörü (Uygulama.OnStartup ile aynı): ApplicationData/Renretec.</summary>
+    public static string VeriKlasoru() =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Renretec");
+
+    /// <summary>ayarlar.json'daki "port"; dosya ya da alan yoksa eklentinin varsayılanı 8181.</summary>
+    public static int Port(string ayarlar)
+    {
+        try
+        {
+            if (File.Exists(ayarlar) && JsonNode.Parse(File.ReadAllText(ayarlar))?["port"] is JsonValue p
+                && p.TryGetValue<int>(out var port))
+                return port;
+        }
+        catch (Exception e) when (e is IOException or JsonException) { }
+        return 8181;
+    }
+}
