@@ -20,7 +20,15 @@ if (args.Length != 2)
     return 2;
 }
 
-var eklentiler = Eklenti.Yukle(args[0]);
+List<(string Ad, IExternalApplication Uygulama)> eklentiler;
+// Revit reports an add-in it cannot load and goes on without it; here that leaves nothing to run.
+try { eklentiler = Eklenti.Yukle(args[0]); }
+catch (Exception ex) when (ex is IOException or TypeLoadException or BadImageFormatException
+                               or InvalidOperationException or System.Xml.XmlException)
+{
+    Console.Error.WriteLine("Eklenti yuklenemedi: " + ex.Message);
+    return 1;
+}
 var oturum = new RevitOturumu(ModelDosyasi.Yukle(args[1]));
 Console.WriteLine($"Model: {oturum.Belge.Title} ({args[1]}), Revit {oturum.Kontrollu.ControlledApplication.VersionNumber}");
 
@@ -70,9 +78,11 @@ public static class Eklenti
         foreach (var a in XDocument.Load(manifest).Root!.Elements("AddIn")
                      .Where(a => (string?)a.Attribute("Type") == "Application"))
         {
-            var yol = Path.Combine(klasor, ((string)a.Element("Assembly")!).Trim().Replace('\\', Path.DirectorySeparatorChar));
+            string Alan(string ad) => ((string?)a.Element(ad))?.Trim()
+                ?? throw new InvalidOperationException("manifestte " + ad + " yok: " + manifest);
+            var yol = Path.Combine(klasor, Alan("Assembly").Replace('\\', Path.DirectorySeparatorChar));
             // LoadFrom, as Revit 2025 does: the default context, dependencies from the assembly's folder.
-            var tip = Assembly.LoadFrom(yol).GetType(((string)a.Element("FullClassName")!).Trim(), throwOnError: true)!;
+            var tip = Assembly.LoadFrom(yol).GetType(Alan("FullClassName"), throwOnError: true)!;
             var uygulama = Activator.CreateInstance(tip) as IExternalApplication
                 ?? throw new InvalidOperationException(tip.FullName + " IExternalApplication degil.");
             liste.Add(((string?)a.Element("Name") ?? tip.FullName!, uygulama));
