@@ -84,6 +84,14 @@ public sealed partial class RevitModelOkuyucu : IModelOkuyucu
         BuiltInCategory.OST_FabricationPipework,
         BuiltInCategory.OST_CableTray,
         BuiltInCategory.OST_Conduit,
+        BuiltInCategory.OST_ElectricalEquipment,
+        BuiltInCategory.OST_LightingDevices,
+        BuiltInCategory.OST_PipeFitting,
+        BuiltInCategory.OST_PipeAccessory,
+        BuiltInCategory.OST_DuctFitting,
+        BuiltInCategory.OST_DuctAccessory,
+        BuiltInCategory.OST_DuctTerminal,
+        BuiltInCategory.OST_CableTrayFitting,
     };
 
     public IReadOnlyList<KatBilgisi> Katlar() =>
