@@ -7,5 +7,5 @@ public interface IPaftaDegistirici
     /// The centre point is given in millimetres.
     /// </summary>
     long GorunusYerlestir(long paftaId, long gorunusId, double cxMm, double cyMm);
-    (string Gorunus, string Antet, IReadOnlyList<long> YasakGorunusler) PaftaOku(long paftaId);
+    (string No, string Ad, IReadOnlyList<long> Gorunusler) PaftaOku(long paftaId);
 }

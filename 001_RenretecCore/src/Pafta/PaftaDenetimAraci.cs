@@ -33,11 +33,11 @@ public sealed partial class PaftaDenetimAraci : IArac
     public bool LisansGerekir => true;
 
     public AracSozlesmesi Sozlesme => new(
-        GorunurlukEtiket: "yok",
-        SurumlerArasiPolitika: "okuma",
-        KonseptinYerineVere: true,
-        Surumler: AracSozlesmesi.TumYillar,
-        Eksikler: new[]
+        YanEtki: "yok",
+        Izin: "okuma",
+        BelgeKullanir: true,
+        RevitYillari: AracSozlesmesi.TumYillar,
+        BilinenSinirlar: new[]
         {
             "Revit tarafi (PaftaDokucu) Revit icinde hic calistirilmadi; esleme ref " +
             "sonda dosyasiyla sinandi.",
@@ -45,7 +45,7 @@ public sealed partial class PaftaDenetimAraci : IArac
             "P13/P21 vaziyet ve cati plani ad desenine dayanir (pafta.md §7).",
             "Revit icinde hic calistirilmadi; yalniz Revit'siz testler var.",
         },
-        OncekiAdlar: new[] { "renretec_pafta_denetim" });
+        Testler: new[] { "renretec_pafta_denetim" });
 
     public JsonObject GirdiSemasi => new()
     {

@@ -24,7 +24,7 @@ public sealed class PaftaOlusturAraci : IArac
     public bool SaltOkunur => false;
     public bool LisansGerekir => true;
     public AracSozlesmesi Sozlesme => new("model-yazar", "yazma", true, AracSozlesmesi.TumYillar,
-        Desteklenmez: ["Revit tarafi (ViewSheet.Create, Viewport.Create) yalniz derlendi; Revit icinde hic calistirilmadi.",
+        BilinenSinirlar: ["Revit tarafi (ViewSheet.Create, Viewport.Create) yalniz derlendi; Revit icinde hic calistirilmadi.",
             "Viewport merkezi = yerlesim kutusu merkezi; gorunus basligi (LabelOffset) tasinmaz.",
             "Paylasimli modelde yalniz onizleme.",
             "Revit icinde hic calistirilmadi; yalniz Revit'siz testler var."],

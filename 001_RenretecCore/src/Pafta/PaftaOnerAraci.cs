@@ -62,10 +62,10 @@ public sealed class PaftaOnerAraci(PaftaCalistirici c) : IArac
 
     public AracSozlesmesi Sozlesme => new("yok", "okuma", true,
         AracSozlesmesi.TumYillar,
-        Uyarilar: ["Oneri modeli degistirmez; uygulamak icin renretec_pafta_olustur.", "girdi verilirse Revit'e gitmez.",
+        BilinenSinirlar: ["Oneri modeli degistirmez; uygulamak icin renretec_pafta_olustur.", "girdi verilirse Revit'e gitmez.",
                    "Gorunus kagit boyutu View.Outline'dan (gorunus basligi haric) [CIKARIM].",
                    "Revit icinde hic calistirilmadi; yalniz Revit'siz testler var."],
-        Varsayimlar: ["renretec_pafta_oner"]);
+        Testler: ["renretec_pafta_oner"]);
 
     public JsonObject GirdiSemasi => new()
     {
@@ -184,7 +184,7 @@ public sealed class PaftaOnerAraci(PaftaCalistirici c) : IArac
         ?? throw Hata("'" + no + "' numarali pafta modelde yok.");
 
     /// <summary>antetTipi verilirse (0,0)-(gen,yuk) kutu; yoksa verilen paftanin antet kutusu.</summary>
-    public static PaftaKutusu AntetKutusu(PaftaDokumu d, long? antetTipi, string? pafta)
+    public static PaftaKutusu AntetKutusu(PaftaDokumu d, long? antetTipi, string? pafta = null)
     {
         // An explicit title-block type takes precedence over pafta. Its box is anchored at the
         // origin, so x1 and y1 equal its width and height.
