@@ -125,9 +125,9 @@ public sealed class LisansYoneticisi : ILisansKaynagi
         var durum = Durum();
 
         // Bu durumlarda yenileme yarar sağlamaz.
-        if (durum.Durum == LisansDurumu.Lisanssiz
-            || durum.Durum == LisansDurumu.VerilisiGelecekte
-            || durum.Durum == LisansDurumu.BaskaMakine)
+        if (durum.Durum == LisansDurumu.Yok
+            || durum.Durum == LisansDurumu.HenuzGecerliDegil
+            || durum.Durum == LisansDurumu.MakineUyusmuyor)
         {
             return;
         }
