@@ -185,6 +185,12 @@ public sealed class Zincir
     public double? D;
     public (double Lo, double Hi)? Bant;
 
+    /// <summary>Zincirin en küçük koordinatı (Python <c>min(z.koord)</c>).</summary>
+    public double Kucuk() => OlcuPy.Min(Koord);
+
+    /// <summary>Zincirin en büyük koordinatı (Python <c>max(z.koord)</c>).</summary>
+    public double Buyuk() => OlcuPy.Max(Koord);
+
     /// <summary><c>ebat.zincirler</c> şeması.</summary>
     public JsonObject Json()
     {

@@ -197,7 +197,7 @@ public sealed class OlcuEkleAraci : IArac
                     if (r.Durum == OlcuEkleDurumu.ReferansYok) { refYok.Add((c.Zincir, r.Neden ?? "referans bulunamadı")); continue; }
                     // Any other failure throws inside the transaction, which undoes every
                     // dimension added before it.
-                    if (r.Durum != OlcuEkleDurumu.Tamam)
+                    if (r.Durum != OlcuEkleDurumu.Eklendi)
                         throw new AracHatasi(-32004, $"{c.Zincir}: ölçü oluşturulamadı ({r.Neden}); " +
                                                     "HİÇBİRİ eklenmedi (işlem geri alınır).");
                     // Each dimension is read back and compared to the plan within 0.5 mm; one

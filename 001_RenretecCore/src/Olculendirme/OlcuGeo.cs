@@ -251,6 +251,24 @@ public static class OlcuGeo
         return ic;
     }
 
+    /// <summary>Nokta poligonun içinde ya da bir kenarına tol kadar yakın mı (sınır içeride sayılır).</summary>
+    public static bool IcindeMi(double[] pt, List<N2> pts, double tol)
+    {
+        var p = new N2(pt[0], pt[1]);
+        if (IcindeMi(p, pts)) return true;
+        int n = pts.Count;
+        for (int i = 0; i < n; i++)
+        {
+            N2 a = pts[i], b = pts[(i + 1) % n];
+            double dx = b.X - a.X, dy = b.Y - a.Y, l2 = dx * dx + dy * dy;
+            // The projection is clamped to the edge, so the distance is to the nearest point of
+            // the segment; a zero-length edge is measured from its single point.
+            double t = l2 > 0 ? OlcuPy.Max(0, OlcuPy.Min(1, ((p.X - a.X) * dx + (p.Y - a.Y) * dy) / l2)) : 0;
+            if (OlcuPy.Hypot(p.X - a.X - t * dx, p.Y - a.Y - t * dy) <= tol) return true;
+        }
+        return false;
+    }
+
     public static List<(double, double)> AralikCikar(List<(double, double)> araliklar, List<(double, double)> kes, double tol)
     {
         var sonuc = new List<(double, double)>(araliklar);

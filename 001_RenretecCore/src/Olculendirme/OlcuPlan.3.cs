@@ -56,8 +56,8 @@ public static partial class OlcuPlan
                 ["deger"]=OlcuPy.R1(r)});
             cikti.Add(new JsonObject{
                 ["id"]="YU-"+d.Id,["tur"]="yayUzunlugu",["duvar"]=d.Id,
-                ["refs"]=OlcuPy.Dizi(yol.Select(x=>x.Ref)),
-                ["koord"]=OlcuPy.Dizi(yol.Select(x=>OlcuPy.R1(x.S))),
+                ["refs"]=OlcuPy.Dizi(yol.Select(x=>x.R)),
+                ["koord"]=OlcuPy.Dizi(yol.Select(x=>OlcuPy.R1(x.T))),
                 ["segmentler"]=OlcuPy.Dizi(OlcuGeo.Segmentler(yol).Select(OlcuPy.R1)),
                 ["yaricap"]=OlcuPy.R1(r)});
         }
@@ -154,8 +154,8 @@ public static partial class OlcuPlan
                 // recorded and the line stays where it was.
                 int i=adaylar.FindIndex(x=>yerlesen.All(y=>
                     OlcuPy.Abs(y.Hat-x)>adim-1e-6
-                    ||(OlcuPy.Min(bu2,y.Bant!.Value.Bitis)
-                       -OlcuPy.Max(bu,y.Bant.Value.Baslangic))<=esik));
+                    ||(OlcuPy.Min(bu2,y.Bant!.Value.Hi)
+                       -OlcuPy.Max(bu,y.Bant.Value.Lo))<=esik));
                 if (i<0) bul.Ekle("HAT_CAKISMA",z.Id);
                 else z.Hat=OlcuPy.R1(adaylar[i]);
             }
@@ -174,11 +174,20 @@ public static partial class OlcuPlan
                     adaylar=[.. adaylar.Skip(1),adaylar[0]];
                 int i=adaylar.FindIndex(a=>yerlesen.All(y=>
                     OlcuPy.Abs(y.Hat-a.H)>1e-6||OlcuPy.Abs(y.Ofset!.Value-a.Ofs)>1e-6
-                    ||(OlcuPy.Min(a.H,y.Hat)-OlcuPy.Max(a.H,y.Hat))>esik));
+                    ||(OlcuPy.Min(a.H,y.Hat.Value)-OlcuPy.Max(a.H,y.Hat.Value))>esik));
                 if (i<0) bul.Ekle("HAT_CAKISMA",z.Id);
                 else{z.Hat=OlcuPy.R1(adaylar[i].H);z.Ofset=OlcuPy.R1(adaylar[i].Ofs);}
             }
             yerlesen.Add(z);
+        }
+
+        // The line at hat runs over a wall when a wall parallel to the chain lies on it, within
+        // half its thickness plus tol, and shares more than tol of the chain's span.
+        bool Cakisiyor(double hat, Zincir z)
+        {
+            string yon = z.Eksen == "X" ? "Y" : "D";
+            return duvarlar.Any(w => w.Yon == yon && Math.Abs(hat - w.EksenKoord()) <= w.T / 2 + tol
+                && OlcuPy.Min(w.Uzanim().Hi, z.Buyuk()) - OlcuPy.Max(w.Uzanim().Lo, z.Kucuk()) > tol);
         }
     }
 }

@@ -394,7 +394,7 @@ public static partial class OlcuPlan
                 foreach ((string kimlik, List<(double, string)> parca, N2 yon, N2 nrm, double konum) in
                     HizaliZincirler(disKenar, duvarAcik, olcek, ayar, bulgular))
                 {
-                    var hz = OlcuGeo.ZincirCikti("H-" + kimlik, "H", parca, konum, ayar.S("ilkMesafeKagit"));
+                    var hz = OlcuGeo.ZincirCikti("H-" + kimlik, "H", parca, konum, ayar.S("ilkMesafeKagit"), 0);
                     hz.Yon = new[] { OlcuPy.Yuvarla(yon.X, 6), OlcuPy.Yuvarla(yon.Y, 6) };
                     hz.Normal = new[] { OlcuPy.Yuvarla(nrm.X, 6), OlcuPy.Yuvarla(nrm.Y, 6) };
                     durum.Ekle(hz, "H");
@@ -475,7 +475,7 @@ public static partial class OlcuPlan
                     else
                     {
                         OlcuGeo.TEkle(taramaBb[ex], tut);
-                        durum.Ekle(OlcuGeo.ZincirCikti(yid, ex, tut, konum, ayar.S("icMesafeKagit")), "YR");
+                        durum.Ekle(OlcuGeo.ZincirCikti(yid, ex, tut, konum, ayar.S("icMesafeKagit"), 0), "YR");
                     }
                 }
             }
@@ -562,7 +562,7 @@ public static partial class OlcuPlan
                         else
                         {
                             OlcuGeo.TEkle(taramaBb[eks], tut);
-                            durum.Ekle(OlcuGeo.ZincirCikti(iid, eks, tut, hat), "I");
+                            durum.Ekle(OlcuGeo.ZincirCikti(iid, eks, tut, hat, null, 0), "I");
                         }
                     }
                 }
@@ -599,7 +599,7 @@ public static partial class OlcuPlan
                             else
                             {
                                 OlcuGeo.TEkle(taramaBb[eks], tut);
-                                durum.Ekle(OlcuGeo.ZincirCikti(lid, eks, tut, hat), "L");
+                                durum.Ekle(OlcuGeo.ZincirCikti(lid, eks, tut, hat, null, 0), "L");
                             }
                         }
                     }
@@ -631,7 +631,7 @@ public static partial class OlcuPlan
                         else
                         {
                             OlcuGeo.TEkle(taramaBb[ex], tut);
-                            durum.Ekle(OlcuGeo.ZincirCikti(avid, ex, tut, ortO), "AV");
+                            durum.Ekle(OlcuGeo.ZincirCikti(avid, ex, tut, ortO, null, 0), "AV");
                         }
                     }
                 }
@@ -737,7 +737,7 @@ public static partial class OlcuPlan
                             }
                         }
                         Zincir zia = durum.Ekle(
-                            OlcuGeo.ZincirCikti(rid, ex, tut, eks + ay * ofs, ayar.S("icMesafeKagit")), "IA");
+                            OlcuGeo.ZincirCikti(rid, ex, tut, eks + ay * ofs, ayar.S("icMesafeKagit"), 0), "IA");
                         // Ayna holds the mirrored position on the other side of the element, and D
                         // holds the side chosen. This pattern is repeated for the KK, MG and KE
                         // chains.
@@ -790,7 +790,7 @@ public static partial class OlcuPlan
                     double egim = (ex == "X" ? c.Boy : c.En) / 2;
                     // A free column is skipped on an axis when an existing chain on that axis
                     // already spans its whole extent.
-                    if (durum.zincirler.Any(z => z.Eks == ex &&
+                    if (durum.zincirler.Any(z => z.Eksen == ex &&
                             OlcuPy.Te(z.Kucuk(), ex == "X" ? cx0 : cy0) && OlcuPy.Te(ex == "X" ? cx1 : cy1, z.Buyuk())))
                     {
                         continue;
@@ -832,7 +832,7 @@ public static partial class OlcuPlan
                             int surY = planMerkez is N2 pm && pm[vi] > c.Merkez[vi] + durum.tol ? 1 : -1;
                             Zincir zkk = durum.Ekle(OlcuGeo.ZincirCikti(kid, ex, tut,
                                 c.Merkez[vi] + surY * (egim + ayar.S("icMesafeKagit") * olcek),
-                                ayar.S("icMesafeKagit")), "KK");
+                                ayar.S("icMesafeKagit"), 0), "KK");
                             zkk.Ayna = c.Merkez[vi] - surY * (egim + ayar.S("icMesafeKagit") * olcek);
                             zkk.D = surY;
                         }
@@ -917,7 +917,7 @@ public static partial class OlcuPlan
                     OlcuGeo.TEkle(taramaBb[ex], tut);
                     Zincir mz = durum.Ekle(
                         OlcuGeo.ZincirCikti(mgid, ex, tut, tarlimit[ex].Min() - ayar.S("icMesafeKagit") * olcek,
-                            ayar.S("icMesafeKagit")),
+                            ayar.S("icMesafeKagit"), 0),
                         "MG");
                     mz.Ayna = tarlimit[ex].Max() + ayar.S("icMesafeKagit") * olcek;
                     mz.D = -1;
@@ -1031,7 +1031,7 @@ public static partial class OlcuPlan
                     int surY = planMerkez is N2 mrk && mrk[uiB] > c.Merkez[uiB] + durum.tol ? 1 : -1;
                     Zincir zke = durum.Ekle(OlcuGeo.ZincirCikti(kid, eks, nz,
                         c.Merkez[uiB] + surY * (egim + ayar.S("icMesafeKagit") * olcek),
-                        ayar.S("icMesafeKagit")), "KE");
+                        ayar.S("icMesafeKagit"), 0), "KE");
                     zke.Ayna = c.Merkez[uiB] - surY * (egim + ayar.S("icMesafeKagit") * olcek);
                     zke.D = surY;
                 }
@@ -1095,7 +1095,7 @@ public static partial class OlcuPlan
                         for (int ki = 0; ki + 1 < kesim.Count; ki += 2)
                         {
                             double lo = kesim[ki], hi = kesim[ki + 1];
-                            if (durum.zincirler.Any(z => z.Eks == eks && OlcuPy.Te(z.Kucuk(), lo) && OlcuPy.Te(hi, z.Buyuk())))
+                            if (durum.zincirler.Any(z => z.Eksen == eks && OlcuPy.Te(z.Kucuk(), lo) && OlcuPy.Te(hi, z.Buyuk())))
                             {
                                 continue;
                             }
@@ -1114,7 +1114,7 @@ public static partial class OlcuPlan
                                 else
                                 {
                                     OlcuGeo.TEkle(taramaBb[eks], tut);
-                                    durum.Ekle(OlcuGeo.ZincirCikti(oid, eks, tut, hat), "ON").Bant = (b0, b1);
+                                    durum.Ekle(OlcuGeo.ZincirCikti(oid, eks, tut, hat, null, 0), "ON").Bant = (b0, b1);
                                 }
                             }
                         }
@@ -1133,7 +1133,7 @@ public static partial class OlcuPlan
                     double lo = od.Bb[ui], hi = od.Bb[ui + 2];
                     // Every room needs some chain on each axis that covers its full bounding box,
                     // otherwise a net dimension is reported missing.
-                    if (!durum.zincirler.Any(z => z.Eks == ex && OlcuPy.Te(z.Kucuk(), lo) && OlcuPy.Te(hi, z.Buyuk())))
+                    if (!durum.zincirler.Any(z => z.Eksen == ex && OlcuPy.Te(z.Kucuk(), lo) && OlcuPy.Te(hi, z.Buyuk())))
                     {
                         bulgular.Ekle("ODA_NET_EKSIK", $"{od.Id}:{ex}");
                     }

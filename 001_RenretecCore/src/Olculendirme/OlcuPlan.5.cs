@@ -42,6 +42,12 @@ public static partial class OlcuPlan
 
     public sealed record Kural(List<int> Dis, string Ic, bool IcAciklik, string Kot, string Evre)
     {
+        /// <summary>
+        /// Kabul tablosu: duvar kimliğine göre. Evre tablosu (Tablo) doldurmaz; yalnız "U" tarafı
+        /// okur, TarafSira'da "U" olmadığından boş kalır.
+        /// </summary>
+        public Dictionary<string, string> Kabulde { get; } = new(StringComparer.Ordinal);
+
         public JsonObject Json() => new()
         {
             ["dis"] = new JsonArray(Dis.Select(x => (JsonNode?)JsonValue.Create(x)).ToArray()),

@@ -60,6 +60,12 @@ public static class OlcuPy
     public static double Min(IEnumerable<double> x) => EnKucuk(x, DK);
     public static int DK(double a, double b) => a < b ? -1 : a > b ? 1 : 0;
 
+    /// <summary>Python abs(): None verilirse Python gibi hata verir (TypeError yerine InvalidOperationException).</summary>
+    public static double Abs(double? x) => Math.Abs(x!.Value);
+
+    /// <summary>Toleranslı a ≤ b: kayan nokta gürültüsü (1e-9) eşit sayılır.</summary>
+    public static bool Te(double a, double b) => a <= b + 1e-9;
+
     /// <summary>
     /// Python math.hypot(x, y) — CPython 3.12 vector_norm ile aynı sonuç (özellikle ULP).
     /// </summary>
