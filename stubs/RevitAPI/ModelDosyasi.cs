@@ -53,8 +53,8 @@
 //                            Grid, MEPCurve (alias Pipe), Duct, CableTray, MEPSystem, IndependentTag, Dimension,
 //                            View, ViewPlan, View3D, ViewSheet, Viewport, Revision, RevitLinkInstance.
 //                            Default "Element" (in "types": "ElementType").
-//   "category": "OST_Walls"  BuiltInCategory name; Category.Name is the part after "OST_" unless
-//                            "categoryName" is given. No category -> Element.Category is null.
+//   "category": "OST_Walls"  BuiltInCategory name; Category.Name is the words after "OST_" ("Plumbing Fixtures").
+//                            No category -> Element.Category is null.
 //   "name": "…"              Element.Name (a FamilyInstance without a name shows its type's name)
 //   "typeId", "levelId", "hostId", "groupId", "ownerViewId" (makes it view-specific), "pinned": true
 //   "familyName": "…"        ElementType.FamilyName (types)
@@ -122,28 +122,429 @@
 //   Revision      "sequence", "number", "date", "description", "issued"
 namespace RevitStandIn;
 
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Events;
 
 /// <summary>Reads the JSON model file (format above) into a new stand-in Document.</summary>
 public static class ModelDosyasi
 {
-    public static Document Yukle(string yol) => throw new NotImplementedException("model loader: in progress");
+    const double Mm = UnitUtils.FeetMm;
+    const double M2 = 0.09290304;
+
+    public static Document Yukle(string yol)
+    {
+        var kok = JsonNode.Parse(File.ReadAllText(yol), documentOptions: new JsonDocumentOptions
+        { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }) as JsonObject
+            ?? throw new InvalidDataException(yol + ": the model file must hold a JSON object");
+        var d = new Document
+        {
+            Baslik = (string?)kok["title"] ?? Path.GetFileNameWithoutExtension(yol),
+            Yol = (string?)kok["path"] ?? "",
+            Paylasimli = (bool?)kok["workshared"] ?? false,
+            SaltOkunur = (bool?)kok["readOnly"] ?? false,
+            AileBelgesi = (bool?)kok["familyDocument"] ?? false,
+            Degisti = (bool?)kok["modified"] ?? false,
+            KayitSayisi = (int?)kok["numberOfSaves"] ?? 0,
+        };
+        d.OlusturmaGuid = (string?)kok["creationGuid"] is { } g ? Guid.Parse(g)
+            : new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(d.Baslik + "|" + d.Yol)));
+
+        var elemanlar = new List<(JsonObject J, Element E)>();
+        void Oku(string anahtar, string varsayilan)
+        {
+            foreach (var j in kok[anahtar]?.AsArray() ?? new JsonArray())
+            {
+                var o = j as JsonObject ?? throw new InvalidDataException($"{anahtar}: every entry must be an object");
+                var e = Eleman(o, varsayilan);
+                if (e.IdNo <= 0) throw new InvalidDataException($"{anahtar}: every element needs a positive \"id\"");
+                d.Yukle(e);
+                elemanlar.Add((o, e));
+            }
+        }
+        Oku("levels", "Level");
+        Oku("types", "ElementType");
+        Oku("elements", "Element");
+        if (kok["projectInfo"] is JsonObject pb)
+        {
+            var e = Eleman(pb, "ProjectInfo");
+            if (e is not ProjectInfo) throw new InvalidDataException("projectInfo must be of class ProjectInfo");
+            if (e.IdNo <= 0) e.IdNo = d.SonId + 1;
+            d.Yukle(e);
+            d.ProjeBilgisiId = e.IdNo;
+        }
+
+        foreach (var (j, e) in elemanlar) Tamamla(d, j, e);
+        Baglantilari2Yonlu(d);
+
+        d.AktifGorunusId = (long?)kok["activeView"]
+            ?? d.Tablo.Values.OfType<View>().FirstOrDefault(v => v.Tur == ViewType.FloorPlan && !v.Sablon)?.IdNo ?? -1;
+        foreach (var u in kok["warnings"]?.AsArray() ?? new JsonArray())
+            d.Uyarilar.Add(new FailureMessage(Tanim((string?)u!["failure"]), (string?)u["description"] ?? "",
+                Enum.Parse<FailureSeverity>((string?)u["severity"] ?? "Warning"),
+                (u["elements"]?.AsArray() ?? new JsonArray()).Select(i => new ElementId((long)i!))));
+        return d;
+    }
+
+    static FailureDefinitionId? Tanim(string? ad)
+    {
+        if (ad is null) return null;
+        var p = ad.Split('.');
+        return typeof(BuiltInFailures).GetNestedTypes().FirstOrDefault(t => t.Name == p[0])?.GetProperty(p.Length > 1 ? p[1] : "")
+            ?.GetValue(null) as FailureDefinitionId ?? throw new InvalidDataException("unknown failure " + ad);
+    }
+
+    static Element Yeni(string sinif) => sinif switch
+    {
+        "Element" => new Element(),
+        "ElementType" => new ElementType(),
+        "FamilySymbol" => new FamilySymbol(),
+        "WallType" => new WallType(),
+        "FloorType" => new FloorType(),
+        "RailingType" => new RailingType(),
+        "Level" => new Level(),
+        "Wall" => new Wall(),
+        "Floor" => new Floor(),
+        "FamilyInstance" => new FamilyInstance(),
+        "Room" => new Room(),
+        "Stairs" => new Stairs(),
+        "StairsRun" => new StairsRun(),
+        "Railing" => new Railing(),
+        "Grid" => new Grid(),
+        "MEPCurve" or "Pipe" => new MEPCurve(),
+        "Duct" => new Autodesk.Revit.DB.Mechanical.Duct(),
+        "CableTray" => new Autodesk.Revit.DB.Electrical.CableTray(),
+        "MEPSystem" => new MEPSystem(),
+        "IndependentTag" => new IndependentTag(),
+        "Dimension" => new Dimension(),
+        "View" => new View(),
+        "ViewPlan" => new ViewPlan(),
+        "View3D" => new View3D { Tur = ViewType.ThreeD },
+        "ViewSheet" => new ViewSheet { Tur = ViewType.DrawingSheet },
+        "Viewport" => new Viewport(),
+        "Revision" => new Revision(),
+        "RevitLinkInstance" => new RevitLinkInstance(),
+        "ProjectInfo" => new ProjectInfo(),
+        _ => throw new InvalidDataException("unknown element class " + sinif),
+    };
+
+    static double Uz(JsonNode? n) => (double)n! / Mm;
+    static double? UzV(JsonNode? n) => n is null ? null : Uz(n);
+    static XYZ Nokta(JsonNode? n)
+    {
+        var a = n?.AsArray() ?? throw new InvalidDataException("a point [x, y, z] is missing");
+        return new XYZ((double)a[0]! / Mm, (double)a[1]! / Mm, a.Count > 2 ? (double)a[2]! / Mm : 0);
+    }
+    static XYZ Yon(JsonNode? n, XYZ varsayilan)
+    {
+        if (n is not JsonArray a) return varsayilan;
+        return new XYZ((double)a[0]!, (double)a[1]!, a.Count > 2 ? (double)a[2]! : 0).Normalize();
+    }
+    static List<long> Idler(JsonNode? n) => (n?.AsArray() ?? new JsonArray()).Select(i => (long)i!).ToList();
+    static long Id(JsonNode? n) => n is null ? -1 : (long)n;
+    static T Sayilan<T>(JsonNode? n, T varsayilan) where T : struct, Enum =>
+        (string?)n is { } s ? Enum.Parse<T>(s) : varsayilan;
+
+    static Element Eleman(JsonObject j, string varsayilan)
+    {
+        var e = Yeni((string?)j["class"] ?? varsayilan);
+        e.IdNo = (long?)j["id"] ?? 0;
+        e.Uid = (string?)j["uniqueId"] ?? "";
+        if ((string?)j["category"] is { } k)
+            e.Kat = Enum.TryParse(k, out BuiltInCategory b) && k.StartsWith("OST_") ? b : throw new InvalidDataException("unknown category " + k);
+        e.D.Ad = (string?)j["name"];
+        e.D.TipId = Id(j["typeId"]);
+        e.D.SeviyeId = Id(j["levelId"]);
+        e.HostNo = Id(j["hostId"]);
+        e.GrupId = Id(j["groupId"]);
+        e.SahipGorunus = Id(j["ownerViewId"]);
+        e.Sabit = (bool?)j["pinned"] ?? false;
+        e.KatiYok = (bool?)j["solid"] == false;
+        e.Birlesik = Idler(j["joined"]);
+        e.D.Gorunusler = new HashSet<long>(Idler(j["views"]));
+        if (j["location"] is JsonObject konum)
+        {
+            if (konum["point"] is { } p) e.D.Konum = new LocationPoint(Nokta(p));
+            else if (Egri(konum) is { } c) e.D.Konum = new LocationCurve(e, c);
+        }
+        if (j["box"] is JsonArray kutu) e.D.Kutu = Kutu(kutu);
+        if (j["parameters"] is JsonObject ps)
+            foreach (var (ad, deger) in ps)
+            {
+                var p = Parametre(ad, deger);
+                e.D.Parametreler[p.Bip is { } bip ? "B:" + bip : "N:" + ad] = p;
+            }
+
+        switch (e)
+        {
+            case Level l:
+                l.Kot = UzV(j["elevation"]) ?? 0;
+                l.ProjeKot = UzV(j["projectElevation"]) ?? l.Kot;
+                break;
+            case ElementType t:
+                t.Aile = (string?)j["familyName"] ?? "";
+                t.VarsayilanTip = (bool?)j["defaultType"] ?? false;
+                if (t is HostObjAttributes h)
+                {
+                    h.Katmanlar = (j["layers"]?.AsArray() ?? new JsonArray()).Select(Uz).ToList();
+                    h.CekirdekIlk = (int?)j["coreFirst"] ?? 0;
+                    h.CekirdekSon = (int?)j["coreLast"] ?? -1;
+                }
+                if (t is WallType wt)
+                {
+                    wt.Tur = Sayilan(j["kind"], WallKind.Basic);
+                    wt.Islev = (string?)j["function"] is { } f ? Enum.Parse<WallFunction>(f) : null;
+                }
+                if (t is RailingType rt) rt.UstKupeste = UzV(j["topRailHeight"]) ?? 0;
+                break;
+            case Wall w:
+                w.Kalinlik = UzV(j["width"]) ?? -1;
+                w.Yon = j["orientation"] is JsonArray ? Yon(j["orientation"], XYZ.BasisY) : null;
+                if (j["joins"] is JsonArray uc)
+                    for (int i = 0; i < Math.Min(2, uc.Count); i++) w.Uclar[i] = Idler(uc[i]);
+                break;
+            case FamilyInstance fi:
+                fi.El = Yon(j["hand"], XYZ.BasisX);
+                fi.Yuz = Yon(j["facing"], XYZ.BasisY);
+                fi.UstBilesen = Id(j["superComponentId"]);
+                fi.OdaNo = Id(j["roomId"]);
+                fi.Malzeme = Sayilan(j["structuralMaterial"], Autodesk.Revit.DB.Structure.StructuralMaterialType.Undefined);
+                fi.Baglanti = (bool?)j["fitting"] ?? false;
+                fi.Baglantilar = Baglantilar(j["connectors"]);
+                break;
+            case SpatialElement s:
+                s.Sinir = (j["boundary"]?.AsArray() ?? new JsonArray()).Select(d => d!.AsArray().Select(Nokta).ToList()).ToList();
+                s.Alan = j["area"] is { } a ? (double)a / M2 : null;
+                break;
+            case Stairs st:
+                st.Riht = UzV(j["riserHeight"]);
+                st.Basis = UzV(j["treadDepth"]);
+                st.RihtSayisi = (int?)j["risers"];
+                st.Kollar = Idler(j["runs"]);
+                break;
+            case StairsRun sr:
+                sr.KolGenisligi = UzV(j["runWidth"]) ?? 0;
+                sr.RihtSayisi = (int?)j["risers"] ?? 0;
+                break;
+            case MEPCurve m:
+                m.Cap = UzV(j["diameter"]);
+                m.En = UzV(j["width"]);
+                m.Boy = UzV(j["height"]);
+                m.SistemNo = Id(j["systemId"]);
+                m.ReferansSeviye = Id(j["referenceLevelId"]);
+                m.Baglantilar = Baglantilar(j["connectors"]);
+                break;
+            case IndependentTag it:
+                it.Etiketlenen = Idler(j["tagged"]);
+                break;
+            case Dimension dm:
+                dm.Cizgi = (e.D.Konum as LocationCurve)?.Curve as Line;
+                e.D.Konum = null;
+                dm.Deger = UzV(j["value"]);
+                dm.Orijin = j["origin"] is { } o ? Nokta(o) : null;
+                dm.Parcalar = (j["segments"]?.AsArray() ?? new JsonArray())
+                    .Select(s => new DimensionSegment(UzV(s!["value"]), s["origin"] is { } so ? Nokta(so) : null)).ToList();
+                break;
+            case View v:
+                v.Tur = Sayilan(j["viewType"], v.Tur);
+                v.Sablon = (bool?)j["template"] ?? false;
+                v.Olcek = (int?)j["scale"] ?? v.Olcek;
+                v.Sag = Yon(j["right"], XYZ.BasisX);
+                v.Yukari = Yon(j["up"], XYZ.BasisY);
+                v.Bakis = Yon(j["direction"], XYZ.BasisZ);
+                v.UretimSeviyesi = Id(j["genLevelId"]);
+                v.KirpmaEtkin = (bool?)j["cropBoxActive"] ?? false;
+                v.Kirpma = j["cropBox"] is JsonArray kb ? Kutu(kb) : null;
+                if (j["outline"] is JsonArray ol)
+                    v.Cerceve = new BoundingBoxUV(new UV((double)ol[0]![0]! / Mm, (double)ol[0]![1]! / Mm), new UV((double)ol[1]![0]! / Mm, (double)ol[1]![1]! / Mm));
+                v.Disiplin = (string?)j["discipline"] is { } ds ? Enum.Parse<ViewDiscipline>(ds) : null;
+                v.SeviyeGoster = (bool?)j["showLevelElements"] ?? false;
+                if (v is View3D v3) { v3.Kilitli = (bool?)j["locked"] ?? false; v3.Perspektif = (bool?)j["perspective"] ?? false; }
+                if (v is ViewSheet vs)
+                {
+                    vs.D.PaftaNo = (string?)j["sheetNumber"];
+                    vs.YerTutucu = (bool?)j["placeholder"] ?? false;
+                    vs.Revizyonlar = Idler(j["revisions"]);
+                }
+                break;
+            case Viewport vp:
+                if (j["sheetId"] is { } sid) vp.SahipGorunus = (long)sid;
+                vp.GorunusNo = Id(j["viewId"]);
+                if (j["boxOutline"] is JsonArray bo) { var vk = Kutu(bo); vp.Kutu = new Outline(vk.Min, vk.Max); }
+                break;
+            case Revision r:
+                r.Sira = (int?)j["sequence"] ?? 0;
+                r.No = (string?)j["number"];
+                r.Tarih = (string?)j["date"];
+                r.Aciklama = (string?)j["description"];
+                r.Yayinlandi = (bool?)j["issued"] ?? false;
+                break;
+        }
+        return e;
+    }
+
+    static Curve? Egri(JsonObject konum)
+    {
+        if (konum["curve"] is JsonArray c) return new Line(Nokta(c[0]), Nokta(c[1]));
+        if (konum["arc"] is JsonArray a) return new Arc(Nokta(a[0]), Nokta(a[1]), Nokta(a[2]));
+        return null;
+    }
+
+    static BoundingBoxXYZ Kutu(JsonArray k)
+    {
+        XYZ a = Nokta(k[0]), b = Nokta(k[1]);
+        return new BoundingBoxXYZ(XYZ.EnKucuk(a, b), XYZ.EnBuyuk(a, b));
+    }
+
+    static ParamDeger Parametre(string anahtar, JsonNode? deger)
+    {
+        var p = new ParamDeger();
+        // A BuiltInParameter name is upper case with underscores; anything else is a display name.
+        if (anahtar.Length > 0 && char.IsLetter(anahtar[0]) && anahtar.All(c => char.IsAsciiLetterUpper(c) || char.IsDigit(c) || c == '_')
+            && Enum.TryParse(anahtar, out BuiltInParameter b) && b != BuiltInParameter.INVALID)
+            p.Bip = b;
+        else p.Ad = anahtar;
+        if (deger is JsonObject o)
+        {
+            if (p.Bip != null) p.Ad = (string?)o["name"];
+            p.SaltOkunur = (bool?)o["readOnly"] ?? false;
+            p.Gosterim = (string?)o["display"];
+            if (o["mm"] is { } mm) { p.Tur = StorageType.Double; p.Deger = Uz(mm); p.VeriTuru = SpecTypeId.Length; }
+            else if (o["m2"] is { } m2) { p.Tur = StorageType.Double; p.Deger = (double)m2 / M2; p.VeriTuru = SpecTypeId.Area; }
+            else if (o["raw"] is { } raw) { p.Tur = StorageType.Double; p.Deger = (double)raw; p.VeriTuru = SpecTypeId.Number; }
+            else if (o["int"] is { } i) { p.Tur = StorageType.Integer; p.Deger = (int)i; }
+            else if (o["id"] is { } id) { p.Tur = StorageType.ElementId; p.Deger = (long)id; }
+            else if (o.ContainsKey("text")) { p.Tur = StorageType.String; p.Deger = (string?)o["text"]; }
+            else Duz(p, o["value"]);
+        }
+        else Duz(p, deger);
+        return p;
+    }
+
+    static void Duz(ParamDeger p, JsonNode? deger)
+    {
+        switch (deger?.GetValueKind())
+        {
+            case null or JsonValueKind.Null: p.Tur = StorageType.String; p.Deger = null; break;
+            case JsonValueKind.String: p.Tur = StorageType.String; p.Deger = (string?)deger; break;
+            case JsonValueKind.Number: p.Tur = StorageType.Double; p.Deger = Uz(deger); p.VeriTuru = SpecTypeId.Length; break;
+            case JsonValueKind.True or JsonValueKind.False: p.Tur = StorageType.Integer; p.Deger = (bool)deger ? 1 : 0; break;
+            default: throw new InvalidDataException("parameter value not understood: " + deger.ToJsonString());
+        }
+    }
+
+    static List<BaglantiTanimi> Baglantilar(JsonNode? n) =>
+        (n?.AsArray() ?? new JsonArray()).Select((c, i) => new BaglantiTanimi
+        {
+            No = (int?)c!["id"] ?? i,
+            Konum = c["origin"] is { } o ? Nokta(o) : XYZ.Zero,
+            Tur = Sayilan(c["type"], ConnectorType.End),
+            Alan = Sayilan(c["domain"], Domain.DomainUndefined),
+            SistemNo = Id(c["systemId"]),
+            Bagli = (c["connectedTo"]?.AsArray() ?? new JsonArray()).Select(b => ((long)b![0]!, (int)b[1]!)).ToList(),
+        }).ToList();
+
+    /// <summary>Connections listed on one side hold on both.</summary>
+    static void Baglantilari2Yonlu(Document d)
+    {
+        foreach (var e in d.Tablo.Values)
+            foreach (var t in Autodesk.Revit.DB.Baglantilar.Al(e))
+                foreach (var (diger, no) in t.Bagli.ToList())
+                    if (d.Tablo.TryGetValue(diger, out var de)
+                        && Autodesk.Revit.DB.Baglantilar.Al(de).FirstOrDefault(x => x.No == no) is { } k && !k.Bagli.Contains((e.IdNo, t.No)))
+                        k.Bagli.Add((e.IdNo, t.No));
+    }
+
+    /// <summary>Values that depend on other elements: wall width and height, room and default boxes.</summary>
+    static void Tamamla(Document d, JsonObject j, Element e)
+    {
+        if (e is Wall w && w.Location is LocationCurve lc)
+        {
+            if (w.Kalinlik < 0) w.Kalinlik = (w.WallType?.Genislik) ?? 0;
+            double z = lc.Curve.GetEndPoint(0).Z;
+            if (w.D.Kutu is { } wk) { w.AltOfs = wk.Min.Z - z; w.UstOfs = wk.Max.Z - z; }
+            else
+            {
+                w.AltOfs = 0;
+                w.UstOfs = w.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM)?.AsDouble() is > 0 and var h ? h : 3000 / Mm;
+                w.D.Kutu = w.Kati()?.DunyaKutusu();
+            }
+        }
+        if (e is Wall { Kalinlik: < 0 } w2) w2.Kalinlik = 0;
+        if (e is SpatialElement s && s.D.Kutu is null && s.Sinir.Count > 0)
+        {
+            var noktalar = s.Sinir[0];
+            double z0 = s.Level?.Elevation ?? noktalar.Min(p => p.Z);
+            double h = UzV(j["height"]) ?? 3000 / Mm;
+            s.D.Kutu = new BoundingBoxXYZ(new XYZ(noktalar.Min(p => p.X), noktalar.Min(p => p.Y), z0), new XYZ(noktalar.Max(p => p.X), noktalar.Max(p => p.Y), z0 + h));
+        }
+        if (e.D.Kutu is null && e.D.Konum is { } konum)
+        {
+            var ps = konum switch
+            {
+                LocationPoint p => new List<XYZ> { p.Point },
+                LocationCurve c => c.Curve.Tessellate().ToList(),
+                _ => new List<XYZ>(),
+            };
+            if (ps.Count > 0) e.D.Kutu = new BoundingBoxXYZ(ps.Aggregate(XYZ.EnKucuk), ps.Aggregate(XYZ.EnBuyuk));
+        }
+    }
 }
 
-/// <summary>One running Revit with one open document (signatures fixed; bodies in progress).</summary>
+/// <summary>One running Revit with one open document: the add-in's applications and the external-event loop.</summary>
 public sealed class RevitOturumu
 {
-    public RevitOturumu(Document belge) => Belge = belge;
+    public RevitOturumu(Document belge)
+    {
+        Belge = belge;
+        var uygulama = new ControlledApplication();
+        belge.Uygulama = uygulama;
+        Kontrollu = new UIControlledApplication(uygulama);
+        Uygulama = new UIApplication { Aktif = new UIDocument(belge) };
+    }
+
     public Document Belge { get; }
-    public Autodesk.Revit.UI.UIControlledApplication Kontrollu => throw new NotImplementedException();
-    public Autodesk.Revit.UI.UIApplication Uygulama => throw new NotImplementedException();
-    public int Pompa() => throw new NotImplementedException();
-    public void Calistir(CancellationToken dur) => throw new NotImplementedException();
-    public int DiyalogGoster(string diyalogId, string? mesaj = null) => throw new NotImplementedException();
+    public UIControlledApplication Kontrollu { get; }
+    public UIApplication Uygulama { get; }
+
+    /// <summary>One turn of Revit's idle loop: runs every external event raised so far, in Raise order.</summary>
+    public int Pompa()
+    {
+        int n = 0;
+        for (int kalan = ExternalEvent.Kuyruk.Count; kalan > 0 && ExternalEvent.Kuyruk.TryDequeue(out var olay); kalan--)
+        {
+            olay.Calistirildi();
+            try { olay.Isleyici.Execute(Uygulama); }
+            catch (Exception ex) { Console.Error.WriteLine($"external event '{olay.Isleyici.GetName()}' failed: {ex}"); }
+            n++;
+        }
+        if (!ExternalEvent.Kuyruk.IsEmpty) ExternalEvent.Sinyal.Set();
+        return n;
+    }
+
+    /// <summary>Waits for raised events and runs them on the calling thread until <paramref name="dur"/> is cancelled.</summary>
+    public void Calistir(CancellationToken dur)
+    {
+        var beklenen = new[] { ExternalEvent.Sinyal, dur.WaitHandle };
+        while (!dur.IsCancellationRequested)
+        {
+            WaitHandle.WaitAny(beklenen);
+            if (!dur.IsCancellationRequested) Pompa();
+        }
+    }
+
+    /// <summary>Shows a dialog: raises DialogBoxShowing and returns the code a handler chose (0 = none).</summary>
+    public int DiyalogGoster(string diyalogId, string? mesaj = null) =>
+        Kontrollu.DiyalogGoster(mesaj is null ? new DialogBoxShowingEventArgs(diyalogId) : new TaskDialogShowingEventArgs(diyalogId, mesaj));
 }
 
-/// <summary>Posts failures into the running transaction.</summary>
+/// <summary>Posts failures into the running transaction, as Revit's own checks do.</summary>
 public static class Hatalar
 {
-    public static void Bildir(Document belge, string aciklama, FailureSeverity onem, params ElementId[] elemanlar) => throw new NotImplementedException();
+    public static void Bildir(Document belge, string aciklama, FailureSeverity onem, params ElementId[] elemanlar) =>
+        belge.Bildir(new FailureMessageAccessor(null, aciklama, onem, elemanlar));
 }
