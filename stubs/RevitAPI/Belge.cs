@@ -163,14 +163,14 @@ namespace Autodesk.Revit.DB
         readonly Document _d;
         readonly List<(Element E, ElemanDurumu D)> _tablo;
         readonly Guid _surum;
-        readonly int _gecmis;
+        readonly int _gecmis, _uyari;
         readonly long _sonId;
         readonly bool _degisti;
         internal Anlik(Document d)
         {
             _d = d;
             _tablo = d.Tablo.Values.Select(e => (e, e.D.Kopya())).ToList();
-            _surum = d.Surum; _gecmis = d.Gecmis.Count; _sonId = d.SonId; _degisti = d.Degisti;
+            _surum = d.Surum; _gecmis = d.Gecmis.Count; _sonId = d.SonId; _degisti = d.Degisti; _uyari = d.Uyarilar.Count;
         }
         internal bool Farkli => _d.Gecmis.Count != _gecmis;
         internal void GeriYukle()
@@ -184,6 +184,7 @@ namespace Autodesk.Revit.DB
             }
             _d.Surum = _surum; _d.SonId = _sonId; _d.Degisti = _degisti;
             _d.Gecmis.RemoveRange(_gecmis, _d.Gecmis.Count - _gecmis);
+            _d.Uyarilar.RemoveRange(_uyari, _d.Uyarilar.Count - _uyari);
         }
     }
 

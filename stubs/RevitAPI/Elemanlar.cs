@@ -36,7 +36,14 @@ namespace Autodesk.Revit.DB
         internal static Category Al(BuiltInCategory b)
         {
             lock (Onbellek)
-                return Onbellek.TryGetValue(b, out var k) ? k : Onbellek[b] = new Category(b, b.ToString().Replace("OST_", ""));
+                return Onbellek.TryGetValue(b, out var k) ? k : Onbellek[b] = new Category(b, Ad(b));
+        }
+
+        /// <summary>OST_PlumbingFixtures → "Plumbing Fixtures".</summary>
+        static string Ad(BuiltInCategory b)
+        {
+            var s = b.ToString().Replace("OST_", "");
+            return string.Concat(s.Select((c, i) => i > 0 && char.IsUpper(c) && !char.IsUpper(s[i - 1]) ? " " + c : c.ToString()));
         }
         public string Name => _ad;
         public ElementId Id { get; }
@@ -52,6 +59,7 @@ namespace Autodesk.Revit.DB
         internal long SahipGorunus = -1, GrupId = -1, HostNo = -1;
         internal bool Sabit, KatiYok;
         internal List<long> Birlesik = new();
+        internal List<long>[] Uclar = { new(), new() };   // elements joined at the location curve's ends
         internal ElemanDurumu D = new();
 
         public ElementId Id => new(IdNo);
@@ -203,7 +211,7 @@ namespace Autodesk.Revit.DB
         }
         public static Level Create(Document document, double elevation)
         {
-            var l = new Level { Kot = elevation, ProjeKot = elevation };
+            var l = new Level { Kot = elevation, ProjeKot = elevation, Kat = BuiltInCategory.OST_Levels };
             document.Ekle(l);
             int n = document.Tablo.Values.OfType<Level>().Count();
             while (document.Tablo.Values.OfType<Level>().Any(x => x.Name == "Level " + n)) n++;
@@ -219,7 +227,6 @@ namespace Autodesk.Revit.DB
         internal double Kalinlik;
         internal XYZ? Yon;
         internal double AltOfs, UstOfs;                // solid's vertical extent relative to the curve's Z
-        internal List<long>[] Uclar = { new(), new() };
         public double Width => Kalinlik;
         public WallType? WallType => Doc.GetElement(GetTypeId()) as WallType;
         /// <summary>The exterior side (by default the curve direction turned clockwise).</summary>
@@ -403,9 +410,9 @@ namespace Autodesk.Revit.DB
         readonly Element _e;
         internal LocationCurve(Element e, Curve c) { _e = e; Curve = c; }
         public Curve Curve { get; }
-        /// <summary>The elements joined at end 0 or 1 (walls: "joins" in the model file).</summary>
+        /// <summary>The elements joined at end 0 or 1 ("joins" in the model file).</summary>
         public ElementArray get_ElementsAtJoin(int end) =>
-            new(_e is Wall w && end is 0 or 1 ? w.Uclar[end].Select(i => _e.Doc.GetElement(new ElementId(i))).OfType<Element>() : Enumerable.Empty<Element>());
+            new(end is 0 or 1 ? _e.Uclar[end].Select(i => _e.Doc.GetElement(new ElementId(i))).OfType<Element>() : Enumerable.Empty<Element>());
     }
     public class ElementArray : IEnumerable
     {
@@ -436,8 +443,8 @@ namespace Autodesk.Revit.DB
             if (firstElement.Kati() is null || secondElement.Kati() is null)
                 throw new RevitHata.ArgumentException("The elements have no solid geometry to join.");
             return firstElement.Birlesik.Contains(secondElement.IdNo) || secondElement.Birlesik.Contains(firstElement.IdNo)
-                || (firstElement is Wall a && a.Uclar.Any(u => u.Contains(secondElement.IdNo)))
-                || (secondElement is Wall b && b.Uclar.Any(u => u.Contains(firstElement.IdNo)));
+                || firstElement.Uclar.Any(u => u.Contains(secondElement.IdNo))
+                || secondElement.Uclar.Any(u => u.Contains(firstElement.IdNo));
         }
     }
 

@@ -122,7 +122,7 @@ namespace Autodesk.Revit.DB
             var v = (View)document.GetElement(viewId)!;
             double yw = 50 / UnitUtils.FeetMm, yh = yw;
             if (v.Cerceve is { } c) { yw = (c.Max.U - c.Min.U) / 2; yh = (c.Max.V - c.Min.V) / 2; }
-            var vp = new Viewport { SahipGorunus = viewSheetId.Value, GorunusNo = viewId.Value, Kutu = new Outline(new XYZ(point.X - yw, point.Y - yh, 0), new XYZ(point.X + yw, point.Y + yh, 0)) };
+            var vp = new Viewport { Kat = BuiltInCategory.OST_Viewports, SahipGorunus = viewSheetId.Value, GorunusNo = viewId.Value, Kutu = new Outline(new XYZ(point.X - yw, point.Y - yh, 0), new XYZ(point.X + yw, point.Y + yh, 0)) };
             vp.D.Konum = new LocationPoint(point);
             return document.Ekle(vp);
         }
@@ -259,7 +259,7 @@ namespace Autodesk.Revit.Creation
             }
             double o = line.Origin.DotProduct(yon);
             XYZ Nokta(double t) => line.Origin + yon * (t - o);
-            var dim = new Dimension { SahipGorunus = view.Id.Value, Cizgi = line, Referanslar = references.Liste.ToList() };
+            var dim = new Dimension { Kat = BuiltInCategory.OST_Dimensions, SahipGorunus = view.Id.Value, Cizgi = line, Referanslar = references.Liste.ToList() };
             if (konumlar.Count == 2) dim.Deger = Math.Abs(konumlar[1] - konumlar[0]);
             else
                 for (int i = 0; i + 1 < konumlar.Count; i++)

@@ -54,7 +54,11 @@
 //                            View, ViewPlan, View3D, ViewSheet, Viewport, Revision, RevitLinkInstance.
 //                            Default "Element" (in "types": "ElementType").
 //   "category": "OST_Walls"  BuiltInCategory name; Category.Name is the words after "OST_" ("Plumbing Fixtures").
-//                            No category -> Element.Category is null.
+//                            Default by class: Level OST_Levels, Grid OST_Grids, View* OST_Views, ViewSheet OST_Sheets,
+//                            Viewport OST_Viewports, Dimension OST_Dimensions, Wall(Type) OST_Walls, Floor(Type)
+//                            OST_Floors, Room OST_Rooms, Stairs OST_Stairs, StairsRun OST_StairsRuns, MEPCurve/Pipe
+//                            OST_PipeCurves, Duct OST_DuctCurves, CableTray OST_CableTray; other classes have no
+//                            category unless given (Element.Category null). Model elements with a box should have one.
 //   "name": "…"              Element.Name (a FamilyInstance without a name shows its type's name)
 //   "typeId", "levelId", "hostId", "groupId", "ownerViewId" (makes it view-specific), "pinned": true
 //   "familyName": "…"        ElementType.FamilyName (types)
@@ -83,7 +87,10 @@
 //   Level         "elevation" (mm), "projectElevation" (mm, default = elevation)
 //   Wall          "width" (mm; default: sum of the type's layers), "orientation": [x,y,z] (exterior side; default:
 //                 the curve direction turned clockwise, (dy, -dx, 0)), "joins": [[ids at end 0], [ids at end 1]],
-//                 "joined": [ids]  (JoinGeometryUtils.AreElementsJoined)
+//                 "joined": [ids]  (JoinGeometryUtils.AreElementsJoined). Its solid is a box along the curve's chord,
+//                 "width" thick, placed by the location line (WALL_KEY_REF_PARAM {"int": 0..5}, default 0 = centre)
+//                 and the type's layers; height from "box" (Z range) or WALL_USER_HEIGHT_PARAM (default 3000 mm);
+//                 the default box is that solid's. Side faces (HostObjectUtils.GetSideFaces) are its ±orientation faces.
 //   WallType      "kind": "Basic" | "Curtain" | "Stacked", "function": "Interior" | "Exterior" | … (absent -> reading
 //                 WallType.Function throws the Revit ApplicationException), "layers": [mm, …], "coreFirst", "coreLast"
 //   FamilyInstance "hand": [x,y,z] (default [1,0,0]), "facing": [x,y,z] (default [0,1,0]), "superComponentId",
@@ -101,7 +108,8 @@
 //   RailingType   "topRailHeight" (mm)
 //   Grid          "location": { "curve": … } or { "arc": … } -> Grid.Curve / IsCurved
 //   MEPCurve/Duct/CableTray  "diameter", "width", "height" (mm; an absent one throws the Revit
-//                 InvalidOperationException), "systemId", "referenceLevelId" (default levelId), "connectors"
+//                 InvalidOperationException), "systemId", "referenceLevelId" (default levelId), "connectors".
+//                 A straight one's solid (and default box) is a box along its curve, section diameter² or width × height.
 //     connector   { "id": 0, "origin": [x,y,z], "type": "End", "domain": "DomainPiping", "systemId": 40,
 //                   "connectedTo": [[ownerElementId, connectorId], …] }  (AllRefs; IsConnected = non-empty)
 //   IndependentTag "ownerViewId", "tagged": [ids]
@@ -232,6 +240,25 @@ public static class ModelDosyasi
         _ => throw new InvalidDataException("unknown element class " + sinif),
     };
 
+    static BuiltInCategory? VarsayilanKategori(Element e) => e switch
+    {
+        Level => BuiltInCategory.OST_Levels,
+        Grid => BuiltInCategory.OST_Grids,
+        ViewSheet => BuiltInCategory.OST_Sheets,
+        View => BuiltInCategory.OST_Views,
+        Viewport => BuiltInCategory.OST_Viewports,
+        Dimension => BuiltInCategory.OST_Dimensions,
+        Wall or WallType => BuiltInCategory.OST_Walls,
+        Floor or FloorType => BuiltInCategory.OST_Floors,
+        Room => BuiltInCategory.OST_Rooms,
+        Stairs => BuiltInCategory.OST_Stairs,
+        StairsRun => BuiltInCategory.OST_StairsRuns,
+        Autodesk.Revit.DB.Mechanical.Duct => BuiltInCategory.OST_DuctCurves,
+        Autodesk.Revit.DB.Electrical.CableTray => BuiltInCategory.OST_CableTray,
+        MEPCurve => BuiltInCategory.OST_PipeCurves,
+        _ => null,
+    };
+
     static double Uz(JsonNode? n) => (double)n! / Mm;
     static double? UzV(JsonNode? n) => n is null ? null : Uz(n);
     static XYZ Nokta(JsonNode? n)
@@ -256,6 +283,7 @@ public static class ModelDosyasi
         e.Uid = (string?)j["uniqueId"] ?? "";
         if ((string?)j["category"] is { } k)
             e.Kat = Enum.TryParse(k, out BuiltInCategory b) && k.StartsWith("OST_") ? b : throw new InvalidDataException("unknown category " + k);
+        else e.Kat = VarsayilanKategori(e);
         e.D.Ad = (string?)j["name"];
         e.D.TipId = Id(j["typeId"]);
         e.D.SeviyeId = Id(j["levelId"]);
@@ -265,6 +293,8 @@ public static class ModelDosyasi
         e.Sabit = (bool?)j["pinned"] ?? false;
         e.KatiYok = (bool?)j["solid"] == false;
         e.Birlesik = Idler(j["joined"]);
+        if (j["joins"] is JsonArray uc)
+            for (int i = 0; i < Math.Min(2, uc.Count); i++) e.Uclar[i] = Idler(uc[i]);
         e.D.Gorunusler = new HashSet<long>(Idler(j["views"]));
         if (j["location"] is JsonObject konum)
         {
@@ -304,8 +334,6 @@ public static class ModelDosyasi
             case Wall w:
                 w.Kalinlik = UzV(j["width"]) ?? -1;
                 w.Yon = j["orientation"] is JsonArray ? Yon(j["orientation"], XYZ.BasisY) : null;
-                if (j["joins"] is JsonArray uc)
-                    for (int i = 0; i < Math.Min(2, uc.Count); i++) w.Uclar[i] = Idler(uc[i]);
                 break;
             case FamilyInstance fi:
                 fi.El = Yon(j["hand"], XYZ.BasisX);
@@ -475,6 +503,7 @@ public static class ModelDosyasi
             }
         }
         if (e is Wall { Kalinlik: < 0 } w2) w2.Kalinlik = 0;
+        if (e is MEPCurve m && m.D.Kutu is null) m.D.Kutu = m.Kati()?.DunyaKutusu();
         if (e is SpatialElement s && s.D.Kutu is null && s.Sinir.Count > 0)
         {
             var noktalar = s.Sinir[0];

@@ -100,6 +100,8 @@ namespace Autodesk.Revit.DB
         OST_DoorTags, OST_WindowTags, OST_RoomTags, OST_WallTags, OST_PipeTags, OST_StructuralColumnTags,
         OST_MechanicalEquipmentTags, OST_ElectricalEquipmentTags, OST_PlumbingFixtureTags, OST_LightingFixtureTags,
         OST_ElectricalFixtureTags, OST_LightingDeviceTags, OST_DataDeviceTags, OST_DuctTerminalTags,
+        // Categories the stand-in gives levels, grids, views, viewports and dimensions, as Revit does.
+        OST_Levels, OST_Grids, OST_Views, OST_Viewports, OST_Dimensions,
     }
 
     public enum BuiltInParameter

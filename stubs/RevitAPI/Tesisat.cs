@@ -39,6 +39,18 @@ namespace Autodesk.Revit.DB
         public ConnectorManager ConnectorManager => new(this);
         public Level? ReferenceLevel => Doc.GetElement(new ElementId(ReferansSeviye > 0 ? ReferansSeviye : D.SeviyeId)) as Level;
         public MEPSystem? MEPSystem => Doc.GetElement(new ElementId(SistemNo)) as MEPSystem;
+
+        /// <summary>A straight curve as a box along it, its section the diameter (or width × height) square.</summary>
+        internal override Solid? Kati()
+        {
+            if (KatiYok || Location is not LocationCurve { Curve: Line l }) return null;
+            double en = Cap ?? En ?? 0, boy = Cap ?? Boy ?? 0;
+            if (en <= 0 || boy <= 0) return base.Kati();
+            var u = l.Direction;
+            var y = XYZ.BasisZ.CrossProduct(u) is { Uzunluk: > 1e-9 } yy ? yy.Normalize() : XYZ.BasisY;
+            var z = u.CrossProduct(y).Normalize();
+            return new Solid(new Transform(l.Origin - y * (en / 2) - z * (boy / 2), u, y, z), new XYZ(l.Length, en, boy), this);
+        }
     }
 
     public class MEPModel
