@@ -32,6 +32,11 @@ catch (Exception ex) when (ex is IOException or TypeLoadException or BadImageFor
 var oturum = new RevitOturumu(ModelDosyasi.Yukle(args[1]));
 Console.WriteLine($"Model: {oturum.Belge.Title} ({args[1]}), Revit {oturum.Kontrollu.ControlledApplication.VersionNumber}");
 
+// Windows always has %APPDATA%. .NET gives "" for a missing ApplicationData folder (~/.config here), and the
+// add-in would then put its data folder under the working directory; so the host makes sure it exists.
+Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
+    Environment.SpecialFolderOption.DoNotVerify));
+
 var baslayanlar = new List<IExternalApplication>();
 foreach (var (ad, uygulama) in eklentiler)
 {
