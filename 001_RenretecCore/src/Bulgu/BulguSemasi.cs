@@ -80,6 +80,7 @@ public sealed partial class BulguSemasi {
     public BulguSemasi(BulguKuralTablosu tablo, IReadOnlySet<string> sifirGecerli) { _tablo = tablo; SifirGecerliKurallar = sifirGecerli; }
 
     public sealed partial class SifirGecerliHatasi : Exception {
+        public SifirGecerliHatasi(string sebep, string mesaj) : base(mesaj) => Sebep = sebep;
         public string Sebep { get; }
     }
 

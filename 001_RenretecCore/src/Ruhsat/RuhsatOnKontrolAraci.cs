@@ -204,7 +204,7 @@ public sealed class RuhsatOnKontrolAraci : Sunucu.IArac
             ["profil"] = secim.Profil,
             ["bina"] = secim.Bina.DeepClone(),
             ["binaProfiliVar"] = secim.Bina.Count > 0,
-            ["kuralTablosu"] = new JsonObject { ["surum"] = RuhsatVerisi.TabloSurumu, ["sha256"] = "2308a6eb1fdb77b3a9decdd790f4d4d3e5a063e1f5a1a996fdc93ea8674ee778" },
+            ["kuralTablosu"] = new JsonObject { ["surum"] = RuhsatVerisi.TabloSurumu, ["sha256"] = RuhsatVerisi.TabloSha256 },
             ["kaynak"] = kaynak,
             ["kosulan"] = Dizi(kosu.Kodlar),
             ["kosulmayan"] = Dizi(toplama.Kosulmayan),

@@ -10,9 +10,9 @@ namespace Renretec.Core.Ruhsat;
 public static class RuhsatVerisi
 {
     public const string TabloKaynagi = "Renretec.DOGRULANMIS_KURALLAR.md";
-    public const string TabloSha256 = "2308a6eb1fdb77b3a9decdd790f4d4d3e5a063e1f5a1a996fdc93ea8674ee778";
+    public const string TabloSha256 = "3495bc81e677a6da1de130e0e8622f71bb3fd20d76551a700909bda099f90f05";
     public const string SifirKaynagi = "Renretec.sifir_gecerli.json";
-    public const string SifirSha256 = "9a4434d952e0bf1cc4c6e4fa21acb2466ad4cac5ef94abd1c0f473d4ba9d92f5";
+    public const string SifirSha256 = "27e295898d4d5f934be006cc7c4f17f9ef28e2cd170efada6a8f43626abde1b1";
 
     private static readonly Lazy<string> _md = new(() => Oku(TabloKaynagi, TabloSha256));
 

@@ -10,7 +10,7 @@ namespace Renretec.Core.Soru;
 public static class KuralSozlugu
 {
     public const string KaynakAdi = "Renretec.kurallar_dogrulanmis.json";
-    public const string KaynakSha256 = "ce57c821badd11b9bd793e6d112bb8ab49a8f44959b129ca1d2fce9d035b19c0";
+    public const string KaynakSha256 = "11ed233f64138f8dcc236d76b9b5055bf819d9f671aff363afed2f1752b410b4";
 
     /// <summary>
     /// Lazy loads and hashes the file once, on first use, and is thread-safe by default; a missing

@@ -7,7 +7,7 @@ namespace Renretec.Core.Yonetmelik;
 public static class YonetmelikEslesme
 {
     public const string KaynakAdi = "Renretec.yonetmelik_eslesme.json";
-    public const string KaynakSha256 = "ca94436f0569b0f6bc43d15090d48848d955fd852c8dd9b56d742f299c5abd7a";
+    public const string KaynakSha256 = "9b6cc31a49b235e669ecf9a3cdd6c1a4fde0f68a0b8fbb171d4e9309f9e40324";
 
     /// <summary>
     /// Lazy loads and hashes once per process, on first access, thread-safely.

@@ -34,7 +34,7 @@ public sealed record ProfilAyrimi(IReadOnlyList<JsonObject> Hata, IReadOnlyList<
 public static class YonetmelikProfilleri
 {
     public const string KaynakAdi = "Renretec.yonetmelik_profilleri.json";
-    public const string KaynakSha256 = "16a13ab079b13ad7c3333486558f96c96bc06179ff9ad5fc0303993c0a645e3c";
+    public const string KaynakSha256 = "2c16acd48696172be2b1bda3b1824588c88bd93af4d31f1783500ddb80953999";
 
     /// <summary>
     /// Loaded once on first use; the resource is read and hashed a single time, and a missing
