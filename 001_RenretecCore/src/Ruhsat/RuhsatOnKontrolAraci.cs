@@ -38,14 +38,14 @@ public sealed class RuhsatOnKontrolAraci : Sunucu.IArac
     public bool LisansGerekir => true;
 
     public Sunucu.AracSozlesmesi Sozlesme => new(
-        Etki: "yok", Yetki: "okuma", Geri: true, Yillar: Sunucu.AracSozlesmesi.TumYillar,
-        Sinir:
+        YanEtki: "yok", Izin: "okuma", BelgeKullanir: true, RevitYillari: Sunucu.AracSozlesmesi.TumYillar,
+        BilinenSinirlar:
         [
             "Revit icinde hic calistirilmadi; yalniz Revit'siz testler var.",
             "Ham dokum RC DEV D17-D30 sondalarinin (D25/D26 v2) derlenmis karsiligi; Revit'te hic " +
             "kosmadi. Snowdon ham dokumuyle (2026-10-16, cihazda salt okunur toplanmis) bulutta sinandi.",
         ],
-        Iter: ["ruhsat araci"]);
+        Testler: ["ruhsat araci"]);
 
     public JsonObject GirdiSemasi
     {
@@ -296,7 +296,7 @@ public sealed class RuhsatOnKontrolAraci : Sunucu.IArac
             // The counter advances before any skip, so S keeps the finding's position in the full
             // input list.
             s++;
-            var ham = RuhsatOnKontrol.Sutun(b).Ham;
+            var ham = RuhsatOnKontrol.Sutun(b).Sutun;
             // Findings with no column are left out of every output: problem rows, compliant rules
             // and the uygulanmaz count.
             if (ham is null) continue;

@@ -480,8 +480,9 @@ public static class DenetimKurali
     /// <summary>
     /// Order matters: table lookup, then limit/value validity, then preconditions, then the zero
     /// check, then comparison. Not-applicable rules thus never produce a zero-measure line.
+    /// With satirYazimi a passing measure also gets its BILGI line, ending " — uygun".
     /// </summary>
-    public static DenetimSonucu KuralDenetle(string id, double? deger, string eleman, string olcu, JsonObject? bina = null, IReadOnlyList<Regex>? elemanKabul = null, ElemanFonksiyonu? elemanFn = null, double? tolerans = null, bool sifirGecerli = false)
+    public static DenetimSonucu KuralDenetle(string id, double? deger, string eleman, string olcu, JsonObject? bina = null, IReadOnlyList<Regex>? elemanKabul = null, ElemanFonksiyonu? elemanFn = null, double? tolerans = null, bool sifirGecerli = false, bool satirYazimi = false)
     {
         JsonObject jsonObject = Kural(id);
         if (jsonObject == null)
@@ -535,7 +536,7 @@ public static class DenetimKurali
                 return new DenetimSonucu("SAYISAL_DEGIL", null, on);
             }
 
-            return new DenetimSonucu("UYGUN", null, on);
+            return new DenetimSonucu("UYGUN", satirYazimi ? "BULGU|BILGI|" + eleman + "|" + olcu + " " + JsSayi(Yuvarla1((double)deger)) + " " + text2 + "; sinir " + SinirMetni((text, num, text2)) + " [" + id + "] — uygun" : null, on);
         }
 
         string value2 = jsonObject["seviye"]?.GetValue<string>() ?? "";
@@ -771,7 +772,7 @@ public static class DenetimKurali
             return stringBuilder.Append("SAYI|").Append(list.Count).ToString();
             void uy(string eleman, KuralIstegi q)
             {
-                DenetimSonucu denetimSonucu = KuralDenetle(q.Id, q.Deger, eleman, q.Olcu, bina, q.ElemanKabul, q.ElemanFn, null, q.SifirGecerli);
+                DenetimSonucu denetimSonucu = KuralDenetle(q.Id, q.Deger, eleman, q.Olcu, bina, q.ElemanKabul, q.ElemanFn, null, q.SifirGecerli, q.SatirYazimiVar);
                 if (denetimSonucu.Durum == "UYGULANMAZ")
                 {
                     uygulanmaz++;
@@ -838,7 +839,8 @@ public static class DenetimKurali
 
     public sealed record Doku(string Kod, string Baslik, List<Olcu> Olculer, List<string> Gecen);
 
-    public sealed record KuralIstegi(string Id, double? Deger, string Olcu, IReadOnlyList<Regex>? ElemanKabul = null, ElemanFonksiyonu? ElemanFn = null, string? Eleman = null, bool SifirGecerli = false);
+    /// <summary>SatirYazimiVar: the rule's line is written even when the measure passes.</summary>
+    public sealed record KuralIstegi(string Id, double? Deger, string Olcu, IReadOnlyList<Regex>? ElemanKabul = null, ElemanFonksiyonu? ElemanFn = null, string? Eleman = null, bool SifirGecerli = false, bool SatirYazimiVar = false);
 
     public delegate bool? ElemanFonksiyonu(string parantezsiz, string hamKucuk);
 }

@@ -29,11 +29,11 @@ public static class D26_Asansor
         DenetimKurali.ElemanFonksiyonu ek = (cp, _) => Tek.IsMatch(cp) ? (bool?)tek : IzinFn(cp);
         var k = new List<DenetimKurali.KuralIstegi>
         {
-            new("IMAR-34-02-01", dar, "asansor kabini dar kenari", Et: ek),
-            new("IMAR-34-02-02", JsDeger.Sayi(o, "alan"), "asansor kabini alani", Et: ek),
+            new("IMAR-34-02-01", dar, "asansor kabini dar kenari", ElemanFn: ek),
+            new("IMAR-34-02-02", JsDeger.Sayi(o, "alan"), "asansor kabini alani", ElemanFn: ek),
         };
         if (JsDeger.Sayi(o, "kapiNet") is double net)
-            k.Add(new("IMAR-34-02-03", net, "asansor kapisi net gecis genisligi", Et: ek));
+            k.Add(new("IMAR-34-02-03", net, "asansor kapisi net gecis genisligi", ElemanFn: ek));
         return k;
     }
 

@@ -25,8 +25,8 @@ public static class D27_EngelliPlatform
             GirisRampasi.IsMatch(cp) ? (rampaYok ? (bool?)true : null) : null;
         return new[]
         {
-            new DenetimKurali.KuralIstegi("IMAR-30-03-01", dar, "platform yeri dar kenari", Et: ek),
-            new DenetimKurali.KuralIstegi("IMAR-30-03-02", alan, "platform yeri alani", Et: ek),
+            new DenetimKurali.KuralIstegi("IMAR-30-03-01", dar, "platform yeri dar kenari", ElemanFn: ek),
+            new DenetimKurali.KuralIstegi("IMAR-30-03-02", alan, "platform yeri alani", ElemanFn: ek),
         };
     }
 

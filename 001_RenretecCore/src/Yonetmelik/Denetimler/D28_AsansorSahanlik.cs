@@ -44,8 +44,8 @@ public static class D28_AsansorSahanlik
         string et = "asansor kapisi onu sahanlik (" + (kapi == "surgulu" ? "surgulu" : kapi == "disa" ? "disa acilan" : "kapi tipi bilinmiyor") + (iki ? "; iki yuzde mahal, kucugu" : "") + ")";
         return new[]
         {
-            new DenetimKurali.KuralIstegi("IMAR-34-02-04", deger, et, Et: fn),
-            new DenetimKurali.KuralIstegi("IMAR-34-02-05", deger, et, Et: fn),
+            new DenetimKurali.KuralIstegi("IMAR-34-02-04", deger, et, ElemanFn: fn),
+            new DenetimKurali.KuralIstegi("IMAR-34-02-05", deger, et, ElemanFn: fn),
         };
     }
 

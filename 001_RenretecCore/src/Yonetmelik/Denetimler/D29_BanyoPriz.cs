@@ -46,9 +46,9 @@ public static class D29_BanyoPriz
         // Each rule is requested only when its measurement exists, so an element may get zero, one
         // or two rules.
         if (JsDeger.Sayi(o, "yatay") is double y)
-            kural.Add(new("ELEK-63-02-01", y, adi + " kuvet/dus kenarina yatay mesafe", Et: fn, SatirYazimiVar: true));
+            kural.Add(new("ELEK-63-02-01", y, adi + " kuvet/dus kenarina yatay mesafe", ElemanFn: fn, SatirYazimiVar: true));
         if (JsDeger.Sayi(o, "h") is double h)
-            kural.Add(new("ELEK-63-02-02", h, adi + " doseme ustu yukseklik", Et: fn));
+            kural.Add(new("ELEK-63-02-02", h, adi + " doseme ustu yukseklik", ElemanFn: fn));
         return kural;
     }
 

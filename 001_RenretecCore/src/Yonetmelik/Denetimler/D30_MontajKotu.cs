@@ -30,9 +30,9 @@ public static class D30_MontajKotu
         if (JsDeger.Sayi(o, "h") is not double h) return Array.Empty<DenetimKurali.KuralIstegi>();
         var fn = ElemanFn(o);
         if (JsDeger.Esit(o, "tur", "termostat"))
-            return new[] { new DenetimKurali.KuralIstegi("ISI19-3.7.2.6-03", h, "oda termostati montaj yuksekligi", Et: fn) };
+            return new[] { new DenetimKurali.KuralIstegi("ISI19-3.7.2.6-03", h, "oda termostati montaj yuksekligi", ElemanFn: fn) };
         if (JsDeger.Esit(o, "tur", "data"))
-            return new[] { new DenetimKurali.KuralIstegi("CSBE-334-01-01", h, "data prizi yuksekligi", Et: fn, SatirYazimiVar: true) };
+            return new[] { new DenetimKurali.KuralIstegi("CSBE-334-01-01", h, "data prizi yuksekligi", ElemanFn: fn, SatirYazimiVar: true) };
         // Types other than thermostat or data produce no rules.
         return Array.Empty<DenetimKurali.KuralIstegi>();
     }
