@@ -26,7 +26,14 @@
 //                                                   a Mark (ALL_MODEL_MARK) that another element of the same
 //                                                   category already has.
 // ExternalEvent.Raise() returns Accepted (Pending when that event is already waiting to run).
-// Document.DocumentChanged: ControlledApplication.DocumentChanged is raised after every committed Transaction.
+// ControlledApplication.DocumentChanged is raised after every committed Transaction and after a TransactionGroup
+// rollback that undid committed transactions.
+// Transactions: Transaction.Start snapshots the element table (every element's state and parameters);
+// RollBack / Dispose of a started one / a Commit the failures preprocessor answers with ProceedWithRollBack (or an
+// unresolved error) restore it. TransactionGroup works the same over its transactions (Assimilate keeps them).
+// Each commit makes a new DocumentVersion.VersionGUID; GetChangedElements(guid) reports the created / modified
+// ids since that version (deleted ids only for workshared documents, as in Revit). Model changes outside a
+// Transaction throw the Revit InvalidOperationException. Document.IsModifiable is true while a Transaction is open.
 //
 // =========================================== MODEL FILE FORMAT ===========================================
 // JSON (UTF-8; // comments and trailing commas are allowed). Lengths and coordinates are MILLIMETRES in the
@@ -61,6 +68,10 @@
 //                            category unless given (Element.Category null). Model elements with a box should have one.
 //   "name": "…"              Element.Name (a FamilyInstance without a name shows its type's name)
 //   "typeId", "levelId", "hostId", "groupId", "ownerViewId" (makes it view-specific), "pinned": true
+//                            003 reads FamilyInstance.Symbol and Wall.WallType without null checks: give every
+//                            FamilyInstance a FamilySymbol "typeId" and every Wall a WallType one.
+//   "joins": [[ids at end 0], [ids at end 1]]   LocationCurve.get_ElementsAtJoin (walls, framing)
+//   "joined": [ids]          JoinGeometryUtils.AreElementsJoined (also true for "joins"; both need solids)
 //   "familyName": "…"        ElementType.FamilyName (types)
 //   "defaultType": true      types: Document.GetDefaultFamilyTypeId(category) returns this type
 //   "location": { "point": [x,y,z] }                          LocationPoint
@@ -83,24 +94,31 @@
 //                plus, inside an object, optional "name": "Display Name", "readOnly": true,
 //                "display": "text AsValueString returns".
 //   Parameters of a type are read through the type element (FamilyInstance.Symbol, Document.GetElement(GetTypeId())).
+//   As in Revit, FamilyInstance, Wall, Floor, MEPCurve, Stairs and Railing always have ALL_MODEL_MARK (empty unless
+//   given) and a Room has ROOM_NAME (default its name) and ROOM_NUMBER (default "").
 // class-specific keys:
 //   Level         "elevation" (mm), "projectElevation" (mm, default = elevation)
 //   Wall          "width" (mm; default: sum of the type's layers), "orientation": [x,y,z] (exterior side; default:
-//                 the curve direction turned clockwise, (dy, -dx, 0)), "joins": [[ids at end 0], [ids at end 1]],
-//                 "joined": [ids]  (JoinGeometryUtils.AreElementsJoined). Its solid is a box along the curve's chord,
+//                 the curve direction turned clockwise, (dy, -dx, 0)). Its solid is a box along the curve's chord,
 //                 "width" thick, placed by the location line (WALL_KEY_REF_PARAM {"int": 0..5}, default 0 = centre)
 //                 and the type's layers; height from "box" (Z range) or WALL_USER_HEIGHT_PARAM (default 3000 mm);
 //                 the default box is that solid's. Side faces (HostObjectUtils.GetSideFaces) are its ±orientation faces.
 //   WallType      "kind": "Basic" | "Curtain" | "Stacked", "function": "Interior" | "Exterior" | … (absent -> reading
-//                 WallType.Function throws the Revit ApplicationException), "layers": [mm, …], "coreFirst", "coreLast"
+//                 WallType.Function throws the Revit InvalidOperationException), "layers": [mm, …] from the exterior
+//                 side in, "coreFirst", "coreLast" (layer indexes, default all)
 //   FamilyInstance "hand": [x,y,z] (default [1,0,0]), "facing": [x,y,z] (default [0,1,0]), "superComponentId",
 //                 "roomId", "structuralMaterial": "Concrete" | "Steel" | …, "fitting": true (MEPModel is a
-//                 MechanicalFitting), "connectors": [ connector ] (on MEPModel.ConnectorManager), "joined": [ids].
+//                 MechanicalFitting), "connectors": [ connector ] (on MEPModel.ConnectorManager; MEPModel is null
+//                 without connectors and "fitting"). Room: "roomId", else the room at its location point.
+//                 Its geometry is a GeometryInstance: instance geometry = the box solid, symbol geometry = the box
+//                 in the instance frame.
 //                 GetTransform(): origin = location point, BasisX = hand, BasisY = facing.
 //                 GetReferences(Left/Right/Front/Back/CenterLeftRight...) are planes through the box edges
 //                 along hand / facing and through the location point.
 //   Room          "boundary": [[[x,y,z], …], …]  loops of polygon corners (first loop = outer), "area" (m²; default:
-//                 the polygon area), "height" (mm, default 3000: vertical extent from the level for GetRoomAtPoint)
+//                 the polygon area), "height" (mm, default 3000: the default box runs from the level's elevation up
+//                 by it); GetRoomAtPoint: inside the outer loop, outside the others, Z within the box. A room is
+//                 placed when it has a "location" point (003 reads Location != null as placed).
 //   Stairs        "riserHeight", "treadDepth" (mm), "risers" (int), "runs": [StairsRun ids]; an absent value
 //                 makes the property throw the Revit InvalidOperationException
 //   StairsRun     "runWidth" (mm), "risers" (int)
@@ -113,13 +131,13 @@
 //     connector   { "id": 0, "origin": [x,y,z], "type": "End", "domain": "DomainPiping", "systemId": 40,
 //                   "connectedTo": [[ownerElementId, connectorId], …] }  (AllRefs; IsConnected = non-empty)
 //   IndependentTag "ownerViewId", "tagged": [ids]
-//   Dimension     "ownerViewId", "location"/"curve" as a line, "value" (mm), "segments": [{ "value": mm,
-//                 "origin": [x,y,z] }], "origin", "references": [element ids]
+//   Dimension     "ownerViewId", "location": { "curve": … } (Dimension.Curve), "value" (mm, with two references),
+//                 "segments": [{ "value": mm, "origin": [x,y,z] }] (three or more), "origin", "references": [element ids]
 //   View / ViewPlan / View3D / ViewSheet
 //                 "viewType": "FloorPlan" | … | "DrawingSheet" (ViewSheet default), "template": false, "scale": 100,
 //                 "right": [1,0,0], "up": [0,1,0], "direction": [0,0,1] (defaults), "genLevelId",
-//                 "cropBoxActive", "cropBox": [[min],[max]], "outline": [[umin,vmin],[umax,vmax]] (mm; absent ->
-//                 View.Outline throws the Revit ApplicationException), "discipline": "Architectural" (absent ->
+//                 "cropBoxActive", "cropBox": [[min],[max]] (absent -> CropBox throws), "outline": [[umin,vmin],[umax,vmax]]
+//                 (mm; absent -> View.Outline throws the Revit InvalidOperationException), "discipline": "Architectural" (absent ->
 //                 HasViewDiscipline() false), "showLevelElements": true (every non-view-specific element whose
 //                 levelId is genLevelId is visible in the view), View3D: "locked", "perspective"
 //                 ViewSheet: "sheetNumber", "placeholder", "revisions": [Revision ids]
@@ -127,6 +145,8 @@
 //                 in "views", and with "showLevelElements" the elements on V's level. Title blocks on a sheet are
 //                 FamilyInstances (OST_TitleBlocks) with "ownerViewId" = the sheet.
 //   Viewport      "sheetId" (its owner view), "viewId", "boxOutline": [[min],[max]] (mm)
+//                 ViewSheet.Create adds a title block FamilyInstance of the type (box SHEET_WIDTH × SHEET_HEIGHT);
+//                 Viewport.Create centres the view's "outline" (100 mm square without one) on the point.
 //   Revision      "sequence", "number", "date", "description", "issued"
 namespace RevitStandIn;
 
@@ -490,6 +510,17 @@ public static class ModelDosyasi
     /// <summary>Values that depend on other elements: wall width and height, room and default boxes.</summary>
     static void Tamamla(Document d, JsonObject j, Element e)
     {
+        void Varsa(BuiltInParameter b, string? deger)
+        {
+            if (!e.D.Parametreler.ContainsKey("B:" + b))
+                e.D.Parametreler["B:" + b] = new ParamDeger { Bip = b, Tur = StorageType.String, Deger = deger };
+        }
+        if (e is FamilyInstance or Wall or Floor or MEPCurve or Stairs or Railing) Varsa(BuiltInParameter.ALL_MODEL_MARK, null);
+        if (e is Room)
+        {
+            Varsa(BuiltInParameter.ROOM_NAME, e.D.Ad);
+            Varsa(BuiltInParameter.ROOM_NUMBER, "");
+        }
         if (e is Wall w && w.Location is LocationCurve lc)
         {
             if (w.Kalinlik < 0) w.Kalinlik = (w.WallType?.Genislik) ?? 0;
@@ -504,6 +535,10 @@ public static class ModelDosyasi
         }
         if (e is Wall { Kalinlik: < 0 } w2) w2.Kalinlik = 0;
         if (e is MEPCurve m && m.D.Kutu is null) m.D.Kutu = m.Kati()?.DunyaKutusu();
+        if (e is Dimension { Cizgi: { } dc } && e.D.Kutu is null)
+            e.D.Kutu = new BoundingBoxXYZ(XYZ.EnKucuk(dc.GetEndPoint(0), dc.GetEndPoint(1)), XYZ.EnBuyuk(dc.GetEndPoint(0), dc.GetEndPoint(1)));
+        if (e is Dimension dm)
+            dm.Referanslar = Idler(j["references"]).Select(i => d.GetElement(new ElementId(i))).OfType<Element>().Select(x => new Reference(x)).ToList();
         if (e is SpatialElement s && s.D.Kutu is null && s.Sinir.Count > 0)
         {
             var noktalar = s.Sinir[0];
