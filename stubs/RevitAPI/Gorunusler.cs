@@ -211,6 +211,48 @@ namespace Autodesk.Revit.DB
         public DimensionShape DimensionShape => DimensionShape.Linear;
         public XYZ? Origin => Orijin;
         public ReferenceArray References { get { var r = new ReferenceArray(); Referanslar.ForEach(r.Append); return r; } }
+
+        /// <summary>
+        /// Measures along the line over the references, in their order. Each reference measures at its plane (a
+        /// face, a family reference plane, a grid line, otherwise the element's location); planes must be
+        /// perpendicular to the line. Two references give Value, more give one segment per gap.
+        /// </summary>
+        internal void Olc()
+        {
+            if (Referanslar.Count < 2) throw new RevitHata.ArgumentException("A dimension needs at least two references.");
+            var line = Cizgi!;
+            var yon = line.Direction;
+            var konumlar = new List<double>();
+            foreach (var r in Referanslar)
+            {
+                var (nokta, normal) = Duzlem(r);
+                if (nokta is null) throw new RevitHata.ArgumentException("The reference has no geometry a dimension can measure.");
+                if (normal is not null && Math.Abs(normal.Normalize().DotProduct(yon)) < 0.999)
+                    throw new RevitHata.ArgumentException("The references are not perpendicular to the dimension line.");
+                konumlar.Add(nokta.DotProduct(yon));
+            }
+            double o = line.Origin.DotProduct(yon);
+            XYZ Nokta(double t) => line.Origin + yon * (t - o);
+            Parcalar = new();
+            if (konumlar.Count == 2) Deger = Math.Abs(konumlar[1] - konumlar[0]);
+            else
+                for (int i = 0; i + 1 < konumlar.Count; i++)
+                    Parcalar.Add(new DimensionSegment(Math.Abs(konumlar[i + 1] - konumlar[i]), Nokta((konumlar[i] + konumlar[i + 1]) / 2)));
+            Orijin = Nokta((konumlar.Min() + konumlar.Max()) / 2);
+            var uclar = new[] { Nokta(konumlar.Min()), Nokta(konumlar.Max()) };
+            D.Kutu = new BoundingBoxXYZ(uclar.Aggregate(XYZ.EnKucuk), uclar.Aggregate(XYZ.EnBuyuk));
+        }
+
+        static (XYZ? Nokta, XYZ? Normal) Duzlem(Reference r)
+        {
+            if (r.Nokta is not null) return (r.Nokta, r.Normal);
+            var e = r.Eleman;
+            if (e is Grid { Curve: Line g })
+                return (g.GetEndPoint(0), new XYZ(-g.Direction.Y, g.Direction.X, 0));
+            if (e.Location is LocationPoint p) return (p.Point, null);
+            if (e.D.Kutu is { } k) return ((k.Min + k.Max) / 2, null);
+            return (null, null);
+        }
     }
 
     public class DimensionSegment
@@ -245,41 +287,10 @@ namespace Autodesk.Revit.Creation
         /// </summary>
         public Dimension NewDimension(View view, Line line, ReferenceArray references)
         {
-            if (references.Liste.Count < 2) throw new RevitHata.ArgumentException("A dimension needs at least two references.");
             if (_d.GetElement(view.Id) is not View) throw new RevitHata.ArgumentException("The view is not in the document.");
-            var yon = line.Direction;
-            var konumlar = new List<double>();
-            foreach (var r in references.Liste)
-            {
-                var (nokta, normal) = Duzlem(r);
-                if (nokta is null) throw new RevitHata.ArgumentException("The reference has no geometry a dimension can measure.");
-                if (normal is not null && Math.Abs(normal.Normalize().DotProduct(yon)) < 0.999)
-                    throw new RevitHata.ArgumentException("The references are not perpendicular to the dimension line.");
-                konumlar.Add(nokta.DotProduct(yon));
-            }
-            double o = line.Origin.DotProduct(yon);
-            XYZ Nokta(double t) => line.Origin + yon * (t - o);
             var dim = new Dimension { Kat = BuiltInCategory.OST_Dimensions, SahipGorunus = view.Id.Value, Cizgi = line, Referanslar = references.Liste.ToList() };
-            if (konumlar.Count == 2) dim.Deger = Math.Abs(konumlar[1] - konumlar[0]);
-            else
-                for (int i = 0; i + 1 < konumlar.Count; i++)
-                    dim.Parcalar.Add(new DimensionSegment(Math.Abs(konumlar[i + 1] - konumlar[i]), Nokta((konumlar[i] + konumlar[i + 1]) / 2)));
-            dim.Orijin = Nokta((konumlar.Min() + konumlar.Max()) / 2);
-            dim.D.Konum = null;
-            var uclar = new[] { Nokta(konumlar.Min()), Nokta(konumlar.Max()) };
-            dim.D.Kutu = new BoundingBoxXYZ(uclar.Aggregate(XYZ.EnKucuk), uclar.Aggregate(XYZ.EnBuyuk));
+            dim.Olc();
             return _d.Ekle(dim);
-        }
-
-        static (XYZ? Nokta, XYZ? Normal) Duzlem(Reference r)
-        {
-            if (r.Nokta is not null) return (r.Nokta, r.Normal);
-            var e = r.Eleman;
-            if (e is Grid { Curve: Line g })
-                return (g.GetEndPoint(0), new XYZ(-g.Direction.Y, g.Direction.X, 0));
-            if (e.Location is LocationPoint p) return (p.Point, null);
-            if (e.D.Kutu is { } k) return ((k.Min + k.Max) / 2, null);
-            return (null, null);
         }
     }
 }

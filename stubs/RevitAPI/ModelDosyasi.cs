@@ -131,8 +131,10 @@
 //     connector   { "id": 0, "origin": [x,y,z], "type": "End", "domain": "DomainPiping", "systemId": 40,
 //                   "connectedTo": [[ownerElementId, connectorId], …] }  (AllRefs; IsConnected = non-empty)
 //   IndependentTag "ownerViewId", "tagged": [ids]
-//   Dimension     "ownerViewId", "location": { "curve": … } (Dimension.Curve), "value" (mm, with two references),
-//                 "segments": [{ "value": mm, "origin": [x,y,z] }] (three or more), "origin", "references": [element ids]
+//   Dimension     "ownerViewId", "location": { "curve": … } (Dimension.Curve), "references": [element ids],
+//                 "value" (mm, with two references), "segments": [{ "value": mm, "origin": [x,y,z] }] (three or more),
+//                 "origin" (default: the measured middle, else the line's middle). Without "value" and "segments" the
+//                 dimension is measured over its references as NewDimension does.
 //   View / ViewPlan / View3D / ViewSheet
 //                 "viewType": "FloorPlan" | … | "DrawingSheet" (ViewSheet default), "template": false, "scale": 100,
 //                 "right": [1,0,0], "up": [0,1,0], "direction": [0,0,1] (defaults), "genLevelId",
@@ -535,10 +537,24 @@ public static class ModelDosyasi
         }
         if (e is Wall { Kalinlik: < 0 } w2) w2.Kalinlik = 0;
         if (e is MEPCurve m && m.D.Kutu is null) m.D.Kutu = m.Kati()?.DunyaKutusu();
-        if (e is Dimension { Cizgi: { } dc } && e.D.Kutu is null)
-            e.D.Kutu = new BoundingBoxXYZ(XYZ.EnKucuk(dc.GetEndPoint(0), dc.GetEndPoint(1)), XYZ.EnBuyuk(dc.GetEndPoint(0), dc.GetEndPoint(1)));
         if (e is Dimension dm)
+        {
             dm.Referanslar = Idler(j["references"]).Select(i => d.GetElement(new ElementId(i))).OfType<Element>().Select(x => new Reference(x)).ToList();
+            // Without "value" / "segments" the dimension is measured over its references.
+            if (dm.Cizgi != null && dm.Deger == null && dm.Parcalar.Count == 0 && dm.Referanslar.Count >= 2)
+            {
+                var (kutu, orijin) = (dm.D.Kutu, dm.Orijin);
+                try { dm.Olc(); } catch (Autodesk.Revit.Exceptions.ArgumentException) { }
+                dm.D.Kutu = kutu ?? dm.D.Kutu;
+                dm.Orijin = orijin ?? dm.Orijin;
+            }
+            if (dm.Cizgi is { } dc)
+            {
+                XYZ a = dc.GetEndPoint(0), b = dc.GetEndPoint(1);
+                dm.Orijin ??= (a + b) / 2;
+                dm.D.Kutu ??= new BoundingBoxXYZ(XYZ.EnKucuk(a, b), XYZ.EnBuyuk(a, b));
+            }
+        }
         if (e is SpatialElement s && s.D.Kutu is null && s.Sinir.Count > 0)
         {
             var noktalar = s.Sinir[0];
