@@ -69,7 +69,7 @@ namespace Autodesk.Revit.DB
     public enum TagMode { TM_ADDBY_CATEGORY = 0, TM_ADDBY_MULTICATEGORY = 1, TM_ADDBY_MATERIAL = 2 }
     public enum TagOrientation { Horizontal = 0, Vertical = 1, AnyModelDirection = 2 }
     public enum DimensionShape { Linear = 0, Radial = 1, Angular = 2, ArcLength = 3, Diameter = 4, SpotElevation = 5, SpotCoordinate = 6, SpotSlope = 7 }
-    public enum ViewType { Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Schedule = 5, DrawingSheet = 6, ProjectBrowser = 7, Report = 8, DraftingView = 10, Legend = 11, SystemBrowser = 12, EngineeringPlan = 115, AreaPlan = 116, Section = 117, Detail = 118, Rendering = 120, Walkthrough = 121, Internal = 214 }
+    public enum ViewType { Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Schedule = 5, DrawingSheet = 6, ProjectBrowser = 7, Report = 8, DraftingView = 10, Legend = 11, SystemBrowser = 12, EngineeringPlan = 115, AreaPlan = 116, Section = 117, Detail = 118, Rendering = 120, Walkthrough = 121, ColumnSchedule = 122, PanelSchedule = 123, CostReport = 124, LoadsReport = 125, PresureLossReport = 126, SystemsAnalysisReport = 127, Internal = 214 }
     public enum ViewDiscipline { Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 16, Coordination = 4095 }
     public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
     public enum CheckoutStatus { OwnedByCurrentUser = 0, OwnedByOtherUser = 1, NotOwned = 2 }
