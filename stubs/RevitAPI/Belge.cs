@@ -210,12 +210,11 @@ namespace Autodesk.Revit.DB
     public class Transaction : IDisposable
     {
         readonly Document _d;
-        readonly string _ad;
         TransactionStatus _durum = TransactionStatus.Uninitialized;
         FailureHandlingOptions _secenek = new();
         Anlik? _anlik;
 
-        public Transaction(Document document, string name) { _d = document; _ad = name; }
+        public Transaction(Document document, string name) => _d = document;
 
         public TransactionStatus Start()
         {
@@ -287,11 +286,10 @@ namespace Autodesk.Revit.DB
     public class TransactionGroup : IDisposable
     {
         readonly Document _d;
-        readonly string _ad;
         TransactionStatus _durum = TransactionStatus.Uninitialized;
         Anlik? _anlik;
 
-        public TransactionGroup(Document document, string name) { _d = document; _ad = name; }
+        public TransactionGroup(Document document, string name) => _d = document;
 
         public TransactionStatus Start()
         {

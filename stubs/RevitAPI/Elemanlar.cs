@@ -499,7 +499,6 @@ namespace Autodesk.Revit.DB.Architecture
     {
         public bool HasHost => HostNo > 0;
         public ElementId HostId => new(HostNo);
-        internal override bool Bagimli(long silinen) => SahipGorunus == silinen;
     }
     public class RailingType : ElementType
     {
