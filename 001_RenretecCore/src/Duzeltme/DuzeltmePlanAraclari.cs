@@ -66,8 +66,8 @@ public static class DuzeltmePlanAraclari
         var gorulen = new HashSet<string>(StringComparer.Ordinal);
         foreach (var n in d)
         {
-            if (n is not JsonObject b || b["bulguId"].S() is not { Length: > 0 } id
-                || b["kod"].S() is not { Length: > 0 })
+            if (n is not JsonObject b || DzPy.S(b["bulguId"]) is not { Length: > 0 } id
+                || DzPy.S(b["kod"]) is not { Length: > 0 })
                 throw Gecersiz("her bulgu nesne olmali; bulguId ve kod bos olmayan dize.");
             // Duplicate ids are matched ordinally, so ids differing only by letter case count as
             // distinct.
@@ -99,7 +99,7 @@ public static class DuzeltmePlanAraclari
         // Every element must be an object with a string uid; a single bad element rejects the
         // whole model.
         if (p["model"] is JsonObject o && o["elemanlar"] is JsonArray e
-            && !e.Any(n => n is not JsonObject x0 || x0["uid"].S() is null))
+            && !e.Any(n => n is not JsonObject x0 || DzPy.S(x0["uid"]) is null))
             return (JsonObject)o.DeepClone();
         throw Gecersiz("model ref §1 sahte model bicimi olmali: {belge, elemanlar:[{uid, id, kategori, ...}], tipler, gorunusler, seviyeler, ...}.");
     }
@@ -131,15 +131,15 @@ public static class DuzeltmePlanAraclari
         {
             // A value that is neither string, integer nor array (for example an object) is skipped
             // silently.
-            if (n.S() is { } s) u.Add(s);
-            else if (n.TamMi(out var t)) k.Add(t);
+            if (DzPy.S(n) is { } s) u.Add(s);
+            else if (DzPy.TamMi(n, out var t)) k.Add(t);
             else if (n is JsonArray a) foreach (var x in a) Dolas(x);
         }
         foreach (var n in bulgular)
         {
-            Dolas(n.G("uid"));
-            Dolas(n.G("uidler"));
-            if (n.G("olcu") is JsonObject olcu)
+            Dolas(DzPy.G(n, "uid"));
+            Dolas(DzPy.G(n, "uidler"));
+            if (DzPy.G(n, "olcu") is JsonObject olcu)
                 foreach (var kv in olcu)
                     if (kv.Key.StartsWith("host", StringComparison.Ordinal)) Dolas(kv.Value);
         }
@@ -156,15 +156,15 @@ public static class DuzeltmePlanAraclari
         {
             // A string id is taken as a uid and kept unchanged; it is only checked against the
             // model, and an unknown one is recorded as missing.
-            if (n.S() is { } s)
+            if (DzPy.S(n) is { } s)
             {
                 if (!M.Has(s)) eksik.Add(s);
                 return n;
             }
-            if (!n.TamMi(out var t)) return n;
+            if (!DzPy.TamMi(n, out var t)) return n;
             // (elementId → uid) haritası bir kez kurulur
-            harita ??= M.E.Where(kv => kv.Value["id"].TamMi(out _))
-                .GroupBy(kv => kv.Value["id"].TamMi(out var x) ? x : 0)
+            harita ??= M.E.Where(kv => DzPy.TamMi(kv.Value["id"], out _))
+                .GroupBy(kv => DzPy.TamMi(kv.Value["id"], out var x) ? x : 0)
                 .ToDictionary(g => g.Key, g => g.First().Key);
             // Lookup is by element id; when several elements share one id, the first of its group
             // in M.E order wins. Entries whose id is not an integer are filtered out before
@@ -173,16 +173,16 @@ public static class DuzeltmePlanAraclari
             eksik.Add(t.ToString(CultureInfo.InvariantCulture));
             return n;
         }
-        JsonNode? Liste(JsonNode? x) => Coz(x).K();
+        JsonNode? Liste(JsonNode? x) => DzPy.K(Coz(x));
         foreach (JsonObject o in bulgular)
         {
-            if (o.ContainsKey("uid") && !o["uid"].Bos()) o["uid"] = Coz(o["uid"]).K();
+            if (o.ContainsKey("uid") && !DzPy.Bos(o["uid"])) o["uid"] = DzPy.K(Coz(o["uid"]));
             if (o["uidler"] is JsonArray d)
-                o["uidler"] = d.Select(Liste).Dizi();
+                o["uidler"] = DzPy.Dizi(d.Select(Liste));
             // Only a numeric host is rewritten; other host-prefixed keys in olcu are collected by
             // Toplanacak but not resolved here.
-            if (o["olcu"] is JsonObject olcu && olcu["host"].TamMi(out _))
-                olcu["host"] = Coz(olcu["host"]).K();
+            if (o["olcu"] is JsonObject olcu && DzPy.TamMi(olcu["host"], out _))
+                olcu["host"] = DzPy.K(Coz(olcu["host"]));
         }
         // Every finding is walked before failing, so one error lists all missing ids: the message
         // shows up to 20 distinct ones, the data up to 100, plus the full distinct count.
@@ -190,7 +190,7 @@ public static class DuzeltmePlanAraclari
             throw Gecersiz(
                 "Modelde bulunamayan eleman(lar) (bulgu bayat olabilir; denetimi yeniden calistirin): " +
                 string.Join(", ", eksik.Distinct().Take(20)),
-                new JsonObject { ["bulunamayan"] = eksik.Distinct().Take(100).Dizi(), ["sayi"] = eksik.Distinct().Count() });
+                new JsonObject { ["bulunamayan"] = DzPy.Dizi(eksik.Distinct().Take(100)), ["sayi"] = eksik.Distinct().Count() });
     }
 
     internal static Hesap Hesapla(Plan.DuzeltmePlani dz, JsonObject? modelJson, JsonArray bulgular, JsonObject ayar)
@@ -224,33 +224,33 @@ public static class DuzeltmePlanAraclari
 
     /// <summary>Verilen plandaki seçilen aday (adayNo eşleşmesi); yoksa null.</summary>
     internal static JsonObject? SecilenAday(JsonArray planlar, string pid, JsonNode? secilen) =>
-        planlar.OfType<JsonObject>().Where(p => p["planId"].S() == pid)
-            .SelectMany(p => p["adaylar"].Ad().OfType<JsonObject>())
-            .FirstOrDefault(a => a["adayNo"].Esit(secilen));
+        planlar.OfType<JsonObject>().Where(p => DzPy.S(p["planId"]) == pid)
+            .SelectMany(p => DzPy.Ad(p["adaylar"]).OfType<JsonObject>())
+            .FirstOrDefault(a => DzPy.Esit(a["adayNo"], secilen));
 
     /// <summary>Ön izlemedeki her plan için seçilen adayın engelleri ve planın
     /// yazılıp yazılmayacağı.</summary>
     internal static JsonArray UrunYazimi(Hesap h) =>
-        h.On["planlar"].A().Select(rn =>
+        DzPy.Dizi(DzPy.A(h.On["planlar"]).Select(rn =>
         {
-            var r = rn.O();
-            var pid = r["planId"].Sz();
+            var r = DzPy.O(rn);
+            var pid = DzPy.Sz(r["planId"]);
             var sec = SecilenAday(h.Planlar, pid, r["secilenAday"]);
             var engeller = DuzeltmeYazimi.AdayEngelleri(h.M, pid, sec);
             return new JsonObject
             {
                 ["planId"] = pid,
-                ["sira"] = r["sira"].K(),
-                ["yazilir"] = engeller.Count == 0 && r["tur"].S() != "YALNIZ_RAPOR",
-                ["engeller"] = engeller.Dizi(),
+                ["sira"] = DzPy.K(r["sira"]),
+                ["yazilir"] = engeller.Count == 0 && DzPy.S(r["tur"]) != "YALNIZ_RAPOR",
+                ["engeller"] = DzPy.Dizi(engeller),
             };
-        }).Dizi();
+        }));
 
     internal static JsonObject IlkDurumlar(JsonObject on)
     {
         var d = new JsonObject();
-        foreach (var r in on["planlar"].A())
-            d[r!["planId"].Sz()] = r["durum"].S() == "ONIZLENDI" ? "ONIZLENDI" : "ONERILDI";
+        foreach (var r in DzPy.A(on["planlar"]))
+            d[DzPy.Sz(r!["planId"])] = DzPy.S(r["durum"]) == "ONIZLENDI" ? "ONIZLENDI" : "ONERILDI";
         return d;
     }
 

@@ -26,14 +26,14 @@ public sealed class DuzeltmePlaniAraci : IArac
     public bool SaltOkunur => true;
     public bool LisansGerekir => true;
     public AracSozlesmesi Sozlesme => new(
-        EtkiAdi: "yok", Tur: "okuma", Guncel: true, Kapsam: AracSozlesmesi.TumYillar,
-        Siniri:
+        YanEtki: "yok", Izin: "okuma", BelgeKullanir: true, RevitYillari: AracSozlesmesi.TumYillar,
+        BilinenSinirlar:
         [
             "Revit dokumu best-effort: gecis (bosluk) geometrisi, sistem/baglanti ve etiket kutulari " +
             "yaklasik [CIKARIM].",
             "Revit icinde hic calistirilmadi; yalniz Revit'siz testler var.",
         ],
-        Baglantilari: ["renretec_duzeltme_plani"]);
+        Testler: ["renretec_duzeltme_plani"]);
 
     public JsonObject GirdiSemasi
     {

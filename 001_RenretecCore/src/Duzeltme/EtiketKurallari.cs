@@ -245,7 +245,7 @@ public sealed class EtiketEkleAraci : IArac
                 sonuc["paylasimli"] = "Paylasimli (workshared) modelde bu arac YALNIZ onizleme calisir; eleman sahipligi (checkout) on denetimi henuz yok. Onizlemede Revit islemi de acilmadi.";
                 // Ownership is asked for both the elements and the views they would be tagged in,
                 // with duplicates removed.
-                sonuc["sahiplik"] = SahiplikKarari.Rapor(SahiplikKarari.Ver(y.SahiplikDurumlari(yapilacak.Concat(yapilacak.Select(id => hedefGorunus[id])).Distinct().ToList()), gelistirici: false));
+                sonuc["sahiplik"] = SahiplikKarari.Rapor(SahiplikKarari.Ver(y.SahiplikDurumlari(yapilacak.Concat(yapilacak.Select(id => hedefGorunus[id])).Distinct().ToList()), sahiplikAl: false));
                 return sonuc;
             }
 

@@ -315,7 +315,7 @@ public sealed partial class DuzeltmePlani
         }
     }
 
-    public sealed class Duzlem
+    public sealed partial class Duzlem
     {
         public required string Tur;
         public required double[] O, N, E1, E2, Sinir;

@@ -13,7 +13,7 @@ public sealed partial class DuzeltmePlani
         double[] p = DzPy.Vek(eksen[0]), q = DzPy.Vek(eksen[1]);
         double[] yon = VAlt(q, p);
         double boy = VBoy(yon);
-        double[] n = dz.N; double o = dz.T; double d = dz.E1; double d2 = dz.E2;
+        double[] n = dz.N; double o = dz.T; double[] d = dz.E1; double[] d2 = dz.E2;
         if (boy < 1e-9)
             return new Analiz { Durum = "YOK", Neden = "eksen uzunluğu sıfır", D = dz };
         double[] u = VKat(yon, 1.0 / boy);
