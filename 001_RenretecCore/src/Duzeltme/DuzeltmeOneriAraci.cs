@@ -30,7 +30,7 @@ public sealed class DuzeltmeOneriAraci : SorguAraci
     /// Only these pipe categories get the cap suggestion and the PlaceCapOnOpenEnds method; every
     /// other category with open ends is marked "incele".
     /// </summary>
-    private static readonly HashSet<string> KapakliKategoriler = new(StringComparer.Ordinal)
+    internal static readonly HashSet<string> KapakliKategoriler = new(StringComparer.Ordinal)
     { "OST_PipeCurves", "OST_PipeFitting", "OST_PipeAccessory" };
 
     protected override JsonObject TemelSema

@@ -89,8 +89,8 @@ public static class DzSabit
 
     // ───────────────────────── kategori kümeleri ─────────────────────────
 
-    /// <summary>Açık ucuna kapak konabilen kategoriler (kapak boru bağlantı parçasıdır).</summary>
-    public static readonly ISet<string> Kapakli = new HashSet<string> { "OST_PipeCurves" };
+    /// <summary>Açık ucuna kapak konabilen (PlaceCapOnOpenEnds) boru kategorileri.</summary>
+    public static ISet<string> Kapakli => DuzeltmeOneriAraci.KapakliKategoriler;
 
     /// <summary>Eğri tabanlı MEP kategorileri: taşınmaz (bağlantı koparır), tam geçişte doğası gereği.</summary>
     public static readonly ISet<string> MepEgri = new HashSet<string>
