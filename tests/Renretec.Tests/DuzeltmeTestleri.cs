@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Text.Json.Nodes;
 using Renretec.Core.Duzeltme;
 using Renretec.Core.Duzeltme.Plan;
+using Renretec.Core.Ruhsat;
 using Renretec.Core.Sorgu;
 using Renretec.Core.Sunucu;
 using Xunit;
@@ -114,5 +115,34 @@ public class DuzeltmeTestleri
         var h = await Assert.ThrowsAsync<AracHatasi>(() => mark.CalistirAsync(
             (JsonObject)JsonNode.Parse("""{"plan":[{"id":5,"yeniMark":"K1-2"}]}""")!, default));
         Assert.Equal(-32004, h.Kod);
+    }
+
+    [Fact]
+    public async Task Plan_GomuluKuralTablosundan_YanlisOnayKoduVeBilinmeyenKayitReddedilir()
+    {
+        var girdi = (JsonObject)JsonNode.Parse("""
+        {"model":{"belge":{"ad":"M","yol":"/m.rvt"},"elemanlar":[
+           {"uid":"D1","id":1,"kategori":"OST_Doors","p":{"Mark":"K1"}},
+           {"uid":"D2","id":2,"kategori":"OST_Doors","p":{"Mark":"K1"}},
+           {"uid":"W1","id":3,"kategori":"OST_Windows","p":{"Sill Height":600}}]},
+         "bulgular":[{"bulguId":"B1","kod":"D03","altTur":"MARK_TEKRAR","uidler":["D1","D2"]},
+                     {"bulguId":"B2","kod":"D22","uid":"W1","kuralId":"IMAR-38-01-02","olcu":{"esik":600}}]}
+        """)!;
+        var dz = new DuzeltmePlani(RuhsatVerisi.TabloMetni);
+        var plan = await new DuzeltmePlaniAraci(dz, null!).CalistirAsync((JsonObject)girdi.DeepClone(), default);
+        var adaylar = plan["recete"]!["planlar"]!.AsArray().Select(p => p!["adaylar"]![0]!).ToList();
+        Assert.Equal("\"K1-2\" 900", string.Join(" ", adaylar.Select(a => a["islemler"]![0]!["yeni"]!.ToJsonString())));
+
+        var uygula = new DuzeltmeUygulaAraci(dz, null!, new DuzeltmeGunlukDeposu());
+        JsonObject Istek(string kod) { var g = (JsonObject)girdi.DeepClone(); g["onayKodu"] = kod; g["kapsam"] = "HEPSI"; return g; }
+        var h = await Assert.ThrowsAsync<AracHatasi>(() => uygula.CalistirAsync(Istek("0000-0000"), default));
+        Assert.Equal("DZ-ONAY-KOD", (string?)h.Veri!["hata"]);
+        var onizleme = await uygula.CalistirAsync(Istek((string)plan["onayKodu"]!), default);
+        Assert.Equal("UYGULANDI", (string?)onizleme!["uygulama"]!["sonuc"]);
+
+        var yazici = Sahte.Yap<IDuzeltmeYazici>(new() { ["get_Kimlik"] = _ => new BelgeKimligi("b", "b@1", "M", false) });
+        var geriAl = new DuzeltmeGeriAlAraci((f, _) => Task.FromResult(f(yazici)), new DuzeltmeGunlukDeposu());
+        h = await Assert.ThrowsAsync<AracHatasi>(() => geriAl.CalistirAsync(new JsonObject { ["kayitId"] = "K-9" }, default));
+        Assert.Equal("DZ-KAYIT-YOK", (string?)h.Veri!["hata"]);
     }
 }
