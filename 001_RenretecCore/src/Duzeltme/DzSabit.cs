@@ -76,11 +76,11 @@ public static class DzSabit
         [("UYGULANDI", "GERI_AL_TAMAM")] = "GERI_ALINDI",
     };
 
-    /// <summary>{yeni} ya da yasak geçişte {hata: DZ-GECIS, durum, olay}.</summary>
+    /// <summary>{yeni} ya da yasak geçişte {hata: DZ-GECIS}.</summary>
     public static JsonObject Gecis(string? durum, string? olay)
         => durum is not null && olay is not null && Gecisler.TryGetValue((durum, olay), out var y)
             ? new JsonObject { ["yeni"] = y }
-            : new JsonObject { ["hata"] = "DZ-GECIS", ["durum"] = durum, ["olay"] = olay };
+            : new JsonObject { ["hata"] = "DZ-GECIS" };
 
     /// <summary>Yeni durum; yasak geçiş DzHata(DZ-GECIS) fırlatır.</summary>
     public static string GecisYeni(string durum, string olay)
@@ -142,7 +142,10 @@ public static class DzSabit
         ["VERI"] = "yalnız veri", ["GEOMETRI"] = "geometri", ["SILME"] = "silme",
     };
 
-    /// <summary>Host'un yangın rolü → dayanım şartını veren kural kimliği.</summary>
+    /// <summary>
+    /// Host'un yangın rolü → dayanım şartını veren kural kimliği. DOGRULANMIS_KURALLAR'da yangın
+    /// dayanımı satırı yok; tablo boş.
+    /// </summary>
     public static readonly IReadOnlyDictionary<string, string> YanginRolKural = new Dictionary<string, string>();
 
     /// <summary>İşlem türü → risk (PARAM_ATA parametre türüne göre ayrıca çözülür).</summary>
