@@ -12,6 +12,7 @@ namespace Renretec.Tests;
 /// J0: the add-in starts the way stubs/RevitHost starts it (manifest, OnStartup on the example model,
 /// the external-event loop on its own thread) and its server answers over TCP.
 /// </summary>
+[Collection("Eklenti")]
 public class BaslatmaTestleri
 {
     [Fact]
@@ -21,7 +22,7 @@ public class BaslatmaTestleri
         var onceki = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         var kok = Directory.CreateTempSubdirectory("renretec-baslatma-").FullName;
         var veri = Directory.CreateDirectory(Path.Combine(kok, "Renretec")).FullName;
-        var port = BosPort();
+        var port = EklentiOrtami.BosPort();
         File.WriteAllText(Path.Combine(veri, "ayarlar.json"), "{\"port\":" + port + "}");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", kok);
         try
@@ -80,14 +81,5 @@ public class BaslatmaTestleri
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", onceki);
             Directory.Delete(kok, true);
         }
-    }
-
-    private static int BosPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }
