@@ -234,10 +234,13 @@ namespace Renretec.Core.Olculendirme
             {
                 var hazir = tegetAday.FindIndex(x => x.Konum == u);
                 if (hazir >= 0) { ref_.Add((u, tegetAday[hazir].Ref)); continue; }
-                // Break points take the reference of the first matching edge in loop order;
-                // failing that, a slanted edge corner, preferring the one furthest toward this
-                // side, then by name.
+                // Break points take the reference of the first matching edge in loop order, an
+                // edge across the chain (both ends at the point, a face the dimension can take)
+                // before one that only starts there; failing that, a slanted edge corner,
+                // preferring the one furthest toward this side, then by name.
                 var adaylar = refKenarlari.Where(k => Math.Abs(k.P0[ui] - u) <= tol).ToList();
+                if (adaylar.Any(k => Math.Abs(k.P1[ui] - u) <= tol))
+                    adaylar = adaylar.Where(k => Math.Abs(k.P1[ui] - u) <= tol).ToList();
                 if (adaylar.Count > 0)
                 {
                     adaylar = Sirali(adaylar, (a, b) => DK(kenarlar.IndexOf(a), kenarlar.IndexOf(b)));
