@@ -7,49 +7,24 @@ namespace Renretec.Tests;
 
 public class PaftaTestleri
 {
-    // Revit tarafi derlemede yok: Core arayuzlerinin en kucuk sahteleri, bellekteki bir dokum uzerinde.
-    private sealed class SahteModel : IPaftaKaynagi, IPaftaYazici, IPaftaDegistirici
+    // Ornek modelde olmayan numara/gorunus/antet durumlari icin bellekteki bir dokum.
+    private sealed class SahteModel : IPaftaKaynagi
     {
         public List<PaftaKaydi> Paftalar = [];
-        public List<YerlesimKaydi> Yerlesimler = [];
         public List<GorunusKaydi> Gorunusler = [];
-        public int Gecis;
 
-        public PaftaDokumu Dokum() => new("Test", Paftalar.ToList(), Yerlesimler.ToList(), [], Gorunusler,
+        public PaftaDokumu Dokum() => new("Test", Paftalar.ToList(), [], [], Gorunusler,
             [new AntetTipiKaydi(7, "A1", 841, 594)], []);
-        public IPaftaKaynagi Kaynak() => this;
-        public bool Paylasimli => false;
-        public JsonObject KapidanGecir(string islemAdi, Action<IPaftaDegistirici> govde, bool onizle)
-        {
-            Gecis++;
-            govde(this);
-            return new JsonObject { ["islem"] = islemAdi };
-        }
-        public long PaftaOlustur(long antetTipId, string no, string ad)
-        {
-            Paftalar.Add(new(100 + Paftalar.Count, no, ad, "A1", antetTipId, new(0, 0, 841, 594), new Dictionary<string, string>(), []));
-            return Paftalar[^1].Id;
-        }
-        public long GorunusYerlestir(long paftaId, long gorunusId, double cxMm, double cyMm)
-        {
-            Yerlesimler.Add(new(0, paftaId, "", gorunusId, "", "", "FloorPlan", 50, new(0, 0, 1, 1), "", ""));
-            return 0;
-        }
-        public (string No, string Ad, IReadOnlyList<long> Gorunusler) PaftaOku(long paftaId)
-        {
-            var p = Paftalar.First(x => x.Id == paftaId);
-            return (p.No, p.Ad, Yerlesimler.Where(v => v.PaftaId == paftaId).Select(v => v.GorunusId).ToList());
-        }
     }
 
     private static PaftaKaydi Pafta(long id, string no, Dictionary<string, string>? antet = null, bool antetli = true)
         => new(id, no, "Pafta " + no, "A1", 7, antetli ? new(0, 0, 841, 594) : null, antet ?? [], []);
 
-    private static GorunusKaydi Plan(long id, double gen, double yuk, params long[] paftalar)
-        => new(id, "u" + id, "Kat " + id, "FloorPlan", 50, false, "Kat", null, gen, yuk, paftalar);
+    private static GorunusKaydi Plan(long id, double gen, double yuk)
+        => new(id, "u" + id, "Kat " + id, "FloorPlan", 50, false, "Kat", null, gen, yuk, []);
 
     private static IArac Arac(SahteModel m, string ad) => PaftaAraclari.Hepsi(
-        (is_, _) => Task.FromResult(is_(m)), (is_, _) => Task.FromResult(is_(m))).Single(a => a.Ad == ad);
+        (is_, _) => Task.FromResult(is_(m)), null!).Single(a => a.Ad == ad);
 
     private static async Task<JsonNode> Kos(SahteModel m, string ad, string p)
         => (await Arac(m, ad).CalistirAsync(JsonNode.Parse(p)!.AsObject(), default))!;
@@ -125,34 +100,5 @@ public class PaftaTestleri
         Assert.Contains("P21", kodlar);
         Assert.DoesNotContain("P13", kodlar);
         Assert.Contains("UP-02", Metinler(d["notlar"]).Single(x => x.StartsWith("P14")));
-    }
-
-    [Fact]
-    public async Task Olustur_CakisanNumarayiReddeder_AyniyiAtlar_YeniyiNumaralar()
-    {
-        var m = new SahteModel
-        {
-            Paftalar = [Pafta(1, "UP-01")],
-            Gorunusler = [Plan(20, 300, 200, 1), Plan(21, 300, 200), Plan(22, 300, 200)],
-            Yerlesimler = [new(9, 1, "UP-01", 20, "u20", "Kat 20", "FloorPlan", 50, new(0, 0, 1, 1), "Kat", "")],
-        };
-        const string Ust = """ "antetTipi": 7, "onizle": false, "paftalar": """;
-        // Modeldekiyle normalize ayni numara, baska gorunuslerle: cakisma, model degismez.
-        var h = await Assert.ThrowsAsync<AracHatasi>(() => Kos(m, "renretec_pafta_olustur",
-            "{" + Ust + """[{"ad": "Kat", "no": "up 01", "gorunusler": [21]}]}"""));
-        Assert.Equal(-32602, h.Kod);
-        Assert.Contains("cakisma", h.Message);
-        // Istek icinde iki kez ayni (normalize) numara.
-        await Assert.ThrowsAsync<AracHatasi>(() => Kos(m, "renretec_pafta_olustur",
-            "{" + Ust + """[{"ad": "A", "no": "UP-05", "gorunusler": [21]}, {"ad": "B", "no": "UP05", "gorunusler": [22]}]}"""));
-        Assert.Equal(0, m.Gecis);
-
-        // Ayni numara ayni gorunuslerle atlanir; numarasiz olan UP-02 alir ve yazilip geri okunur.
-        var r = await Kos(m, "renretec_pafta_olustur",
-            "{" + Ust + """[{"ad": "Kat", "no": "UP-01", "gorunusler": [20]}, {"ad": "Kesit", "gorunusler": [21, 22]}]}""");
-        Assert.Equal(["atlandi", "olusturulacak"], r["plan"]!.AsArray().Select(x => x!["durum"]!.ToString()));
-        Assert.Equal("UP-02", r["plan"]![1]!["no"]!.ToString());
-        Assert.True(r["geriOkuma"]!["dogrulandi"]!.GetValue<bool>());
-        Assert.Equal(["UP-01", "UP-02"], m.Paftalar.Select(p => p.No));
     }
 }
