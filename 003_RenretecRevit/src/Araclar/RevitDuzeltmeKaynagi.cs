@@ -51,7 +51,7 @@ namespace Renretec.Revit.Araclar
         internal static readonly IReadOnlyDictionary<string, BuiltInParameter[]> Parametreler =
             new Dictionary<string, BuiltInParameter[]>
             {
-                ["Sill Height"] = [BuiltInParameter.WINDOW_SILL_HEIGHT, BuiltInParameter.WALL_RIDGE_HEIGHT],
+                ["Sill Height"] = [BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM, BuiltInParameter.WINDOW_SILL_HEIGHT, BuiltInParameter.WALL_RIDGE_HEIGHT],
                 ["IfcGUID"] = [BuiltInParameter.IFC_GUID],
                 ["IfcExportAs"] = [BuiltInParameter.IFC_EXPORT_ELEMENT_AS],
                 ["IfcPredefinedType"] = [BuiltInParameter.IFC_EXPORT_TYPE_TO],
@@ -203,8 +203,11 @@ namespace Renretec.Revit.Araclar
                     // The 500 mm margin is divided by 304.8 because the API works in internal
                     // feet; 500 mm is about 1.64 ft on each axis.
                     var pay = new XYZ(KomsuPayiMm / MmFt, KomsuPayiMm / MmFt, KomsuPayiMm / MmFt);
+                    // Neighbours come only from the categories the quality gate checks, as its K04 does:
+                    // a room's box holds everything in it and would be a clash for every change.
                     var komsular = new FilteredElementCollector(belge)
                         .WhereElementIsNotElementType()
+                        .WherePasses(new ElementMulticategoryFilter(RevitKapiToplayici.Kategoriler(_ayar.Kapi)))
                         .WherePasses(new BoundingBoxIntersectsFilter(new Outline(kutu.Min - pay, kutu.Max + pay)));
                     var tavan = 0;
                     foreach (var e in komsular)
