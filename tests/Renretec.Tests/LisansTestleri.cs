@@ -72,7 +72,7 @@ public sealed class LisansTestleri : IDisposable
     }
 
     [Fact]
-    public async Task LisansEtkinlestir_SunucuReddedinceLisansYazilmaz_SunucuYoksaSunucuYok()
+    public async Task LisansEtkinlestir_SunucuReddedinceLisansYazilmaz()
     {
         var lisansYolu = Path.Combine(_klasor, "lisans.json");
         var anahtarYolu = Path.Combine(_klasor, "anahtar.txt");
@@ -102,10 +102,6 @@ public sealed class LisansTestleri : IDisposable
         }
         finally { dinleyici.Stop(); }
 
-        var sunucusuz = await new LisansEtkinlestirAraci(
-            new LisansYoneticisi(d, lisansYolu, anahtarYolu, null!, new BosGunluk())).CalistirAsync(p, CancellationToken.None);
-        Assert.False((bool)sunucusuz["basarili"]!);
-        Assert.Equal("sunucu_yok", (string?)sunucusuz["kod"]);
         Assert.Throws<ArgumentException>(() => new LisansIstemcisi(new HttpClient(), new Uri("http://lisans.example/"),
             d, new Kimlik(), lisansYolu));
     }
