@@ -23,7 +23,7 @@ public static class PaftaModeli
     public const long EnAzGorunus = 1;
     public const double P14Tolerans = 0.5;
 
-    private static readonly Regex TrNumara = new(
+    internal static readonly Regex TrNumara = new(
         @"\A(?:([A-Z]+)-)?(FP|ÖP|OP|KP|UP|SD|ID)-(?:([A-ZÇĞİÖŞÜ])-)?(\d+)\z", RegexOptions.CultureInvariant);
 
     /// <summary>MimariMi: pafta numarası mimari mi?</summary>

@@ -32,9 +32,6 @@ public static class PaftaUretim
 
     private static readonly Regex SiraRe = new(@"\{sira:(\d)\}", RegexOptions.CultureInvariant);
 
-    private static readonly Regex TrNo = new(
-        @"\A(?:([A-Z]+)-)?(FP|ÖP|OP|KP|UP|SD|ID)-(?:([^\-])-)?(\d+)\z", RegexOptions.CultureInvariant);
-
     /// <summary>
     /// Karşılaştırma biçimi: büyük harf; '-', '.' ve boşluk yok sayılır, so 'A-101', 'a.101' and
     /// 'A101' are one number. Null gives "".
@@ -347,7 +344,7 @@ public static class PaftaUretim
         var ds = PaftaPy.Gez(PaftaPy.Al(g, "disiplinSirasi")).Select(PaftaPy.Metin).ToList();
         var sirali = PaftaPy.Gez(PaftaPy.Al(g, "paftalar")).Select(PaftaPy.Metin).Select(no =>
             {
-                var m = TrNo.Match(PaftaPy.NdAscii(PaftaPy.Buyuk(no)));
+                var m = PaftaModeli.TrNumara.Match(PaftaPy.NdAscii(PaftaPy.Buyuk(no)));
                 var onek = m.Success ? (m.Groups[1].Success ? m.Groups[1].Value : "A") : PaftaSonda.Onek(no);
                 var sayi = m.Success ? m.Groups[4].Value : Regex.Match(no[onek.Length..], @"\d+").Value;
                 return (No: no, Onek: onek, D: ds.IndexOf(onek) is >= 0 and var i ? i : ds.Count,
