@@ -248,7 +248,7 @@ public sealed class PaftaOlusturAraci : IArac
         if (neden.Count > 0) throw PaftaArac.Hata("Paftaya konamayan gorunus(ler): " + string.Join(" | ", neden.Take(20)), new JsonObject { ["sayi"] = neden.Count });
 
         // Kullanilan antet tipleri once dogrulanir.
-        foreach (var t in istekler.Select(i => i.AntetTipi ?? ustAntet!.Value).Distinct()) PaftaOnerAraci.AntetKutusu(d, t);
+        foreach (var t in istekler.Select(i => i.AntetTipi ?? ustAntet!.Value).Distinct()) PaftaOnerAraci.AntetKutusu(d, t, null);
 
         // Numarasiz istekler icin numara onerilir; onerilen numaralar da denetlenir.
         var kalan = istekler.Select((x, i) => (x, i)).Where(t => t.x.No is null).ToList();
@@ -292,7 +292,7 @@ public sealed class PaftaOlusturAraci : IArac
             // where both the sheet and the top-level title block are missing.
             var tip = x.AntetTipi ?? ustAntet!.Value;
             var no = x.No ?? atadi[i];
-            var yerlesim = PaftaOnerAraci.AntetKutusu(d, tip);
+            var yerlesim = PaftaOnerAraci.AntetKutusu(d, tip, null);
             var girdi = new JsonObject
             {
                 ["antetKutusu"] = PaftaOnerAraci.Kutu(yerlesim),

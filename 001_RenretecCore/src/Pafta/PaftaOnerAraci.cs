@@ -184,7 +184,7 @@ public sealed class PaftaOnerAraci(PaftaCalistirici c) : IArac
         ?? throw Hata("'" + no + "' numarali pafta modelde yok.");
 
     /// <summary>antetTipi verilirse (0,0)-(gen,yuk) kutu; yoksa verilen paftanin antet kutusu.</summary>
-    public static PaftaKutusu AntetKutusu(PaftaDokumu d, long? antetTipi, string? pafta = null)
+    public static PaftaKutusu AntetKutusu(PaftaDokumu d, long? antetTipi, string? pafta)
     {
         // An explicit title-block type takes precedence over pafta. Its box is anchored at the
         // origin, so x1 and y1 equal its width and height.
