@@ -104,7 +104,9 @@ public static class MakineDosyasi
 
         if (parmak != parmakIzi)
             return Sonuc(MakineDosyasiDurumu.BaskaMakine, "Makine dosyasi baska bir bilgisayara ait.");
-        if (lisansBitis <= verilis || lisansDurumu is "BANNED" or "SUSPENDED")
+        // A licence end already passed refuses the file too, though the file itself has not expired:
+        // KeygenLisansKaynagi then reports the ended trial (DenemeBittiMi) instead of a valid status.
+        if (lisansBitis <= verilis || lisansBitis <= simdi || lisansDurumu is "BANNED" or "SUSPENDED")
             return Sonuc(MakineDosyasiDurumu.LisansGecersiz, "Makine dosyasindaki lisans gecerli degil.");
         // Without a last-seen time (a refused copy or a fresh download) the clock-back check is skipped.
         if (sonGorulen is { } sg && simdi < sg - SaatToleransi)
