@@ -25,7 +25,7 @@ public sealed class LisansDogrulayici
 
     /// <summary>Verilis zamani ve saat geri alma karsilastirmalarindaki izinli saat kaymasi
     /// (Keygen makine dosyasindakiyle ayni).</summary>
-    public static readonly TimeSpan SaatToleransi = TimeSpan.FromMinutes(5);
+    public static readonly TimeSpan SaatToleransi = Keygen.MakineDosyasi.SaatToleransi;
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
