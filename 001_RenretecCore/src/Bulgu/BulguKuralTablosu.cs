@@ -11,7 +11,7 @@ namespace Renretec.Core.Bulgu;
 public sealed class BulguKuralTablosu
 {
     /// <summary>Bir kuralın satırı; kosul sayısal değilse işlem, değer ve birim null.</summary>
-    public sealed record Satir(string Id, string Bolum, string Madde, string Kosul, string Seviye,
+    public sealed record Satir(string Bolum, string Madde, string Kosul, string Seviye,
         string? Url, string? Islem, double? Deger, string? Birim);
 
     private const string SurumOnEki = "Sürüm: ";
@@ -53,7 +53,7 @@ public sealed class BulguKuralTablosu
             var h = f.Skip(1).Take(f.Length - 2).Select(x => x.Trim()).ToArray();
             if (h.Length < 7) continue;
             var m = KosulRe.Match(h[4]);
-            kurallar[h[0]] = new Satir(h[0], bolum, h[1], h[4], h[6], url,
+            kurallar[h[0]] = new Satir(bolum, h[1], h[4], h[6], url,
                 m.Success ? m.Groups[1].Value : null,
                 m.Success ? double.Parse(m.Groups[2].Value.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture) : null,
                 m.Success && m.Groups[3].Success ? m.Groups[3].Value : null);
