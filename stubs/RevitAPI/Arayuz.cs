@@ -32,9 +32,8 @@ namespace Autodesk.Revit.UI.Events
     public class DialogBoxShowingEventArgs : EventArgs
     {
         internal DialogBoxShowingEventArgs(string dialogId) => DialogId = dialogId;
-        internal int Sonuc;
         public string DialogId { get; }
-        public bool OverrideResult(int resultCode) { Sonuc = resultCode; return true; }
+        public bool OverrideResult(int resultCode) => true;
     }
     public class TaskDialogShowingEventArgs : DialogBoxShowingEventArgs
     {
@@ -91,9 +90,9 @@ namespace Autodesk.Revit.UI
     public class UIControlledApplication
     {
         internal UIControlledApplication(Autodesk.Revit.ApplicationServices.ControlledApplication uygulama) => ControlledApplication = uygulama;
-        public event EventHandler<DialogBoxShowingEventArgs>? DialogBoxShowing;
+        /// <summary>The stand-in shows no dialogs, so it keeps no handlers.</summary>
+        public event EventHandler<DialogBoxShowingEventArgs>? DialogBoxShowing { add { } remove { } }
         public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication { get; }
-        internal int DiyalogGoster(DialogBoxShowingEventArgs e) { DialogBoxShowing?.Invoke(this, e); return e.Sonuc; }
     }
 
     public class UIApplication

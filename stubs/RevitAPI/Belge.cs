@@ -24,7 +24,6 @@ namespace Autodesk.Revit.DB
         internal readonly List<SurumKaydi> Gecmis = new();
         // The running transaction and what it changed so far.
         internal Transaction? AcikIslem;
-        internal int AcikGrupSayisi;
         internal HashSet<long> Olusan = new(), Degisen = new(), Silinen = new();
         internal List<FailureMessageAccessor> Bildirilen = new();
 
@@ -296,7 +295,6 @@ namespace Autodesk.Revit.DB
             if (_durum != TransactionStatus.Uninitialized) throw new RevitHata.InvalidOperationException("The transaction group has already been started.");
             if (_d.AcikIslem != null) throw new RevitHata.InvalidOperationException("A transaction group cannot be started inside a transaction.");
             _anlik = _d.AnlikAl();
-            _d.AcikGrupSayisi++;
             return _durum = TransactionStatus.Started;
         }
 
@@ -307,7 +305,6 @@ namespace Autodesk.Revit.DB
             if (_d.AcikIslem != null) throw new RevitHata.InvalidOperationException("A transaction is still open in the group.");
             bool geriAlinan = _anlik!.Farkli;
             _anlik.GeriYukle();
-            _d.AcikGrupSayisi--;
             _durum = TransactionStatus.RolledBack;
             if (geriAlinan) _d.DegisiklikOlayi();
             return _durum;
@@ -318,7 +315,6 @@ namespace Autodesk.Revit.DB
         {
             Bitmeli();
             if (_d.AcikIslem != null) throw new RevitHata.InvalidOperationException("A transaction is still open in the group.");
-            _d.AcikGrupSayisi--;
             return _durum = TransactionStatus.Committed;
         }
 
@@ -341,9 +337,8 @@ namespace Autodesk.Revit.DB
     public class FailureHandlingOptions
     {
         internal IFailuresPreprocessor? Onislemci;
-        internal bool RollbackSonrasiTemizle;
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Onislemci = preprocessor; return this; }
-        public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) { RollbackSonrasiTemizle = clearAfterRollback; return this; }
+        public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) => this;
         internal FailureHandlingOptions Kopya() => (FailureHandlingOptions)MemberwiseClone();
     }
 

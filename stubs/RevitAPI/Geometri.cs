@@ -26,7 +26,6 @@ namespace Autodesk.Revit.DB
         public static XYZ operator /(XYZ a, double v) => new(a.X / v, a.Y / v, a.Z / v);
         internal static XYZ EnKucuk(XYZ a, XYZ b) => new(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z));
         internal static XYZ EnBuyuk(XYZ a, XYZ b) => new(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z));
-        public override string ToString() => FormattableString.Invariant($"({X}, {Y}, {Z})");
     }
 
     public class UV

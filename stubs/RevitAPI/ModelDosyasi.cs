@@ -1,6 +1,6 @@
 // ModelDosyasi.cs — stand-in for the Autodesk Revit API, written for this project (not Autodesk code).
 // The host's part of it: loading a model file into the in-memory Document, the UIControlledApplication /
-// UIApplication of the running "Revit", the external-event loop and the dialog / failure hooks.
+// UIApplication of the running "Revit" and the external-event loop.
 //
 // ============================================ HOST-FACING API ============================================
 // namespace RevitStandIn
@@ -9,22 +9,14 @@
 //     .Belge                                        the Document
 //     .Kontrollu   (UIControlledApplication)        give to IExternalApplication.OnStartup / OnShutdown;
 //                                                   ControlledApplication.VersionNumber "2025", SubVersionNumber "2025.0"
-//     .Uygulama    (UIApplication)                  ActiveUIDocument.Document = belge, .ActiveView = "activeView"
-//     .Pompa()  -> int                              runs, on the calling thread, Execute(Uygulama) of every
-//                                                   ExternalEvent raised so far (once each, in Raise order);
-//                                                   returns how many ran. This is Revit's idle loop, one turn.
-//     .Calistir(CancellationToken dur)              the loop: waits for a Raise (or dur), then Pompa(); returns
-//                                                   when dur is cancelled. Call it on the host's "main" thread.
-//     .DiyalogGoster(string diyalogId, string? mesaj = null) -> int
-//                                                   raises UIControlledApplication.DialogBoxShowing
-//                                                   (TaskDialogShowingEventArgs when mesaj is given) and returns
-//                                                   the code a handler passed to OverrideResult (0 = none).
-//   Hatalar.Bildir(Document, string aciklama, FailureSeverity onem, params ElementId[] elemanlar)
-//                                                   posts a failure into the running Transaction (the
-//                                                   IFailuresPreprocessor sees it on Commit). The stand-in
-//                                                   itself posts a Warning when Parameter.Set gives an element
-//                                                   a Mark (ALL_MODEL_MARK) that another element of the same
-//                                                   category already has.
+//     .Calistir(CancellationToken dur)              Revit's idle loop: waits for a Raise (or dur), then runs, on
+//                                                   the calling thread, Execute of every ExternalEvent raised so
+//                                                   far (once each, in Raise order) with the UIApplication whose
+//                                                   ActiveUIDocument.Document is belge (.ActiveView = "activeView");
+//                                                   returns when dur is cancelled. Call it on the host's "main" thread.
+// The stand-in shows no dialogs (UIControlledApplication.DialogBoxShowing keeps no handlers). Parameter.Set posts
+// a Warning into the running Transaction (the IFailuresPreprocessor sees it on Commit) when it gives an element a
+// Mark (ALL_MODEL_MARK) that another element of the same category already has.
 // ExternalEvent.Raise() returns Accepted (Pending when that event is already waiting to run).
 // ControlledApplication.DocumentChanged is raised after every committed Transaction and after a TransactionGroup
 // rollback that undid committed transactions.
@@ -158,7 +150,6 @@ using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.Events;
 
 /// <summary>Reads the JSON model file (format above) into a new stand-in Document.</summary>
 public static class ModelDosyasi
@@ -584,26 +575,23 @@ public sealed class RevitOturumu
         var uygulama = new ControlledApplication();
         belge.Uygulama = uygulama;
         Kontrollu = new UIControlledApplication(uygulama);
-        Uygulama = new UIApplication { Aktif = new UIDocument(belge) };
+        _uygulama = new UIApplication { Aktif = new UIDocument(belge) };
     }
 
+    readonly UIApplication _uygulama;
     public Document Belge { get; }
     public UIControlledApplication Kontrollu { get; }
-    public UIApplication Uygulama { get; }
 
     /// <summary>One turn of Revit's idle loop: runs every external event raised so far, in Raise order.</summary>
-    public int Pompa()
+    void Pompa()
     {
-        int n = 0;
         for (int kalan = ExternalEvent.Kuyruk.Count; kalan > 0 && ExternalEvent.Kuyruk.TryDequeue(out var olay); kalan--)
         {
             olay.Calistirildi();
-            try { olay.Isleyici.Execute(Uygulama); }
+            try { olay.Isleyici.Execute(_uygulama); }
             catch (Exception ex) { Console.Error.WriteLine($"external event '{olay.Isleyici.GetName()}' failed: {ex}"); }
-            n++;
         }
         if (!ExternalEvent.Kuyruk.IsEmpty) ExternalEvent.Sinyal.Set();
-        return n;
     }
 
     /// <summary>Waits for raised events and runs them on the calling thread until <paramref name="dur"/> is cancelled.</summary>
@@ -616,15 +604,4 @@ public sealed class RevitOturumu
             if (!dur.IsCancellationRequested) Pompa();
         }
     }
-
-    /// <summary>Shows a dialog: raises DialogBoxShowing and returns the code a handler chose (0 = none).</summary>
-    public int DiyalogGoster(string diyalogId, string? mesaj = null) =>
-        Kontrollu.DiyalogGoster(mesaj is null ? new DialogBoxShowingEventArgs(diyalogId) : new TaskDialogShowingEventArgs(diyalogId, mesaj));
-}
-
-/// <summary>Posts failures into the running transaction, as Revit's own checks do.</summary>
-public static class Hatalar
-{
-    public static void Bildir(Document belge, string aciklama, FailureSeverity onem, params ElementId[] elemanlar) =>
-        belge.Bildir(new FailureMessageAccessor(null, aciklama, onem, elemanlar));
 }

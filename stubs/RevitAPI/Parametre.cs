@@ -85,7 +85,6 @@ namespace Autodesk.Revit.DB
     {
         readonly ParamDeger _p;
         internal Definition(ParamDeger p) => _p = p;
-        public string Name => _p.Ad ?? _p.Bip?.ToString() ?? "";
         public ForgeTypeId GetDataType() => _p.VeriTuru ?? _p.Tur switch
         {
             StorageType.String => SpecTypeId.Text,

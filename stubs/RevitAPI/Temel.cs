@@ -4,9 +4,9 @@
 // Category.Id.Value == (long)category, kept negative so category ids never meet element ids).
 namespace Autodesk.Revit.Exceptions
 {
-    public class ApplicationException : System.Exception { public ApplicationException() { } public ApplicationException(string message) : base(message) { } }
-    public class ArgumentException : ApplicationException { public ArgumentException() { } public ArgumentException(string message) : base(message) { } }
-    public class InvalidOperationException : ApplicationException { public InvalidOperationException() { } public InvalidOperationException(string message) : base(message) { } }
+    public class ApplicationException : System.Exception { internal ApplicationException(string message) : base(message) { } }
+    public class ArgumentException : ApplicationException { internal ArgumentException(string message) : base(message) { } }
+    public class InvalidOperationException : ApplicationException { internal InvalidOperationException(string message) : base(message) { } }
 }
 
 namespace Autodesk.Revit.DB.Structure
