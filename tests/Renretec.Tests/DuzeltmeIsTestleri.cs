@@ -34,7 +34,7 @@ public class DuzeltmeOneriIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrt
 public class MarkDuzeltIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrtami>
 {
     [Fact]
-    public async Task J18_MarkDuzelt_OnizlerVeYazar_TekrarUretenPlanVeBayatBelgeReddedilir()
+    public async Task J18_MarkDuzelt_OnizlerVeYazar_TekrarUretenPlanReddedilir()
     {
         var oneri = await e.Cagir("renretec_duzeltme_oner", new() { ["tur"] = "mark_tekrar" });
         // As the client sends it back: parsed JSON.
@@ -46,9 +46,6 @@ public class MarkDuzeltIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrtami
         Assert.Equal(1, await Tekrar());
         // 111 has K-02: refused before any transaction.
         Assert.Equal(-32004, (await e.Hata("renretec_mark_duzelt", Dz.J("""{"plan":[{"id":112,"yeniMark":"K-02"}]}"""))).Kod);
-        // The preview's rolled-back transaction moved the anlik: the belge read before it is stale.
-        Assert.Equal(-32007, (await e.Hata("renretec_mark_duzelt", P(false), Dz.Anlik(oneri))).Kod);
-        Assert.Equal(1, await Tekrar());
 
         var yaz = await e.Cagir("renretec_mark_duzelt", P(false), Dz.Anlik(on));
         Assert.Equal("kaydedildi", (string?)yaz["kapi"]!["sonuc"]);

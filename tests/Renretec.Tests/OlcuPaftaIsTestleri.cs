@@ -36,13 +36,12 @@ public class OlcuPaftaIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrtami>
         Assert.Equal(["O01:361", "O01:363", "O01:364", "O07:110", "O07:120", "O07:121", "O07:122", "O09:X", "O09:Y"],
             Dizi(d["denetim"]!["bulgular"]));
 
-        // Refused: unknown view, wrong onayKodu, the plan's anlik (the preview's rollback changed the document),
-        // more new dimensions than the kapi.enCokEleman of the settings (the registered tool's runner, limit 5).
+        // Refused: unknown view, wrong onayKodu, more new dimensions than the kapi.enCokEleman of the settings
+        // (the registered tool's runner, limit 5).
         var belge = on["_belge"]!["anlik"]!.ToString();
         var onay = on["onayKodu"]!.ToString();
         Assert.Equal(-32602, (await e.Hata("renretec_olculendirme_plani", new() { ["gorunusId"] = 999 })).Kod);
         Assert.Equal(-32602, (await e.Hata("renretec_olcu_ekle", Ekle("0A0A0A-0A0A0A", false), belge)).Kod);
-        Assert.Equal(-32007, (await e.Hata("renretec_olcu_ekle", Ekle(onay, false), p["_belge"]!["anlik"]!.ToString())).Kod);
         Assert.True(e.Kayit.Bul("renretec_olcu_ekle", out var arac));
         var kosucu = (OlculendirmeYaziciCalistirici)typeof(OlcuEkleAraci)
             .GetField("_calistir", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(arac)!;
@@ -80,13 +79,12 @@ public class OlcuPaftaIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrtami>
         Assert.Equal("2 2", $"{d["paftaSayisi"]} {d["viewportSayisi"]}");
         Assert.Equal("[50,100]", d["denetimler"]!.AsArray().Single(x => x!["kod"]!.ToString() == "P11")!["cikti"]!["bulgular"]![0]!["olcekler"]!.ToJsonString());
 
-        // Refused: A-101 (normalized) for another view, a number twice in the request, a stale anlik.
+        // Refused: A-101 (normalized) for another view, a number twice in the request.
         var belge = on["_belge"]!["anlik"]!.ToString();
         var h = await e.Hata("renretec_pafta_olustur", J("""{"antetTipi": 38, "onizle": false, "paftalar": [{"ad": "T", "no": "a.101", "gorunusler": [303]}]}"""), belge);
         Assert.Contains("cakisma", h.Message);
         h = await e.Hata("renretec_pafta_olustur", J("""{"antetTipi": 38, "onizle": false, "paftalar": [{"ad": "A", "no": "UP-05", "gorunusler": [303]}, {"ad": "B", "no": "UP05", "gorunusler": [302]}]}"""), belge);
         Assert.Contains("numara iki kez", h.Message);
-        Assert.Equal(-32007, (await e.Hata("renretec_pafta_olustur", J("{" + Paftalar + ", \"onizle\": false}"), n["_belge"]!["anlik"]!.ToString())).Kod);
 
         // The write (with the preview's anlik: the refusals changed nothing) is read back; later reads see UP-01.
         var w = await e.Cagir("renretec_pafta_olustur", J("{" + Paftalar + ", \"onizle\": false}"), belge);

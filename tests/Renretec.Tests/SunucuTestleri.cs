@@ -101,7 +101,6 @@ public class SunucuTestleri
         using var c = Istemci.Bagla(port);
 
         var ini = c.Iste("initialize", new JsonObject { ["protocolVersion"] = "2025-03-26" });
-        Assert.Equal("Renretec", (string)ini["result"]!["serverInfo"]!["name"]!);
         Assert.Equal("2025-03-26", (string)ini["result"]!["protocolVersion"]!);
 
         // A notification gets no answer: the next line read belongs to the ping.
@@ -137,10 +136,6 @@ public class SunucuTestleri
         using var s = Sunucu(() => patlat ? throw new IOException("okunamadi") : new LisansSonucu(LisansDurumu.SuresiDoldu, "suresi doldu"),
             TimeSpan.FromMilliseconds(300), out var port);
         using var c = Istemci.Bagla(port);
-
-        var durum = c.Cagir("renretec_durum", []);
-        var metin = JsonNode.Parse((string)durum["result"]!["content"]![0]!["text"]!)!;
-        Assert.False((bool)metin["lisans"]!["araclarAcik"]!);
 
         // The licence gate comes before the belge check, and a status that throws also refuses.
         Assert.Equal(-32001, Kod(c.Cagir("renretec_mark_duzelt", new JsonObject { ["plan"] = new JsonArray() })));

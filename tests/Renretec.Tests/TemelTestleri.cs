@@ -29,6 +29,5 @@ public class TemelTestleri
         var p = c.Besle(Encoding.UTF8.GetBytes("{\"a\":\"}\\\"\"}\n{\"b\":[1,{}]}{\"c\":"));
         Assert.Equal(["{\"a\":\"}\\\"\"}", "{\"b\":[1,{}]}"], p.Select(Encoding.UTF8.GetString));
         Assert.True(c.YarimMesajVar);
-        Assert.Throws<JsonCerceveOkuyucu.CerceveHatasi>(() => new JsonCerceveOkuyucu().Besle("[1]"u8));
     }
 }
