@@ -2,8 +2,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
-using Autodesk.Revit.UI;
-using RevitStandIn;
 using Xunit;
 
 namespace Renretec.Tests;
@@ -16,70 +14,45 @@ namespace Renretec.Tests;
 public class BaslatmaTestleri
 {
     [Fact]
-    public void Eklenti_ManifesttenBaslar_SunucuCevaplar_KapanincaPortuBirakir()
+    public void J0_Eklenti_ManifesttenBaslar_SunucuCevaplar_KapanincaPortuBirakir()
     {
-        // The add-in's data folder (ApplicationData/Renretec) goes to a fresh folder with a free port.
-        var onceki = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        var kok = Directory.CreateTempSubdirectory("renretec-baslatma-").FullName;
-        var veri = Directory.CreateDirectory(Path.Combine(kok, "Renretec")).FullName;
-        var port = EklentiOrtami.BosPort();
-        File.WriteAllText(Path.Combine(veri, "ayarlar.json"), "{\"port\":" + port + "}");
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", kok);
-        try
+        int port;
+        using (var e = new EklentiOrtami())
         {
-            var (_, eklenti) = Assert.Single(Eklenti.Yukle(Path.Combine(AppContext.BaseDirectory, "Renretec.addin")));
-            var oturum = new RevitOturumu(ModelDosyasi.Yukle(Path.Combine(AppContext.BaseDirectory, "ornek_model.json")));
-            Assert.Equal(Result.Succeeded, eklenti.OnStartup(oturum.Kontrollu));
-            var gunluk = File.ReadAllText(Path.Combine(veri, "gunluk.txt"));
+            port = e.Port;
+            var gunluk = File.ReadAllText(Path.Combine(e.Veri, "gunluk.txt"));
             Assert.Contains("[bilgi] Lisans (", gunluk);
             Assert.DoesNotContain("Baslatma hatasi", gunluk);
 
-            using var dur = new CancellationTokenSource();
-            var dongu = new Thread(() => oturum.Calistir(dur.Token));
-            dongu.Start();
-            try
+            using var tcp = new TcpClient();
+            tcp.Connect(IPAddress.Loopback, port);
+            var okur = new StreamReader(tcp.GetStream(), Encoding.UTF8);
+            var no = 0;
+            JsonObject Iste(string yontem, JsonObject? prm = null)
             {
-                using var tcp = new TcpClient();
-                tcp.Connect(IPAddress.Loopback, port);
-                var okur = new StreamReader(tcp.GetStream(), Encoding.UTF8);
-                var no = 0;
-                JsonObject Iste(string yontem, JsonObject? prm = null)
-                {
-                    var istek = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = ++no, ["method"] = yontem, ["params"] = prm };
-                    tcp.GetStream().Write(Encoding.UTF8.GetBytes(istek.ToJsonString() + "\n"));
-                    return (JsonObject)JsonNode.Parse(okur.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30)).Result!)!;
-                }
-                JsonObject Cagir(string ad) =>
-                    Iste("tools/call", new JsonObject { ["name"] = ad, ["arguments"] = new JsonObject() });
-
-                var ini = Iste("initialize", new JsonObject { ["protocolVersion"] = "2025-06-18" });
-                Assert.Equal("Renretec", (string)ini["result"]!["serverInfo"]!["name"]!);
-                var araclar = Iste("tools/list")["result"]!["tools"]!.AsArray();
-                Assert.Equal(46, araclar.Select(a => (string)a!["name"]!).Distinct().Count());
-
-                // No licence exists on this machine: the status tool says so and keeps the tools shut.
-                var durum = JsonNode.Parse((string)Cagir("renretec_durum")["result"]!["content"]![0]!["text"]!)!;
-                Assert.Equal("Yok", (string)durum["lisans"]!["durum"]!);
-                Assert.False((bool)durum["lisans"]!["araclarAcik"]!);
-                Assert.Equal(46, durum["araclar"]!.AsArray().Count);
-                Assert.Equal(-32001, (int)Cagir("renretec_kat_listesi")["error"]!["code"]!);
+                var istek = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = ++no, ["method"] = yontem, ["params"] = prm };
+                tcp.GetStream().Write(Encoding.UTF8.GetBytes(istek.ToJsonString() + "\n"));
+                return (JsonObject)JsonNode.Parse(okur.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30)).Result!)!;
             }
-            finally
-            {
-                dur.Cancel();
-                dongu.Join();
-            }
+            JsonObject Cagir(string ad) =>
+                Iste("tools/call", new JsonObject { ["name"] = ad, ["arguments"] = new JsonObject() });
 
-            Assert.Equal(Result.Succeeded, eklenti.OnShutdown(oturum.Kontrollu));
-            // The server let the port go: it can be bound again.
-            var dinleyici = new TcpListener(IPAddress.Loopback, port);
-            dinleyici.Start();
-            dinleyici.Stop();
+            var ini = Iste("initialize", new JsonObject { ["protocolVersion"] = "2025-06-18" });
+            Assert.Equal("Renretec", (string)ini["result"]!["serverInfo"]!["name"]!);
+            var araclar = Iste("tools/list")["result"]!["tools"]!.AsArray();
+            Assert.Equal(46, araclar.Select(a => (string)a!["name"]!).Distinct().Count());
+
+            // No licence exists on this machine: the status tool says so and keeps the tools shut.
+            var durum = JsonNode.Parse((string)Cagir("renretec_durum")["result"]!["content"]![0]!["text"]!)!;
+            Assert.Equal("Yok", (string)durum["lisans"]!["durum"]!);
+            Assert.False((bool)durum["lisans"]!["araclarAcik"]!);
+            Assert.Equal(46, durum["araclar"]!.AsArray().Count);
+            Assert.Equal(-32001, (int)Cagir("renretec_kat_listesi")["error"]!["code"]!);
         }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", onceki);
-            Directory.Delete(kok, true);
-        }
+
+        // OnShutdown (in Dispose) let the port go: it can be bound again.
+        var dinleyici = new TcpListener(IPAddress.Loopback, port);
+        dinleyici.Start();
+        dinleyici.Stop();
     }
 }
