@@ -1,17 +1,11 @@
 using System.Text.Json.Nodes;
 using Xunit;
+using static Renretec.Tests.EklentiOrtami;
 
 namespace Renretec.Tests;
 
 /// <summary>J17-J20 on the example model, through the tools OnStartup registered (behind the licence gate).
 /// Each writer job has its own class, so its fixture starts from the unchanged model.</summary>
-internal static class Dz
-{
-    public static JsonObject J(string s) => (JsonObject)JsonNode.Parse(s)!;
-    public static List<long> Idler(JsonNode? liste, string alan = "id") => liste!.AsArray().Select(x => (long)x![alan]!).ToList();
-    public static string Anlik(JsonObject r) => (string)r["_belge"]!["anlik"]!;
-}
-
 [Collection("Eklenti")]
 public class DuzeltmeOneriIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrtami>
 {
@@ -21,7 +15,7 @@ public class DuzeltmeOneriIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrt
         async Task<JsonNode> Liste(string tur) => (await e.Cagir("renretec_duzeltme_oner", new() { ["tur"] = tur }))["plan"]!["liste"]!;
         // K-01 twice (110, 112): the smaller id keeps it.
         Assert.Equal("112:K-01-2", string.Join(" ", (await Liste("mark_tekrar")).AsArray().Select(x => $"{x!["id"]}:{x["yeniMark"]}")));
-        var etiketsiz = Dz.Idler(await Liste("etiketsiz"));
+        var etiketsiz = Idler(await Liste("etiketsiz"));
         Assert.Contains(111L, etiketsiz);
         Assert.DoesNotContain(110L, etiketsiz); // tagged in the floor plan
         Assert.Equal("181:kapak_ya_da_bagla 182:kapak_ya_da_bagla 180:kapak_ya_da_bagla 191:incele",
@@ -45,9 +39,9 @@ public class MarkDuzeltIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrtami
         Assert.Equal("onizleme_geri_alindi", (string?)on["kapi"]!["sonuc"]);
         Assert.Equal(1, await Tekrar());
         // 111 has K-02: refused before any transaction.
-        Assert.Equal(-32004, (await e.Hata("renretec_mark_duzelt", Dz.J("""{"plan":[{"id":112,"yeniMark":"K-02"}]}"""))).Kod);
+        Assert.Equal(-32004, (await e.Hata("renretec_mark_duzelt", J("""{"plan":[{"id":112,"yeniMark":"K-02"}]}"""))).Kod);
 
-        var yaz = await e.Cagir("renretec_mark_duzelt", P(false), Dz.Anlik(on));
+        var yaz = await e.Cagir("renretec_mark_duzelt", P(false), Anlik(on));
         Assert.Equal("kaydedildi", (string?)yaz["kapi"]!["sonuc"]);
         Assert.Equal(0, await Tekrar());
     }
@@ -59,16 +53,16 @@ public class EtiketEkleIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrtami
     [Fact]
     public async Task J19_EtiketEkle_PlanGorunusundeEtiketler_GorunussuzReddedilir()
     {
-        var p = Dz.J("""{"plan":[{"id":111},{"id":121},{"id":110}],"gorunus":300}""");
-        async Task<List<long>> Etiketsiz() => Dz.Idler((await e.Cagir("renretec_etiketsiz"))["liste"]);
-        Assert.Equal(-32602, (await e.Hata("renretec_etiket_ekle", Dz.J("""{"plan":[{"id":111}]}"""))).Kod);
+        var p = J("""{"plan":[{"id":111},{"id":121},{"id":110}],"gorunus":300}""");
+        async Task<List<long>> Etiketsiz() => Idler((await e.Cagir("renretec_etiketsiz"))["liste"]);
+        Assert.Equal(-32602, (await e.Hata("renretec_etiket_ekle", J("""{"plan":[{"id":111}]}"""))).Kod);
 
         var on = await e.Cagir("renretec_etiket_ekle", p);
         Assert.Equal("[111,121] [110]", on["eklenecek"]!.ToJsonString() + " " + on["atlanan"]!["zatenEtiketli"]!.ToJsonString());
         Assert.Contains(121L, await Etiketsiz());
 
         p["onizle"] = false;
-        var yaz = await e.Cagir("renretec_etiket_ekle", p, Dz.Anlik(on));
+        var yaz = await e.Cagir("renretec_etiket_ekle", p, Anlik(on));
         Assert.Equal("kaydedildi", (string?)yaz["kapi"]!["sonuc"]);
         Assert.Empty((await Etiketsiz()).Intersect([111L, 121L]));
     }
@@ -81,7 +75,7 @@ public class DuzeltmePlaniIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrt
     public async Task J20_PlanUygulaGeriAl_PencereEsigi_YanlisOnayKoduVeBilinmeyenKayitReddedilir()
     {
         // The permit pre-check's finding: window 121 sill 600 mm < 900 mm.
-        var b = Dz.J("""{"bulgular":[{"bulguId":"B1","kod":"D22","uid":121,"kuralId":"IMAR-38-01-02","olcu":{"esik":600}}]}""");
+        var b = J("""{"bulgular":[{"bulguId":"B1","kod":"D22","uid":121,"kuralId":"IMAR-38-01-02","olcu":{"esik":600}}]}""");
         var plan = await e.Cagir("renretec_duzeltme_plani", (JsonObject)b.DeepClone());
         var fark = plan["onizleme"]!["planlar"]![0]!["fark"]![0]!;
         Assert.Equal("p:Sill Height 600 -> 900", $"{fark["alan"]} {fark["eski"]} -> {fark["yeni"]}");
@@ -89,16 +83,16 @@ public class DuzeltmePlaniIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrt
         {
             var u = (JsonObject)b.DeepClone();
             foreach (var a in new[] { "planAnligi", "planOzeti" }) u[a] = plan[a]!.DeepClone();
-            u["onayKodu"] = kod; u["kapsam"] = Dz.J("""{"sira":[1]}"""); u["onizle"] = false;
+            u["onayKodu"] = kod; u["kapsam"] = J("""{"sira":[1]}"""); u["onizle"] = false;
             return u;
         }
-        async Task<List<long>> Alcak() => Dz.Idler((await e.Cagir("renretec_pencere_esigi"))["liste"], "pencereId");
+        async Task<List<long>> Alcak() => Idler((await e.Cagir("renretec_pencere_esigi"))["liste"], "pencereId");
 
-        var h = await e.Hata("renretec_duzeltme_uygula", Uygula("0000-0000"), Dz.Anlik(plan));
+        var h = await e.Hata("renretec_duzeltme_uygula", Uygula("0000-0000"), Anlik(plan));
         Assert.Equal("DZ-ONAY-KOD", (string?)h.Veri!["hata"]);
         Assert.Equal([121L], await Alcak());
         // Same belge: the refused write left the document as it was.
-        var uy = await e.Cagir("renretec_duzeltme_uygula", Uygula((string)plan["onayKodu"]!), Dz.Anlik(plan));
+        var uy = await e.Cagir("renretec_duzeltme_uygula", Uygula((string)plan["onayKodu"]!), Anlik(plan));
         Assert.Equal("kaydedildi", (string?)uy["kapi"]!["sonuc"]);
         Assert.Empty(await Alcak());
 
@@ -108,7 +102,7 @@ public class DuzeltmePlaniIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrt
         await e.Cagir("renretec_duzeltme_geri_al", new()
         {
             ["kayitId"] = uy["kayitId"]!.DeepClone(), ["geriAlmaKodu"] = on["geriAlmaKodu"]!.DeepClone(), ["onizle"] = false,
-        }, Dz.Anlik(on));
+        }, Anlik(on));
         Assert.Equal([121L], await Alcak());
     }
 }

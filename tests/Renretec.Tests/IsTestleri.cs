@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 using Renretec.Core.Soru;
 using Xunit;
+using static Renretec.Tests.EklentiOrtami;
 
 namespace Renretec.Tests;
 
@@ -12,9 +13,7 @@ namespace Renretec.Tests;
 [Collection("Eklenti")]
 public class DurumIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrtami>
 {
-    private static JsonObject J(string json) => JsonNode.Parse(json)!.AsObject();
     private static JsonObject Kod(string kod) => new() { ["kod"] = kod };
-    private static string Anlik(JsonObject y) => (string)y["_belge"]!["anlik"]!;
 
     [Fact]
     public async Task J1_SonRapor_YazicininSonKapiRaporunuGosterir()

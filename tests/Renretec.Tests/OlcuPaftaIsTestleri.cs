@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using Renretec.Core.Olculendirme;
 using Renretec.Core.Sunucu;
 using Xunit;
+using static Renretec.Tests.EklentiOrtami;
 
 namespace Renretec.Tests;
 
@@ -10,7 +11,6 @@ namespace Renretec.Tests;
 [Collection("Eklenti")]
 public class OlcuPaftaIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrtami>
 {
-    private static JsonObject J(string s) => JsonNode.Parse(s)!.AsObject();
     private static string[] Dizi(JsonNode? n) => n!.AsArray().Select(x => x!.ToString()).ToArray();
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Renretec.Core.Sorgu.BuyukModel;
 using Xunit;
+using static Renretec.Tests.EklentiOrtami;
 
 namespace Renretec.Tests;
 
@@ -9,12 +10,9 @@ namespace Renretec.Tests;
 [Collection("Eklenti")]
 public class SorguIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrtami>
 {
-    private Task<JsonObject> C(string arac, string json = "{}") => e.Cagir("renretec_" + arac, JsonNode.Parse(json)!.AsObject());
+    private Task<JsonObject> C(string arac, string json = "{}") => e.Cagir("renretec_" + arac, J(json));
 
-    private async Task<int> Red(string arac, string json) => (await e.Hata("renretec_" + arac, JsonNode.Parse(json)!.AsObject())).Kod;
-
-    private static long[] Idler(JsonNode? liste, string alan = "id") =>
-        liste!.AsArray().Select(x => x![alan]!.GetValue<long>()).ToArray();
+    private async Task<int> Red(string arac, string json) => (await e.Hata("renretec_" + arac, J(json))).Kod;
 
     private static int I(JsonNode? n) => (int)double.Parse(n!.ToJsonString(), System.Globalization.CultureInfo.InvariantCulture);
 
@@ -40,7 +38,7 @@ public class SorguIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrtami>
         Assert.Equal(2, I(say["toplam"]));
         // eleman_say builds no list: atla 0 passes, a positive atla is refused.
         Assert.Equal(39, I((await C("eleman_say", """{"atla": 0}"""))["toplam"]));
-        Assert.Contains("liste yok", (await e.Hata("renretec_eleman_say", JsonNode.Parse("""{"atla": 1}""")!.AsObject())).Message);
+        Assert.Contains("liste yok", (await e.Hata("renretec_eleman_say", J("""{"atla": 1}"""))).Message);
         Assert.Equal(-32602, await Red("eleman_say", """{"kategori": "Uzay gemisi"}"""));
         Assert.Equal(-32602, await Red("eleman_say", """{"kat": "Bodrum"}"""));
 
