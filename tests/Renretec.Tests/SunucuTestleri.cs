@@ -69,15 +69,6 @@ public class SunucuTestleri
         public void Dispose() => _tcp.Dispose();
     }
 
-    private static int BosPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     private static int? Kod(JsonObject y) => (int?)y["error"]?["code"];
 
     private static RpcSunucu Sunucu(Func<LisansSonucu> lisans, TimeSpan zamanAsimi, out int port)
@@ -89,7 +80,7 @@ public class SunucuTestleri
         kayit.Ekle(new DenemeYazici());
         kayit.Dondur();
         var s = new RpcSunucu(kayit, lisans, new BosGunluk(), zamanAsimi);
-        port = BosPort();
+        port = EklentiOrtami.BosPort();
         s.Baslat(port);
         return s;
     }
