@@ -2,14 +2,12 @@
 // It plays Revit's part and no more: reads an .addin manifest the way Revit does, loads each Application
 // add-in's assembly from the manifest's folder and creates its class through IExternalApplication, opens
 // the model file in the stand-in Document (stubs/RevitAPI, format in ModelDosyasi.cs), calls OnStartup and
-// prints its result and the server port from the add-in's settings, runs the external-event loop (Revit's
+// prints its result and the add-in's data folder, runs the external-event loop (Revit's
 // idle loop, on this "main" thread) until Ctrl+C, SIGTERM or stdin closing, then calls OnShutdown.
 //
 //   dotnet run --project stubs/RevitHost -- <path to Renretec.addin> <model.json>
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using Autodesk.Revit.UI;
 using RevitStandIn;
@@ -49,8 +47,8 @@ foreach (var (ad, uygulama) in eklentiler)
 }
 if (baslayanlar.Count == 0) return 1;
 
-var veriKlasoru = Eklenti.VeriKlasoru();
-Console.WriteLine($"Port {Eklenti.Port(Path.Combine(veriKlasoru, "ayarlar.json"))} (ayarlar: {Path.Combine(veriKlasoru, "ayarlar.json")}, gunluk: {Path.Combine(veriKlasoru, "gunluk.txt")})");
+// The add-in reads its own settings; the port it listens on is in its log.
+Console.WriteLine($"Eklenti verisi: {Eklenti.VeriKlasoru()} (ayarlar.json; gunluk.txt sunucunun portunu yazar)");
 Console.WriteLine("Calisiyor; Ctrl+C, SIGTERM ya da stdin kapaninca durur.");
 
 using var dur = new CancellationTokenSource();
@@ -98,17 +96,4 @@ public static class Eklenti
     /// <summary>Eklentinin veri klasörü (Uygulama.OnStartup ile aynı): ApplicationData/Renretec.</summary>
     public static string VeriKlasoru() =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Renretec");
-
-    /// <summary>ayarlar.json'daki "port"; dosya ya da alan yoksa eklentinin varsayılanı 8181.</summary>
-    public static int Port(string ayarlar)
-    {
-        try
-        {
-            if (File.Exists(ayarlar) && JsonNode.Parse(File.ReadAllText(ayarlar))?["port"] is JsonValue p
-                && p.TryGetValue<int>(out var port))
-                return port;
-        }
-        catch (Exception e) when (e is IOException or JsonException) { }
-        return 8181;
-    }
 }
