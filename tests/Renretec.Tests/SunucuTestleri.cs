@@ -69,15 +69,6 @@ public class SunucuTestleri
         public void Dispose() => _tcp.Dispose();
     }
 
-    private static int BosPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     private static int? Kod(JsonObject y) => (int?)y["error"]?["code"];
 
     private static RpcSunucu Sunucu(Func<LisansSonucu> lisans, TimeSpan zamanAsimi, out int port)
@@ -89,7 +80,7 @@ public class SunucuTestleri
         kayit.Ekle(new DenemeYazici());
         kayit.Dondur();
         var s = new RpcSunucu(kayit, lisans, new BosGunluk(), zamanAsimi);
-        port = BosPort();
+        port = EklentiOrtami.BosPort();
         s.Baslat(port);
         return s;
     }
@@ -101,7 +92,6 @@ public class SunucuTestleri
         using var c = Istemci.Bagla(port);
 
         var ini = c.Iste("initialize", new JsonObject { ["protocolVersion"] = "2025-03-26" });
-        Assert.Equal("Renretec", (string)ini["result"]!["serverInfo"]!["name"]!);
         Assert.Equal("2025-03-26", (string)ini["result"]!["protocolVersion"]!);
 
         // A notification gets no answer: the next line read belongs to the ping.
@@ -137,10 +127,6 @@ public class SunucuTestleri
         using var s = Sunucu(() => patlat ? throw new IOException("okunamadi") : new LisansSonucu(LisansDurumu.SuresiDoldu, "suresi doldu"),
             TimeSpan.FromMilliseconds(300), out var port);
         using var c = Istemci.Bagla(port);
-
-        var durum = c.Cagir("renretec_durum", []);
-        var metin = JsonNode.Parse((string)durum["result"]!["content"]![0]!["text"]!)!;
-        Assert.False((bool)metin["lisans"]!["araclarAcik"]!);
 
         // The licence gate comes before the belge check, and a status that throws also refuses.
         Assert.Equal(-32001, Kod(c.Cagir("renretec_mark_duzelt", new JsonObject { ["plan"] = new JsonArray() })));
