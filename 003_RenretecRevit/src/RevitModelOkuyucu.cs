@@ -92,6 +92,14 @@ public sealed partial class RevitModelOkuyucu : IModelOkuyucu
         BuiltInCategory.OST_DuctAccessory,
         BuiltInCategory.OST_DuctTerminal,
         BuiltInCategory.OST_CableTrayFitting,
+        BuiltInCategory.OST_Roofs,
+        BuiltInCategory.OST_StructuralFraming,
+        BuiltInCategory.OST_StructuralFoundation,
+        BuiltInCategory.OST_Cornices,
+        BuiltInCategory.OST_DataDevices,
+        BuiltInCategory.OST_CommunicationDevices,
+        BuiltInCategory.OST_FireAlarmDevices,
+        BuiltInCategory.OST_ConduitFitting,
     };
 
     public IReadOnlyList<KatBilgisi> Katlar() =>

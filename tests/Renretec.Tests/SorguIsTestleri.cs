@@ -20,14 +20,14 @@ public class SorguIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrtami>
     public async Task J4_ModelOzeti_KatListesi()
     {
         var oz = await C("model_ozeti");
-        Assert.Equal(39, I(oz["elemanSayisi"]));
+        Assert.Equal(40, I(oz["elemanSayisi"]));
         var kapi = oz["kategoriler"]!.AsArray().Single(k => (string)k!["anahtar"]! == "OST_Doors")!;
         Assert.Equal((3, 2), (I(kapi["sayi"]), I(kapi["etiketsiz"]))); // 110 has a tag
         Assert.Equal(2, I(oz["uyarilar"]!["toplam"]));
         Assert.NotNull(oz["_belge"]?["anlik"]);
 
         var kl = await C("kat_listesi");
-        Assert.Equal(["Zemin Kat:0:25", "1. Kat:3000:14"],
+        Assert.Equal(["Zemin Kat:0:26", "1. Kat:3000:14"],
             kl["katlar"]!.AsArray().Select(k => $"{k!["ad"]}:{k["kotMm"]}:{k["elemanSayisi"]}"));
     }
 
@@ -36,8 +36,9 @@ public class SorguIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrtami>
     {
         var say = await C("eleman_say", """{"kategori": "Kapı", "kat": "Zemin Kat"}""");
         Assert.Equal(2, I(say["toplam"]));
+        Assert.Equal(1, I((await C("eleman_say", """{"kategori": "kiris"}"""))["toplam"]));
         // eleman_say builds no list: atla 0 passes, a positive atla is refused.
-        Assert.Equal(39, I((await C("eleman_say", """{"atla": 0}"""))["toplam"]));
+        Assert.Equal(40, I((await C("eleman_say", """{"atla": 0}"""))["toplam"]));
         Assert.Contains("liste yok", (await e.Hata("renretec_eleman_say", J("""{"atla": 1}"""))).Message);
         Assert.Equal(-32602, await Red("eleman_say", """{"kategori": "Uzay gemisi"}"""));
         Assert.Equal(-32602, await Red("eleman_say", """{"kat": "Bodrum"}"""));
@@ -45,7 +46,7 @@ public class SorguIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrtami>
         var g = (await C("topla", """{"kategori": "Kapı", "olcu": "genislik"}"""))["genel"]!;
         Assert.Equal((2600, 800, 900, 3), (I(g["toplam"]), I(g["enKucuk"]), I(g["enBuyuk"]), I(g["okunan"])));
         var kat = await C("topla", """{"grupla": "kat"}""");
-        Assert.Equal([25, 14], kat["liste"]!.AsArray().Select(x => I(x!["sayi"])));
+        Assert.Equal([26, 14], kat["liste"]!.AsArray().Select(x => I(x!["sayi"])));
         Assert.Equal(-32602, await Red("topla", """{"olcu": "genislik"}"""));
     }
 
