@@ -156,7 +156,7 @@ public sealed partial class DuzeltmePlani
         // level count as 0.
         var sirali2 = siralama == "KAT_KONUM"
             ? bl.OrderBy(ekt).ThenBy(eku).ThenBy(ekv).ThenBy(ekw).ToList()
-            : bl.OrderBy(x => DzPy.Sz(x["uid"])).ToList();
+            : bl.OrderBy(x => DzPy.Sz(x["uid"]), DzPy.Sira).ToList();
         var sayac = new Dictionary<int, long>();
         var sonuc = new List<(string, List<JsonObject>)>();
         foreach (var b in sirali2)
