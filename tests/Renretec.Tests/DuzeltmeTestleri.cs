@@ -46,4 +46,17 @@ public class DuzeltmeTestleri
         Assert.Equal("[[\"A\"],[\"B\",\"C\"]]", r["parcalar"]!.ToJsonString());
         Assert.Null(r["hata"]);
     }
+
+    [Fact]
+    public void EtiketRecetesi_KonumuOlmayanElemanda_KutuOrtasiniKullanir()
+    {
+        // A floor has a box but no position: the tag goes above the box centre (x 2000).
+        var r = Kos(EklentiOrtami.J("""
+            {"islev":"recete","model":{"elemanlar":[{"uid":"E1","id":1,"kategori":"OST_Floors","kutu":[0,0,0,4000,3000,150],"gorunusler":["V1"],"p":{}}],
+             "gorunusler":[{"uid":"V1","ad":"Plan","tur":"FloorPlan","paftada":true,"olcek":100}],
+             "etiketTipleri":{"OST_Floors":{"genislikMm":20,"yukseklikMm":5}},"seviyeler":[],"tipler":{}},
+             "bulgular":[{"bulguId":"B1","kod":"D03","altTur":"ETIKETSIZ","uid":"E1"}]}
+            """));
+        Assert.Equal("[2000,3450]", r["planlar"]![0]!["adaylar"]![0]!["islemler"]![0]!["nokta"]!.ToJsonString());
+    }
 }

@@ -52,8 +52,14 @@ public sealed partial class DuzeltmePlani
         double[] kutu = T(el["kutu"]) ? Vek(el["kutu"])
             : T(el["konum"]) ? Vek(el["konum"]).Concat(Vek(el["konum"])).ToArray()
             : null;
-        var konumArr = A(el["konum"]);
-        double px = D(konumArr[0]), py = D(konumArr[1]);
+        if (kutu == null)
+            return new List<JsonObject>
+            {
+                Rapor(Dayanak.PROJEKSIYON, "Etiket ekle", "elemanın konumu ve kutusu yok"),
+            };
+        var konumArr = T(el["konum"]) ? A(el["konum"]) : null;
+        double px = konumArr != null ? D(konumArr[0]) : (kutu[0] + kutu[3]) / 2,
+            py = konumArr != null ? D(konumArr[1]) : (kutu[1] + kutu[4]) / 2;
         double kx1, ky1, kx2, ky2;
         // Box layout is min x, min y, min z, max x, max y, max z, so indices 3 and 4 are the max
         // corner in plan; a bare position is doubled into a zero-size box.
