@@ -319,9 +319,9 @@ public static class OlcuGeo
         {
             if (kapsanan.Contains(oz)) continue;
             double pnt = hi;
-            // The interval itself always qualifies because its start lies below its end minus tol,
+            // The interval itself is always included, even when no longer than tol,
             // so the Max never sees an empty set.
-            var izleyen = sirali.Where(t => !kapsanan.Contains(t.Item3) && t.Item1 < pnt - tol).ToList();
+            var izleyen = sirali.Where(t => !kapsanan.Contains(t.Item3) && (t.Item3 == oz || t.Item1 < pnt - tol)).ToList();
             double lo = OlcuPy.Max(izleyen.Select(t => t.Item1));
             // The line sits halfway between the latest start and this right end, e.g. starts 2 and
             // 5, end 9 give 7.
