@@ -320,9 +320,9 @@ namespace Renretec.Core.Olculendirme
             bool inkabul(Kenar k)
             {
                 var d = k.Duvar;
-                // Under the aligned setting, curved angled walls get no outline reference; for
+                // Under the aligned setting, angled walls get no outline reference; for
                 // side U, walls listed in the rule's acceptance table are also excluded.
-                if (k.Egri && d is not null && d.Yon == "A" && ay.Esit("aciliDuvar", "hizali")) return false;
+                if (d is not null && d.Yon == "A" && ay.Esit("aciliDuvar", "hizali")) return false;
                 if (S == "U" && d is not null && kural.Kabulde.ContainsKey(d.Id)) return false;
                 return true;
             }
