@@ -240,8 +240,8 @@ public static class OlcuPy
         var us = ustBiased - 1075; // 52 mantissa bitine normalize
         // Scaling by 10^n on the exact integer avoids the rounding of x·10^n in floating point;
         // e.g. 2.675 is stored just below 2.675, so round(2.675, 2) gives 2.67.
-        var pay = new BigInteger(mantis) * BigInteger.Pow(10, n);
-        var payda = BigInteger.One;
+        var pay = new BigInteger(mantis) * BigInteger.Pow(10, Math.Max(n, 0));
+        var payda = BigInteger.Pow(10, Math.Max(-n, 0));
         if (us >= 0)
             pay <<= us;
         else
@@ -253,9 +253,9 @@ public static class OlcuPy
         if (karsilastir > 0 || (karsilastir == 0 && !bolum.IsEven))
             bolum += 1; // half-to-even (CPython round — AwayFromZero DEĞİL)
         // Building "digits e-n" and parsing it gives the nearest double to the decimal result; a
-        // negative n makes "e--n", which this parse path relies on as written.
+        // negative n gives a positive exponent.
         var r = double.Parse(
-            bolum.ToString(CultureInfo.InvariantCulture) + "e-" + n.ToString(CultureInfo.InvariantCulture),
+            bolum.ToString(CultureInfo.InvariantCulture) + "e" + (-n).ToString(CultureInfo.InvariantCulture),
             NumberStyles.Float, CultureInfo.InvariantCulture);
         return negatif ? -r : r;
     }
