@@ -156,9 +156,9 @@ public static class PaftaSonda
             }
             gozlem["P14"] = s;
         }
-        // This runs whether or not P19 or P20 is selected. Any VP row whose sheet number has no
+        // This runs only when P19 or P20 is selected. Any VP row whose sheet number has no
         // PAFTA row makes cik throw KeyNotFoundException and aborts the whole count.
-        var pvpNesneleri = vp.Select(cik).ToList();
+        var pvpNesneleri = cig("P19") || cig("P20") ? vp.Select(cik).ToList() : new List<JsonObject>();
         // Cloned for the same reason: the objects in pvpNesneleri are shared with P20 and cannot
         // be attached to two arrays.
         if (cig("P19")) cih("P19", PaftaDenetim.P19(new JsonObject
