@@ -136,6 +136,10 @@ public class DurumIsTestleri(EklentiOrtami e) : IClassFixture<EklentiOrtami>
         Assert.Contains("yasak tur 'Transaction'", (string)h.Veri![0]!);
         Assert.Equal(-32004, (await e.Hata("renretec_kod_calistir", Kod(MarkYaz(110, "X")))).Kod);
         Assert.Equal("K-01", (string)(await e.Cagir("renretec_kod_calistir", Kod(MarkOku(110))))["sonuc"]!);
+        // A long sequence is cut at the 20,000-node limit instead of being walked to its end.
+        var uzun = (JsonArray)(await e.Cagir("renretec_kod_calistir", Kod("return Enumerable.Range(0, 100000);")))["sonuc"]!;
+        Assert.Equal("...(kesildi: 20.000 dugum)", (string?)uzun[^1]);
+        Assert.True(uzun.Count <= 20000);
     }
 
     [Fact]

@@ -62,13 +62,20 @@ public static class JsonDonusturucu
             case System.Collections.IDictionary dict:
                 var obj = new JsonObject();
                 foreach (System.Collections.DictionaryEntry entry in dict)
+                {
                     obj[Convert.ToString(entry.Key, CultureInfo.InvariantCulture) ?? ""] =
                         Cevir(entry.Value, derinlik + 1, ref sayac);
+                    if (sayac > 20000) break;
+                }
                 return obj;
             // Strings never reach this case, because they are matched as text above.
             case System.Collections.IEnumerable en:
                 var dizi = new JsonArray();
-                foreach (var x in en) dizi.Add(Cevir(x, derinlik + 1, ref sayac));
+                foreach (var x in en)
+                {
+                    dizi.Add(Cevir(x, derinlik + 1, ref sayac));
+                    if (sayac > 20000) break;
+                }
                 return dizi;
         }
 
