@@ -104,6 +104,8 @@ namespace Renretec.Revit.Araclar
                 ? null : JsonValue.Create(p.AsString()),
             StorageType.Double => JsonValue.Create(Mm(p.AsDouble())),
             StorageType.Integer => JsonValue.Create(p.AsInteger()),
+            StorageType.ElementId => p.AsElementId() is { } id && id != ElementId.InvalidElementId
+                ? JsonValue.Create(id.Value) : null,
             _ => null,
         };
 
