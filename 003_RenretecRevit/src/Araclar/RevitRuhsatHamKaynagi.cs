@@ -236,7 +236,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
             if (!kps && !Icerir(adiS, "Korkuluk")) continue;
             // Katı geometrinin en yüksek noktası (Z-tepesi).
             double zmax = -1e9;
-            foreach (var g in fi.get_Geometry(new Options { DetailLevel = ViewDetailLevel.Fine }))
+            foreach (var g in fi.get_Geometry(new Options { DetailLevel = ViewDetailLevel.Fine }) ?? Enumerable.Empty<GeometryObject>())
             {
                 var gi = g as GeometryInstance;
                 var sols = new List<Solid>();
