@@ -832,8 +832,8 @@ public sealed partial class BulguSemasi {
                 throw new SifirGecerliHatasi("kayit_bicimi", "kayit {id, gerekce, kaynak} degil: " + oge?.ToJsonString());
             var kid = ko["id"]!.GetValue<string>();
             var kural = tablo.Al(kid) ?? throw new SifirGecerliHatasi("tabloda_yok", "tabloda yok: " + kid);
-            // Only rules in a positive unit with a limit of exactly 0 may be flagged; for any
-            // other rule the flag changes nothing.
+            // Only rules in a positive unit with a limit of exactly 0 may be listed; for them a
+            // zero reading is a real measurement.
             if (kural.Birim is null || !PozitifBirim.Contains(kural.Birim) || kural.Deger != 0)
                 throw new SifirGecerliHatasi("uygulanmaz", "0-kurali bu kurala uygulanmaz, bayrak anlamsiz: " + kid);
             // A duplicate id is an error rather than being merged.

@@ -210,8 +210,8 @@ public sealed partial class DuzeltmePlani
         foreach (int i in saft) { int k = Kok(i); if (!comp.TryGetValue(k, out var cc)) { cc = new List<int>(); comp[k] = cc; order.Add(k); } cc.Add(i); }
         int Kok(int i) { while (ata[i] != i) i = ata[i]; return i; }
         double enAz = D(ay["saftEnAzKat"]);
-        // A component is kept only if its lowest floor index reaches the configured minimum floor
-        // count; members are returned in ascending order.
+        // A component is kept only if its lowest base elevation (TabanK) is at or above the
+        // configured saftEnAzKat elevation; members are returned in ascending order.
         return order.Select(k => comp[k]).Where(c => c.Select(i => acik[i].D.TabanK).DefaultIfEmpty(0).Min() >= enAz)
             .Select(c => c.OrderBy(i => i).ToList()).ToList();
     }

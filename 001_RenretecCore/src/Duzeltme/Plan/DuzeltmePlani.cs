@@ -162,8 +162,8 @@ public sealed partial class DuzeltmePlani
             {
                 var g = IslemGeriAlinabilir(o);
                 // When IslemGeriAlinabilir gives null, the step counts as reversible only if its
-                // target has no "sistem" value. A missing target counts as reversible. One
-                // irreversible step makes the whole plan irreversible.
+                // target already has a "sistem" value, as TersUret decides. A missing target
+                // counts as irreversible. One irreversible step makes the whole plan irreversible.
                 gEvet = gEvet && (g ?? !DzPy.Bos(DzPy.G(M.ElVeyaNull(DzPy.S(DzPy.G(o, "hedef"))), "sistem")));
             }
             r["geriAlinabilir"] = gEvet;
