@@ -165,13 +165,13 @@ public sealed class EtiketEkleAraci : IArac
         {
             var o = y.Okuyucu();
             var hedef = YazanArac.Hedefler(o, ids);
-            // Despite the name, this holds the ids whose category is NOT accepted; any such id
-            // stops the whole call before views are read.
-            var kabul = hedef.Values.Where(e => !EtiketKurallari.Kabul.Contains(e.Kategori)).Select(e => e.Id).ToList();
-            if (kabul.Count > 0)
+            // The ids whose category is NOT accepted; any such id stops the whole call before
+            // views are read.
+            var kabulDisi = hedef.Values.Where(e => !EtiketKurallari.Kabul.Contains(e.Kategori)).Select(e => e.Id).ToList();
+            if (kabulDisi.Count > 0)
             {
                 throw new AracHatasi(-32602,
-                    "Etiket istenen kategorilerde olmayan kimlik(ler): " + string.Join(", ", kabul.Take(20)),
+                    "Etiket istenen kategorilerde olmayan kimlik(ler): " + string.Join(", ", kabulDisi.Take(20)),
                     new JsonObject { { "kabulEdilen", new JsonArray(EtiketKurallari.Kabul.Select(k => (JsonNode)JsonValue.Create(Kategoriler.AdiniVer(k))).ToArray()) } });
             }
 
@@ -298,8 +298,8 @@ public sealed class EtiketEkleAraci : IArac
                 var son = y.Okuyucu().ElemanlarKimlikle(yapilacak).ToDictionary(e => e.Id, e => e.Etiketli);
                 // An id missing from the read-back counts as not tagged, so dogrulandi is true
                 // only when every planned element is shown as tagged.
-                var @as = yapilacak.Where(id => !son.TryGetValue(id, out var et) || !et).ToList(); // okunamayan = kanitsiz = dogrulanmadi
-                sonuc["geriOkuma"] = new JsonObject { { "dogrulandi", @as.Count == 0 }, { "etiketli", yapilacak.Count - @as.Count }, { "etiketsizKalan", YazanArac.Dizi(@as.Take(100)) } };
+                var dogrulanmayan = yapilacak.Where(id => !son.TryGetValue(id, out var et) || !et).ToList(); // okunamayan = kanitsiz = dogrulanmadi
+                sonuc["geriOkuma"] = new JsonObject { { "dogrulandi", dogrulanmayan.Count == 0 }, { "etiketli", yapilacak.Count - dogrulanmayan.Count }, { "etiketsizKalan", YazanArac.Dizi(dogrulanmayan.Take(100)) } };
             }
 
             return sonuc;

@@ -172,14 +172,14 @@ namespace Renretec.Core.Duzeltme
                 }).ToArray());
 
                 // Plandaki elemanlardan eski Mark'ında baş/son boşluk olanlar
-                var sinirlihlar = hedef.Values.Where(e => e.Mark != null && e.Mark != e.Mark.Trim()).Select(e => e.Id).ToList();
+                var eskiKenarBosluklu = hedef.Values.Where(e => e.Mark != null && e.Mark != e.Mark.Trim()).Select(e => e.Id).ToList();
 
                 var toplu = new JsonObject
                 {
                     ["onizle"] = onizle, ["degisiklikler"] = degisiklikler,
                     ["onDenetim"] = new JsonObject { ["gecti"] = true, ["kural"] = "kategoride (kirpilmis) Mark tekrari uretmez; plana dokunmayan eski tekrarlar engellemez" },
                     ["not"] = "Esitlik farki: bu arac ve renretec_mark_denetimi Mark'i KIRPARAK karsilastirir, KAPI-v2 K02 KIRPMADAN (\" K1 \" ile \"K1\" K02'ye gore farkli). Yeni Mark basinda/sonunda bosluk tasiyamaz."
-                        + (sinirlihlar.Count > 0 ? $" Plandaki {sinirlihlar.Count} elemanin ESKI Mark'inda bas/son bosluk var." : "")
+                        + (eskiKenarBosluklu.Count > 0 ? $" Plandaki {eskiKenarBosluklu.Count} elemanin ESKI Mark'inda bas/son bosluk var." : "")
                 };
 
                 // A workshared model always returns at this point. onizle:false throws before

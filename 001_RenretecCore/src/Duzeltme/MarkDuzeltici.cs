@@ -13,7 +13,7 @@ public sealed record MarkDegisimi(long Id, string Kategori, string EskiMark, str
 /// </summary>
 public static class MarkDuzeltici
 {
-    /// <summary>On ek uzunlugunun ust siniri (S3).</summary>
+    /// <summary>On ek uzunlugunun ust siniri.</summary>
     public const int EnCokOnEk = 20;
 
     /// <summary>Yinelenen Mark plani: her (kategori, mark) grubunda en kucuk kimlik korunur.</summary>
@@ -58,7 +58,7 @@ public static class MarkDuzeltici
 
     /// <summary>Bos Mark plani: dolu elemanlarin kullandigi etiketler kategori bazinda ayrilir; bosa
     /// <paramref name="onEk"/>+n atanir (n artar, cakismayana kadar).</summary>
-    /// <exception cref="ArgumentException">onEk bos ya da 20 karakterden uzun (S3).</exception>
+    /// <exception cref="ArgumentException">onEk bos ya da 20 karakterden uzun.</exception>
     public static IReadOnlyList<MarkDegisimi> BosPlani(IEnumerable<(long Id, string Kategori, string Mark)> elemanlar, string onEk)
     {
         // The prefix must have non-whitespace content and at most 20 characters; the check runs

@@ -114,7 +114,7 @@ public sealed partial class DuzeltmePlani
             // independent of order.
             ciftler.Add((x[0], x[1]));
         }
-        var dogruladi = new HashSet<(string, string)>();
+        var bildirilen = new HashSet<(string, string)>();
         var tumu = DzPy.Sirali(M1.E.Select(kv => kv.Key));
         foreach (var ku in DzPy.Sirali(konu))
         {
@@ -128,7 +128,7 @@ public sealed partial class DuzeltmePlani
                 var ck = (ciftAnahtar[0], ciftAnahtar[1]);
                 // The key is the sorted uid pair, so a clash found from either side is reported
                 // once even when both elements are in konu.
-                if (dogruladi.Contains(ck)) continue;
+                if (bildirilen.Contains(ck)) continue;
                 var kz = DzPy.Sirali(new[] { DzPy.Sz(e1["kategori"]), DzPy.Sz(e2["kategori"]) });
                 // Pairs whose category pair is listed in dogalCiftler, that reference each other
                 // through bagliOlanlar, or where one hosts the other are expected to touch and are
@@ -138,7 +138,7 @@ public sealed partial class DuzeltmePlani
                 if (BoslukVar(M1, k2, ku) || BoslukVar(M1, ku, k2)) continue;
                 if (KutuOrtusur(DzPy.Vek(e1["kutu"]), DzPy.Vek(e2["kutu"])))
                 {
-                    dogruladi.Add(ck);
+                    bildirilen.Add(ck);
                     fail.Add(new JsonObject { ["kural"] = "K04", ["elemanlar"] = DzPy.Dizi(new JsonNode[] { ck.Item1, ck.Item2 }) });
                 }
             }

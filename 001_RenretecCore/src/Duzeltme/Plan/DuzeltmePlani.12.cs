@@ -23,7 +23,7 @@ public sealed partial class DuzeltmePlani
     static string MarkMetni(JsonObject e)
         => DzPy.Strip(DzPy.S(DzPy.Or(DzPy.G(e["p"], "Mark"), DzPy.Str(""))) ?? throw new InvalidOperationException("Mark dize degil"));
 
-    /// <summary>§4.1 AD-6: verilen kategorideki mevcut Mark'lar.</summary>
+    /// <summary>§4.1: verilen kategorideki mevcut Mark'lar.</summary>
     public static HashSet<string> MarkKullanilan(DzModel M, string kategori)
     {
         var s = new HashSet<string>();
@@ -134,10 +134,10 @@ public sealed partial class DuzeltmePlani
         // The category is read from the first finding only. This relies on the caller grouping
         // findings by category, as Recete does, and on bl not being empty.
         var kategori = DzPy.Sz(M.El(DzPy.Sz(bl[0]["uid"]))["kategori"]);
-        var used = MarkKullanilan(M, kategori);
+        var kullanilan = MarkKullanilan(M, kategori);
         // Marks already reserved earlier through ayrilan count as used, besides the non-empty
         // marks already present in the model.
-        used.UnionWith(ayrilan.MarkAl(kategori));
+        kullanilan.UnionWith(ayrilan.MarkAl(kategori));
         // Levels are ranked by elevation, with ties broken by uid, so a level's index ({kat}) does
         // not depend on the order they appear in the model.
         var sirali = M.Dizi("seviyeler").Select(s => DzPy.O(s)!).OrderBy(s => DzPy.D(s["kot"])).ThenBy(s => DzPy.Sz(s["uid"]), DzPy.Sira).ToList();
@@ -147,15 +147,15 @@ public sealed partial class DuzeltmePlani
         foreach (var s in M.Dizi("seviyeler")) sevkot[DzPy.Anahtar(s["uid"])] = DzPy.D(s["kot"]);
         var siralama = DzPy.S(DzPy.G(ayar, "siralama")) ?? "KIMLIK";
         if (ayar.ContainsKey("siralama")) siralama = DzPy.Sz(ayar["siralama"]);
-        double ekt(JsonObject x) { var e = M.El(DzPy.Sz(x["uid"])); return sev.TryGetValue(DzPy.Anahtar(e["seviye"]), out var q) ? q : 0; }
-        double eku(JsonObject x) { var e = M.El(DzPy.Sz(x["uid"])); return DzKart.UstZeminFiziksel(M, DzPy.Sz(x["uid"])) ? 1 : 0; }
-        double ekv(JsonObject x) { var e = M.El(DzPy.Sz(x["uid"])); return sevkot.TryGetValue(DzPy.Anahtar(e["seviye"]), out var q) ? q : 0; }
-        double ekw(JsonObject x) { var e = M.El(DzPy.Sz(x["uid"])); return DzPy.D(e["kot"]); }
+        double KatSirasi(JsonObject x) { var e = M.El(DzPy.Sz(x["uid"])); return sev.TryGetValue(DzPy.Anahtar(e["seviye"]), out var q) ? q : 0; }
+        double UstZeminde(JsonObject x) { var e = M.El(DzPy.Sz(x["uid"])); return DzKart.UstZeminFiziksel(M, DzPy.Sz(x["uid"])) ? 1 : 0; }
+        double SeviyeKotu(JsonObject x) { var e = M.El(DzPy.Sz(x["uid"])); return sevkot.TryGetValue(DzPy.Anahtar(e["seviye"]), out var q) ? q : 0; }
+        double ElemanKotu(JsonObject x) { var e = M.El(DzPy.Sz(x["uid"])); return DzPy.D(e["kot"]); }
         // KAT_KONUM orders elements by level index, then the physical flag, then level elevation,
         // then element elevation. Any other value orders them by uid. Elements with an unknown
         // level count as 0.
         var sirali2 = siralama == "KAT_KONUM"
-            ? bl.OrderBy(ekt).ThenBy(eku).ThenBy(ekv).ThenBy(ekw).ToList()
+            ? bl.OrderBy(KatSirasi).ThenBy(UstZeminde).ThenBy(SeviyeKotu).ThenBy(ElemanKotu).ToList()
             : bl.OrderBy(x => DzPy.Sz(x["uid"]), DzPy.Sira).ToList();
         var sayac = new Dictionary<int, long>();
         var sonuc = new List<(string, List<JsonObject>)>();
@@ -170,7 +170,7 @@ public sealed partial class DuzeltmePlani
             long k = sayac.TryGetValue(kat, out var q4) ? q4 : 1;
             string iz;
             // Candidates that are already taken are skipped. With onEk "K-", the default pattern
-            // and used = {K-1, K-2}, the first mark given is K-3 and the counter then stands at 4.
+            // and kullanilan = {K-1, K-2}, the first mark given is K-3 and the counter then stands at 4.
             do
             {
                 iz = markBicimi.Replace("{onEk}", onekS).Replace("{kat}", katI.ToString(System.Globalization.CultureInfo.InvariantCulture));
@@ -181,13 +181,13 @@ public sealed partial class DuzeltmePlani
                 iz = SiraRe.Replace(iz, m2 => kk.ToString(System.Globalization.CultureInfo.InvariantCulture).PadLeft(int.Parse(m2.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), '0'));
                 iz = iz.Replace("{sira}", kk.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 k += 1;
-            } while (used.Contains(iz));
+            } while (kullanilan.Contains(iz));
             // The next free value is stored, so the following element in the same counter group
             // continues from it instead of searching again from 1.
             sayac[kat] = k;
             // The new mark is also reserved in ayrilan. Later groups and later calls that share
             // the same Ayrilan then never hand out the same mark in this category.
-            used.Add(iz); ayrilan.MarkAl(kategori).Add(iz);
+            kullanilan.Add(iz); ayrilan.MarkAl(kategori).Add(iz);
             // The mark is reserved even for a group member that cannot be changed, so that mark
             // number stays unused.
             var hata = OnKosulHatalari(M, uid, false);

@@ -149,7 +149,7 @@ public sealed partial class DuzeltmePlani
             : ("BELIRSIZ", $"girme {TrSayi(girme)} mm > {TrSayi(esik)} mm");
     }
 
-    private static double[] Normal3(JsonNode n)
+    private static double[] Vek3(JsonNode n)
     {
         var e = Vek(n).ToList();
         while (e.Count < 3) e.Add(0);
@@ -160,9 +160,9 @@ public sealed partial class DuzeltmePlani
     public static (JsonObject Op, string Ozet) BoslukIslemi(DzModel M, JsonObject e, JsonObject o, JsonObject ay)
     {
         double[] k = Vek(e["kutu"]);
-        double curpm = D(ay["boslukKenarPayiMm"]);
+        double kenarPayi = D(ay["boslukKenarPayiMm"]);
         double en, gs;
-        var nm = Normal3(o["normal"]);
+        var nm = Vek3(o["normal"]);
         // The dominant normal axis picks which two box extents face the host; ties favour z, then
         // x.
         if (Math.Abs(nm[2]) >= Math.Max(Math.Abs(nm[0]), Math.Abs(nm[1])))
@@ -172,9 +172,9 @@ public sealed partial class DuzeltmePlani
         else
         { en = k[3] - k[0]; gs = k[5] - k[2]; }
         // Margin is added on both sides of each face extent.
-        en = Y1(en + 2 * curpm); gs = Y1(gs + 2 * curpm);
+        en = Y1(en + 2 * kenarPayi); gs = Y1(gs + 2 * kenarPayi);
         var hk = G(o, "hostKalinlik");
-        double der = Y1(D(o["girme"]) + curpm);
+        double der = Y1(D(o["girme"]) + kenarPayi);
         // Penetration plus margin reaching the host thickness means a through hole, whose depth is
         // capped at that thickness; otherwise a niche, and with unknown thickness always a niche.
         string tur = !Bos(hk) && der >= D(hk) ? "DELIK" : "NIS";
@@ -203,7 +203,7 @@ public sealed partial class DuzeltmePlani
         double girme = D(olcu["girme"]);
         // Host thickness goes in only when present, so the full-pass rule can't fire without it.
         var (sinif, neden) = D09Sinif(M, el, hostKat, girme, C, !Bos(hk) ? D(hk) : null);
-        var nrm = Normal3(olcu["normal"]);
+        var nrm = Vek3(olcu["normal"]);
         double[] vektor = Enumerable.Range(0, 3).Select(i => TasimaBileseni(nrm, girme, i)).ToArray();
         var tasi = Aday(Dayanak.MODEL, "ONERILI", $"Taşı: ({string.Join(", ", vektor.Select(x => TrSayi(x)))}) mm",
             Dizi(new JsonNode[] { new JsonObject { ["tur"] = "TASI", ["hedef"] = d, ["vektor"] = Dizi(vektor) } }),

@@ -68,7 +68,7 @@ public sealed partial class DuzeltmePlani
         }
 
         var etk = uids.ToDictionary(u => u, u => UygulananEtiketler(M, u));
-        var barindir = uids.ToDictionary(u => u, u => BarindirilanEtiketler(M, u));
+        var barindir = uids.ToDictionary(u => u, u => BarindirilanElemanlar(M, u));
         // A member of a group or a pinned element can't be deleted. Two or more of them means no
         // single copy can stay, so the choice goes to the user. With exactly one, the choice of
         // copy to keep doesn't account for it.
@@ -201,7 +201,7 @@ public sealed partial class DuzeltmePlani
         if (aktarE.Count > 0) toplar.Add($"etiket {aktarE.Count}");
 
         var baslik = $"Kopyayı sil ({silList.Count}); korunan {koru}" + (toplar.Count > 0 ? $" + aktarım: {string.Join(", ", toplar)}" : "");
-        var gerekce = gerekceKoru + (toplar.Count > 0 ? $"; aktarılır: {string.Join(", ", aktarP.Select(x => DzPy.Sz(x["param"])).Concat(silList.SelectMany(u => BarindirilanEtiketler(M, u))))}" : "");
+        var gerekce = gerekceKoru + (toplar.Count > 0 ? $"; aktarılır: {string.Join(", ", aktarP.Select(x => DzPy.Sz(x["param"])).Concat(silList.SelectMany(u => BarindirilanElemanlar(M, u))))}" : "");
         string? neden = aktarG.Count > 0 ? $"Kopyalarda farklı değer: {string.Join("; ", aktarG)}. Hangisi kalsın?" : null;
         var aday = Aday(1, "ONERILI", baslik, satirlar, gerekce, neden);
         // Deleting a copy of a load-bearing element changes quantities and the analytical model,

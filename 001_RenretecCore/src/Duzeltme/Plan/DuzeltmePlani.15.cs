@@ -186,10 +186,10 @@ public sealed partial class DuzeltmePlani
         {
             case "d09_esik":
                 {
-                    st esik = new st();
+                    GirmeEsigi esik = new GirmeEsigi();
                     // Tolerance defaults to 0 when absent.
-                    esik.tol = g.ContainsKey("tolerans") ? DzPy.D(g["tolerans"]) : 0.0;
-                    return new JsonObject { ["sonuc"] = DzPy.Dizi(DzPy.A(g["girmeler"]).Select(new Func<JsonNode, JsonNode>(esik.emp))) };
+                    esik.Tolerans = g.ContainsKey("tolerans") ? DzPy.D(g["tolerans"]) : 0.0;
+                    return new JsonObject { ["sonuc"] = DzPy.Dizi(DzPy.A(g["girmeler"]).Select(new Func<JsonNode, JsonNode>(esik.Giriyor))) };
                 }
             case "d09_sinif":
                 {
@@ -387,19 +387,19 @@ public sealed partial class DuzeltmePlani
     /// </summary>
     private static readonly Regex GazRe = new(@"[gG][aA][zZ]|[gG][aA][sSſ]", RegexOptions.CultureInvariant);
 
-    internal static int akv(JsonObject r)
+    internal static int RiskliOnceSira(JsonObject r)
     {
         // Sort key: plans that are not report-only and carry a risk sort first (0), everything
         // else after (1).
         return (DzPy.S(r["tur"]) != "YALNIZ_RAPOR" && !DzPy.Bos(r["risk"])) ? 0 : 1;
     }
 
-    internal static int akw(JsonObject r)
+    internal static int RiskAgirlikSira(JsonObject r)
     {
         string risk = DzPy.S(r["risk"]);
         // Unknown or missing risks rank 0; the rank is negated so higher-risk items sort first in
         // ascending order.
-        int sira = risk != null && DzSabit.RiskSira.TryGetValue(risk, out int belge) ? belge : 0;
+        int sira = risk != null && DzSabit.RiskSira.TryGetValue(risk, out int agirlik) ? agirlik : 0;
         return -sira;
     }
 
@@ -410,7 +410,7 @@ public sealed partial class DuzeltmePlani
     private static readonly Regex KosulRe = new(@"^(>=|<=|>|<|=)[\s\x1c-\x1f]*([0-9]+(?:[.,][0-9]+)?)[\s\x1c-\x1f]*(\S+)?", RegexOptions.CultureInvariant);
     private static readonly string[] DuzAlanlari = { "kategori", "tip", "seviye", "konum", "pinned", "grupta", "sistem", "yerlesik" };
 
-    internal static List<string> ala(params string[] ek)
+    internal static List<string> TemelAlanlarla(params string[] ek)
     {
         // The fixed fields "var", "kategori", "tip" always come first, followed by any extras in
         // the given order.
@@ -430,5 +430,5 @@ public sealed partial class DuzeltmePlani
     /// Normalises a sheet number: null becomes empty, then it is upper-cased and dashes, whitespace
     /// and dots are removed, so "a-1 01" becomes "A101".
     /// </summary>
-    internal static string alb(JsonNode s) => PaftaNorm.Replace(DzPy.Upper(DzPy.S(DzPy.Or(s, DzPy.Str(""))) ?? ""), "");
+    internal static string PaftaNoNormallestir(JsonNode s) => PaftaNorm.Replace(DzPy.Upper(DzPy.S(DzPy.Or(s, DzPy.Str(""))) ?? ""), "");
 }

@@ -8,7 +8,7 @@ namespace Renretec.Core.Duzeltme.Plan;
 
 public sealed partial class DuzeltmePlani
 {
-    // =========== #13 GERİ ALMA ===========
+    // =========== GERİ ALMA ===========
     public static JsonObject GeriAl(DzModel M, JsonArray gunluk, JsonObject durumlar,
                                     JsonObject istek, JsonObject ayar)
     {

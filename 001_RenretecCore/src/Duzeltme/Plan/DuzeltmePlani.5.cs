@@ -177,9 +177,9 @@ public sealed partial class DuzeltmePlani
         double[] kutu = DzPy.Vek(r["duzlemKutu"]);
         // Niches and round wall openings need a parametric family instance, since the plain
         // opening calls used here take only a rectangle on walls or a curve loop on floors.
-        bool konik = DzPy.S(r["tur"]) == "NIS" || (Dz.Tur == "DUVAR" && DzPy.S(r["bicim"]) == "YUVARLAK");
-        r["yontem"] = konik ? "AILE+AddInstanceVoidCut" : (Dz.Tur == "DUVAR" ? "NewOpening(Wall,XYZ,XYZ)" : "NewOpening(Element,CurveArray,bool)");
-        r["parametrik"] = konik;
+        bool aileGerekli = DzPy.S(r["tur"]) == "NIS" || (Dz.Tur == "DUVAR" && DzPy.S(r["bicim"]) == "YUVARLAK");
+        r["yontem"] = aileGerekli ? "AILE+AddInstanceVoidCut" : (Dz.Tur == "DUVAR" ? "NewOpening(Wall,XYZ,XYZ)" : "NewOpening(Element,CurveArray,bool)");
+        r["parametrik"] = aileGerekli;
         // For floors and ceilings the profile is placed at half thickness along the normal, while
         // wall openings stay on the mid-plane.
         double derinlik = Dz.Tur != "DUVAR" ? Dz.T / 2.0 : 0.0;
@@ -205,27 +205,27 @@ public sealed partial class DuzeltmePlani
     private static (List<List<int>>, List<(int, int)>) GecisBirlestir(List<Oge> ogeler, JsonObject ay)
     {
         // Union-find over the element indices; each merge points j's root at i's root.
-        var parent = new th { ata = Enumerable.Range(0, ogeler.Count).ToArray() };
+        var birlesim = new BirlesimBul { Ata = Enumerable.Range(0, ogeler.Count).ToArray() };
         List<(int, int)> uyar = new List<(int, int)>();
-        double arlik = DzPy.D(ay["birlesmeAraligiMm"]);
-        int n2 = ogeler.Count;
-        for (int i = 0; i < n2; i++)
-            for (int j = i + 1; j < n2; j++)
+        double aralik = DzPy.D(ay["birlesmeAraligiMm"]);
+        int ogeSayisi = ogeler.Count;
+        for (int i = 0; i < ogeSayisi; i++)
+            for (int j = i + 1; j < ogeSayisi; j++)
             {
                 Oge ei = ogeler[i], ej = ogeler[j];
                 if (ei.Host != ej.Host) continue;
                 if (!ei.Birlesebilir || !ej.Birlesebilir) continue;
-                if (KutuAraligi(ei.Payli, ej.Payli) > arlik + 1e-9) continue;
+                if (KutuAraligi(ei.Payli, ej.Payli) > aralik + 1e-9) continue;
                 // On floors, close openings from different service groups are not merged but
                 // reported as pairs.
                 if (ei.HostTur == "DOSEME" && ei.Grup != ej.Grup) uyar.Add((i, j));
-                else { int rk = parent.ens(j); parent.ata[rk] = parent.ens(i); }
+                else { int rk = birlesim.KokBul(j); birlesim.Ata[rk] = birlesim.KokBul(i); }
             }
-        List<int> dizi2 = new List<int>();
-        parent.gr = new Dictionary<int, List<int>>();
-        for (int idx = 0; idx < n2; idx++) { int rk = parent.ens(idx); List<int> liste; if (!parent.gr.TryGetValue(rk, out liste)) { liste = new List<int>(); parent.gr[rk] = liste; dizi2.Add(rk); } liste.Add(idx); }
+        List<int> kokler = new List<int>();
+        birlesim.Gruplar = new Dictionary<int, List<int>>();
+        for (int idx = 0; idx < ogeSayisi; idx++) { int rk = birlesim.KokBul(idx); List<int> liste; if (!birlesim.Gruplar.TryGetValue(rk, out liste)) { liste = new List<int>(); birlesim.Gruplar[rk] = liste; kokler.Add(rk); } liste.Add(idx); }
         // Groups are ordered by their smallest member index, so the output order is deterministic.
-        var grupDizisi = dizi2.Select(parent.ent).OrderBy((List<int> l) => l[0]).ToList();
+        var grupDizisi = kokler.Select(birlesim.GrupUyeleri).OrderBy((List<int> l) => l[0]).ToList();
         return (grupDizisi, uyar);
     }
 

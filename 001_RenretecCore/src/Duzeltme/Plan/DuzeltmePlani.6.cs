@@ -69,7 +69,7 @@ namespace Renretec.Core.Duzeltme.Plan
             }
             if (Dz.Tur != "TAVAN")
             {
-                var ozan = BoslukKutu3b(Dz, kutu);
+                var kutu3b = BoslukKutu3b(Dz, kutu);
                 string p = Sz(h["uid"]);
                 // Keys are sorted, so the scan order, and with it the note order and the element
                 // named in a rejection, stays the same from run to run.
@@ -82,7 +82,7 @@ namespace Renretec.Core.Duzeltme.Plan
                     string kat = Sz(e["kategori"]);
                     if (!(YapisalKategori.Contains(kat) ||
                           (kat == "OST_Walls" && T(G(e, "tasiyici"))))) continue;
-                    var (kapsar, uzk) = KutuMesafe(ozan, Vek(e["kutu"]));
+                    var (kapsar, uzk) = KutuMesafe(kutu3b, Vek(e["kutu"]));
                     // The first structural element the 3D opening box overlaps ends the check with
                     // a rejection. Elements later in sorted order are not examined.
                     if (kapsar)

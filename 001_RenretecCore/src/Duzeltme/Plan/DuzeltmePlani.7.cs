@@ -203,8 +203,8 @@ public sealed partial class DuzeltmePlani
             // group; overlapping footprints join them by union-find.
             if (pi.Host == pj.Host || pi.Oge[0].Grup != pj.Oge[0].Grup) continue;
             var ki = Vek(pi.B["duzlemKutu"]); var kj = Vek(pj.B["duzlemKutu"]);
-            bool yatay = PyMin(ki[2], kj[2]) - PyMax(ki[0], kj[0]) > 1e-9 && PyMin(ki[3], kj[3]) - PyMax(ki[1], kj[1]) > 1e-9;
-            if (yatay) { int k2 = Kok(j); ata[k2] = Kok(i); }
+            bool ortusuyor = PyMin(ki[2], kj[2]) - PyMax(ki[0], kj[0]) > 1e-9 && PyMin(ki[3], kj[3]) - PyMax(ki[1], kj[1]) > 1e-9;
+            if (ortusuyor) { int k2 = Kok(j); ata[k2] = Kok(i); }
         }
         var comp = new Dictionary<int, List<int>>(); var order = new List<int>();
         foreach (int i in saft) { int k = Kok(i); if (!comp.TryGetValue(k, out var cc)) { cc = new List<int>(); comp[k] = cc; order.Add(k); } cc.Add(i); }

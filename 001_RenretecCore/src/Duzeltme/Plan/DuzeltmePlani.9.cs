@@ -180,19 +180,19 @@ public sealed partial class DuzeltmePlani
 
         if (t == "PARAM_ATA")
         {
-            r.Koy(hedef, ala(new[] { "p:" + DzPy.Sz(op["param"]), "grupta" }));
+            r.Koy(hedef, TemelAlanlarla(new[] { "p:" + DzPy.Sz(op["param"]), "grupta" }));
         }
         else if (t == "TIP_DEGISTIR")
         {
-            r.Koy(hedef, ala(new[] { "grupta", "pinned" }));
+            r.Koy(hedef, TemelAlanlarla(new[] { "grupta", "pinned" }));
         }
         else if (t == "TASI")
         {
-            r.Koy(hedef, ala(new[] { "konum", "pinned", "grupta" }));
+            r.Koy(hedef, TemelAlanlarla(new[] { "konum", "pinned", "grupta" }));
         }
         else if (t == "ETIKET_EKLE")
         {
-            var alanlar = ala(new[] { "etiketli", "gorunur:" + DzPy.Sz(op["gorunus"]) });
+            var alanlar = TemelAlanlarla(new[] { "etiketli", "gorunur:" + DzPy.Sz(op["gorunus"]) });
             if (DzPy.T(DzPy.G(op, "nokta")))
             {
                 alanlar.Add("konum");
@@ -202,20 +202,20 @@ public sealed partial class DuzeltmePlani
         }
         else if (t == "KAPAK_KOY")
         {
-            r.Koy(hedef, ala(new[] { "acikUclar" }));
+            r.Koy(hedef, TemelAlanlarla(new[] { "acikUclar" }));
         }
         else if (t == "SISTEM_TIPI_ATA")
         {
-            r.Koy(hedef, ala(new[] { "sistem" }));
+            r.Koy(hedef, TemelAlanlarla(new[] { "sistem" }));
         }
         else if (t == "ODA_YERLESTIR" || t == "ODA_KALDIR")
         {
-            r.Koy(hedef, ala(new[] { "yerlesik", "konum" }));
+            r.Koy(hedef, TemelAlanlarla(new[] { "yerlesik", "konum" }));
         }
         else if (t == "SIL")
         {
             var eski = M.ElVeyaNull(hedef);
-            var alanlar = ala(new[] { "konum", "pinned", "grupta", "etiketli", "bagliOlanlar", "seviye", "sistem" });
+            var alanlar = TemelAlanlarla(new[] { "konum", "pinned", "grupta", "etiketli", "bagliOlanlar", "seviye", "sistem" });
             if (eski is not null)
             {
                 // Every existing parameter of the element is read too, in sorted key order. If the
@@ -250,7 +250,7 @@ public sealed partial class DuzeltmePlani
         }
         else if (t == "SEVIYE_ATA")
         {
-            r.Koy(hedef, ala(new[] { "seviye", "konum", "p:Ofset", "grupta" }));
+            r.Koy(hedef, TemelAlanlarla(new[] { "seviye", "konum", "p:Ofset", "grupta" }));
         }
         else if (t == "SIL_KENDI")
         {
@@ -269,7 +269,7 @@ public sealed partial class DuzeltmePlani
         return r;
     }
 
-    /// <summary>Python: yazilan_alanlar(op) — Düzeltme_Engine.md Faz 3-B.</summary>
+    /// <summary>Python: yazilan_alanlar(op).</summary>
     public static List<string> YazilanAlanlar(JsonObject op)
     {
         var t = DzPy.Sz(op["tur"]);

@@ -112,7 +112,7 @@ public sealed partial class DuzeltmePlani
                 // The inverse is built from the snapshot taken before this operation, so undo data
                 // reflects the state the operation actually changed.
                 var (ters, geriA, neden) = TersUret(M0, i, cikan);
-                JsonObject onceki2 = new();
+                JsonObject sonrasi = new();
                 if (tur == "OLUSTUR" || tur == "ETIKET_EKLE" || tur == "KAPAK_KOY")
                 {
                     // For creating operations the before state is rewritten per created element as
@@ -123,10 +123,10 @@ public sealed partial class DuzeltmePlani
                         onceki[c] = new JsonObject { ["var"] = false };
                     }
 
-                    onceki2 = new JsonObject();
+                    sonrasi = new JsonObject();
                     foreach (var c in cikan)
                     {
-                        onceki2[c] = new JsonObject
+                        sonrasi[c] = new JsonObject
                         {
                             ["var"] = true,
                             ["kategori"] = DzPy.K(M.El(c)["kategori"]),
@@ -135,12 +135,12 @@ public sealed partial class DuzeltmePlani
                 }
                 else
                 {
-                    onceki2 = new JsonObject();
+                    sonrasi = new JsonObject();
                     if (hedefDurumu)
                     {
                         foreach (var a in yazilan)
                         {
-                            onceki2[a] = AlanDegeri(M, hedef, a);
+                            sonrasi[a] = AlanDegeri(M, hedef, a);
                         }
                     }
                 }
@@ -156,7 +156,7 @@ public sealed partial class DuzeltmePlani
                     ["geriAlinabilir"] = geriA,
                     ["neden"] = neden,
                     ["onceki"] = onceki,
-                    ["sonrasi"] = onceki2,
+                    ["sonrasi"] = sonrasi,
                 });
                 if (tur == "PARAM_ATA")
                 {
@@ -218,8 +218,8 @@ public sealed partial class DuzeltmePlani
         denetim.UnionWith(denetCiktilari);
         // The gate compares the untouched starting copy with the edited model, restricted to
         // written targets and every created element.
-        var kilausma = KapiDenetle(geriDenemem, M, denetim, denetCiktilari, ay);
-        if (kilausma.Count > 0)
+        var ihlaller = KapiDenetle(geriDenemem, M, denetim, denetCiktilari, ay);
+        if (ihlaller.Count > 0)
         {
             var planIdleri = new List<string>();
             foreach (var uy in uygulananlar)
@@ -236,9 +236,9 @@ public sealed partial class DuzeltmePlani
 
                 // A plan is blamed only if a failed gate finding names an element it targeted or
                 // created; a K01 finding blames every applied plan regardless.
-                if (!kilausma.Any(x => DzPy.Ad(DzPy.G(x, "elemanlar")).Any(u => us.Contains(DzPy.S(u)))))
+                if (!ihlaller.Any(x => DzPy.Ad(DzPy.G(x, "elemanlar")).Any(u => us.Contains(DzPy.S(u)))))
                 {
-                    if (!kilausma.Any(x => DzPy.S(x["kural"]) == "K01"))
+                    if (!ihlaller.Any(x => DzPy.S(x["kural"]) == "K01"))
                     {
                         continue;
                     }
@@ -249,7 +249,7 @@ public sealed partial class DuzeltmePlani
 
             return (null, uyarilar,
                 Hata("DZ-KAPI-RET",
-                    string.Join(",", kilausma.Select(x => DzPy.Sz(x["kural"]))),
+                    string.Join(",", ihlaller.Select(x => DzPy.Sz(x["kural"]))),
                     planIdleri.Count > 0 ? planIdleri : pidler));
         }
 

@@ -21,19 +21,19 @@ public sealed partial class DuzeltmePlani
     }
 
     /// <summary>d09_esik: tolerans üstündeki girme giriş sayılır.</summary>
-    sealed class st
+    sealed class GirmeEsigi
     {
-        public double tol;
-        public JsonNode emp(JsonNode girme) => DzPy.D(girme) > tol;
+        public double Tolerans;
+        public JsonNode Giriyor(JsonNode girme) => DzPy.D(girme) > Tolerans;
     }
 
     /// <summary>Birleşim-bul: ata dizisi, kök → grup üyeleri.</summary>
-    sealed class th
+    sealed class BirlesimBul
     {
-        public int[] ata;
-        public Dictionary<int, List<int>> gr;
-        public int ens(int i) => ata[i] == i ? i : ata[i] = ens(ata[i]);
-        public List<int> ent(int kok) => gr[kok];
+        public int[] Ata;
+        public Dictionary<int, List<int>> Gruplar;
+        public int KokBul(int i) => Ata[i] == i ? i : Ata[i] = KokBul(Ata[i]);
+        public List<int> GrupUyeleri(int kok) => Gruplar[kok];
     }
 
     /// <summary>Şaft açıkları aşağıdan yukarı (taban kotu), eşitlikte host uid'i.</summary>
@@ -74,7 +74,7 @@ public sealed partial class DuzeltmePlani
         => DzPy.Sirali(M.E.Where(kv => DzPy.S(kv.Value["etiketHedef"]) == uid).Select(kv => kv.Key));
 
     /// <summary>Elemanın barındırdığı (host'u olduğu) elemanlar (sıralı).</summary>
-    static List<string> BarindirilanEtiketler(DzModel M, string uid)
+    static List<string> BarindirilanElemanlar(DzModel M, string uid)
         => DzPy.Sirali(M.E.Where(kv => DzPy.S(DzPy.G(kv.Value["iliski"], "host")) == uid).Select(kv => kv.Key));
 
     /// <summary>Dolu (boş ya da boş dize olmayan) parametre sayısı.</summary>
@@ -83,5 +83,5 @@ public sealed partial class DuzeltmePlani
     /// <summary>Dolu (Python-doğru) eleman alanı sayısı.</summary>
     static int ParamDanismaniAgirligi(JsonNode? eleman) => eleman is JsonObject o ? o.Count(kv => DzPy.T(kv.Value)) : 0;
 
-    static string PaftaNoMetni(JsonNode? s) => alb(s);
+    static string PaftaNoMetni(JsonNode? s) => PaftaNoNormallestir(s);
 }

@@ -294,12 +294,12 @@ public sealed partial class DuzeltmePlani
     {
         return DzPy.KararliSirala(l, (a, b) =>
         {
-            var c = akv(a).CompareTo(akv(b));
+            var c = RiskliOnceSira(a).CompareTo(RiskliOnceSira(b));
             if (c != 0)
             {
                 return c;
             }
-            c = akw(a).CompareTo(akw(b));
+            c = RiskAgirlikSira(a).CompareTo(RiskAgirlikSira(b));
             if (c != 0)
             {
                 return c;
