@@ -44,13 +44,13 @@ public static class DenetimKurali
 
     private static readonly Lazy<Dictionary<string, JsonObject>> _kurallar = new(delegate
     {
-        Dictionary<string, JsonObject> dictionary = new(StringComparer.Ordinal);
-        foreach (JsonObject kurallar in KuralSozlugu.Kurallar)
+        Dictionary<string, JsonObject> sozluk = new(StringComparer.Ordinal);
+        foreach (JsonObject kural in KuralSozlugu.Kurallar)
         {
-            dictionary.TryAdd(kurallar["id"].GetValue<string>(), kurallar);
+            sozluk.TryAdd(kural["id"].GetValue<string>(), kural);
         }
 
-        return dictionary;
+        return sozluk;
     });
 
     public static string Kucuk(string s)
@@ -60,15 +60,15 @@ public static class DenetimKurali
 
     public static string Parantezsiz(string s)
     {
-        string value = s;
-        string value2;
+        string metin = s;
+        string onceki;
         do
         {
-            value2 = value;
-            value = IcParantez.Replace(value, " ");
+            onceki = metin;
+            metin = IcParantez.Replace(metin, " ");
         }
-        while (value != value2);
-        return Bosluk.Replace(value, " ").Trim();
+        while (metin != onceki);
+        return Bosluk.Replace(metin, " ").Trim();
     }
 
     public static List<string> Cumlecikler(string s)
@@ -88,30 +88,30 @@ public static class DenetimKurali
 
     public static (string Islem, double Deger, string Birim)? Sinir(JsonObject k)
     {
-        string value;
-        JsonValue jsonValue = k["islem"] as JsonValue;
-        value = (jsonValue != null && jsonValue.TryGetValue<string>(out string value2)) ? value2 : null;
-        double? num = OnKosulDegerlendirici.SayiOku(k["deger"]);
-        if (value == null || !Islemler.Contains(value) || !num.HasValue)
+        string islem;
+        JsonValue islemDugumu = k["islem"] as JsonValue;
+        islem = (islemDugumu != null && islemDugumu.TryGetValue<string>(out string islemMetni)) ? islemMetni : null;
+        double? deger = OnKosulDegerlendirici.SayiOku(k["deger"]);
+        if (islem == null || !Islemler.Contains(islem) || !deger.HasValue)
         {
             return null;
         }
 
-        string value3;
-        JsonValue jsonValue2 = k["birim"] as JsonValue;
-        string value4;
-        string item;
-        if (jsonValue2 == null || !jsonValue2.TryGetValue<string>(out value4))
+        string birim;
+        JsonValue birimDugumu = k["birim"] as JsonValue;
+        string birimMetni;
+        string birim2;
+        if (birimDugumu == null || !birimDugumu.TryGetValue<string>(out birimMetni))
         {
-            item = "";
+            birim2 = "";
         }
         else
         {
-            item = value4 ?? "";
+            birim2 = birimMetni ?? "";
         }
 
-        value3 = item;
-        return (value, num.Value, value3);
+        birim = birim2;
+        return (islem, deger.Value, birim);
     }
 
     public static string SinirMetni((string Islem, double Deger, string Birim) s)
@@ -143,53 +143,53 @@ public static class DenetimKurali
         // Works on the magnitude; the sign is re-added at the end. "R" gives a round-trippable
         // digit string that may carry an exponent, which is split off here.
         double d = Math.Abs(v);
-        string text = d.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
-        int num = text.IndexOfAny(['E', 'e']);
-        string s = ((num < 0) ? text : text[..num]);
-        int value = ((num < 0) ? 0 : int.Parse(text[(num + 1)..], System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture));
-        int num2 = s.IndexOf('.');
-        if (num2 < 0)
+        string rMetni = d.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+        int eKonumu = rMetni.IndexOfAny(['E', 'e']);
+        string mantis = ((eKonumu < 0) ? rMetni : rMetni[..eKonumu]);
+        int us = ((eKonumu < 0) ? 0 : int.Parse(rMetni[(eKonumu + 1)..], System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture));
+        int noktaKonumu = mantis.IndexOf('.');
+        if (noktaKonumu < 0)
         {
-            num2 = s.Length;
+            noktaKonumu = mantis.Length;
         }
 
-        string text2 = s.Replace(".", "");
+        string basamaklar = mantis.Replace(".", "");
         // Leading zeros are counted before trimming so the decimal-point position stays right,
         // e.g. "0.05" -> digits "005", 2 leading zeros, point at 1, giving exponent -1 and digits
         // "5".
-        int num3 = text2.Length - text2.TrimStart('0').Length;
-        text2 = text2.TrimStart('0').TrimEnd('0');
-        // num4 is the position of the decimal point relative to the significant digits; 1234.5
-        // gives digits "12345" and num4 = 4, so it falls into the "123" + "." + "45" style branch.
-        int num4 = num2 + value - num3;
-        int length = text2.Length;
-        string str;
+        int bastakiSifirlar = basamaklar.Length - basamaklar.TrimStart('0').Length;
+        basamaklar = basamaklar.TrimStart('0').TrimEnd('0');
+        // noktaYeri is the position of the decimal point relative to the significant digits; 1234.5
+        // gives digits "12345" and noktaYeri = 4, so it falls into the "123" + "." + "45" style branch.
+        int noktaYeri = noktaKonumu + us - bastakiSifirlar;
+        int basamakSayisi = basamaklar.Length;
+        string govde;
         // Plain integer form up to 21 integer digits, padding zeros on the right, e.g. 1500 ->
-        // digits "15", num4 4 -> "1500".
-        if (length <= num4 && num4 <= 21)
+        // digits "15", noktaYeri 4 -> "1500".
+        if (basamakSayisi <= noktaYeri && noktaYeri <= 21)
         {
-            str = text2 + new string('0', num4 - length);
+            govde = basamaklar + new string('0', noktaYeri - basamakSayisi);
         }
-        else if (0 < num4 && num4 <= 21)
+        else if (0 < noktaYeri && noktaYeri <= 21)
         {
-            str = text2[..num4] + "." + text2[num4..];
+            govde = basamaklar[..noktaYeri] + "." + basamaklar[noktaYeri..];
         }
-        else if (-6 < num4 && num4 <= 0)
+        else if (-6 < noktaYeri && noktaYeri <= 0)
         {
-            str = "0." + new string('0', -num4) + text2;
+            govde = "0." + new string('0', -noktaYeri) + basamaklar;
         }
         else
         {
-            // Exponent form: one digit before the point, e.g. digits "15", num4 = 23 -> "1.5e+22".
-            int num5 = num4 - 1;
-            string obj = ((length != 1) ? (text2[..1] + "." + text2[1..]) : text2);
-            string obj2 = "e";
-            string text3 = ((num5 >= 0) ? "+" : "-");
-            int num6 = Math.Abs(num5);
-            str = obj + obj2 + text3 + num6.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            // Exponent form: one digit before the point, e.g. digits "15", noktaYeri = 23 -> "1.5e+22".
+            int bilimselUs = noktaYeri - 1;
+            string mantisMetni = ((basamakSayisi != 1) ? (basamaklar[..1] + "." + basamaklar[1..]) : basamaklar);
+            string usHarfi = "e";
+            string usIsareti = ((bilimselUs >= 0) ? "+" : "-");
+            int mutlakUs = Math.Abs(bilimselUs);
+            govde = mantisMetni + usHarfi + usIsareti + mutlakUs.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        return ((v < 0.0) ? "-" : "") + str;
+        return ((v < 0.0) ? "-" : "") + govde;
     }
 
     /// <summary>
@@ -198,13 +198,13 @@ public static class DenetimKurali
     /// </summary>
     public static double JsYuvarla(double x)
     {
-        double num = Math.Floor(x);
-        if (!(x - num >= 0.5))
+        double taban = Math.Floor(x);
+        if (!(x - taban >= 0.5))
         {
-            return num;
+            return taban;
         }
 
-        return num + 1.0;
+        return taban + 1.0;
     }
 
     /// <summary>
@@ -286,22 +286,22 @@ public static class DenetimKurali
     {
         bina ??= new JsonObject();
         elemanKabul ??= [];
-        List<string> list = [];
-        List<string> list2 = [];
-        List<string> list3 = [];
+        List<string> bilinmeyen = [];
+        List<string> saglanmayan = [];
+        List<string> kabulEdilen = [];
         // Clauses the building profile explicitly accepts; a clause equal to or starting with one
         // of these is treated as satisfied.
         if (bina["kabulOnKosul"] is JsonArray kabulOnKosul)
         {
             foreach (JsonNode node in kabulOnKosul)
             {
-                list3.Add(Parantezsiz(Kucuk(JsDize(node))));
+                kabulEdilen.Add(Parantezsiz(Kucuk(JsDize(node))));
             }
         }
 
-        foreach (string item in Cumlecikler(onKosul))
+        foreach (string cumlecik in Cumlecikler(onKosul))
         {
-            string cumle = Kucuk(item).Trim();
+            string cumle = Kucuk(cumlecik).Trim();
             if (cumle.Length == 0)
             {
                 continue;
@@ -319,57 +319,57 @@ public static class DenetimKurali
             // the remaining checks.
             if (elemanFn != null)
             {
-                bool? flag = elemanFn(parantezsiz, cumle);
-                if (flag == true)
+                bool? elemanKarari = elemanFn(parantezsiz, cumle);
+                if (elemanKarari == true)
                 {
                     continue;
                 }
 
-                bool? flag2 = flag;
-                if (flag2 == false)
+                bool? elemanKarari2 = elemanKarari;
+                if (elemanKarari2 == false)
                 {
-                    list2.Add(item.Trim() + " [olculen eleman]");
+                    saglanmayan.Add(cumlecik.Trim() + " [olculen eleman]");
                     continue;
                 }
             }
 
             // Empty accepted entries are ignored, since every string starts with "".
-            if (list3.Any((string k) => k.Length > 0 && (parantezsiz == k || parantezsiz.StartsWith(k, StringComparison.Ordinal))))
+            if (kabulEdilen.Any((string k) => k.Length > 0 && (parantezsiz == k || parantezsiz.StartsWith(k, StringComparison.Ordinal))))
             {
                 continue;
             }
 
-            (bool, bool?) tuple = DesenVeya(cumle, parantezsiz, bina);
-            var (flag3, _) = tuple;
-            bool? item2 = tuple.Item2;
-            if (flag3 && item2 == true)
+            (bool, bool?) desenSonucu = DesenVeya(cumle, parantezsiz, bina);
+            var (tanindi, _) = desenSonucu;
+            bool? saglandi = desenSonucu.Item2;
+            if (tanindi && saglandi == true)
             {
                 continue;
             }
 
-            if (flag3)
+            if (tanindi)
             {
-                bool? flag4 = item2;
-                if (flag4 == false)
+                bool? saglandi2 = saglandi;
+                if (saglandi2 == false)
                 {
-                    list2.Add(item.Trim());
+                    saglanmayan.Add(cumlecik.Trim());
                     continue;
                 }
             }
 
             // Clauses no pattern recognises are added as unknown, except those ending in "hariç"
             // (exclusions), which are dropped.
-            if (flag3)
+            if (tanindi)
             {
-                list.Add(item.Trim() + " [bina bilgisi yok]");
+                bilinmeyen.Add(cumlecik.Trim() + " [bina bilgisi yok]");
             }
             else if (!parantezsiz.EndsWith("hariç", StringComparison.Ordinal))
             {
-                list.Add(item.Trim());
+                bilinmeyen.Add(cumlecik.Trim());
             }
         }
 
-        return new OnKosulDurumuSonucu((list2.Count > 0) ? "UYGULANMAZ" : ((list.Count > 0) ? "BILINMIYOR" : "KESIN"), list2, list);
+        return new OnKosulDurumuSonucu((saglanmayan.Count > 0) ? "UYGULANMAZ" : ((bilinmeyen.Count > 0) ? "BILINMIYOR" : "KESIN"), saglanmayan, bilinmeyen);
     }
 
     /// <summary>
@@ -381,19 +381,19 @@ public static class DenetimKurali
         (string, OnKosulDegerlendirici.Desen)[] desenler = OnKosulDegerlendirici.Desenler;
         for (int i = 0; i < desenler.Length; i++)
         {
-            OnKosulDegerlendirici.Desen item = desenler[i].Item2;
-            (bool, bool?) tuple = item(c, bina);
-            var (flag, item2) = tuple;
-            if (!flag && cp != c)
+            OnKosulDegerlendirici.Desen desen = desenler[i].Item2;
+            (bool, bool?) sonuc = desen(c, bina);
+            var (tanindi, saglandi) = sonuc;
+            if (!tanindi && cp != c)
             {
-                (bool, bool?) tuple2 = item(cp, bina);
-                flag = tuple2.Item1;
-                item2 = tuple2.Item2;
+                (bool, bool?) parantezsizSonuc = desen(cp, bina);
+                tanindi = parantezsizSonuc.Item1;
+                saglandi = parantezsizSonuc.Item2;
             }
 
-            if (flag)
+            if (tanindi)
             {
-                return (true, item2);
+                return (true, saglandi);
             }
         }
 
@@ -406,43 +406,43 @@ public static class DenetimKurali
     /// </summary>
     private static (bool, bool?) DesenVeya(string c, string cp, JsonObject bina)
     {
-        List<string> list = OnKosulDegerlendirici.BolVeya(c);
-        if (list.Count < 2)
+        List<string> dallar = OnKosulDegerlendirici.BolVeya(c);
+        if (dallar.Count < 2)
         {
-            (bool, bool?) tuple = IlkDesen(c, cp, bina);
-            if (!tuple.Item1)
+            (bool, bool?) sonuc = IlkDesen(c, cp, bina);
+            if (!sonuc.Item1)
             {
-                return tuple;
+                return sonuc;
             }
 
-            bool? item = tuple.Item2;
+            bool? saglandi = sonuc.Item2;
             bool flag = false;
             // A single-part clause still containing "veya" that evaluated false is downgraded to
             // unknown, since only one alternative was actually judged.
-            if (!(item.GetValueOrDefault() == flag && item.HasValue) || !VeyaVar.IsMatch(c))
+            if (!(saglandi.GetValueOrDefault() == flag && saglandi.HasValue) || !VeyaVar.IsMatch(c))
             {
-                return tuple;
+                return sonuc;
             }
 
             bool result = true;
-            item = null;
-            return (result, item);
+            saglandi = null;
+            return (result, saglandi);
         }
 
-        List<(bool, bool?)> list2 = [.. list.Select((string x) => IlkDesen(x, Parantezsiz(x), bina))];
-        if (list2.All(((bool, bool?) x) => !x.Item1))
+        List<(bool, bool?)> dalSonuclari = [.. dallar.Select((string x) => IlkDesen(x, Parantezsiz(x), bina))];
+        if (dalSonuclari.All(((bool, bool?) x) => !x.Item1))
         {
             bool result2 = false;
             bool? item2 = null;
             return (result2, item2);
         }
 
-        if (list2.Any(((bool, bool?) x) => x.Item1 && x.Item2 == true))
+        if (dalSonuclari.Any(((bool, bool?) x) => x.Item1 && x.Item2 == true))
         {
             return (true, true);
         }
 
-        if (list2.All(((bool, bool?) x) => x.Item1 && x.Item2 == false))
+        if (dalSonuclari.All(((bool, bool?) x) => x.Item1 && x.Item2 == false))
         {
             return (true, false);
         }
@@ -458,23 +458,23 @@ public static class DenetimKurali
     /// </summary>
     private static string JsDize(JsonNode? x)
     {
-        JsonValue jsonValue = x as JsonValue;
-        string value;
-        string value2;
-        if (jsonValue == null || !jsonValue.TryGetValue<string>(out value2))
+        JsonValue dugum = x as JsonValue;
+        string metin;
+        string dize;
+        if (dugum == null || !dugum.TryGetValue<string>(out dize))
         {
-            value = x?.ToJsonString();
-            if (value == null)
+            metin = x?.ToJsonString();
+            if (metin == null)
             {
                 return "null";
             }
         }
         else
         {
-            value = value2 ?? "";
+            metin = dize ?? "";
         }
 
-        return value;
+        return metin;
     }
 
     /// <summary>
@@ -484,20 +484,20 @@ public static class DenetimKurali
     /// </summary>
     public static DenetimSonucu KuralDenetle(string id, double? deger, string eleman, string olcu, JsonObject? bina = null, IReadOnlyList<Regex>? elemanKabul = null, ElemanFonksiyonu? elemanFn = null, double? tolerans = null, bool sifirGecerli = false, bool satirYazimi = false)
     {
-        JsonObject jsonObject = Kural(id);
-        if (jsonObject == null)
+        JsonObject kural = Kural(id);
+        if (kural == null)
         {
             return new DenetimSonucu("TABLODA_YOK", "BULGU|BILGI|tablo|" + id + " DOGRULANMIS_KURALLAR.md'de YOK — kontrol atlandi");
         }
 
         // A rule without a usable limit gives a null operator and ends as SAYISAL_DEGIL.
-        var (text, num, text2) = Sinir(jsonObject) ?? default((string, double, string));
-        if (text == null || !deger.HasValue || !double.IsFinite(deger.Value))
+        var (islem, sinirDeger, birim) = Sinir(kural) ?? default((string, double, string));
+        if (islem == null || !deger.HasValue || !double.IsFinite(deger.Value))
         {
             return new DenetimSonucu("SAYISAL_DEGIL", null);
         }
 
-        OnKosulDurumuSonucu on = OnKosulDurumu(jsonObject["kosul_on"]?.GetValue<string>(), bina, elemanKabul, elemanFn);
+        OnKosulDurumuSonucu on = OnKosulDurumu(kural["kosul_on"]?.GetValue<string>(), bina, elemanKabul, elemanFn);
         if (on.Durum == "UYGULANMAZ")
         {
             return new DenetimSonucu("UYGULANMAZ", null, on);
@@ -505,101 +505,101 @@ public static class DenetimKurali
 
         // A zero or negative length/area/etc. means "not measured" unless the limit itself is 0 or
         // the caller declares zero valid.
-        if ((double)deger <= 0.0 && SifirOlcusuz.Contains(text2) && num != 0.0 && !sifirGecerli)
+        if ((double)deger <= 0.0 && SifirOlcusuz.Contains(birim) && sinirDeger != 0.0 && !sifirGecerli)
         {
-            return new DenetimSonucu("OLCU_SIFIR", "BULGU|BILGI|" + eleman + "|" + olcu + " " + JsSayi(Yuvarla1((double)deger)) + " " + text2 + " — 0/eksi, olculmemis sayildi; kural denetlenmedi [" + id + "]", on);
+            return new DenetimSonucu("OLCU_SIFIR", "BULGU|BILGI|" + eleman + "|" + olcu + " " + JsSayi(Yuvarla1((double)deger)) + " " + birim + " — 0/eksi, olculmemis sayildi; kural denetlenmedi [" + id + "]", on);
         }
 
         // Default tolerance: 0.5 mm for millimetre rules, otherwise 1e-6 to absorb floating error.
         // Strict > and < ignore tolerance; "=" uses it both ways.
-        double num2 = tolerans ?? ((text2 == "mm") ? 0.5 : 1E-06);
-        double item = num;
-        bool flag = text switch
+        double tol = tolerans ?? ((birim == "mm") ? 0.5 : 1E-06);
+        double sinir = sinirDeger;
+        bool uygun = islem switch
         {
-            ">=" => (double)deger >= item - num2,
-            "<=" => (double)deger <= item + num2,
-            ">" => (double)deger > item,
-            "<" => (double)deger < item,
-            _ => Math.Abs((double)deger - item) <= num2,
+            ">=" => (double)deger >= sinir - tol,
+            "<=" => (double)deger <= sinir + tol,
+            ">" => (double)deger > sinir,
+            "<" => (double)deger < sinir,
+            _ => Math.Abs((double)deger - sinir) <= tol,
         };
-        JsonValue jsonValue = jsonObject["deger_formul"] as JsonValue;
-        string text3;
-        string value;
-        text3 = (jsonValue != null && jsonValue.TryGetValue<string>(out value) && !string.IsNullOrWhiteSpace(value)) ? value : null;
+        JsonValue formulDugumu = kural["deger_formul"] as JsonValue;
+        string formul;
+        string formulMetni;
+        formul = (formulDugumu != null && formulDugumu.TryGetValue<string>(out formulMetni) && !string.IsNullOrWhiteSpace(formulMetni)) ? formulMetni : null;
 
-        if (flag)
+        if (uygun)
         {
             // A passing formula rule is not reported as compliant because only the base value was
             // compared.
-            if (text3 != null)
+            if (formul != null)
             {
                 return new DenetimSonucu("SAYISAL_DEGIL", null, on);
             }
 
-            return new DenetimSonucu("UYGUN", satirYazimi ? "BULGU|BILGI|" + eleman + "|" + olcu + " " + JsSayi(Yuvarla1((double)deger)) + " " + text2 + "; sinir " + SinirMetni((text, num, text2)) + " [" + id + "] — uygun" : null, on);
+            return new DenetimSonucu("UYGUN", satirYazimi ? "BULGU|BILGI|" + eleman + "|" + olcu + " " + JsSayi(Yuvarla1((double)deger)) + " " + birim + "; sinir " + SinirMetni((islem, sinirDeger, birim)) + " [" + id + "] — uygun" : null, on);
         }
 
-        string value2 = jsonObject["seviye"]?.GetValue<string>() ?? "";
+        string seviye = kural["seviye"]?.GetValue<string>() ?? "";
         // Only a "hata" level rule with fully certain preconditions is reported as HATA;
         // everything else is downgraded to UYARI.
-        string text4 = ((!(value2 == "hata") || on.Durum != "KESIN") ? "UYARI" : "HATA");
-        string text5 = ((value2 != "hata") ? (" — kural seviyesi " + value2) : ((on.Bilinmeyen.Count > 0) ? (" — on kosul dogrulanamadi: " + string.Join(" / ", on.Bilinmeyen)) : ""));
-        if (text3 != null)
+        string onem = ((!(seviye == "hata") || on.Durum != "KESIN") ? "UYARI" : "HATA");
+        string ekMetin = ((seviye != "hata") ? (" — kural seviyesi " + seviye) : ((on.Bilinmeyen.Count > 0) ? (" — on kosul dogrulanamadi: " + string.Join(" / ", on.Bilinmeyen)) : ""));
+        if (formul != null)
         {
-            text5 = text5 + " — formullu kural: " + text3 + "; " + JsSayi(item) + " yalniz taban";
+            ekMetin = ekMetin + " — formullu kural: " + formul + "; " + JsSayi(sinir) + " yalniz taban";
         }
 
-        return new DenetimSonucu("AYKIRI", "BULGU|" + text4 + "|" + eleman + "|" + olcu + " " + JsSayi(Yuvarla1((double)deger)) + " " + text2 + "; sinir " + SinirMetni((text, num, text2)) + " [" + id + "]" + text5, on);
+        return new DenetimSonucu("AYKIRI", "BULGU|" + onem + "|" + eleman + "|" + olcu + " " + JsSayi(Yuvarla1((double)deger)) + " " + birim + "; sinir " + SinirMetni((islem, sinirDeger, birim)) + " [" + id + "]" + ekMetin, on);
     }
 
     public static Doku AyristirOlcu(string metin)
     {
         string kod = "";
         string baslik = "";
-        List<Olcu> list = [];
-        List<string> list2 = [];
+        List<Olcu> olculer = [];
+        List<string> gecen = [];
         // Line format: KONTROL|code|title, OLCU|element|k=v;k=v..., BULGU lines passed through;
         // other lines are ignored. Pipes after the element are rejoined before splitting on ';'.
-        string[] array = metin.Split('\n');
-        for (int i = 0; i < array.Length; i++)
+        string[] satirlar = metin.Split('\n');
+        for (int i = 0; i < satirlar.Length; i++)
         {
-            string text = array[i];
-            string text2 = (text.EndsWith('\r') ? text[..^1] : text);
-            string[] array2 = text2.Split('|');
-            if (array2[0] == "KONTROL")
+            string hamSatir = satirlar[i];
+            string satir = (hamSatir.EndsWith('\r') ? hamSatir[..^1] : hamSatir);
+            string[] alanlar = satir.Split('|');
+            if (alanlar[0] == "KONTROL")
             {
-                kod = ((array2.Length > 1) ? array2[1] : "undefined");
-                baslik = string.Join("|", array2.Skip(2));
+                kod = ((alanlar.Length > 1) ? alanlar[1] : "undefined");
+                baslik = string.Join("|", alanlar.Skip(2));
                 continue;
             }
 
-            if (array2[0] == "OLCU" && array2.Length >= 3)
+            if (alanlar[0] == "OLCU" && alanlar.Length >= 3)
             {
-                Dictionary<string, object> dictionary = new(StringComparer.Ordinal);
-                string[] array3 = string.Join("|", array2.Skip(2)).Split(';');
-                for (int j = 0; j < array3.Length; j++)
+                Dictionary<string, object> degerler = new(StringComparer.Ordinal);
+                string[] ciftler = string.Join("|", alanlar.Skip(2)).Split(';');
+                for (int j = 0; j < ciftler.Length; j++)
                 {
-                    string text3 = array3[j];
-                    int num = text3.IndexOf('=');
-                    if (num > 0)
+                    string cift = ciftler[j];
+                    int esitYeri = cift.IndexOf('=');
+                    if (esitYeri > 0)
                     {
-                        string text4 = JsTrim(text3[..num]);
-                        string v = JsTrim(text3[(num + 1)..]);
+                        string ad = JsTrim(cift[..esitYeri]);
+                        string v = JsTrim(cift[(esitYeri + 1)..]);
                         // Values that parse as JS numbers are stored as double, others as the
                         // trimmed text.
-                        dictionary[text4] = (JsSayiyaCevir(v) ?? ((object)v));
+                        degerler[ad] = (JsSayiyaCevir(v) ?? ((object)v));
                     }
                 }
 
-                list.Add(new Olcu(array2[1], dictionary));
+                olculer.Add(new Olcu(alanlar[1], degerler));
             }
-            else if (array2[0] == "BULGU")
+            else if (alanlar[0] == "BULGU")
             {
-                list2.Add(text2);
+                gecen.Add(satir);
             }
         }
 
-        return new Doku(kod, baslik, list, list2);
+        return new Doku(kod, baslik, olculer, gecen);
     }
 
     /// <summary>
@@ -646,19 +646,19 @@ public static class DenetimKurali
 
     private static string JsTrim(string s)
     {
-        int num = 0;
-        int num2 = s.Length;
-        while (num < num2 && JsBosluk(s[num]))
+        int bas = 0;
+        int son = s.Length;
+        while (bas < son && JsBosluk(s[bas]))
         {
-            num++;
+            bas++;
         }
 
-        while (num2 > num && JsBosluk(s[num2 - 1]))
+        while (son > bas && JsBosluk(s[son - 1]))
         {
-            num2--;
+            son--;
         }
 
-        return s[num..num2];
+        return s[bas..son];
     }
 
     /// <summary>
@@ -668,37 +668,37 @@ public static class DenetimKurali
     /// </summary>
     public static List<string> EkOzetle(IEnumerable<string> satirlar, int esik)
     {
-        List<string> list = [];
-        Dictionary<string, List<string[]>> dictionary = new(StringComparer.Ordinal);
-        List<string> list2 = [];
+        List<string> desenSirasi = [];
+        Dictionary<string, List<string[]>> gruplar = new(StringComparer.Ordinal);
+        List<string> digerSatirlar = [];
         foreach (string satir in satirlar)
         {
-            string[] array = satir.Split('|');
-            if (array.Length < 2 || array[1] != "BILGI")
+            string[] alanlar = satir.Split('|');
+            if (alanlar.Length < 2 || alanlar[1] != "BILGI")
             {
-                list2.Add(satir);
+                digerSatirlar.Add(satir);
                 continue;
             }
 
-            string text = Rakam.Replace(string.Join("|", array.Skip(3)), "N");
-            if (!dictionary.TryGetValue(text, out List<string[]>? value))
+            string desen = Rakam.Replace(string.Join("|", alanlar.Skip(3)), "N");
+            if (!gruplar.TryGetValue(desen, out List<string[]>? grup))
             {
-                dictionary[text] = value = [];
-                list.Add(text);
+                gruplar[desen] = grup = [];
+                desenSirasi.Add(desen);
             }
 
-            value.Add(array);
+            grup.Add(alanlar);
         }
 
-        List<string> list3 = new(list2);
-        foreach (string item in list)
+        List<string> sonuc = new(digerSatirlar);
+        foreach (string desen2 in desenSirasi)
         {
-            List<string[]> list4 = dictionary[item];
-            if (list4.Count <= esik)
+            List<string[]> grupSatirlari = gruplar[desen2];
+            if (grupSatirlari.Count <= esik)
             {
-                foreach (string[] item2 in list4)
+                foreach (string[] satirAlanlari in grupSatirlari)
                 {
-                    list3.Add(string.Join("|", item2));
+                    sonuc.Add(string.Join("|", satirAlanlari));
                 }
 
                 continue;
@@ -706,10 +706,10 @@ public static class DenetimKurali
 
             // Numbers before " mm" are replaced with "…" in the summary text since they vary per
             // element.
-            list3.Add("BULGU|BILGI|" + list4.Count + " eleman|" + RakamMm.Replace(string.Join("|", list4[0].Skip(3)), "…") + " (ozet; ornek: " + string.Join(", ", list4.Take(3).Select((string[] p) => (p.Length > 2) ? p[2] : "undefined")) + ")");
+            sonuc.Add("BULGU|BILGI|" + grupSatirlari.Count + " eleman|" + RakamMm.Replace(string.Join("|", grupSatirlari[0].Skip(3)), "…") + " (ozet; ornek: " + string.Join(", ", grupSatirlari.Take(3).Select((string[] p) => (p.Length > 2) ? p[2] : "undefined")) + ")");
         }
 
-        return list3;
+        return sonuc;
     }
 
     public static Func<string, JsonObject?, string> Degerlendirici(string kod, string baslik, Func<Olcu, JsonObject, IEnumerable<KuralIstegi>> kurallar, Func<Olcu, IEnumerable<string>>? ekBulgu = null, Func<List<Olcu>, JsonObject, IEnumerable<KuralIstegi>>? grupKurallari = null, int? ekOzetEsik = null)
@@ -718,7 +718,7 @@ public static class DenetimKurali
         {
             Doku doku = AyristirOlcu(metin);
             JsonObject bina = bina0 ?? new JsonObject();
-            List<string> list = new(doku.Gecen);
+            List<string> satirlar = new(doku.Gecen);
             int uygulanmaz = 0;
             int denetlenen = 0;
             int sifir = 0;
@@ -729,12 +729,12 @@ public static class DenetimKurali
             {
                 // Each rule id is checked at most once per measurement, even if requested
                 // repeatedly.
-                HashSet<string> hashSet = new(StringComparer.Ordinal);
-                foreach (KuralIstegi item in kurallar(olcu, bina))
+                HashSet<string> gorulenIdler = new(StringComparer.Ordinal);
+                foreach (KuralIstegi istek in kurallar(olcu, bina))
                 {
-                    if (hashSet.Add(item.Id))
+                    if (gorulenIdler.Add(istek.Id))
                     {
-                        uy(olcu.Eleman, item);
+                        KuralUygula(olcu.Eleman, istek);
                     }
                 }
 
@@ -745,32 +745,32 @@ public static class DenetimKurali
             }
 
             // ekOzetEsik null or <= 0 disables summarising of extra findings.
-            list.AddRange((ekOzetEsik > 0) ? EkOzetle(ekBulguSatirlari, ekOzetEsik.Value) : ekBulguSatirlari);
+            satirlar.AddRange((ekOzetEsik > 0) ? EkOzetle(ekBulguSatirlari, ekOzetEsik.Value) : ekBulguSatirlari);
             if (grupKurallari != null)
             {
-                foreach (KuralIstegi item2 in grupKurallari(doku.Olculer, bina))
+                foreach (KuralIstegi grupIstegi in grupKurallari(doku.Olculer, bina))
                 {
-                    uy(item2.Eleman ?? "undefined", item2);
+                    KuralUygula(grupIstegi.Eleman ?? "undefined", grupIstegi);
                 }
             }
 
             // Zero-measure lines are always summarised with threshold 3.
-            list.AddRange(EkOzetle(sifirSatir, 3));
-            list.AddRange(yok);
+            satirlar.AddRange(EkOzetle(sifirSatir, 3));
+            satirlar.AddRange(yok);
             if (doku.Olculer.Count > 0)
             {
-                list.Add("BULGU|BILGI|ozet|" + doku.Olculer.Count + " eleman olculdu; kural x olcu denetlenen " + denetlenen + ", bina profiline gore uygulanmayan " + uygulanmaz + ((sifir > 0) ? (", 0/eksi olcu (olculmemis) " + sifir) : ""));
+                satirlar.Add("BULGU|BILGI|ozet|" + doku.Olculer.Count + " eleman olculdu; kural x olcu denetlenen " + denetlenen + ", bina profiline gore uygulanmayan " + uygulanmaz + ((sifir > 0) ? (", 0/eksi olcu (olculmemis) " + sifir) : ""));
             }
 
-            StringBuilder stringBuilder = new("KONTROL|" + kod + "|" + baslik + "\n");
-            foreach (string item3 in list)
+            StringBuilder sb = new("KONTROL|" + kod + "|" + baslik + "\n");
+            foreach (string satir in satirlar)
             {
-                stringBuilder.Append(item3).Append('\n');
+                sb.Append(satir).Append('\n');
             }
 
             // SAYI is the count of finding lines, excluding the KONTROL header.
-            return stringBuilder.Append("SAYI|").Append(list.Count).ToString();
-            void uy(string eleman, KuralIstegi q)
+            return sb.Append("SAYI|").Append(satirlar.Count).ToString();
+            void KuralUygula(string eleman, KuralIstegi q)
             {
                 DenetimSonucu denetimSonucu = KuralDenetle(q.Id, q.Deger, eleman, q.Olcu, bina, q.ElemanKabul, q.ElemanFn, null, q.SifirGecerli, q.SatirYazimiVar);
                 if (denetimSonucu.Durum == "UYGULANMAZ")
@@ -803,7 +803,7 @@ public static class DenetimKurali
 
                 if (denetimSonucu.Bulgu != null && denetimSonucu.Durum != "TABLODA_YOK")
                 {
-                    list.Add(denetimSonucu.Bulgu);
+                    satirlar.Add(denetimSonucu.Bulgu);
                 }
             }
         };
