@@ -30,22 +30,22 @@ public static class D28_AsansorSahanlik
 
     public static IEnumerable<DenetimKurali.KuralIstegi> Kurallar(DenetimKurali.Olcu o, JsonObject bina)
     {
-        if (JsDeger.Sayi(o, "sah") is not double ares) return Array.Empty<DenetimKurali.KuralIstegi>();
-        var ares2 = JsDeger.Sayi(o, "sah2");
+        if (JsDeger.Sayi(o, "sah") is not double sahanlik) return Array.Empty<DenetimKurali.KuralIstegi>();
+        var sahanlik2 = JsDeger.Sayi(o, "sah2");
         // Two faces count only when a second landing value exists; otherwise the first value is
         // used as the definite one.
-        bool iki = JsDeger.Esit(o, "yon", "iki") && ares2 is not null;
+        bool iki = JsDeger.Esit(o, "yon", "iki") && sahanlik2 is not null;
         // For example, sah=1500 and sah2=1200 gives 1200, the smaller landing, which is checked.
-        double deger = iki ? Math.Min(ares, ares2!.Value) : ares;
+        double deger = iki ? Math.Min(sahanlik, sahanlik2!.Value) : sahanlik;
         string kapi = JsDeger.DizeYa(o, "kapi", "bilinmiyor");
         // A two-faced case passes kesin=false, so a matching door type never yields a definite
         // pass.
         var fn = ElemanFn(kapi, !iki);
-        string et = "asansor kapisi onu sahanlik (" + (kapi == "surgulu" ? "surgulu" : kapi == "disa" ? "disa acilan" : "kapi tipi bilinmiyor") + (iki ? "; iki yuzde mahal, kucugu" : "") + ")";
+        string olcuAdi = "asansor kapisi onu sahanlik (" + (kapi == "surgulu" ? "surgulu" : kapi == "disa" ? "disa acilan" : "kapi tipi bilinmiyor") + (iki ? "; iki yuzde mahal, kucugu" : "") + ")";
         return new[]
         {
-            new DenetimKurali.KuralIstegi("IMAR-34-02-04", deger, et, ElemanFn: fn),
-            new DenetimKurali.KuralIstegi("IMAR-34-02-05", deger, et, ElemanFn: fn),
+            new DenetimKurali.KuralIstegi("IMAR-34-02-04", deger, olcuAdi, ElemanFn: fn),
+            new DenetimKurali.KuralIstegi("IMAR-34-02-05", deger, olcuAdi, ElemanFn: fn),
         };
     }
 
