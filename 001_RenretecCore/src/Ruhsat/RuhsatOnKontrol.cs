@@ -198,27 +198,27 @@ public sealed class RuhsatOnKontrol
     /// üç sınırı birlikte sağlamalıdır.</summary>
     public static GrupSonucu Grup340206(IReadOnlyList<Kabin> kabinler, double s1, double s2, double s3)
     {
-        int a = kabinler.Count;
-        if (a < 2)
+        int kabinSayisi = kabinler.Count;
+        if (kabinSayisi < 2)
             return new GrupSonucu(false);
-        int saglayan = 0, olculemedi = 0, denetlenmeyen = 0;
+        int saglayan = 0, saglamayan = 0, denetlenmeyen = 0;
         foreach (var k in kabinler)
         {
             if (k.Dar is { } dr && dr < s1 - 0.5
                 || k.Alan is { } al && al < s2 - 0.000001
                 || k.KapiNet is { } kr && kr < s3 - 0.5)
-                olculemedi++;
+                saglamayan++;
             else if (k.Dar is not null && k.Alan is not null && k.KapiNet is not null)
                 saglayan++;
             else
                 denetlenmeyen++;
         }
-        int gerek = a / 2;
+        int gerek = kabinSayisi / 2;
         if (saglayan >= gerek)
-            return new GrupSonucu(true, a, gerek, saglayan, olculemedi, denetlenmeyen, "PASS", "BILGI", null);
+            return new GrupSonucu(true, kabinSayisi, gerek, saglayan, saglamayan, denetlenmeyen, "PASS", "BILGI", null);
         if (saglayan + denetlenmeyen < gerek)
-            return new GrupSonucu(true, a, gerek, saglayan, olculemedi, denetlenmeyen, "REVIEW_REQUIRED", "UYARI", "FORMULLU_SINIR");
-        return new GrupSonucu(true, a, gerek, saglayan, olculemedi, denetlenmeyen, "UNKNOWN", "BILGI", "OLCU_YOK");
+            return new GrupSonucu(true, kabinSayisi, gerek, saglayan, saglamayan, denetlenmeyen, "REVIEW_REQUIRED", "UYARI", "FORMULLU_SINIR");
+        return new GrupSonucu(true, kabinSayisi, gerek, saglayan, saglamayan, denetlenmeyen, "UNKNOWN", "BILGI", "OLCU_YOK");
     }
 
     public (double G1, double G2, double G3) GrupSinirlari() =>
@@ -327,18 +327,18 @@ public sealed class RuhsatOnKontrol
     /// <summary>İki koşunun (önceki ve şimdiki) bulgularını iz anahtarıyla eşleyip değişimi sınıflar.</summary>
     public static JsonObject Fark(Kosu o, Kosu s)
     {
-        var io = Izle(o.Bulgular);
-        var iu = Izle(s.Bulgular);
-        var kod = new HashSet<string>(o.Kodlar, StringComparer.Ordinal);
-        var kodu = new HashSet<string>(s.Kodlar, StringComparer.Ordinal);
+        var oncekiIzler = Izle(o.Bulgular);
+        var simdikiIzler = Izle(s.Bulgular);
+        var oncekiKodlar = new HashSet<string>(o.Kodlar, StringComparer.Ordinal);
+        var simdikiKodlar = new HashSet<string>(s.Kodlar, StringComparer.Ordinal);
 
         var satirlar = new JsonArray();
         var say = new JsonObject();
         bool kararsizVar = false;
-        foreach (var iz in io.Keys.Union(iu.Keys).OrderBy(x => x, Renretec.Core.Sorgu.BuyukModel.KodNoktasiKarsilastirici.Ornek))
+        foreach (var iz in oncekiIzler.Keys.Union(simdikiIzler.Keys).OrderBy(x => x, Renretec.Core.Sorgu.BuyukModel.KodNoktasiKarsilastirici.Ornek))
         {
-            io.TryGetValue(iz, out var eO);
-            iu.TryGetValue(iz, out var eU);
+            oncekiIzler.TryGetValue(iz, out var eO);
+            simdikiIzler.TryGetValue(iz, out var eU);
             string sinif;
             if (eO is not null && eU is not null)
             {
@@ -354,9 +354,9 @@ public sealed class RuhsatOnKontrol
                 else sinif = "ayni";
             }
             else if (eO is not null)
-                sinif = kodu.Contains(Metin(eO["kod"])!) ? "kalkti" : "denetlenmedi";
+                sinif = simdikiKodlar.Contains(Metin(eO["kod"])!) ? "kalkti" : "denetlenmedi";
             else
-                sinif = kod.Contains(Metin(eU!["kod"])!) ? "yeni" : "ilk_kez_denetlendi";
+                sinif = oncekiKodlar.Contains(Metin(eU!["kod"])!) ? "yeni" : "ilk_kez_denetlendi";
 
             say[sinif] = say[sinif]?.GetValue<int>() + 1 ?? 1;
             var k = Kararsiz(eO ?? eU!);
@@ -372,7 +372,7 @@ public sealed class RuhsatOnKontrol
         }
         var notlar = new JsonArray();
         if (o.TabloSurumu != s.TabloSurumu) notlar.Add("TABLO_SURUMU_FARKLI");
-        if (!kod.SetEquals(kodu)) notlar.Add("KOSULAN_DENETIMLER_FARKLI");
+        if (!oncekiKodlar.SetEquals(simdikiKodlar)) notlar.Add("KOSULAN_DENETIMLER_FARKLI");
         if (kararsizVar) notlar.Add("KARARSIZ_ANAHTAR");
         return new JsonObject { ["sayi"] = say, ["satirlar"] = satirlar, ["notlar"] = notlar };
     }

@@ -277,7 +277,7 @@ public sealed class RuhsatOnKontrolAraci : Sunucu.IArac
     /// Returns the value only when the node is a JSON string, otherwise null, so numbers are never
     /// coerced.
     /// </summary>
-    private static string? M(JsonNode? n)
+    private static string? Metin(JsonNode? n)
         => n is JsonValue v && v.GetValueKind() == System.Text.Json.JsonValueKind.String ? v.GetValue<string>() : null;
 
     /// <summary>Sorunlu satirlar (uymuyor_HATA, uymuyor_diger, bilgi_gerekli, olculemedi)
@@ -286,7 +286,7 @@ public sealed class RuhsatOnKontrolAraci : Sunucu.IArac
     public static (List<JsonObject> Sorunlu, List<JsonObject> Uyan, int Uygulanmaz) Satirlar(
         IReadOnlyList<JsonObject> bulgular)
     {
-        var a = RuhsatVerisi.Ruhsat;
+        var onKontrol = RuhsatVerisi.Ruhsat;
         var liste = new List<(int Sira, string Alan, int S, JsonObject N)>();
         var uyan = new Dictionary<string, (string Alan, int Sayi)>(StringComparer.Ordinal);
         var uygulanmaz = 0;
@@ -296,32 +296,32 @@ public sealed class RuhsatOnKontrolAraci : Sunucu.IArac
             // The counter advances before any skip, so S keeps the finding's position in the full
             // input list.
             s++;
-            var ham = RuhsatOnKontrol.Sutun(b).Sutun;
+            var sutun = RuhsatOnKontrol.Sutun(b).Sutun;
             // Findings with no column are left out of every output: problem rows, compliant rules
             // and the uygulanmaz count.
-            if (ham is null) continue;
-            var kural = M(b["kural"]?["id"]);
+            if (sutun is null) continue;
+            var kural = Metin(b["kural"]?["id"]);
             // A rule whose area cannot be found is reported under "Diğer".
-            var alan = a.AlanBul(kural) ?? "Diğer";
-            if (ham == "uyuyor")
+            var alan = onKontrol.AlanBul(kural) ?? "Diğer";
+            if (sutun == "uyuyor")
                 uyan[kural] = (alan, uyan.TryGetValue(kural, out var m) ? m.Sayi + 1 : 1);
-            else if (ham == "uygulanmaz")
+            else if (sutun == "uygulanmaz")
                 uygulanmaz++;
             else
             {
                 var e = b["eleman"] as JsonObject;
-                var metin = M(b["metin"]) ?? "";
+                var metin = Metin(b["metin"]) ?? "";
                 // Sira is the column's index in Sorunlu, so uymuyor_HATA sorts first. Ties are
                 // broken by rule id (ordinal) and then by the finding's original position.
-                liste.Add((Array.IndexOf(Sorunlu, ham), kural!, s,
+                liste.Add((Array.IndexOf(Sorunlu, sutun), kural!, s,
                     new JsonObject
                     {
                         ["alan"] = alan,
-                        ["sutun"] = ham,
-                        ["kod"] = M(b["kod"]),
+                        ["sutun"] = sutun,
+                        ["kod"] = Metin(b["kod"]),
                         ["kural"] = kural,
-                        ["madde"] = M(b["kural"]?["madde"]),
-                        ["eleman"] = e is not null ? (M(e["ad"]) ?? e["elemanId"]?.ToJsonString()) : null,
+                        ["madde"] = Metin(b["kural"]?["madde"]),
+                        ["eleman"] = e is not null ? (Metin(e["ad"]) ?? e["elemanId"]?.ToJsonString()) : null,
                         ["elemanId"] = e?["elemanId"]?.DeepClone(),
                         ["metin"] = metin.Length > 200 ? metin[..200] + "..." : metin,
                     }));

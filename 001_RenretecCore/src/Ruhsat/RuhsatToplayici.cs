@@ -103,7 +103,7 @@ public static class RuhsatToplayici
     /// Ölçülemedi nedenindeki kural kimliklerini ve denetimin ölçülemedi
     /// eşlemelerinden gelen kimlikleri sırasıyla, tekrarsız döndürür.
     /// </summary>
-    private static List<string> OlculemedinKodlari(string neden, Denetim d)
+    private static List<string> OlculemeyenKuralIdleri(string neden, Denetim d)
     {
         var gor = new HashSet<string>(StringComparer.Ordinal);
         var l = new List<string>();
@@ -175,7 +175,7 @@ public static class RuhsatToplayici
         var bina = (JsonObject?)bina0?.DeepClone() ?? new JsonObject();
         var kosulan = new List<string>();
         var satirlar = new List<Satir>();
-        var ola = new List<Olculemeyen>();
+        var olculemeyenler = new List<Olculemeyen>();
         var kosulmayan = new List<string>();
         var notlar = new List<string>();
         foreach (var d in Denetimler)
@@ -205,7 +205,7 @@ public static class RuhsatToplayici
                 {
                     if (gor.Add(k.Id))
                     {
-                        Btk(o.Eleman, k);
+                        KuralSatiriEkle(o.Eleman, k);
                     }
                 }
                 if (d.EkDisa && d.EkBulgu is not null)
@@ -213,9 +213,9 @@ public static class RuhsatToplayici
                     foreach (var ek in d.EkBulgu(o))
                     {
                         var eP = Parca(ek);
-                        if (OlculemediRe.IsMatch(Geri(eP)))
+                        if (OlculemediRe.IsMatch(MetinKismi(eP)))
                         {
-                            Btl(eP.Length > 2 ? eP[2] : "undefined", Geri(eP));
+                            OlculemeyenEkle(eP.Length > 2 ? eP[2] : "undefined", MetinKismi(eP));
                         }
                     }
                 }
@@ -226,7 +226,7 @@ public static class RuhsatToplayici
             {
                 foreach (var k in d.GrupKurallari(doku.Olculer, bina))
                 {
-                    Btk(k.Eleman ?? "undefined", k);
+                    KuralSatiriEkle(k.Eleman ?? "undefined", k);
                 }
             }
             // Passing lines from the parsed data are only scanned for unmeasured wording. Any
@@ -234,15 +234,15 @@ public static class RuhsatToplayici
             foreach (var gkl in doku.Gecen)
             {
                 var gP = Parca(gkl);
-                if (OlculemediRe.IsMatch(Geri(gP)))
+                if (OlculemediRe.IsMatch(MetinKismi(gP)))
                 {
-                    Btl(gP.Length > 2 ? gP[2] : "undefined", Geri(gP));
+                    OlculemeyenEkle(gP.Length > 2 ? gP[2] : "undefined", MetinKismi(gP));
                 }
             }
             // Değerlendiricinin kendi bulgusu: aynı kural id'si ve eleman zaten
             // bir satırda varsa atlanır.
-            var kenSatir = new HashSet<string>(
-                satirlar.Where(Btm).Select(x => x.Id + "|" + x.Eleman), StringComparer.Ordinal);
+            var kodSatirAnahtarlari = new HashSet<string>(
+                satirlar.Where(BuKodunSatiriMi).Select(x => x.Id + "|" + x.Eleman), StringComparer.Ordinal);
             // The evaluator gets its own deep copy, so anything it writes into the building object
             // cannot reach later checks or the rule calls here.
             foreach (var sat in d.Degerlendir(ham, (JsonObject)bina.DeepClone()).Split('\n')
@@ -255,14 +255,14 @@ public static class RuhsatToplayici
                 // matching BILGI line here is not turned into a second unmeasured record. The
                 // "ozet" element is always excluded.
                 if (d.EkDisa is false && nDurum == "BILGI" && elem != "ozet"
-                    && OlculemediRe.IsMatch(Geri(p)))
+                    && OlculemediRe.IsMatch(MetinKismi(p)))
                 {
-                    Btl(elem, Geri(p));
+                    OlculemeyenEkle(elem, MetinKismi(p));
                     continue;
                 }
                 // When a BILGI line only reports that a zero or negative measure was counted as
                 // unmeasured, it is skipped. That case is already recorded by the OLCU_SIFIR
-                // branch of Btk.
+                // branch of KuralSatiriEkle.
                 if (nDurum == "BILGI" && OlculmemisRe.IsMatch(sat))
                 {
                     continue;
@@ -275,21 +275,21 @@ public static class RuhsatToplayici
                 var tam = ruhsat.Tam(km.Groups[1].Value);
                 // The set key uses the full rule id returned by Tam, not the tag text. An unknown
                 // tag is dropped silently, with no note.
-                if (tam is null || !kenSatir.Add(tam.Id + "|" + elem))
+                if (tam is null || !kodSatirAnahtarlari.Add(tam.Id + "|" + elem))
                 {
                     continue;
                 }
                 var (dur, ob, _, _) = bs.SatirNormallestir(kod, sat, null);
-                Btj(tam.Id, elem, nDurum == "BILGI" ? "uyuyor" : "uymuyor",
+                SatirEkle(tam.Id, elem, nDurum == "BILGI" ? "uyuyor" : "uymuyor",
                     nDurum == "BILGI" ? "" : nDurum, null,
                     "değerlendiricinin kendi satırı (formüllü/grup kuralı)",
-                    Kes(Regex.Replace(Geri(p), @"\s*\[[^\]]+\].*$", ""), 160), "kendi", dur == "BULGU" ? ob : null);
+                    Kes(Regex.Replace(MetinKismi(p), @"\s*\[[^\]]+\].*$", ""), 160), "kendi", dur == "BULGU" ? ob : null);
             }
 
-            bool Btm(Satir x) => x.Kod == kod;
+            bool BuKodunSatiriMi(Satir x) => x.Kod == kod;
 
             // Girdiyi bulguya çevirir; elemanı çözülemeyen bulguda konu eleman adıdır.
-            JsonObject Bti(string eleman, JsonObject girdi)
+            JsonObject BulguKur(string eleman, JsonObject girdi)
             {
                 var ns = BulguSemasi.ElemanAlani(eleman, "", null).Item1;
                 girdi["eleman"] = ns ?? new JsonObject { ["elemanId"] = 0 };
@@ -307,7 +307,7 @@ public static class RuhsatToplayici
                 return b;
             }
 
-            void Btj(string id, string eleman, string nDurum, string nOnem,
+            void SatirEkle(string id, string eleman, string nDurum, string nOnem,
                 double? deger, string @not, string olcu, string yol, JsonObject? bulgu)
             {
                 // A missing or failed finding is never added as a row. Instead a note records why,
@@ -320,7 +320,7 @@ public static class RuhsatToplayici
                 satirlar.Add(new Satir(kod, id, eleman, nDurum, nOnem, deger, @not, olcu, yol, bulgu!));
             }
 
-            void Btk(string eleman, KuralIstegi q)
+            void KuralSatiriEkle(string eleman, KuralIstegi q)
             {
                 var kural = ruhsat.Tam(q.Id);
                 if (kural is null)
@@ -349,13 +349,13 @@ public static class RuhsatToplayici
                     case "OLCU_SIFIR":
                         nDurum = "ölçülemedi";
                         notMetni = "0/eksi ölçü, ölçülmemiş sayıldı; kural denetlenmedi";
-                        // The reason is built to match the shape used by Btl's duplicate check, so
+                        // The reason is built to match the shape used by OlculemeyenEkle's duplicate check, so
                         // a zero measure on the same element and measure name is recorded only
                         // once.
                         var neden = (string.IsNullOrEmpty(q.Olcu) ? "olcu" : q.Olcu) + " 0/eksi (olculmemis)";
-                        if (!ola.Any(o => o.Kod == kod && o.Eleman == eleman && o.Neden == neden))
+                        if (!olculemeyenler.Any(o => o.Kod == kod && o.Eleman == eleman && o.Neden == neden))
                         {
-                            ola.Add(new Olculemeyen(kod, eleman, neden));
+                            olculemeyenler.Add(new Olculemeyen(kod, eleman, neden));
                         }
                         break;
                     case "AYKIRI":
@@ -387,7 +387,7 @@ public static class RuhsatToplayici
                 // If the rule check returned no precondition state, it is worked out here from the
                 // rule table's kosul_on, so every finding carries an onKosul object.
                 var od = sonuc.On ?? OnKosulDurumu(Kural(q.Id)?["kosul_on"]?.GetValue<string>(), bina, q.ElemanKabul, q.ElemanFn);
-                var b = Bti(eleman, new JsonObject
+                var b = BulguKur(eleman, new JsonObject
                 {
                     ["kod"] = kod, ["kural"] = q.Id, ["profil"] = "TR",
                     ["olcu"] = new JsonObject
@@ -400,23 +400,23 @@ public static class RuhsatToplayici
                     },
                     ["onKosul"] = OnKosulJson(od),
                 });
-                Btj(q.Id, eleman, nDurum, nOnem,
+                SatirEkle(q.Id, eleman, nDurum, nOnem,
                     q.Deger is double x && double.IsFinite(x) ? Yuvarla1(x) : (double?)null,
                     notMetni, q.Olcu ?? "", "kural", b);
             }
 
-            void Btl(string eleman, string neden)
+            void OlculemeyenEkle(string eleman, string neden)
             {
                 // Duplicate check on code, element and reason together. If the same reason is seen
                 // again for this element, it produces no second record and no second set of rows.
-                if (ola.Any(o => o.Kod == kod && o.Eleman == eleman && o.Neden == neden))
+                if (olculemeyenler.Any(o => o.Kod == kod && o.Eleman == eleman && o.Neden == neden))
                 {
                     return;
                 }
-                ola.Add(new Olculemeyen(kod, eleman, neden));
+                olculemeyenler.Add(new Olculemeyen(kod, eleman, neden));
                 // One row is emitted for each rule id named in the reason, plus each id mapped by
                 // the check's patterns. An id missing from the table only leaves a note.
-                foreach (var eid in OlculemedinKodlari(neden, d))
+                foreach (var eid in OlculemeyenKuralIdleri(neden, d))
                 {
                     if (ruhsat.Tam(eid) is null)
                     {
@@ -424,44 +424,44 @@ public static class RuhsatToplayici
                         continue;
                     }
                     var od = OnKosulDurumu(Kural(eid)?["kosul_on"]?.GetValue<string>(), bina, null, null);
-                    var b = Bti(eleman, new JsonObject
+                    var b = BulguKur(eleman, new JsonObject
                     {
                         ["kod"] = kod, ["kural"] = eid, ["profil"] = "TR",
                         ["olcu"] = new JsonObject { ["ad"] = Kes(neden, 160), ["deger"] = null, ["birim"] = Birim(eid, bs), ["okuma"] = "YOK" },
                         ["onKosul"] = OnKosulJson(od),
                     });
-                    Btj(eid, eleman, "ölçülemedi", "", null, Kes(neden, 160), "", "olculemedi", b);
+                    SatirEkle(eid, eleman, "ölçülemedi", "", null, Kes(neden, 160), "", "olculemedi", b);
                 }
             }
         }
 
         // Aynı bulguId'nin tekrarları -2, -3 ... ekiyle ayrılır.
-        var bulguDel = new Dictionary<string, int>(StringComparer.Ordinal);
+        var bulguIdSayaci = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var x in satirlar)
         {
             // Suffix numbering follows row order, so the first row with a given id keeps it
             // unchanged and the second becomes id-2, the third id-3. Reordering the checks or rows
             // changes which finding gets which suffix.
             var bid = x.Bulgu["bulguId"]!.GetValue<string>();
-            if (!bulguDel.TryGetValue(bid, out var n))
+            if (!bulguIdSayaci.TryGetValue(bid, out var n))
             {
                 n = 0;
             }
             // The counter is stored per base id, so a row that was already suffixed is never
             // looked up again. Example: three rows with id X end up as X, X-2, X-3.
-            bulguDel[bid] = ++n;
+            bulguIdSayaci[bid] = ++n;
             if (n > 1)
             {
                 x.Bulgu["bulguId"] = bid + "-" + n.ToString(CultureInfo.InvariantCulture);
             }
         }
         var bulgular = satirlar.Select(x => x.Bulgu).ToList();
-        return new Toplama(new RuhsatOnKontrol.Kosu(kosulan, tabloSurumu, bulgular), satirlar, ola, kosulmayan, notlar);
+        return new Toplama(new RuhsatOnKontrol.Kosu(kosulan, tabloSurumu, bulgular), satirlar, olculemeyenler, kosulmayan, notlar);
 
-        string[] Parca(string ay) => ay.Split('|');
+        string[] Parca(string satir) => satir.Split('|');
         // This rebuilds the message after the first three fields. Example: "BULGU|BILGI|K1|a|b"
         // gives "a|b".
-        string Geri(string[] by) => string.Join("|", by.Skip(3));
+        string MetinKismi(string[] alanlar) => string.Join("|", alanlar.Skip(3));
     }
 
     /// <summary>

@@ -20,7 +20,7 @@ public static class RuhsatVerisi
     /// A failure thrown inside either Lazy factory is cached, so every later property access
     /// rethrows it. The core reuses _md, so the table resource is read and hashed only once.
     /// </summary>
-    private static readonly Lazy<(BulguSemasi Sema, RuhsatOnKontrol Kapi, string Surum)> _cekirdek = new(() =>
+    private static readonly Lazy<(BulguSemasi Sema, RuhsatOnKontrol OnKontrol, string Surum)> _cekirdek = new(() =>
     {
         var tablo = BulguKuralTablosu.Oku(_md.Value);
         // The zero-valid list is parsed against the table, so the table must be read first.
@@ -50,6 +50,6 @@ public static class RuhsatVerisi
 
     public static string TabloMetni => _md.Value;
     public static BulguSemasi Bulgu => _cekirdek.Value.Sema;
-    public static RuhsatOnKontrol Ruhsat => _cekirdek.Value.Kapi;
+    public static RuhsatOnKontrol Ruhsat => _cekirdek.Value.OnKontrol;
     public static string TabloSurumu => _cekirdek.Value.Surum;
 }
