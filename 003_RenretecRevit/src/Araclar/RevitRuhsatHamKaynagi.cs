@@ -17,9 +17,9 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
     static readonly CultureInfo ci = CultureInfo.InvariantCulture;
     /// <summary>
     /// Revit stores lengths in feet, and multiplying by 304.8 gives millimetres. Dividing a
-    /// millimetre value by it gives feet, so 50 / mm is about 0.164 ft.
+    /// millimetre value by it gives feet, so 50 / MmFt is about 0.164 ft.
     /// </summary>
-    const double mm = 304.8; // Revit dahili birim: feet
+    const double MmFt = 304.8; // Revit dahili birim: feet
 
     readonly Document _doc;
     public RevitRuhsatHamKaynagi(Document doc) { _doc = doc ?? throw new ArgumentNullException(nameof(doc)); }
@@ -63,25 +63,25 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
     string D17_Merdiven()
     {
         string F(double ft) => Math.Round(ft, 1).ToString(ci);
-        string AD(Element id) { var pm = id.get_Parameter(BuiltInParameter.ALL_MODEL_MARK); var adT = pm == null ? "" : pm.AsString(); return $"{(string.IsNullOrEmpty(adT) ? id.Category.Name : adT)}#{id.Id.Value}".Replace("|", "/"); }
+        string HedefAdi(Element e) { var pm = e.get_Parameter(BuiltInParameter.ALL_MODEL_MARK); var adT = pm == null ? "" : pm.AsString(); return $"{(string.IsNullOrEmpty(adT) ? e.Category.Name : adT)}#{e.Id.Value}".Replace("|", "/"); }
         // Takes the upper median, so for 4 values it returns the third one in sorted order. An
         // empty list gives NaN, which F prints as "NaN".
-        double ORT(List<double> mc) { var sl = mc.OrderBy(on => on).ToList(); return sl.Count == 0 ? double.NaN : sl[sl.Count / 2]; }
+        double Ortanca(List<double> mc) { var sl = mc.OrderBy(on => on).ToList(); return sl.Count == 0 ? double.NaN : sl[sl.Count / 2]; }
         // Returns {short side, long side, Z of the face origin} in millimetres. The sides are
         // measured in a frame aligned to the face's longest edge, so a rotated tread still gives
         // its true depth and width.
-        double[] OLC(PlanarFace pf)
+        double[] YuzOlcusu(PlanarFace pf)
         {
             // Ana kenar = EN UZUN kenar.
             Edge ka = null;
-            double incele = 0;
+            double enUzun = 0;
             // Axis u is the longest edge of all loops. If a face has no edges, ka stays null and
             // AsCurve would fail.
-            foreach (EdgeArray kr in pf.EdgeLoops) foreach (Edge ke in kr) if (ke.ApproximateLength > incele) { incele = ke.ApproximateLength; ka = ke; }
+            foreach (EdgeArray kr in pf.EdgeLoops) foreach (Edge ke in kr) if (ke.ApproximateLength > enUzun) { enUzun = ke.ApproximateLength; ka = ke; }
             var kd = ka.AsCurve();
             var u = (kd.GetEndPoint(1) - kd.GetEndPoint(0)).Normalize();
             // v is horizontal and perpendicular to u. This assumes u itself is horizontal, which
-            // holds for the upward-facing faces collected by Sayac.
+            // holds for the upward-facing faces collected by YukariBakanYuzler.
             var v = XYZ.BasisZ.CrossProduct(u).Normalize();
             double u0 = 1e9, u1 = -1e9, v0 = 1e9, v1 = -1e9;
             foreach (EdgeArray kr in pf.EdgeLoops) foreach (Edge ke in kr) foreach (var p in ke.Tessellate())
@@ -89,8 +89,8 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
                   u0 = Math.Min(u0, a); u1 = Math.Max(u1, a); v0 = Math.Min(v0, b); v1 = Math.Max(v1, b); }
             // Example: extents of 0.92 ft along u and 0.9 ft along v give 280.4 mm and 274.3 mm,
             // so the result is {274.3, 280.4, z}.
-            double du = (u1 - u0) * mm, dv = (v1 - v0) * mm;
-            return new[] { Math.Min(du, dv), Math.Max(du, dv), pf.Origin.Z * mm };
+            double du = (u1 - u0) * MmFt, dv = (v1 - v0) * MmFt;
+            return new[] { Math.Min(du, dv), Math.Max(du, dv), pf.Origin.Z * MmFt };
         }
         var doc = _doc;
         var sb = new StringBuilder("KONTROL|D17|Merdiven olculeri (kural tablosundan) [TASLAK]\n");
@@ -118,15 +118,15 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
                     if (doc.GetElement(sid) is StairsRun run)
                     {
                         kol.Add(run.ActualRisersNumber);
-                        wEn = Math.Min(wEn, run.ActualRunWidth * mm);
+                        wEn = Math.Min(wEn, run.ActualRunWidth * MmFt);
                         // Burun taşması: tip parametresi (ölçü feet; -1 = parametre yok).
                         var td = doc.GetElement(run.GetTypeId());
                         var pn = td?.LookupParameter("Nosing Length");
-                        if (pn != null && pn.StorageType == StorageType.Double) rNos = Math.Max(rNos, pn.AsDouble() * mm);
+                        if (pn != null && pn.StorageType == StorageType.Double) rNos = Math.Max(rNos, pn.AsDouble() * MmFt);
                     }
                 // R and G come from the stairs element as a whole, while W is the narrowest run
                 // and kol lists the riser count of each run in collection order.
-                sb.Append($"OLCU|{AD(e)}|kaynak=api;R={F(st.ActualRiserHeight * mm)};G={F(st.ActualTreadDepth * mm)}{(kol.Count > 0 ? $";W={F(wEn)};kol={string.Join(",", kol)}" : "")}{(rNos >= 0 ? $";burun={F(rNos)}" : "")}\n");
+                sb.Append($"OLCU|{HedefAdi(e)}|kaynak=api;R={F(st.ActualRiserHeight * MmFt)};G={F(st.ActualTreadDepth * MmFt)}{(kol.Count > 0 ? $";W={F(wEn)};kol={string.Join(",", kol)}" : "")}{(rNos >= 0 ? $";burun={F(rNos)}" : "")}\n");
             }
             else if (e.Category != null && e.Category.Id.Value != (long)BuiltInCategory.OST_StairsRuns
                                           && e.Category.Id.Value != (long)BuiltInCategory.OST_StairsLandings)
@@ -135,13 +135,13 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
                 var duz = new List<PlanarFace>();
                 // Only faces whose normal Z is above 0.99 are collected, meaning treads, landings
                 // and top surfaces.
-                Sayac(e.get_Geometry(new Options { DetailLevel = ViewDetailLevel.Fine }), duz);
+                YukariBakanYuzler(e.get_Geometry(new Options { DetailLevel = ViewDetailLevel.Fine }), duz);
                 var bb = e.get_BoundingBox(null);
                 // Aynı kottaki yüzler (±2 mm) tekilleştirilir; büyük olan kalır.
                 var hp = new List<double[]>();
                 // Faces shorter than 100 mm on their long side are dropped. The rest are sorted
                 // bottom to top so that equal levels become neighbours.
-                foreach (var d in duz.Select(OLC).Where(q => q[1] > 100).OrderBy(q => q[2]))
+                foreach (var d in duz.Select(YuzOlcusu).Where(q => q[1] > 100).OrderBy(q => q[2]))
                 {
                     int i = hp.Count - 1;
                     // Faces within 2 mm in height are treated as one level, and the one with the
@@ -156,12 +156,12 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
                 // At least two treads are needed to get a riser difference and a depth. A missing
                 // bounding box has the same result, so both cases produce one BULGU line and bump
                 // the count.
-                if (bb == null || bas.Count < 2) { bul++; sb.Append($"BULGU|BILGI|{AD(e)}|merdiven olculemedi: basamak yuzu {bas.Count} (kati geometride yukari bakan yatay yuz {duz.Count})\n"); continue; }
+                if (bb == null || bas.Count < 2) { bul++; sb.Append($"BULGU|BILGI|{HedefAdi(e)}|merdiven olculemedi: basamak yuzu {bas.Count} (kati geometride yukari bakan yatay yuz {duz.Count})\n"); continue; }
                 // R = ardışık yüz kotları arasındaki farkların ortancası; kollar sahanlıklarla ayrılır.
                 var raw = new List<double>();
                 // The first rise is measured from the bottom of the element's box, so the step
                 // from the floor to the first tread is included.
-                double prev = bb.Min.Z * mm;
+                double prev = bb.Min.Z * MmFt;
                 var kol = new List<int>(); int run2 = 0;
                 // A landing closes the current run. A run with n treads is reported as n+1 risers,
                 // so 11 treads and then a landing give kol=12.
@@ -169,7 +169,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
                 if (run2 > 0) kol.Add(run2 + 1);
                 // R is the median of all rises, including rises onto landings. W is the narrowest
                 // tread long side.
-                sb.Append($"OLCU|{AD(e)}|kaynak=geo;R={F(ORT(raw))};G={F(ORT(bas.Select(q => q[0]).ToList()))};W={F(bas.Min(q => q[1]))};kol={string.Join(",", kol)};basamak={bas.Count}\n");
+                sb.Append($"OLCU|{HedefAdi(e)}|kaynak=geo;R={F(Ortanca(raw))};G={F(Ortanca(bas.Select(q => q[0]).ToList()))};W={F(bas.Min(q => q[1]))};kol={string.Join(",", kol)};basamak={bas.Count}\n");
             }
         }
         // SAYI is the number of BULGU lines. OLCU lines are not counted.
@@ -186,7 +186,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
     /// Returns NaN for a missing parameter or one that is not a length. That keeps text or integer
     /// parameters out of the millimetre values.
     /// </summary>
-    static double MmDeger(Parameter p) => p == null || p.StorageType != StorageType.Double ? double.NaN : p.AsDouble() * mm; // ft
+    static double MmDeger(Parameter p) => p == null || p.StorageType != StorageType.Double ? double.NaN : p.AsDouble() * MmFt; // ft
     string D18_Kapi()
     {
         var doc = _doc;
@@ -211,7 +211,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
     string D19_Korkuluk()
     {
         string F(double fi) => Math.Round(fi, 1).ToString(ci);
-        string AD(Element @if) { var @in = @if.get_Parameter(BuiltInParameter.ALL_MODEL_MARK); var @is = @in == null ? "" : @in.AsString(); return $"{T(string.IsNullOrEmpty(@is) ? @if.Category.Name : @is)}#{@if.Id.Value}"; }
+        string HedefAdi(Element e) { var markP = e.get_Parameter(BuiltInParameter.ALL_MODEL_MARK); var mark = markP == null ? "" : markP.AsString(); return $"{T(string.IsNullOrEmpty(mark) ? e.Category.Name : mark)}#{e.Id.Value}"; }
         var doc = _doc;
         var sb = new StringBuilder("KONTROL|D19|Korkuluk ve kupeste yuksekligi (kural tablosundan) [TASLAK]\n");
         int bul = 0;
@@ -221,10 +221,10 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
         {
             // If the railing's type is not a RailingType, no height can be read and the railing is
             // reported as a finding.
-            if (doc.GetElement(e.GetTypeId()) is not Autodesk.Revit.DB.Architecture.RailingType rt) { bul++; sb.Append($"BULGU|BILGI|{AD(e)}|korkuluk tipi okunamadi\n"); continue; }
+            if (doc.GetElement(e.GetTypeId()) is not Autodesk.Revit.DB.Architecture.RailingType rt) { bul++; sb.Append($"BULGU|BILGI|{HedefAdi(e)}|korkuluk tipi okunamadi\n"); continue; }
             // Hy here is the type's top rail height, so all railings of one type report the same
             // value.
-            sb.Append($"OLCU|{AD(e)}|tur=korkuluk;kaynak=api;aile={T(rt.Name)};Hy={F(rt.TopRailHeight * mm)}\n");
+            sb.Append($"OLCU|{HedefAdi(e)}|tur=korkuluk;kaynak=api;aile={T(rt.Name)};Hy={F(rt.TopRailHeight * MmFt)}\n");
         }
         // B) Aile örnekleri (korkuluk/küpeşte aileleri).
         foreach (var fi in new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>())
@@ -232,15 +232,15 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
             var adiS = fi.Symbol.FamilyName;
             // Both the folded and the accented spellings are checked for handrail families. Such a
             // family gets tur=kupeste and may get a section size.
-            bool kps = Icerir(adiS, "Kupeste") || Icerir(adiS, "Küpeşte");
-            if (!kps && !Icerir(adiS, "Korkuluk")) continue;
+            bool kupesteMi = Icerir(adiS, "Kupeste") || Icerir(adiS, "Küpeşte");
+            if (!kupesteMi && !Icerir(adiS, "Korkuluk")) continue;
             // Katı geometrinin en yüksek noktası (Z-tepesi).
             double zmax = -1e9;
             foreach (var g in fi.get_Geometry(new Options { DetailLevel = ViewDetailLevel.Fine }) ?? Enumerable.Empty<GeometryObject>())
             {
                 var gi = g as GeometryInstance;
                 var sols = new List<Solid>();
-                if (gi != null) { foreach (var gio in gi.GetInstanceGeometry()) if (gio is Solid sb0) sols.Add(sb0); }
+                if (gi != null) { foreach (var gio in gi.GetInstanceGeometry()) if (gio is Solid kati) sols.Add(kati); }
                 else if (g is Solid s && s != null) sols.Add(s);
                 foreach (var so in sols)
                 {
@@ -256,7 +256,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
                 }
             }
             // zmax still at its -1e9 start means that no solid contributed.
-            if (zmax < -1e8) { bul++; sb.Append($"BULGU|BILGI|{AD(fi)}|kati geometri yok, yukseklik olculemedi\n"); continue; }
+            if (zmax < -1e8) { bul++; sb.Append($"BULGU|BILGI|{HedefAdi(fi)}|kati geometri yok, yukseklik olculemedi\n"); continue; }
             // Hy = tepe − taban kotu (LocationPoint ya da LocationCurve'ün alt ucu); taban yoksa Hy yazılmaz.
             var lp = fi.Location as LocationPoint; var lc = fi.Location as LocationCurve;
             // With a line-based location, the lower curve end is used as the base. With neither a
@@ -266,7 +266,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
             var capP = fi.Symbol.LookupParameter("Cap") ?? fi.Symbol.LookupParameter("Derinlik");
             // Hs is the top measured from the host level's elevation. Hy is the top measured from
             // the element's own base.
-            sb.Append($"OLCU|{AD(fi)}|tur={(kps ? "kupeste" : "korkuluk")};kaynak=geo;aile={T(adiS)}{(double.IsNaN(z0) ? "" : $";Hy={F((zmax - z0) * mm)}")}{(lvl != null ? $";Hs={F((zmax - lvl.Elevation) * mm)}" : "")}{(kps && capP != null && capP.StorageType == StorageType.Double ? $";kesit={F(capP.AsDouble() * mm)}" : "")}\n");
+            sb.Append($"OLCU|{HedefAdi(fi)}|tur={(kupesteMi ? "kupeste" : "korkuluk")};kaynak=geo;aile={T(adiS)}{(double.IsNaN(z0) ? "" : $";Hy={F((zmax - z0) * MmFt)}")}{(lvl != null ? $";Hs={F((zmax - lvl.Elevation) * MmFt)}" : "")}{(kupesteMi && capP != null && capP.StorageType == StorageType.Double ? $";kesit={F(capP.AsDouble() * MmFt)}" : "")}\n");
         }
         return sb.Append($"SAYI|{bul}").ToString();
     }
@@ -282,10 +282,10 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
             var sy = f.Symbol;
             // An instance parameter is preferred over the type parameter of the same name. Only
             // length values count.
-            double P(string a) { var p = f.LookupParameter(a) ?? sy.LookupParameter(a); return p == null || p.StorageType != StorageType.Double ? double.NaN : p.AsDouble() * mm; }
+            double P(string a) { var p = f.LookupParameter(a) ?? sy.LookupParameter(a); return p == null || p.StorageType != StorageType.Double ? double.NaN : p.AsDouble() * MmFt; }
             var pm = f.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
-            string AD = $"{T(pm == null || string.IsNullOrEmpty(pm.AsString()) ? f.Category.Name : pm.AsString())}#{f.Id.Value}";
-            string pre = $"OLCU|{AD}|aile={T(sy.FamilyName)};";
+            string hedef = $"{T(pm == null || string.IsNullOrEmpty(pm.AsString()) ? f.Category.Name : pm.AsString())}#{f.Id.Value}";
+            string pre = $"OLCU|{hedef}|aile={T(sy.FamilyName)};";
             double cap = P("Cap");
             // A "Cap" parameter marks a round column and wins over every geometric test.
             if (!double.IsNaN(cap)) { sb.Append($"{pre}sekil=daire;kaynak=prm;D={F(cap)}\n"); continue; }
@@ -311,10 +311,10 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
                   ux0 = Math.Min(ux0, pu); ux1 = Math.Max(ux1, pu); uy0 = Math.Min(uy0, pv); uy1 = Math.Max(uy1, pv); }
             }
             // The diameter is the larger plan extent along those axes.
-            if (daire) sb.Append($"{pre}sekil=daire;kaynak=geo;D={F(Math.Max(ux1 - ux0, uy1 - uy0) * mm)}\n");
+            if (daire) sb.Append($"{pre}sekil=daire;kaynak=geo;D={F(Math.Max(ux1 - ux0, uy1 - uy0) * MmFt)}\n");
             else if (!double.IsNaN(bp) && !double.IsNaN(hp)) sb.Append($"{pre}sekil=dikdortgen;kaynak=prm;b={F(bp)};h={F(hp)}\n");
-            else if (ux1 < ux0) { bul++; sb.Append($"BULGU|BILGI|{AD}|kesit olculemedi (parametre ve kati geometri yok)\n"); }
-            else sb.Append($"{pre}sekil=dikdortgen;kaynak=geo;b={F((ux1 - ux0) * mm)};h={F((uy1 - uy0) * mm)}\n");
+            else if (ux1 < ux0) { bul++; sb.Append($"BULGU|BILGI|{hedef}|kesit olculemedi (parametre ve kati geometri yok)\n"); }
+            else sb.Append($"{pre}sekil=dikdortgen;kaynak=geo;b={F((ux1 - ux0) * MmFt)};h={F((uy1 - uy0) * MmFt)}\n");
         }
         return sb.Append($"SAYI|{bul}").ToString();
     }
@@ -338,7 +338,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
             var bb = fl.get_BoundingBox(null);
             if (pth == null || bb == null) { bul++; sb.Append($"BULGU|BILGI|{id}|kalinlik ya da sinir kutusu okunamadi\n"); continue; }
             // This is a 50 mm tolerance in feet, about 0.164 ft.
-            int kirisN = 0; const double dolgu = 50 / mm; // 5 cm
+            int kirisN = 0; const double dolgu = 50 / MmFt; // 5 cm
             foreach (var kb in kirisBBb)
             {
                 // Beams whose box does not overlap the floor's box in plan are ignored.
@@ -352,7 +352,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
             var pstr = fl.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL);
             // str is the raw integer of the structural flag and is only written when the parameter
             // exists.
-            sb.Append($"OLCU|{id}|tip={T(fl.FloorType.Name)};t={F(pth.AsDouble() * mm)};kiris={kirisN}{(pstr == null ? "" : $";str={pstr.AsInteger()}")}\n");
+            sb.Append($"OLCU|{id}|tip={T(fl.FloorType.Name)};t={F(pth.AsDouble() * MmFt)};kiris={kirisN}{(pstr == null ? "" : $";str={pstr.AsInteger()}")}\n");
         }
         return sb.Append($"SAYI|{bul}").ToString();
     }
@@ -364,14 +364,14 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
         var sb = new StringBuilder("KONTROL|D22|Pencere esik kotu ve korkuluk (kural tablosundan) [TASLAK]\n");
         int bul = 0;
         // Korkuluk sistemleri (RAILING — family değil) + korkuluk aile örnekleri: sınır kutusu listesi.
-        var rGeos = new List<Element>((IEnumerable<Element>)new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Architecture.Railing)).ToElements());
+        var rGeos = new List<Element>(new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Architecture.Railing)).ToElements());
         rGeos.AddRange(new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
             .Where(f => Icerir(f.Symbol.FamilyName, "Korkuluk")));
         // 600 mm in feet: a railing box may lie up to this far outside the window box in plan.
-        const double payX = 600 / mm; // plan toleransı (60 cm)
+        const double payX = 600 / MmFt; // plan toleransı (60 cm)
         // 1500 mm in feet: only railings whose bottom is at or below the level plus 1.5 m are
         // considered.
-        const double yukTol = 1500 / mm; // seviyeden 150 cm üst bant
+        const double yukTol = 1500 / MmFt; // seviyeden 150 cm üst bant
         var rBB = rGeos.Select(x => x.get_BoundingBox(null)).Where(x => x != null).ToList();
         foreach (FamilyInstance pen in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Windows).WhereElementIsNotElementType().OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>())
         {
@@ -386,8 +386,8 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
             { if (rb.Max.X < bb.Min.X - payX || rb.Min.X > bb.Max.X + payX || rb.Max.Y < bb.Min.Y - payX || rb.Min.Y > bb.Max.Y + payX || rb.Min.Z > zp + yukTol) continue;
                 // korkulukH is the highest top of a matching railing measured from the window's
                 // level. -1 means none matched, and the key is then omitted.
-                korkH = Math.Max(korkH, (rb.Max.Z - zp) * mm); }
-            sb.Append($"OLCU|{id}|aile={T(pen.Symbol.FamilyName)};tip={T(pen.Symbol.Name)};esik={F(pSill.AsDouble() * mm)}{(korkH >= 0 ? $";korkulukH={F(korkH)}" : "")}\n");
+                korkH = Math.Max(korkH, (rb.Max.Z - zp) * MmFt); }
+            sb.Append($"OLCU|{id}|aile={T(pen.Symbol.FamilyName)};tip={T(pen.Symbol.Name)};esik={F(pSill.AsDouble() * MmFt)}{(korkH >= 0 ? $";korkulukH={F(korkH)}" : "")}\n");
         }
         return sb.Append($"SAYI|{bul}").ToString();
     }
@@ -429,7 +429,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
               u0 = Math.Min(u0,a); u1 = Math.Max(u1,a); v0 = Math.Min(v0,bb2); v1 = Math.Max(v1,bb2); }
             // These are the room's extents along and across that axis. For an L-shaped room they
             // are the sides of the enclosing rectangle, not clear widths.
-            double netU = (u1-u0)*mm, netV = (v1-v0)*mm;
+            double netU = (u1-u0)*MmFt, netV = (v1-v0)*MmFt;
             var pz2 = r.get_Parameter(BuiltInParameter.ROOM_LOWER_OFFSET);
             // The room base is its level's elevation plus the lower offset, both in feet.
             double baseZ = (r.Level == null ? 0 : r.Level.Elevation) + (pz2 == null ? 0 : pz2.AsDouble());
@@ -441,25 +441,25 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
                     if (lp.Point.X < bbz.Min.X || lp.Point.X > bbz.Max.X || lp.Point.Y < bbz.Min.Y || lp.Point.Y > bbz.Max.Y) continue;
                     // Ceilings and floors starting within 1 m above the room base are ignored, so
                     // the room's own floor slab is not taken as its ceiling.
-                    if (bbz.Min.Z <= baseZ + 1000 / mm) continue;
+                    if (bbz.Min.Z <= baseZ + 1000 / MmFt) continue;
                     ustZ = Math.Min(ustZ, bbz.Min.Z);
                 }
             // 0.09290304 converts square feet to square metres, so 100 ft² becomes 9.290 m². h is
             // omitted when nothing lies above the room point.
-            sb.Append($"OLCU|{id}|ad={ad};no={no};alan={F(r.Area*0.09290304)};dar={F(Math.Min(netU,netV))};uzun={F(Math.Max(netU,netV))}{(ustZ < 1e8 ? $";h={F((ustZ-baseZ)*mm)}" : "")}\n");
+            sb.Append($"OLCU|{id}|ad={ad};no={no};alan={F(r.Area*0.09290304)};dar={F(Math.Min(netU,netV))};uzun={F(Math.Max(netU,netV))}{(ustZ < 1e8 ? $";h={F((ustZ-baseZ)*MmFt)}" : "")}\n");
         }
         return sb.Append($"SAYI|{bul}").ToString();
     }
     string D24_Rampa()
     {
         string F(double x) => Math.Round(x, 2).ToString(ci);
-        string AD(Element v) { var pm = v.get_Parameter(BuiltInParameter.ALL_MODEL_MARK); var n = pm == null ? "" : pm.AsString(); return $"{T(string.IsNullOrEmpty(n) ? v.Category.Name : n)}#{v.Id.Value}"; }
+        string HedefAdi(Element v) { var pm = v.get_Parameter(BuiltInParameter.ALL_MODEL_MARK); var n = pm == null ? "" : pm.AsString(); return $"{T(string.IsNullOrEmpty(n) ? v.Category.Name : n)}#{v.Id.Value}"; }
         var doc = _doc;
         var sb = new StringBuilder("KONTROL|D24|Rampa egimi (kural tablosundan) [TASLAK]\n");
         int bul = 0;
 
         // A) Sistem rampaları + B) "...Rampa..." adlı aile örnekleri.
-        var adaylar = new List<Element>((IEnumerable<Element>)new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Ramps).WhereElementIsNotElementType());
+        var adaylar = new List<Element>(new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Ramps).WhereElementIsNotElementType());
         adaylar.AddRange(new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
             .Where(fi => fi.Category != null && fi.Category.Id.Value != (long)BuiltInCategory.OST_Ramps
                          && Icerir(fi.Symbol.FamilyName, "Rampa")));
@@ -472,7 +472,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
             // out faces flatter than about 1:200, and the lower limit leaves out near-vertical
             // faces.
             EgikYuzler(e.get_Geometry(new Options { DetailLevel = ViewDetailLevel.Fine }), duz);
-            if (duz.Count == 0) { bul++; sb.Append($"BULGU|BILGI|{AD(e)}|egik yuz bulunamadi (rampa olculemedi)\n"); continue; }
+            if (duz.Count == 0) { bul++; sb.Append($"BULGU|BILGI|{HedefAdi(e)}|egik yuz bulunamadi (rampa olculemedi)\n"); continue; }
             // The largest sloped face is taken as the ramp surface, and yuz reports how many
             // sloped faces were found.
             var anaYuz = duz.OrderByDescending(q => q.Area).First();
@@ -484,7 +484,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
             // h is the height difference across the ramp face's own edges.
             foreach (EdgeArray kr in anaYuz.EdgeLoops) foreach (Edge ke in kr) foreach (var vp in ke.Tessellate()) { zLo = Math.Min(zLo, vp.Z); zHi = Math.Max(zHi, vp.Z); }
             var adi = e is FamilyInstance f ? f.Symbol.FamilyName : e.Name;
-            sb.Append($"OLCU|{AD(e)}|kaynak=geo;aile={T(adi)};egim1x={F(e1x)};h={F((zHi - zLo) * mm)};yuz={duz.Count}\n");
+            sb.Append($"OLCU|{HedefAdi(e)}|kaynak=geo;aile={T(adi)};egim1x={F(e1x)};h={F((zHi - zLo) * MmFt)};yuz={duz.Count}\n");
         }
         return sb.Append($"SAYI|{bul}").ToString();
     }
@@ -494,7 +494,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
         string F(double x) => Math.Round(x, 1).ToString(ci);
         // Only parameters that have a value and are lengths are used. An instance parameter
         // shadows the type parameter.
-        double P(FamilyInstance r, string s) { var p = r.LookupParameter(s) ?? r.Symbol.LookupParameter(s); return p != null && p.HasValue && p.StorageType == StorageType.Double ? p.AsDouble() * mm : double.NaN; }
+        double P(FamilyInstance r, string s) { var p = r.LookupParameter(s) ?? r.Symbol.LookupParameter(s); return p != null && p.HasValue && p.StorageType == StorageType.Double ? p.AsDouble() * MmFt : double.NaN; }
         var doc = _doc;
         var sb = new StringBuilder("KONTROL|D25|Park yeri olculeri (kural tablosundan) [TASLAK v2]\n");
         int bul = 0;
@@ -513,7 +513,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
                 // the geometry fallback.
                 kaynak = "geo"; gen = double.NaN; // sembol geometrisinin sınır kutusu
                 foreach (GeometryObject g in r.get_Geometry(new Options()))
-                    if (g is GeometryInstance gi) { var bb = gi.GetSymbolGeometry().GetBoundingBox(); if (bb != null) { gen = (bb.Max.X - bb.Min.X) * mm; der = (bb.Max.Y - bb.Min.Y) * mm; break; } }
+                    if (g is GeometryInstance gi) { var bb = gi.GetSymbolGeometry().GetBoundingBox(); if (bb != null) { gen = (bb.Max.X - bb.Min.X) * MmFt; der = (bb.Max.Y - bb.Min.Y) * MmFt; break; } }
             }
             if (double.IsNaN(gen) || double.IsNaN(der)) { bul++; sb.Append($"BULGU|BILGI|{id}|park yeri olcusu okunamadi\n"); continue; }
             var tur = Core.Ruhsat.RuhsatOnKontrol.D25Tur(r.Symbol.FamilyName + " " + r.Symbol.Name);
@@ -525,7 +525,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
     string D26_Asansor()
     {
         string F(double x) => Math.Round(x, 1).ToString(ci);
-        double P(FamilyInstance r, string a) { var p = r.LookupParameter(a) ?? r.Symbol.LookupParameter(a); return p != null && p.HasValue && p.StorageType == StorageType.Double ? p.AsDouble() * mm : double.NaN; }
+        double P(FamilyInstance r, string a) { var p = r.LookupParameter(a) ?? r.Symbol.LookupParameter(a); return p != null && p.HasValue && p.StorageType == StorageType.Double ? p.AsDouble() * MmFt : double.NaN; }
         var doc = _doc;
         var sb = new StringBuilder("KONTROL|D26|Asansor kabini ve kapisi (kural tablosundan) [TASLAK v2]\n");
         int bul = 0;
@@ -560,7 +560,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
             {
                 kaynak = "geo"; gen = double.NaN;
                 foreach (GeometryObject g in f.get_Geometry(new Options()))
-                    if (g is GeometryInstance gi) { var bb = gi.GetSymbolGeometry().GetBoundingBox(); if (bb != null) { gen = (bb.Max.X - bb.Min.X) * mm; der = (bb.Max.Y - bb.Min.Y) * mm; break; } }
+                    if (g is GeometryInstance gi) { var bb = gi.GetSymbolGeometry().GetBoundingBox(); if (bb != null) { gen = (bb.Max.X - bb.Min.X) * MmFt; der = (bb.Max.Y - bb.Min.Y) * MmFt; break; } }
             }
             if (double.IsNaN(gen) || double.IsNaN(der)) { bul++; sb.Append($"BULGU|BILGI|{id}|kabin olcusu okunamadi\n"); continue; }
             // Kapı net genişliği: KapiNet, yoksa "Kapi Net Genisligi" parametresi.
@@ -579,7 +579,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
     string D27_EngelliPlatform()
     {
         string F(double x) => Math.Round(x, 1).ToString(ci);
-        double P(FamilyInstance t, string u) { var p = t.LookupParameter(u) ?? t.Symbol.LookupParameter(u); return p != null && p.HasValue && p.StorageType == StorageType.Double ? p.AsDouble() * mm : double.NaN; }
+        double P(FamilyInstance t, string u) { var p = t.LookupParameter(u) ?? t.Symbol.LookupParameter(u); return p != null && p.HasValue && p.StorageType == StorageType.Double ? p.AsDouble() * MmFt : double.NaN; }
         var doc = _doc;
         var sb = new StringBuilder("KONTROL|D27|Engelli kaldirma platformu yeri (kural tablosundan) [TASLAK]\n");
         int bul = 0;
@@ -598,7 +598,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
             {
                 kaynak = "geo"; gen = double.NaN;
                 foreach (GeometryObject g in f.get_Geometry(new Options()))
-                    if (g is GeometryInstance gi) { var bb = gi.GetSymbolGeometry().GetBoundingBox(); if (bb != null) { gen = (bb.Max.X - bb.Min.X) * mm; der = (bb.Max.Y - bb.Min.Y) * mm; break; } }
+                    if (g is GeometryInstance gi) { var bb = gi.GetSymbolGeometry().GetBoundingBox(); if (bb != null) { gen = (bb.Max.X - bb.Min.X) * MmFt; der = (bb.Max.Y - bb.Min.Y) * MmFt; break; } }
             }
             if (double.IsNaN(gen) || double.IsNaN(der)) { bul++; sb.Append($"BULGU|BILGI|{id}|platform olcusu okunamadi\n"); continue; }
             sb.Append($"OLCU|{id}|aile={T(f.Symbol.FamilyName)};tip={T(f.Symbol.Name)};dar={F(Math.Min(gen, der))};alan={Math.Round(gen * der / 1e6, 3).ToString(ci)};rampa={rampaSay};kaynak={kaynak}\n");
@@ -617,7 +617,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
             .Where(f => { var l = f.Symbol.FamilyName.ToLowerInvariant(); return f.SuperComponent == null && (l.Contains("asansor") || l.Contains("elevator") || l.Contains("lift")); })
             .ToList();
         // Kabin önünden küçük adımlarla ilerleyip aynı odada kalınan mesafe ölçülür.
-        const double atla = 50 / mm, topl = 6000 / mm; // adım 5 cm; en çok 6 m
+        const double atla = 50 / MmFt, topl = 6000 / MmFt; // adım 5 cm; en çok 6 m
         foreach (FamilyInstance f in adaylar)
         {
             var pm = f.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
@@ -637,8 +637,8 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
             // 3.2808398950131235 ft is 1 m. Probing 1 m above the cabin bottom avoids slab edges
             // at floor level.
             double zp = bb.Min.Z + 3.2808398950131235;
-            var sons = new List<double>();
-            string rid = "";
+            var sahanliklar = new List<double>();
+            string odaAdi = "";
             // Both the facing direction and its opposite are probed. The first direction that hits
             // a room supplies oda.
             foreach (var d in new[] { nrm, -nrm })
@@ -658,11 +658,11 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
                 }
                 // The length includes the first step band, so a room edge 1.2 m beyond the face
                 // gives about 1200 mm. The largest possible value is 6050 mm.
-                sons.Add((boy + atla) * mm); // atlanan bant + geçilen bölge
-                if (rid == "") rid = T(r0.Name);
+                sahanliklar.Add((boy + atla) * MmFt); // atlanan bant + geçilen bölge
+                if (odaAdi == "") odaAdi = T(r0.Name);
             }
-            if (sons.Count == 0) { bul++; sb.Append($"BULGU|BILGI|{id}|kabin onunde mahal (Room) yok - sahanlik olculemedi\n"); continue; }
-            sb.Append($"OLCU|{id}|aile={T(f.Symbol.FamilyName)};tip={T(f.Symbol.Name)};kapi={kapiTip};sah={F(sons[0])}{(sons.Count > 1 ? $";sah2={F(sons[1])}" : "")};yon={(sons.Count > 1 ? "iki" : "tek")};oda={rid}\n");
+            if (sahanliklar.Count == 0) { bul++; sb.Append($"BULGU|BILGI|{id}|kabin onunde mahal (Room) yok - sahanlik olculemedi\n"); continue; }
+            sb.Append($"OLCU|{id}|aile={T(f.Symbol.FamilyName)};tip={T(f.Symbol.Name)};kapi={kapiTip};sah={F(sahanliklar[0])}{(sahanliklar.Count > 1 ? $";sah2={F(sahanliklar[1])}" : "")};yon={(sahanliklar.Count > 1 ? "iki" : "tek")};oda={odaAdi}\n");
         }
         return sb.Append($"SAYI|{bul}").ToString();
     }
@@ -700,7 +700,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
             // use the insertion point.
             double z = kutu == null ? lpH.Point.Z : (kutu[2] + kutu[5]) / 2;
             // ProjectElevation is used here, whereas D19, D22 and D23 use Level.Elevation.
-            double H = (z - lvlD.ProjectElevation) * mm;
+            double H = (z - lvlD.ProjectElevation) * MmFt;
             var pt = lpH.Point;
             double mesafe = double.NaN; int nKuvet = 0;
             foreach (var k in kuvetler)
@@ -710,7 +710,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
                 // zero on each axis when the point lies within the box span.
                 double dx = Math.Max(Math.Max(k.b[0] - pt.X, 0.0), pt.X - k.b[3]);
                 double dy = Math.Max(Math.Max(k.b[1] - pt.Y, 0.0), pt.Y - k.b[4]);
-                double d = Math.Sqrt(dx * dx + dy * dy) * mm;
+                double d = Math.Sqrt(dx * dx + dy * dy) * MmFt;
                 // Only fixtures in the same room are counted, and the nearest one wins. With none,
                 // yatay is omitted and kuvet=0.
                 if (double.IsNaN(mesafe) || d < mesafe) mesafe = d;
@@ -761,7 +761,7 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
 
             var zk = Z(f);
             double hKot = double.IsNaN(zk) ? lp.Point.Z : zk; // katı geometri merkezi önce; nokta yedek
-            double H = (hKot - lvl.ProjectElevation) * mm;
+            double H = (hKot - lvl.ProjectElevation) * MmFt;
             {
                 sb.Append($"OLCU|{id}|tur={tur};aile={T(f.Symbol.FamilyName)};tip={T(f.Symbol.Name)};h={F(H)};kaynak={(double.IsNaN(zk) ? "nokta" : "kati")}\n");
             }
@@ -770,13 +770,13 @@ public sealed class RevitRuhsatHamKaynagi : Core.Ruhsat.IRuhsatHamKaynagi
     }
 
     // Yukarı bakan düz yüzleri (normal Z > 0,99) toplar; aile örneklerinin geometrisine iner.
-    static void Sayac(GeometryElement ge, List<PlanarFace> l)
+    static void YukariBakanYuzler(GeometryElement ge, List<PlanarFace> l)
     {
         if (ge == null) return;
         foreach (GeometryObject go in ge)
             if (go is Solid s && s != null && s.Volume > 1e-9)
             { foreach (Face f in s.Faces) if (f is PlanarFace p && p.FaceNormal.Z > 0.99) l.Add(p); }
-            else if (go is GeometryInstance gi) Sayac(gi.GetInstanceGeometry(), l);
+            else if (go is GeometryInstance gi) YukariBakanYuzler(gi.GetInstanceGeometry(), l);
     }
 
     // Eğik düz yüzleri (0,05 < normal Z < 0,9999875) toplar; aile örneklerinin geometrisine iner.
