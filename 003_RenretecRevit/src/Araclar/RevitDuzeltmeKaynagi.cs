@@ -389,7 +389,7 @@ namespace Renretec.Revit.Araclar
             // Takip edilen mevcut etiketler ETIKET kaydı olarak eklenir
             foreach (var (t, hedef) in takipEdilen)
             {
-                var tipAdi = belge.GetElement(t.GetTypeId()) as ElementType;
+                var etiketTipi = belge.GetElement(t.GetTypeId()) as ElementType;
                 var etiketGorunus = belge.GetElement(t.OwnerViewId) as View;
                 elemanlar.Add(new JsonObject
                 {
@@ -397,7 +397,7 @@ namespace Renretec.Revit.Araclar
                     ["id"] = t.Id.Value,
                     ["kategori"] = "ETIKET",
                     ["etiketHedef"] = secili[hedef].UniqueId,
-                    ["tip"] = tipAdi is not null ? TipAnahtari(tipAdi) : null,
+                    ["tip"] = etiketTipi is not null ? TipAnahtari(etiketTipi) : null,
                     ["gorunusler"] = new JsonArray(etiketGorunus is not null
                         ? [(JsonNode)etiketGorunus.UniqueId] : []),
                     ["pinned"] = t.Pinned,
@@ -528,16 +528,16 @@ namespace Renretec.Revit.Araclar
             {
                 eleman["eksen"] = new JsonArray(Nokta(mepLoc.Curve.GetEndPoint(0)), Nokta(mepLoc.Curve.GetEndPoint(1)));
 
-                // SifirsaYok turns an API exception into 0. A zero or failed diameter is treated
+                // HatadaSifir turns an API exception into 0. A zero or failed diameter is treated
                 // as a rectangular section.
-                var cap = SifirsaYok(() => mc.Diameter);
+                var cap = HatadaSifir(() => mc.Diameter);
                 eleman["kesit"] = cap > 0
                     ? new JsonObject { ["bicim"] = "DAIRE", ["cap"] = Mm(cap) }
                     : new JsonObject
                     {
                         ["bicim"] = "DIKDORTGEN",
-                        ["genislik"] = Mm(SifirsaYok(() => mc.Width)),
-                        ["yukseklik"] = Mm(SifirsaYok(() => mc.Height)),
+                        ["genislik"] = Mm(HatadaSifir(() => mc.Width)),
+                        ["yukseklik"] = Mm(HatadaSifir(() => mc.Height)),
                     };
 
                 if (mc.get_Parameter(BuiltInParameter.RBS_REFERENCE_INSULATION_THICKNESS) is { } izo
@@ -600,17 +600,17 @@ namespace Renretec.Revit.Araclar
             // Döşeme: kalınlık (yoksa kutu yüksekliği), plan sınırı, üst kot ve taşıyıcı bayrağı
             if (e is Floor floorRef)
             {
-                if (e.get_BoundingBox(null) is { } fb2)
+                if (e.get_BoundingBox(null) is { } dosemeKutusu)
                 {
                     // If the thickness parameter is missing, the height of the bounding box is
                     // used. For example, Z from 0 to 0.656 ft gives about 200 mm.
-                    var fb = floorRef.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble()
-                             ?? fb2.Max.Z - fb2.Min.Z;
+                    var kalinlikFt = floorRef.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble()
+                             ?? dosemeKutusu.Max.Z - dosemeKutusu.Min.Z;
                     eleman["doseme"] = new JsonObject
                     {
-                        ["kalinlik"] = Mm(fb),
-                        ["sinir"] = new JsonArray(Mm(fb2.Min.X), Mm(fb2.Min.Y), Mm(fb2.Max.X), Mm(fb2.Max.Y)),
-                        ["ustKot"] = Mm(fb2.Max.Z),
+                        ["kalinlik"] = Mm(kalinlikFt),
+                        ["sinir"] = new JsonArray(Mm(dosemeKutusu.Min.X), Mm(dosemeKutusu.Min.Y), Mm(dosemeKutusu.Max.X), Mm(dosemeKutusu.Max.Y)),
+                        ["ustKot"] = Mm(dosemeKutusu.Max.Z),
                     };
 
                     if (e.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL) is { } frp && frp.AsInteger() == 1)
@@ -629,7 +629,7 @@ namespace Renretec.Revit.Araclar
         /// This returns 0.0 for the two exception types the property getters may throw. Any other
         /// exception propagates.
         /// </summary>
-        private static double SifirsaYok(Func<double> f)
+        private static double HatadaSifir(Func<double> f)
         {
             try
             {

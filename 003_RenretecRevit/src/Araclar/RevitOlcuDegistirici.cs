@@ -99,8 +99,8 @@ internal sealed class RevitOlcuDegistirici(Document d, CancellationToken iptal) 
     {
         neden = null!;
         var adaylar = new List<Reference>();
-        bool disMi = r.Tur == "dis", putMu = r.Tur == "uc";
-        if (!putMu)
+        bool disMi = r.Tur == "dis", ucMu = r.Tur == "uc";
+        if (!ucMu)
             try { adaylar.AddRange(HostObjectUtils.GetSideFaces(w, disMi ? ShellLayerType.Exterior : ShellLayerType.Interior)); }
             catch (Autodesk.Revit.Exceptions.ArgumentException) { }
 
@@ -120,7 +120,7 @@ internal sealed class RevitOlcuDegistirici(Document d, CancellationToken iptal) 
             if (w.GetGeometryObjectFromReference(rf) is PlanarFace pf) Dene(rf, pf);
         // End faces are not side faces, so for "uc" the solid geometry is scanned instead;
         // references exist only because ComputeReferences is set.
-        if (en is null && putMu)                                     // uç için geometri taraması
+        if (en is null && ucMu)                                     // uç için geometri taraması
         {
             var opt = new Options { ComputeReferences = true, IncludeNonVisibleObjects = false };
             foreach (GeometryObject go in w.get_Geometry(opt) ?? Enumerable.Empty<GeometryObject>())

@@ -93,17 +93,17 @@ public sealed class RevitOlculendirmeKaynagi : IOlculendirmeYazici, IOlculendirm
         // Duvarlar: id → eksen (iki uç; yay ise merkez ve yarıçap) — açıklıklar bu eksene izdüşürülür.
         var dArr = new JsonArray();
         var eksenler = new Dictionary<long, (double ax, double ay, double bx, double by, (double mx, double my, double r)? ark)>();
-        int anlasilamaz = 0;
+        int duvarAtlanan = 0;
         // Wall axes are collected first because the door and window pass below depends on them.
         foreach (var w in new FilteredElementCollector(_belge, v.Id).OfClass(typeof(Wall)).Cast<Wall>())
         {
             _iptal.ThrowIfCancellationRequested();
             if (Duvar(w, cf, out var eksen) is { } dj)
             { dArr.Add(dj); eksenler[w.Id.Value] = eksen; }
-            else anlasilamaz++;
+            else duvarAtlanan++;
         }
-        if (anlasilamaz > 0)
-            notlar.Add($"{anlasilamaz} duvar alınmadı (konum eğrisi yok/çizgi-yay değil, düşey değil ya da eksen çevrilemedi).");
+        if (duvarAtlanan > 0)
+            notlar.Add($"{duvarAtlanan} duvar alınmadı (konum eğrisi yok/çizgi-yay değil, düşey değil ya da eksen çevrilemedi).");
 
         // Aksler: yalnız doğrusal olanlar.
         var akArr = new JsonArray();
@@ -161,7 +161,7 @@ public sealed class RevitOlculendirmeKaynagi : IOlculendirmeYazici, IOlculendirm
 
         notlar.Add("Merdivenler bu sürümde Revit'ten toplanmaz (merdiven zinciri/etiketi üretilmez).");
 
-        var gövde = new JsonObject
+        var govde = new JsonObject
         {
             ["islem"] = "plan",
             ["gorunus"] = gorunus,
@@ -176,7 +176,7 @@ public sealed class RevitOlculendirmeKaynagi : IOlculendirmeYazici, IOlculendirm
         // appears with the others.
         JsonArray mevcut = Mevcut(v, cf, notlar);
         return new OlcuDokumu(new OlcuGorunusu(v.Id.Value, v.Name, v.ViewType.ToString(), v.IsTemplate, v.Scale),
-            gövde, mevcut, notlar);
+            govde, mevcut, notlar);
     }
 
     /// <summary>Görünüş kırpması (XY sınırı) — kırpma etkin ve okunursa.</summary>
@@ -210,7 +210,7 @@ public sealed class RevitOlculendirmeKaynagi : IOlculendirmeYazici, IOlculendirm
         int? kod = w.get_Parameter(BuiltInParameter.WALL_KEY_REF_PARAM)?.AsInteger();
         // Values outside WallLocationLine fall back to code 0, so an unreadable parameter never
         // reaches KonumKaymasi as an unknown code.
-        return kod.HasValue && Enum.IsDefined(typeof(WallLocationLine), kod.Value) ? (int)kod.Value : 0;
+        return kod.HasValue && Enum.IsDefined(typeof(WallLocationLine), kod.Value) ? kod.Value : 0;
     }
 
     /// <summary>Duvar: düz ya da yay; eksen konum eğrisinden, konum çizgisine göre kaydırılarak çıkarılır.
@@ -221,7 +221,7 @@ public sealed class RevitOlculendirmeKaynagi : IOlculendirmeYazici, IOlculendirm
         if (w.Location is not LocationCurve lc) return null;
         var wt = w.WallType;
         bool per = wt.Kind == WallKind.Curtain;
-        double kalÖLÇ = w.Width * Mm;
+        double kalinlikMm = w.Width * Mm;
         var yon = c.Yon2(w.Orientation); // dışarı yönü görünüş düzleminde
         // A wall whose orientation has no component in the view plane cannot be given an outward
         // direction, so it is skipped and counted as not taken.
@@ -238,9 +238,9 @@ public sealed class RevitOlculendirmeKaynagi : IOlculendirmeYazici, IOlculendirm
         }
         // A null offset means the location line could not be turned into an axis shift; the wall
         // is then skipped rather than exported at its location line.
-        var ofs = OlcuDokumYardimci.KonumKaymasi(KonumKodu(w), kalÖLÇ, katOz);
+        var ofs = OlcuDokumYardimci.KonumKaymasi(KonumKodu(w), kalinlikMm, katOz);
         if (ofs is not { } d) return null;
-        var j = new JsonObject { ["id"] = Id(w.Id), ["kalinlik"] = OlcuDokumYardimci.R3(kalÖLÇ) };
+        var j = new JsonObject { ["id"] = Id(w.Id), ["kalinlik"] = OlcuDokumYardimci.R3(kalinlikMm) };
 
         var egri = lc.Curve;
         if (egri is Line l)
@@ -388,12 +388,12 @@ public sealed class RevitOlculendirmeKaynagi : IOlculendirmeYazici, IOlculendirm
         // Unplaced or unenclosed rooms have no location or zero area and produce no boundary, so
         // they are skipped.
         if (r.Location == null || !(r.Area > 0)) return null; // yerleşmemiş/üretilmemiş
-        var sınırlar = r.GetBoundarySegments(secenek);
-        if (sınırlar == null || sınırlar.Count == 0) return null;
+        var sinirlar = r.GetBoundarySegments(secenek);
+        if (sinirlar == null || sinirlar.Count == 0) return null;
         var pts = new JsonArray();
         // Only the first boundary loop is used and each segment contributes its start point, so
         // inner loops are not exported.
-        foreach (var seg in sınırlar[0])
+        foreach (var seg in sinirlar[0])
         {
             var ucu = seg.GetCurve().GetEndPoint(0);
             var p = c.Iz(ucu);
@@ -430,28 +430,28 @@ public sealed class RevitOlculendirmeKaynagi : IOlculendirmeYazici, IOlculendirm
             if (dim.DimensionShape != DimensionShape.Linear || dim.Curve is not Line l) { atlanan++; continue; }
             var yon = l.Direction;
             string eksen;
-            XYZ ekDun, akDun;
+            XYZ olcuYonu, dikYon;
             // A dimension counts as horizontal or vertical only when its line is within about 0.8
             // degrees of the view's right or up direction.
-            if (Math.Abs(yon.DotProduct(c.R)) > 0.9999) { eksen = "X"; ekDun = c.R; akDun = c.U; }
-            else if (Math.Abs(yon.DotProduct(c.U)) > 0.9999) { eksen = "Y"; ekDun = c.U; akDun = c.R; }
+            if (Math.Abs(yon.DotProduct(c.R)) > 0.9999) { eksen = "X"; olcuYonu = c.R; dikYon = c.U; }
+            else if (Math.Abs(yon.DotProduct(c.U)) > 0.9999) { eksen = "Y"; olcuYonu = c.U; dikYon = c.R; }
             else { atlanan++; continue; }
             // koordinat artan sırada normalle; refs da aynı sırada (hat üzerindeki sırasıyla)
-            double isaret = yon.DotProduct(ekDun) >= 0 ? 1 : -1;
+            double isaret = yon.DotProduct(olcuYonu) >= 0 ? 1 : -1;
             var koord = new List<double>(); bool tamam = true;
             // A single-segment dimension has no Segments; its two coordinates are built from its
             // origin ± half its value.
             if (dim.NumberOfSegments == 0)
             {
                 if (dim.Value is not { } dVal) { atlanan++; continue; }
-                double m0 = dim.Origin.DotProduct(ekDun) * Mm, yar = dVal * Mm / 2.0;
+                double m0 = dim.Origin.DotProduct(olcuYonu) * Mm, yar = dVal * Mm / 2.0;
                 koord.Add(m0 - isaret * yar); koord.Add(m0 + isaret * yar);
             }
             else
                 foreach (DimensionSegment s in dim.Segments)
                 {
                     if (s.Value is not { } sv) { tamam = false; break; }
-                    double m = s.Origin.DotProduct(ekDun) * Mm, yar = sv * Mm / 2.0;
+                    double m = s.Origin.DotProduct(olcuYonu) * Mm, yar = sv * Mm / 2.0;
                     // For segmented dimensions the first segment adds both ends and each later one
                     // adds its far end, so n segments give n+1 coordinates.
                     if (koord.Count == 0) koord.Add(m - isaret * yar);
@@ -468,7 +468,7 @@ public sealed class RevitOlculendirmeKaynagi : IOlculendirmeYazici, IOlculendirm
             if (isaret < 0) { koord.Reverse(); refs.Reverse(); } // artan sırada kal
             arr.Add(new JsonObject
             {
-                ["id"] = Id(dim.Id), ["eksen"] = eksen, ["hat"] = OlcuDokumYardimci.R3(l.Origin.DotProduct(akDun) * Mm),
+                ["id"] = Id(dim.Id), ["eksen"] = eksen, ["hat"] = OlcuDokumYardimci.R3(l.Origin.DotProduct(dikYon) * Mm),
                 ["refs"] = OlcuYazim.DiziS(refs), ["koord"] = OlcuYazim.DiziD(koord.Select(OlcuDokumYardimci.R3))
             });
         }

@@ -93,9 +93,9 @@ public sealed class RevitPaftaKaynagi : IPaftaKaynagi
             // stays null when there is no title block.
             var kutu = antet?.get_BoundingBox(m);
 
-            var court = new Dictionary<string, string?>(StringComparer.Ordinal);
+            var antetDegerleri = new Dictionary<string, string?>(StringComparer.Ordinal);
             foreach (var (ad, bip) in AntetParametreleri)
-                court[ad] = m.get_Parameter(bip)?.AsString();
+                antetDegerleri[ad] = m.get_Parameter(bip)?.AsString();
 
             // Revizyonlar: benzersiz kimlikleriyle.
             var revizyonlar = m.GetAllRevisionIds().Select(ElemanKimligi).Where(u => u is not null).Select(u => u!).ToList();
@@ -105,7 +105,7 @@ public sealed class RevitPaftaKaynagi : IPaftaKaynagi
                 antet is null ? null : $"{antet.Symbol.FamilyName} : {antet.Symbol.Name}",
                 antet?.GetTypeId().Value,
                 kutu is null ? null : Kutu(kutu.Min, kutu.Max),
-                court, revizyonlar));
+                antetDegerleri, revizyonlar));
 
             foreach (var vpId in m.GetAllViewports())
             {
