@@ -45,17 +45,17 @@ public sealed class KodBaglami(AssemblyLoadContext ebeveyn)
             var metot =
                 tip.GetMethod(metotAdi, BindingFlags.Public | BindingFlags.Static)
                 ?? throw new MissingMethodException(tipAdi, metotAdi);
-            object? Donen;
+            object? donen;
             try
             {
-                Donen = metot.Invoke(null, argumanlar);
+                donen = metot.Invoke(null, argumanlar);
             }
             catch (TargetInvocationException ie) when (ie.InnerException is not null)
             {
                 ExceptionDispatchInfo.Capture(ie.InnerException).Throw();
                 throw;
             }
-            return donustur(Donen);
+            return donustur(donen);
         }
         finally
         {

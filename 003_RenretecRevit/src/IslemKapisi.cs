@@ -130,8 +130,8 @@ namespace Renretec.Revit
                     degisen = degisen.Where(id =>
                     {
                         if (!onceki.TryGetValue(id.Value, out var oncekiTip)) return true;
-                        var ani = belge.GetElement(id);
-                        var simdiki = ani != null ? RevitKapiToplayici.KutuTipi(ani) : null;
+                        var eleman = belge.GetElement(id);
+                        var simdiki = eleman != null ? RevitKapiToplayici.KutuTipi(eleman) : null;
                         return simdiki == null || KapiKurallari.KutuTipDegisti(oncekiTip, simdiki);
                     }).ToList();
                     rapor["degisenKutuTip"] = degisen.Count;

@@ -64,7 +64,7 @@ internal static class RevitKapiToplayici
         // snapshot.
         var bb = e.get_BoundingBox(null);
         if (bb is null) return null;
-        return new KutuTip(((long)e.GetTypeId().Value),
+        return new KutuTip(e.GetTypeId().Value,
             new Nokta(Mm(bb.Min.X), Mm(bb.Min.Y), Mm(bb.Min.Z)),
             new Nokta(Mm(bb.Max.X), Mm(bb.Max.Y), Mm(bb.Max.Z)));
     }
@@ -101,11 +101,11 @@ internal static class RevitKapiToplayici
             if (aileHedefleri.Count > 0) mark = okuyucu.MarkListesi(aileHedefleri);
         }
 
-        var desenler = new List<KesisimCifti>();
-        var kategoriler_desen = new Dictionary<long, string>();
+        var kesisimler = new List<KesisimCifti>();
+        var kategoriHaritasi = new Dictionary<long, string>();
         if (a.KesisimDenetimi && kategoriler.Count > 0)
         {
-            var yukariKategori = new ElementMulticategoryFilter(kategoriler);
+            var kategoriFiltresi = new ElementMulticategoryFilter(kategoriler);
             foreach (var eb in adaylar)
             {
                 var e = belge.GetElement(new ElementId(eb.Id));
@@ -120,7 +120,7 @@ internal static class RevitKapiToplayici
                 // filter.
                 var candidates = new FilteredElementCollector(belge)
                     .WhereElementIsNotElementType()
-                    .WherePasses(yukariKategori)
+                    .WherePasses(kategoriFiltresi)
                     .WherePasses(new BoundingBoxIntersectsFilter(new Outline(bb.Min, bb.Max)))
                     .Excluding(new List<ElementId> { e.Id })
                     .WherePasses(geometri);
@@ -130,10 +130,10 @@ internal static class RevitKapiToplayici
                     // Adayların kendi aralarındaki her çift yalnız bir kez alınır.
                     if (adaySet.Contains(digerE.Id.Value) && digerE.Id.Value < e.Id.Value) continue;
                     // Only the partner's category is recorded here, keyed by its id.
-                    kategoriler_desen[digerE.Id.Value] = digerE.Category.BuiltInCategory.ToString();
+                    kategoriHaritasi[digerE.Id.Value] = digerE.Category.BuiltInCategory.ToString();
                     // UctanBirlesik only reads joins at the first element's curve ends, so both
                     // orders are tried.
-                    desenler.Add(new KesisimCifti(e.Id.Value, digerE.Id.Value, HostMu(e, digerE), BagliMi(e, digerE),
+                    kesisimler.Add(new KesisimCifti(e.Id.Value, digerE.Id.Value, HostMu(e, digerE), BagliMi(e, digerE),
                         UctanBirlesik(e, digerE) || UctanBirlesik(digerE, e), JoinedMi(belge, e, digerE)));
                 }
             }
@@ -174,8 +174,8 @@ internal static class RevitKapiToplayici
                 if (b.Location is not LocationCurve lc || lc.Curve is not Line line) continue;
                 var a0 = N(line.GetEndPoint(0));
                 var a1 = N(line.GetEndPoint(1));
-                var akimYaricap = Mm(Yari(b));
-                foreach (var (dig, c0, c1, digerAkimYaricap) in icerikBorulari)
+                var yaricap = Mm(Yari(b));
+                foreach (var (dig, c0, c1, digerYaricap) in icerikBorulari)
                 {
                     if (dig.Id == b.Id) continue;
                     // Candidate pairs are taken once, matching the intersection rule.
@@ -186,13 +186,13 @@ internal static class RevitKapiToplayici
                     // nothing to judge.
                     if (aralik is not double mesafe) continue;
                     // Pipes connected through a connector are never reported as too close.
-                    if (KapiKurallari.ParalelIhlal(mesafe, akimYaricap, digerAkimYaricap, a.ParalelBoslukMm) && !BagliMi(b, dig))
-                        paraleller.Add(new ParalelBoruCifti(b.Id.Value, dig.Id.Value, mesafe, akimYaricap, digerAkimYaricap));
+                    if (KapiKurallari.ParalelIhlal(mesafe, yaricap, digerYaricap, a.ParalelBoslukMm) && !BagliMi(b, dig))
+                        paraleller.Add(new ParalelBoruCifti(b.Id.Value, dig.Id.Value, mesafe, yaricap, digerYaricap));
                 }
             }
         }
 
-        return new KapiGirdisi(adaylar, mark, desenler, paraleller, kategoriler_desen, tazelenenler, kisalar, desenKonusu);
+        return new KapiGirdisi(adaylar, mark, kesisimler, paraleller, kategoriHaritasi, tazelenenler, kisalar, desenKonusu);
     }
 
     private static Nokta N(XYZ p) => new(Mm(p.X), Mm(p.Y), Mm(p.Z));
@@ -218,9 +218,9 @@ internal static class RevitKapiToplayici
             // ignored.
             if (con.ConnectorType != ConnectorType.End) continue;
             var uc = con.Origin;
-            foreach (Connector mahal in con.AllRefs)
+            foreach (Connector karsiBaglayici in con.AllRefs)
             {
-                if (mahal.Owner is FamilyInstance aile && aile.MEPModel is MechanicalFitting)
+                if (karsiBaglayici.Owner is FamilyInstance aile && aile.MEPModel is MechanicalFitting)
                 {
                     // An end attached to a fitting moves to the fitting's insertion point, so
                     // length is measured between fittings. Other ends keep the connector origin.

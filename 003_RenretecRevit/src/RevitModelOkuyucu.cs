@@ -446,7 +446,7 @@ public sealed partial class RevitModelOkuyucu : IModelOkuyucu
             }
 
             // Duvarın konum eğrisi doğru değilse atla
-            if ((wall.Location as LocationCurve)?.Curve is not Line host)
+            if ((wall.Location as LocationCurve)?.Curve is not Line duvarEkseni)
             {
                 atlanan++;
                 continue;
@@ -476,7 +476,7 @@ public sealed partial class RevitModelOkuyucu : IModelOkuyucu
                 eleman.Id.Value,
                 eleman.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString(),
                 N(lp.Point),
-                new Nokta(host.Direction.X, host.Direction.Y, host.Direction.Z),
+                new Nokta(duvarEkseni.Direction.X, duvarEkseni.Direction.Y, duvarEkseni.Direction.Z),
                 Mm(wall.Width),
                 ParMm(parametre),
                 level?.Id.Value,
@@ -564,7 +564,7 @@ public sealed partial class RevitModelOkuyucu : IModelOkuyucu
                 continue;
 
             // Armatürün kendisi ve bağlayıcılarına doğrudan bağlı MEP eğrileri.
-            var birinciTur = new List<Element> { armatur };
+            var kaynaklar = new List<Element> { armatur };
             // Only curves joined directly to the fixture's own connectors are taken. The Id check
             // keeps a pipe joined through two connectors from being listed twice.
             if (armatur.MEPModel?.ConnectorManager is { } baglayicilar)
@@ -572,12 +572,12 @@ public sealed partial class RevitModelOkuyucu : IModelOkuyucu
                     foreach (Connector bag in con.AllRefs)
                     {
                         var kk = bag.Owner;
-                        if (kk is MEPCurve mc && !birinciTur.Any(z => z.Id == mc.Id))
-                            birinciTur.Add(mc);
+                        if (kk is MEPCurve mc && !kaynaklar.Any(z => z.Id == mc.Id))
+                            kaynaklar.Add(mc);
                     }
 
             // Kesişim filtresi kurulamayan elemanlar atlanır.
-            foreach (var kaynak in birinciTur)
+            foreach (var kaynak in kaynaklar)
             {
                 var bb = kaynak.get_BoundingBox(null);
                 if (bb is null) continue;
@@ -666,7 +666,7 @@ public sealed partial class RevitModelOkuyucu : IModelOkuyucu
             case StorageType.Integer: return parametre.AsInteger();
             // Area values are turned from square feet to square metres at 0.09290304 each, so 100
             // ft² becomes 9.290304 m². Other doubles are returned in internal units unchanged.
-            case StorageType.Double: double d = parametre.AsDouble(); return parametre.Definition.GetDataType() == SpecTypeId.Area ? d * 0.09290304 : d;
+            case StorageType.Double: double d = parametre.AsDouble(); return parametre.Definition.GetDataType() == SpecTypeId.Area ? d * FitKareM2 : d;
             case StorageType.String: return SayiMetni.Oku(parametre.AsString());
             default: return null;
         }
