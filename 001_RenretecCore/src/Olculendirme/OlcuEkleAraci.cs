@@ -126,8 +126,8 @@ public sealed class OlcuEkleAraci : IArac
             // dimension's id instead of being written again.
             foreach (var c in hedef)
             {
-                var big = OlcuYazim.AyniOlcu(mevcut, c, 0.5);
-                if (big is { }) zatenVar.Add((c.Zincir, big)); else yeni.Add(c);
+                var mevcutOlcuId = OlcuYazim.AyniOlcu(mevcut, c, 0.5);
+                if (mevcutOlcuId is { }) zatenVar.Add((c.Zincir, mevcutOlcuId)); else yeni.Add(c);
             }
             // The limit counts only new dimensions, after skipping, and the call fails before any
             // transaction is opened.

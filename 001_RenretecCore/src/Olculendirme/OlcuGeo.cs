@@ -343,21 +343,21 @@ public static class OlcuGeo
         var yerler = new string[segs.Count];
         var icBant = new List<(double, double)>();
         var ustBant = new List<(double, double)>();
-        Func<double, double> cwl = s => OlcuPy.CmMetin(s).EnumerateRunes().Count() * ay.S("karakterGenKagit");
-        var w = segs.Select(cwl).ToList();
+        Func<double, double> etiketGenisligi = s => OlcuPy.CmMetin(s).EnumerateRunes().Count() * ay.S("karakterGenKagit");
+        var genislikler = segs.Select(etiketGenisligi).ToList();
         for (int i = 0; i < segs.Count; i++)
         {
-            double lpath = prefix[i + 1] - prefix[i];
+            double kagitUzunlugu = prefix[i + 1] - prefix[i];
             // A label sits inside its segment when its width plus padding on both sides fits; e.g.
             // width 3, pay 1 needs a segment of at least 5.
-            if (w[i] + 2 * pay <= lpath + 1e-9)
+            if (genislikler[i] + 2 * pay <= kagitUzunlugu + 1e-9)
             {
-                double cw = (prefix[i] + prefix[i + 1]) / 2;
+                double orta = (prefix[i] + prefix[i + 1]) / 2;
                 yerler[i] = "ic";
-                icBant.Add((cw - w[i] / 2, cw + w[i] / 2));
+                icBant.Add((orta - genislikler[i] / 2, orta + genislikler[i] / 2));
             }
         }
-        Func<(double, double), List<(double, double)>, bool> cwm = (iv, lst) =>
+        Func<(double, double), List<(double, double)>, bool> cakisir = (iv, lst) =>
             lst.Any(b => iv.Item1 < b.Item2 + pay && b.Item1 < iv.Item2 + pay);
         // Outside labels are tried right, then left, then above; above is always accepted and a
         // clash there is only reported as METIN_CAKISMA.
@@ -365,14 +365,14 @@ public static class OlcuGeo
         {
             if (yerler[i] == null)
             {
-                double niw = w[i];
-                var sag = (prefix[i + 1] + pay, prefix[i + 1] + pay + niw);
-                if (!cwm(sag, icBant)) { yerler[i] = "sag"; icBant.Add(sag); continue; }
-                var sol = (prefix[i] - pay - niw, prefix[i] - pay);
-                if (!cwm(sol, icBant)) { yerler[i] = "sol"; icBant.Add(sol); continue; }
-                double cw2 = (prefix[i] + prefix[i + 1]) / 2;
-                var ust = (cw2 - niw / 2, cw2 + niw / 2);
-                if (cwm(ust, ustBant)) bul.Ekle("METIN_CAKISMA", zid + ":" + i.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                double genislik = genislikler[i];
+                var sag = (prefix[i + 1] + pay, prefix[i + 1] + pay + genislik);
+                if (!cakisir(sag, icBant)) { yerler[i] = "sag"; icBant.Add(sag); continue; }
+                var sol = (prefix[i] - pay - genislik, prefix[i] - pay);
+                if (!cakisir(sol, icBant)) { yerler[i] = "sol"; icBant.Add(sol); continue; }
+                double orta2 = (prefix[i] + prefix[i + 1]) / 2;
+                var ust = (orta2 - genislik / 2, orta2 + genislik / 2);
+                if (cakisir(ust, ustBant)) bul.Ekle("METIN_CAKISMA", zid + ":" + i.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 yerler[i] = "ust";
                 ustBant.Add(ust);
             }

@@ -12,20 +12,20 @@ namespace Renretec.Core.Olculendirme
         // 1) DIŞ / İÇ KABUĞU TOPLARLAR
         // ---------------------------------------------------------------------
         private static List<Kenar> DonguKenarlari(
-            List<(Duvar w, N2 a, N2 b)> sira, bool ccw, double isaret, OlcuAyar ay, OlcuBulgular bul)
+            List<(Duvar w, N2 a, N2 b)> sira, bool saatTersi, double isaret, OlcuAyar ay, OlcuBulgular bul)
         {
             // Lengths closer than this tolerance are treated as equal throughout this loop.
             double tol = ay.Tol;
             string disYuz = Dize(ay.Ham["disYuz"]);
             bool egriYay = ay.Esit("egriDuvar", "yay");
 
-            var dk = new List<DK_>();
+            var ofsetler = new List<OfsetliKenar>();
             foreach (var (w, A, B) in sira)
             {
                 var (o, ek) = YuzOfset(w, "dis", disYuz, bul);
                 var D = OlcuGeo.Birim(new N2(B.X - A.X, B.Y - A.Y));
                 var P = new N2(A.X + w.N.X * o, A.Y + w.N.Y * o);
-                var d = new DK_ { W = w, O = o, Ek = ek, D = D, P = P, Bas = A, Son = B };
+                var d = new OfsetliKenar { Duvar = w, Ofset = o, Ek = ek, Yon = D, Nokta = P, Bas = A, Son = B };
                 if (w.Yon == "E" && egriYay && w.C.HasValue)
                 {
                     var (s, md) = (w.C.Value, w.YayOrta.Value);
@@ -34,43 +34,43 @@ namespace Renretec.Core.Olculendirme
                     bool disaridaKat = w.N.X * (md.X - s.X) + w.N.Y * (md.Y - s.Y) > 0;
                     d.Yay = (s, disaridaKat ? w.R + o : w.R - o);
                 }
-                dk.Add(d);
+                ofsetler.Add(d);
             }
 
-            int n = dk.Count;
+            int n = ofsetler.Count;
             var uBas = new N2[n];
             var uSon = new N2[n];
             var ucgen = new (N2 From, N2 To, string Ref)?[n];
 
             for (int i = 0; i < n; i++)
             {
-                var a = dk[i];
-                var b = dk[(i + 1) % n];
-                double payda = a.D.X * b.D.Y - a.D.Y * b.D.X;
+                var a = ofsetler[i];
+                var b = ofsetler[(i + 1) % n];
+                double payda = a.Yon.X * b.Yon.Y - a.Yon.Y * b.Yon.X;
                 var kose = a.Son;
 
                 // Consecutive offset lines that are not parallel meet at one point, which becomes
                 // the end of this edge and the start of the next.
                 if (Math.Abs(payda) > 1e-9)
                 {
-                    double tp = b.P.X - a.P.X, tq = b.P.Y - a.P.Y;
-                    double s = (tp * b.D.Y - tq * b.D.X) / payda;
-                    var k = new N2(a.P.X + s * a.D.X, a.P.Y + s * a.D.Y);
+                    double tp = b.Nokta.X - a.Nokta.X, tq = b.Nokta.Y - a.Nokta.Y;
+                    double s = (tp * b.Yon.Y - tq * b.Yon.X) / payda;
+                    var k = new N2(a.Nokta.X + s * a.Yon.X, a.Nokta.Y + s * a.Yon.Y);
                     uSon[i] = k;
                     uBas[(i + 1) % n] = k;
                 }
                 else
                 {
-                    var f1 = new N2(kose.X + a.W.N.X * a.O, kose.Y + a.W.N.Y * a.O);
-                    var f2 = new N2(kose.X + b.W.N.X * b.O, kose.Y + b.W.N.Y * b.O);
+                    var f1 = new N2(kose.X + a.Duvar.N.X * a.Ofset, kose.Y + a.Duvar.N.Y * a.Ofset);
+                    var f2 = new N2(kose.X + b.Duvar.N.X * b.Ofset, kose.Y + b.Duvar.N.Y * b.Ofset);
                     uSon[i] = f1;
                     uBas[(i + 1) % n] = f2;
                     // A step wider than the tolerance gets its own short connecting edge,
                     // referenced to the wall with the larger offset.
                     if (Hypot(f1.X - f2.X, f1.Y - f2.Y) > tol)
                     {
-                        var kesen = a.O > b.O ? a : b;
-                        ucgen[i] = (f1, f2, $"{kesen.W.Id}:uc");
+                        var kesen = a.Ofset > b.Ofset ? a : b;
+                        ucgen[i] = (f1, f2, $"{kesen.Duvar.Id}:uc");
                     }
                 }
 
@@ -80,7 +80,7 @@ namespace Renretec.Core.Olculendirme
                 if ((a.Yay is not null) != (b.Yay is not null))
                 {
                     var (biri, diger) = a.Yay is not null ? (a, b) : (b, a);
-                    var kesis = OlcuGeo.DogruCember(diger.P, diger.D, biri.Yay.Value.Item1, biri.Yay.Value.Item2, uSon[i]);
+                    var kesis = OlcuGeo.DogruCember(diger.Nokta, diger.Yon, biri.Yay.Value.Item1, biri.Yay.Value.Item2, uSon[i]);
                     if (kesis is not null)
                     {
                         uSon[i] = kesis.Value;
@@ -93,11 +93,11 @@ namespace Renretec.Core.Olculendirme
             var kabuk = new List<Kenar>();
             for (int i = 0; i < n; i++)
             {
-                var w = dk[i].W;
+                var w = ofsetler[i].Duvar;
                 kabuk.Add(new Kenar
                 {
-                    P0 = uBas[i], P1 = uSon[i], Ref = $"{w.Id}:{dk[i].Ek}",
-                    Duvar = w, Egri = w.Yon == "E", YayHam = dk[i].Yay
+                    P0 = uBas[i], P1 = uSon[i], Ref = $"{w.Id}:{ofsetler[i].Ek}",
+                    Duvar = w, Egri = w.Yon == "E", YayHam = ofsetler[i].Yay
                 });
                 if (ucgen[i] is var (f1, f2, r))
                     kabuk.Add(new Kenar { P0 = f1, P1 = f2, Ref = r, Duvar = null, Egri = false, YayHam = null });
@@ -111,7 +111,7 @@ namespace Renretec.Core.Olculendirme
                 var dir = OlcuGeo.Birim(new N2(k.P1.X - k.P0.X, k.P1.Y - k.P0.Y));
                 // The outward normal depends on winding: for a counter-clockwise loop it is the
                 // direction turned right; isaret can flip it.
-                var nrm = ccw ? new N2(dir.Y, -dir.X) : new N2(-dir.Y, dir.X);
+                var nrm = saatTersi ? new N2(dir.Y, -dir.X) : new N2(-dir.Y, dir.X);
                 k.N = new N2(nrm.X * isaret, nrm.Y * isaret);
                 k.Yay = null;
                 if (k.YayHam is { } yh)
@@ -147,23 +147,23 @@ namespace Renretec.Core.Olculendirme
             var (ui, vi, vs, _) = Taraf(S);
             double tol = ay.Tol;
 
-            var d3 = new double[2]; d3[vi] = vs;
-            var enir = new List<Kenar>();
+            var tarafYonu = new double[2]; tarafYonu[vi] = vs;
+            var bakanKenarlar = new List<Kenar>();
             foreach (var k in kenarlar)
             {
-                double dp = k.N.X * d3[0] + k.N.Y * d3[1];
+                double dp = k.N.X * tarafYonu[0] + k.N.Y * tarafYonu[1];
                 // Slanted or arc edges count for a side when they face it at all; straight edges
                 // must face it almost exactly, with a dot product above 0.999.
-                if (EgikMi(k, ay)) { if (dp > 0.01) enir.Add(k); continue; }
-                if (!k.Egri && dp > 0.999) enir.Add(k);
+                if (EgikMi(k, ay)) { if (dp > 0.01) bakanKenarlar.Add(k); continue; }
+                if (!k.Egri && dp > 0.999) bakanKenarlar.Add(k);
             }
 
             var parcalar = new List<Parca>();
-            foreach (var k in enir)
+            foreach (var k in bakanKenarlar)
             {
-                double v = k.P0.X * d3[0] + k.P0.Y * d3[1];
+                double v = k.P0.X * tarafYonu[0] + k.P0.Y * tarafYonu[1];
                 var (a0, a1) = k.P0[ui] <= k.P1[ui] ? (k.P0[ui], k.P1[ui]) : (k.P1[ui], k.P0[ui]);
-                var adaylar = enir.Where(o => o != k)
+                var adaylar = bakanKenarlar.Where(o => o != k)
                     .Select(o => o.P0[ui] <= o.P1[ui] ? (o.P0[ui], o.P1[ui]) : (o.P1[ui], o.P0[ui])).ToList();
                 // Only the parts of an edge's span along the side that no other facing edge covers
                 // are kept; covered length is reported as a hidden face.
@@ -184,22 +184,22 @@ namespace Renretec.Core.Olculendirme
             // Sorted by start, then end, so that touching pieces at the same depth lie next to
             // each other and can be merged.
             var sirali = Sirali(parcalar, (a, b) => DK(a.A0, b.A0) != 0 ? DK(a.A0, b.A0) : DK(a.A1, b.A1));
-            var byV = new List<(double A0, double A1, double V, bool Eg)>();
+            var birlesikParcalar = new List<(double A0, double A1, double V, bool Eg)>();
             foreach (var x in sirali)
             {
                 // Only straight pieces are merged, and only when their depth matches and one ends
                 // where the next begins, within tolerance.
-                if (byV.Count > 0 && !x.Eg && !byV[^1].Eg
-                    && Math.Abs(byV[^1].V - x.V) <= tol && Math.Abs(byV[^1].A1 - x.A0) <= tol)
+                if (birlesikParcalar.Count > 0 && !x.Eg && !birlesikParcalar[^1].Eg
+                    && Math.Abs(birlesikParcalar[^1].V - x.V) <= tol && Math.Abs(birlesikParcalar[^1].A1 - x.A0) <= tol)
                 {
-                    var l = byV[^1];
-                    byV[^1] = (l.A0, x.A1, x.V, false);
+                    var l = birlesikParcalar[^1];
+                    birlesikParcalar[^1] = (l.A0, x.A1, x.V, false);
                 }
-                else byV.Add((x.A0, x.A1, x.V, x.Eg));
+                else birlesikParcalar.Add((x.A0, x.A1, x.V, x.Eg));
             }
 
             var uclar = new List<double>();
-            foreach (var (a0, a1, _, _) in byV)
+            foreach (var (a0, a1, _, _) in birlesikParcalar)
                 foreach (double u in new[] { a0, a1 })
                     if (!uclar.Any(x => Math.Abs(x - u) <= tol)) uclar.Add(u);
             uclar = Sirali(uclar, DK);
@@ -222,13 +222,13 @@ namespace Renretec.Core.Olculendirme
                     if (isaret > 0 && u <= uclar[^1] + tol) continue;
                     if (isaret < 0 && u >= uclar[0] - tol) continue;
                     uclar.Add(u); uclar = Sirali(uclar, DK);
-                    int var_ = tegetAday.FindIndex(x => x.Konum == u);
-                    if (var_ >= 0) tegetAday[var_] = (tegetAday[var_].Konum, k.Duvar.Id + ":teget");
+                    int mevcutSira = tegetAday.FindIndex(x => x.Konum == u);
+                    if (mevcutSira >= 0) tegetAday[mevcutSira] = (tegetAday[mevcutSira].Konum, k.Duvar.Id + ":teget");
                     else tegetAday.Add((u, k.Duvar.Id + ":teget"));
                 }
             }
 
-            var refKenarlari = kenarlar.Where(inkabul).ToList();
+            var refKenarlari = kenarlar.Where(RefKenariMi).ToList();
             var ref_ = new List<(double K, string R)>();
             foreach (double u in uclar)
             {
@@ -294,7 +294,7 @@ namespace Renretec.Core.Olculendirme
                 halka[4] = l;
             }
 
-            foreach (var k in enir)
+            foreach (var k in bakanKenarlar)
             {
                 if (k.Duvar is not { } d || EgikMi(k, ay)) continue;
                 foreach (var a in acikliklarDuvar.GetValueOrDefault(d.Id) ?? new())
@@ -311,13 +311,13 @@ namespace Renretec.Core.Olculendirme
 
             // The depth of the farthest point toward this side, including arc bulges, is returned
             // with the side's sign applied.
-            double arka = Max(kenarlar.Select(k => k.P0.X * d3[0] + k.P0.Y * d3[1]));
+            double arka = Max(kenarlar.Select(k => k.P0.X * tarafYonu[0] + k.P0.Y * tarafYonu[1]));
             foreach (var k in kenarlar)
                 if (k.Yay is not null)
-                    arka = Max(arka, OlcuGeo.YayEnUc(k.Yay, k.P0, k.P1, new N2(d3[0], d3[1])).Item1);
+                    arka = Max(arka, OlcuGeo.YayEnUc(k.Yay, k.P0, k.P1, new N2(tarafYonu[0], tarafYonu[1])).Item1);
             return (halka, arka * vs);
 
-            bool inkabul(Kenar k)
+            bool RefKenariMi(Kenar k)
             {
                 var d = k.Duvar;
                 // Under the aligned setting, angled walls get no outline reference; for
@@ -415,12 +415,12 @@ namespace Renretec.Core.Olculendirme
                     if (ay.Esit("aciklikRef", "merkez")) l.Add((m, $"{a.Id}:merkez"));
                     else { l.Add((alo, $"{a.Id}:kenar-")); l.Add((ahi, $"{a.Id}:kenar+")); }
                 }
-                var refsiz = OlcuGeo.Normalize(l, p, ay, bul);
+                var refler = OlcuGeo.Normalize(l, p, ay, bul);
                 // A chain is kept only when at least two references survive normalisation.
-                if (refsiz.Count < 2) continue;
+                if (refler.Count < 2) continue;
                 // The chain sits outside the face by the first paper distance times the scale.
                 double ofs = k.P0.X * nrm.X + k.P0.Y * nrm.Y + ay.S("ilkMesafeKagit") * p;
-                sonuc.Add((d.Id, refsiz, t, nrm, ofs));
+                sonuc.Add((d.Id, refler, t, nrm, ofs));
             }
             return sonuc;
         }

@@ -259,7 +259,7 @@ public static partial class OlcuPlan
         durum.sayac = 0;
         List<Kenar>? disKenar = null;
         var disAvlular = new List<List<Kenar>>();
-        var bilinen = new SiraliSozluk<string, (Acik a, Kenar k)>();
+        var gizliAciklar = new SiraliSozluk<string, (Acik a, Kenar k)>();
 
         // --- dış kabuk ---
         if (kural.Dis.Count > 0)
@@ -290,7 +290,7 @@ public static partial class OlcuPlan
                 if (disKenar is not null && disKenar.Count > 0)
                 {
                     (adaylar, double? yedek) = TarafAdaylari(taraf, disKenar, akslar, duvarAcik,
-                        kural, olcek, ayar, bulgular, bilinen);
+                        kural, olcek, ayar, bulgular, gizliAciklar);
                     yedekler[taraf] = yedek;
                 }
                 else
@@ -361,11 +361,11 @@ public static partial class OlcuPlan
                 var (_, _, yan, yonE) = Taraf(taraf);
                 // Ranks are placed from the highest down, so the highest rank sits closest to the
                 // building. Each further rank moves out by one aralikKagit. For example, with ilk
-                // 10 and aralik 8, rut [4,3] gives paper offsets 10 and 18.
-                List<int> rut = normAdaylar[taraf].Keys.OrderByDescending(x => x).ToList();
-                for (int sira = 1; sira <= rut.Count; sira++)
+                // 10 and aralik 8, halkalar [4,3] gives paper offsets 10 and 18.
+                List<int> halkalar = normAdaylar[taraf].Keys.OrderByDescending(x => x).ToList();
+                for (int sira = 1; sira <= halkalar.Count; sira++)
                 {
-                    int r = rut[sira - 1];
+                    int r = halkalar[sira - 1];
                     List<(double, string)> parcalar = normAdaylar[taraf][r];
                     double ofs = ayar.S("ilkMesafeKagit") + (sira - 1) * ayar.S("aralikKagit");
                     double? yedek = yedekler[taraf];
@@ -418,7 +418,7 @@ public static partial class OlcuPlan
                 // In local mode, unmeasured openings reached from a hidden facade are grouped by
                 // the edge object itself (reference identity). This way two edges with equal
                 // coordinates stay apart.
-                foreach (var (_, (ac, kn)) in bilinen.Ogeler())
+                foreach (var (_, (ac, kn)) in gizliAciklar.Ogeler())
                 {
                     if (!ac.Olculdu)
                     {
@@ -482,7 +482,7 @@ public static partial class OlcuPlan
         }
         // This runs after every facade pass. Any opening that is still unmeasured, even when rank
         // 4 is off, is reported by its key.
-        foreach (var (anahtar, (ac, _)) in bilinen.Ogeler())
+        foreach (var (anahtar, (ac, _)) in gizliAciklar.Ogeler())
         {
             if (!ac.Olculdu)
             {
@@ -723,7 +723,7 @@ public static partial class OlcuPlan
                         var deneme = new double[2];
                         deneme[ui] = merkRef[ui];
                         deneme[vi2] = eks + ofs;
-                        int ay = 1;
+                        int yanIsareti = 1;
                         // The chain goes on the positive side of the wall by default. It flips to
                         // the negative side only when the positive trial point is outside every
                         // room and the negative one is inside some room. With no rooms it stays
@@ -733,16 +733,16 @@ public static partial class OlcuPlan
                             deneme[vi2] = eks - ofs;
                             if (odalar.Any(oo => OlcuGeo.IcindeMi(deneme, oo.Pts, durum.tol)))
                             {
-                                ay = -1;
+                                yanIsareti = -1;
                             }
                         }
                         Zincir zia = durum.Ekle(
-                            OlcuGeo.ZincirCikti(rid, ex, tut, eks + ay * ofs, ayar.S("icMesafeKagit"), 0), "IA");
+                            OlcuGeo.ZincirCikti(rid, ex, tut, eks + yanIsareti * ofs, ayar.S("icMesafeKagit"), 0), "IA");
                         // Ayna holds the mirrored position on the other side of the element, and D
                         // holds the side chosen. This pattern is repeated for the KK, MG and KE
                         // chains.
-                        zia.Ayna = eks - ay * ofs;
-                        zia.D = ay;
+                        zia.Ayna = eks - yanIsareti * ofs;
+                        zia.D = yanIsareti;
                     }
                 }
             }
@@ -787,7 +787,7 @@ public static partial class OlcuPlan
                 {
                     int ui = ex == "X" ? 0 : 1, vi = 1 - ui;
                     double yar = (ex == "X" ? c.En : c.Boy) / 2;
-                    double egim = (ex == "X" ? c.Boy : c.En) / 2;
+                    double dikYari = (ex == "X" ? c.Boy : c.En) / 2;
                     // A free column is skipped on an axis when an existing chain on that axis
                     // already spans its whole extent.
                     if (durum.zincirler.Any(z => z.Eksen == ex &&
@@ -831,9 +831,9 @@ public static partial class OlcuPlan
                             // they go to the negative side.
                             int surY = planMerkez is N2 pm && pm[vi] > c.Merkez[vi] + durum.tol ? 1 : -1;
                             Zincir zkk = durum.Ekle(OlcuGeo.ZincirCikti(kid, ex, tut,
-                                c.Merkez[vi] + surY * (egim + ayar.S("icMesafeKagit") * olcek),
+                                c.Merkez[vi] + surY * (dikYari + ayar.S("icMesafeKagit") * olcek),
                                 ayar.S("icMesafeKagit"), 0), "KK");
-                            zkk.Ayna = c.Merkez[vi] - surY * (egim + ayar.S("icMesafeKagit") * olcek);
+                            zkk.Ayna = c.Merkez[vi] - surY * (dikYari + ayar.S("icMesafeKagit") * olcek);
                             zkk.D = surY;
                         }
                     }
@@ -853,26 +853,26 @@ public static partial class OlcuPlan
             if (kural.Ic == "tam")
             {
                 // The smallest flight width is reported as the stair width.
-                double medGenislik = kollar.Min(k => OlcuPy.F(k["genislik"]));
+                double enDarGenislik = kollar.Min(k => OlcuPy.F(k["genislik"]));
                 merdivenEtiketleri.Add(new JsonObject
                 {
                     ["merdiven"] = mid,
                     ["metin"] = mid + ": " + TamMetin(mj["basamak"])
-                        + " basamak, genislik " + OlcuPy.CmMetin(medGenislik) + ", riht " + OlcuPy.CmMetin(OlcuPy.F(mj["riht"])),
+                        + " basamak, genislik " + OlcuPy.CmMetin(enDarGenislik) + ", riht " + OlcuPy.CmMetin(OlcuPy.F(mj["riht"])),
                 });
-                var tarla = new Dictionary<string, List<(double, string)>>
+                var kolRefleri = new Dictionary<string, List<(double, string)>>
                 {
                     ["X"] = new List<(double, string)>(),
                     ["Y"] = new List<(double, string)>(),
                 };
-                var tarlimit = new Dictionary<string, List<double>>
+                var kolUclari = new Dictionary<string, List<double>>
                 {
                     ["X"] = new List<double>(),
                     ["Y"] = new List<double>(),
                 };
-                for (int ipk = 1; ipk <= kollar.Count; ipk++)
+                for (int kolNo = 1; kolNo <= kollar.Count; kolNo++)
                 {
-                    JsonObject kj = kollar[ipk - 1];
+                    JsonObject kj = kollar[kolNo - 1];
                     N2 p = OlcuPy.Nokta(kj["a"]), q = OlcuPy.Nokta(kj["b"]);
                     double dx = q.X - p.X, dy = q.Y - p.Y;
                     // A flight that is off-axis in both directions by more than 0.5 is reported
@@ -887,21 +887,21 @@ public static partial class OlcuPlan
                     int ui = ex == "X" ? 0 : 1, vi = 1 - ui;
                     double on = p[ui];
                     double gen = OlcuPy.F(kj["genislik"]);
-                    tarla[ex].Add((on - gen / 2, mid + ":kol" + I(ipk) + "-"));
-                    tarla[ex].Add((on + gen / 2, mid + ":kol" + I(ipk) + "+"));
-                    tarlimit[ex].Add(Math.Min(p[vi], q[vi]));
-                    tarlimit[ex].Add(Math.Max(p[vi], q[vi]));
+                    kolRefleri[ex].Add((on - gen / 2, mid + ":kol" + I(kolNo) + "-"));
+                    kolRefleri[ex].Add((on + gen / 2, mid + ":kol" + I(kolNo) + "+"));
+                    kolUclari[ex].Add(Math.Min(p[vi], q[vi]));
+                    kolUclari[ex].Add(Math.Max(p[vi], q[vi]));
                 }
 
                 foreach (string ex in new[] { "X", "Y" })
                 {
-                    if (tarla[ex].Count == 0)
+                    if (kolRefleri[ex].Count == 0)
                     {
                         continue;
                     }
 
                     string mgid = "MG-" + mid + "-" + ex;
-                    List<(double, string)> nz = OlcuGeo.Normalize(tarla[ex], olcek, ayar, bulgular);
+                    List<(double, string)> nz = OlcuGeo.Normalize(kolRefleri[ex], olcek, ayar, bulgular);
                     if (nz.Count < 2)
                     {
                         continue;
@@ -916,10 +916,10 @@ public static partial class OlcuPlan
 
                     OlcuGeo.TEkle(taramaBb[ex], tut);
                     Zincir mz = durum.Ekle(
-                        OlcuGeo.ZincirCikti(mgid, ex, tut, tarlimit[ex].Min() - ayar.S("icMesafeKagit") * olcek,
+                        OlcuGeo.ZincirCikti(mgid, ex, tut, kolUclari[ex].Min() - ayar.S("icMesafeKagit") * olcek,
                             ayar.S("icMesafeKagit"), 0),
                         "MG");
-                    mz.Ayna = tarlimit[ex].Max() + ayar.S("icMesafeKagit") * olcek;
+                    mz.Ayna = kolUclari[ex].Max() + ayar.S("icMesafeKagit") * olcek;
                     mz.D = -1;
                 }
             }
@@ -971,7 +971,7 @@ public static partial class OlcuPlan
         var kolonEtiketleri = new List<JsonObject>();
         if (kural.Ic == "tam")
         {
-            var kEtiket = new HashSet<(string, string, double, double)>();
+            var gorulenDesenler = new HashSet<(string, string, double, double)>();
             foreach (Kolon c in OlcuPy.Sirali(kolonlar, (a, b) => OlcuPy.SK(a.Id, b.Id)))
             {
                 kolonEtiketleri.Add(new JsonObject
@@ -1000,22 +1000,22 @@ public static partial class OlcuPlan
                         int r = Math.Abs(a.A[ui] - c.Merkez[ui]).CompareTo(Math.Abs(b.A[ui] - c.Merkez[ui]));
                         return r != 0 ? r : OlcuPy.DK(a.A[ui], b.A[ui]);
                     });
-                    double ust = c.Merkez[ui] - ak.A[ui];
+                    double eksantrisite = c.Merkez[ui] - ak.A[ui];
                     // A column centred on its axis within tol needs no eccentricity chain.
-                    if (Math.Abs(ust) <= durum.tol)
+                    if (Math.Abs(eksantrisite) <= durum.tol)
                     {
                         continue;
                     }
                     string kid = "KE-" + c.Id + "-" + eks;
                     // Eccentricity chains are deduplicated by axis, axis id and the offset and
                     // half size rounded to R1. Identical layouts along one axis are drawn once.
-                    var desen = (eks, ak.Id, OlcuPy.R1(ust), OlcuPy.R1(yar));
-                    if (kEtiket.Contains(desen))
+                    var desen = (eks, ak.Id, OlcuPy.R1(eksantrisite), OlcuPy.R1(yar));
+                    if (gorulenDesenler.Contains(desen))
                     {
                         dusen.Add(kid + ":DESEN");
                         continue;
                     }
-                    kEtiket.Add(desen);
+                    gorulenDesenler.Add(desen);
                     var nz = OlcuGeo.Normalize(new List<(double, string)>
                     {
                         (c.Merkez[ui] - yar, c.Id + ":yuz-"),
@@ -1027,12 +1027,12 @@ public static partial class OlcuPlan
                         continue;
                     }
                     int uiB = 1 - ui;
-                    double egim = eks == "X" ? c.Boy / 2 : c.En / 2;
+                    double dikYari = eks == "X" ? c.Boy / 2 : c.En / 2;
                     int surY = planMerkez is N2 mrk && mrk[uiB] > c.Merkez[uiB] + durum.tol ? 1 : -1;
                     Zincir zke = durum.Ekle(OlcuGeo.ZincirCikti(kid, eks, nz,
-                        c.Merkez[uiB] + surY * (egim + ayar.S("icMesafeKagit") * olcek),
+                        c.Merkez[uiB] + surY * (dikYari + ayar.S("icMesafeKagit") * olcek),
                         ayar.S("icMesafeKagit"), 0), "KE");
-                    zke.Ayna = c.Merkez[uiB] - surY * (egim + ayar.S("icMesafeKagit") * olcek);
+                    zke.Ayna = c.Merkez[uiB] - surY * (dikYari + ayar.S("icMesafeKagit") * olcek);
                     zke.D = surY;
                 }
             }

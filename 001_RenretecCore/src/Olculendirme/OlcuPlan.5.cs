@@ -62,12 +62,12 @@ public static partial class OlcuPlan
 
     private sealed class Dugum { public N2 P = default!; public List<(Duvar W, char Durum)> L = new(); }
 
-    private sealed class DK_
+    private sealed class OfsetliKenar
     {
-        public Duvar W = default!;
-        public double O;
-        public N2 D = default!;
-        public N2 P = default!;
+        public Duvar Duvar = default!;
+        public double Ofset;
+        public N2 Yon = default!;
+        public N2 Nokta = default!;
         public N2 Bas = default!;
         public N2 Son = default!;
         public (N2, double)? Yay;

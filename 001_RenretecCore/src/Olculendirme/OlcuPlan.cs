@@ -75,8 +75,8 @@ public static partial class OlcuPlan
         var gor = OlcuPy.Dogru(OlcuPy.Al(g, "gorunus")) ? (JsonObject)g["gorunus"]! : new JsonObject();
         var olcek = OlcuPy.Al(gor, "olcek");
         if (!OlcuPy.IntMi(olcek) || OlcuPy.F(olcek) <= 0) h.Add("OLCEK_GECERSIZ:-");
-        var turn = OlcuPy.Dize(OlcuPy.Var(gor, "tur") ? gor["tur"] : JsonValue.Create("plan"));
-        if (turn is not ("plan" or "kesit" or "gorunus"))
+        var gorunusTuru = OlcuPy.Dize(OlcuPy.Var(gor, "tur") ? gor["tur"] : JsonValue.Create("plan"));
+        if (gorunusTuru is not ("plan" or "kesit" or "gorunus"))
             h.Add("GORUNUS_TURU_GECERSIZ:-");
         var ev = OlcuPy.Al(gor, "evre");
         if (ev != null && OlcuPy.Dize(ev) is not ("uygulama" or "kesin" or "on" or "blok" or "fikir"))
@@ -316,7 +316,7 @@ public static partial class OlcuPlan
             deligi.Add(n % 2 == 1);
         }
         var hatalar = new List<string>();
-        var metin = new List<(List<(Duvar W, N2 A, N2 B)> D, bool Saat, double IcBeklenen)>();
+        var donguBilgileri = new List<(List<(Duvar W, N2 A, N2 B)> D, bool SaatTersi, double IcBeklenen)>();
         for (int k = 0; k < gruplar.Count; k++)
         {
             var dongu = gruplar[k];
@@ -325,22 +325,22 @@ public static partial class OlcuPlan
             // perpendicular of each edge counts as outward. Example: the square
             // (0,0),(1,0),(1,1),(0,1) gives +2.
             foreach (var (_, p, q) in dongu) alan += p.X * q.Y - q.X * p.Y;
-            bool saat = alan > 0;
+            bool saatTersi = alan > 0;
             double ic = deligi[k] ? -1 : 1;
             foreach (var (w, p, q) in dongu)
             {
-                var ortali = OlcuGeo.Birim(new N2(q.X - p.X, q.Y - p.Y));
+                var kenarYonu = OlcuGeo.Birim(new N2(q.X - p.X, q.Y - p.Y));
                 // The expected outward normal is the edge direction turned a quarter turn, to one
                 // side or the other depending on the loop's winding. For a courtyard loop, `ic`
                 // flips it so it points into the courtyard.
-                var beklenen = saat ? new N2(ortali.Y, -ortali.X) : new N2(-ortali.Y, ortali.X);
+                var beklenen = saatTersi ? new N2(kenarYonu.Y, -kenarYonu.X) : new N2(-kenarYonu.Y, kenarYonu.X);
                 beklenen = new N2(beklenen.X * ic, beklenen.Y * ic);
                 // A dot product below 0.99 means the declared outward normal is more than about 8
                 // degrees off the expected one.
                 if (beklenen.X * w.N.X + beklenen.Y * w.N.Y < 0.99)
                     hatalar.Add($"DIS_YON_TUTARSIZ:{w.Id}");
             }
-            metin.Add((dongu, saat, ic));
+            donguBilgileri.Add((dongu, saatTersi, ic));
         }
         if (hatalar.Count > 0)
             return new(null, OlcuPy.Sirali(hatalar, OlcuPy.SK), new());
@@ -348,12 +348,12 @@ public static partial class OlcuPlan
         var kenarlar = new List<Kenar>();
         var deliklerK = new List<List<Kenar>>();
         int blok = 0;
-        for (int k = 0; k < metin.Count; k++)
+        for (int k = 0; k < donguBilgileri.Count; k++)
         {
-            var (d, saat, ic) = metin[k];
+            var (d, saatTersi, ic) = donguBilgileri[k];
             // Courtyard edges are kept apart. Only solid loops are numbered as blocks, starting
             // from 1 in sorted id order of the loop's first wall.
-            var kk = DonguKenarlari(d, saat, ic, ay, bul);
+            var kk = DonguKenarlari(d, saatTersi, ic, ay, bul);
             if (deligi[k]) deliklerK.Add(kk);
             else { blok++; foreach (var x in kk) x.Blok = blok; kenarlar.AddRange(kk); }
         }

@@ -7,7 +7,7 @@ using Renretec.Core.Sorgu.BuyukModel;
 
 namespace Renretec.Core.Olculendirme;
 
-/// <summary>Python yardimci/perakendeci.py karsiligi; PX-API-024.</summary>
+/// <summary>Python yardimci/perakendeci.py karsiligi.</summary>
 public static class OlcuPy
 {
     public static readonly IComparer<string> KN = KodNoktasiKarsilastirici.Ornek;
@@ -271,7 +271,7 @@ public static class OlcuPy
         return r == 0 ? 0.0 : r; // -0.0 → 0.0
     }
 
-    // PX-API-141 Oturma mesafe(2 nokta): r(hypot,3) — AwayFromZero (Python round half-even DEĞİL)
+    // Oturma mesafe(2 nokta): r(hypot,3) — AwayFromZero (Python round half-even DEĞİL)
     public static double R3(double x)
     {
         // Rounding goes through the shortest round-trip decimal text, so 1.0005 rounds to 1.001
@@ -286,7 +286,7 @@ public static class OlcuPy
     public static long TamYuvarla(double x) =>
         (long)Math.Round(Ondalik(x), 0, MidpointRounding.AwayFromZero);
 
-    // PX-API Olcecm(olc,1): round(…/10,1) AwayFromZero; tamsa int metni, değilse ondalık virgüllü metin
+    // Olcecm(olc,1): round(…/10,1) AwayFromZero; tamsa int metni, değilse ondalık virgüllü metin
     public static string CmMetin(double s)
     {
         // A whole result is printed without a fraction, e.g. 120 gives "12", and 125 gives "12,5"

@@ -65,7 +65,7 @@ public static class OlcuSnowdon
         var toplamSirasi = new List<string>();
         var toplamlar = new Dictionary<string,
             (double? Sayi, string Metin)>(StringComparer.Ordinal);
-        Dictionary<string, int>? bs = null;
+        Dictionary<string, int>? aktifSutunlar = null;
         string? aktClass = null;
 
         var olcu = new List<OlcuSatir>();
@@ -73,9 +73,9 @@ public static class OlcuSnowdon
 
         // The line loop is order-sensitive: each header replaces the column map and table class
         // for every data row after it, until the next header.
-        foreach (var eta in satirlar)
+        foreach (var hamSatir in satirlar)
         {
-            var u = eta.TrimStart('\uFEFF').TrimEnd('\r', '\n');
+            var u = hamSatir.TrimStart('\uFEFF').TrimEnd('\r', '\n');
             var trimmedHead = OlcuPy.PyStrip(u);
             if (trimmedHead.Length == 0 || OlcuPy.PyLStrip(u).StartsWith('#'))
                 continue;
@@ -95,7 +95,7 @@ public static class OlcuSnowdon
             if (kol.Count >= 2 && f.Where(x => x.Length > 0)
                     .All(x => !Sayi(x).HasValue))
             {
-                bs = kol;
+                aktifSutunlar = kol;
                 // The class is picked in this order. A header with both "seg" and "olculu" counts
                 // as a measure table, not a coverage table.
                 if (kol.ContainsKey("seg") || kol.ContainsKey("refid"))
@@ -110,7 +110,7 @@ public static class OlcuSnowdon
                 continue;
             }
 
-            // A total line is handled before the header check on bs, so totals count even before
+            // A total line is handled before the header check on aktifSutunlar, so totals count even before
             // any table header. They never add to a table's row count.
             if (OlcuPy.BuyukOnek(f[0], "TOPLAM")
                 || OlcuPy.BuyukOnek(f[0], "TOTAL"))
@@ -158,13 +158,13 @@ public static class OlcuSnowdon
             }
 
             // Rows before any header go to BILINMEYEN and are not parsed.
-            if (bs is null)
+            if (aktifSutunlar is null)
             {
                 tablolar["BILINMEYEN"] += 1;
                 continue;
             }
             tablolar[aktClass!] += 1;
-            var v = new SatirBaglami { Sutunlar = bs, Alanlar = f };
+            var v = new SatirBaglami { Sutunlar = aktifSutunlar, Alanlar = f };
 
             if (aktClass == "OLCU")
             {
@@ -192,41 +192,41 @@ public static class OlcuSnowdon
         var gorunusler = new JsonObject();
         var katlar = new JsonObject();
         var reftur = new JsonObject();
-        var vistekAnahtar =
+        var gorulenCiftler =
             new HashSet<(string, string, string)>();
         bool refBulunamadiTumSatirda = false;
 
-        foreach (var ch in olcu)
+        foreach (var olcuSatiri in olcu)
         {
-            if (!gorunusler.ContainsKey(ch.Gorunus))
-                gorunusler[ch.Gorunus] = new JsonObject {
+            if (!gorunusler.ContainsKey(olcuSatiri.Gorunus))
+                gorunusler[olcuSatiri.Gorunus] = new JsonObject {
                     ["olcu"] = 0, ["segment"] = 0, ["tekrar"] = 0};
 
-            var bir = (JsonObject)gorunusler[ch.Gorunus]!;
-            bir["olcu"] = (int)bir["olcu"]! + 1;
-            bir["segment"] = (int)bir["segment"]! + ch.Seg.Count(s => s != null);
+            var gorunusSayaci = (JsonObject)gorunusler[olcuSatiri.Gorunus]!;
+            gorunusSayaci["olcu"] = (int)gorunusSayaci["olcu"]! + 1;
+            gorunusSayaci["segment"] = (int)gorunusSayaci["segment"]! + olcuSatiri.Seg.Count(s => s != null);
 
-            foreach (var k in ch.RefKat)
+            foreach (var k in olcuSatiri.RefKat)
                 katlar[k] = (katlar.ContainsKey(k) ? (int)katlar[k]! : 0) + 1;
-            foreach (var t in ch.RefTur)
+            foreach (var t in olcuSatiri.RefTur)
                 reftur[t] = (reftur.ContainsKey(t) ? (int)reftur[t]! : 0) + 1;
 
-            if (ch.RefId.Count == 0)
+            if (olcuSatiri.RefId.Count == 0)
                 refBulunamadiTumSatirda = true;
 
             // Each consecutive pair of reference ids is keyed with the two ids in sorted order, so
             // A;B and B;A count as the same pair. Every sighting after the first adds one to
             // "tekrar" for that view.
-            for (int i = 0; i < ch.RefId.Count - 1; i++)
+            for (int i = 0; i < olcuSatiri.RefId.Count - 1; i++)
             {
-                var x = ch.RefId[i];
-                var y = ch.RefId[i + 1];
+                var x = olcuSatiri.RefId[i];
+                var y = olcuSatiri.RefId[i + 1];
                 var key = OlcuPy.SK(x, y) <= 0
-                    ? (ch.Gorunus, x, y)
-                    : (ch.Gorunus, y, x);
-                if (vistekAnahtar.Contains(key))
-                    bir["tekrar"] = (int)bir["tekrar"]! + 1;
-                vistekAnahtar.Add(key);
+                    ? (olcuSatiri.Gorunus, x, y)
+                    : (olcuSatiri.Gorunus, y, x);
+                if (gorulenCiftler.Contains(key))
+                    gorunusSayaci["tekrar"] = (int)gorunusSayaci["tekrar"]! + 1;
+                gorulenCiftler.Add(key);
             }
         }
 
@@ -239,19 +239,19 @@ public static class OlcuSnowdon
         foreach (var gv in OlcuPy.Sirali(kapsama.Select(k => k.Gorunus).Distinct(StringComparer.Ordinal), OlcuPy.SK))
         {
             var alt = kapsama.Where(k => k.Gorunus == gv).ToList();
-            var dz = alt.Where(k => AksKat.Contains(k.Kategori)).ToList();
-            var ed = alt.Where(k => AcikKat.Contains(k.Kategori)).ToList();
-            var toplD = OlcuPy.ToplaKarisik(dz.Select(k => k.Toplam));
-            var toplE = OlcuPy.ToplaKarisik(ed.Select(k => k.Toplam));
+            var aksSatirlari = alt.Where(k => AksKat.Contains(k.Kategori)).ToList();
+            var aciklikSatirlari = alt.Where(k => AcikKat.Contains(k.Kategori)).ToList();
+            var aksToplami = OlcuPy.ToplaKarisik(aksSatirlari.Select(k => k.Toplam));
+            var aciklikToplami = OlcuPy.ToplaKarisik(aciklikSatirlari.Select(k => k.Toplam));
             // The ratio is the measured sum over the total sum for grid or opening categories. For
             // example, totals 4+6 and measured 3+2 give 0.5. It is null when the total is zero or
             // no row matched. Zero and missing cells both count as 0 through YaDaSifir.
             kapsamaJson[gv] = new JsonObject {
-                ["aks"] = toplD.Item2 != 0
-                    ? OlcuPy.R3(OlcuPy.ToplaKarisik(dz.Select(k => k.Olculu)).Item2 / toplD.Item2)
+                ["aks"] = aksToplami.Item2 != 0
+                    ? OlcuPy.R3(OlcuPy.ToplaKarisik(aksSatirlari.Select(k => k.Olculu)).Item2 / aksToplami.Item2)
                     : null,
-                ["aciklik"] = toplE.Item2 != 0
-                    ? OlcuPy.R3(OlcuPy.ToplaKarisik(ed.Select(k => k.Olculu)).Item2 / toplE.Item2)
+                ["aciklik"] = aciklikToplami.Item2 != 0
+                    ? OlcuPy.R3(OlcuPy.ToplaKarisik(aciklikSatirlari.Select(k => k.Olculu)).Item2 / aciklikToplami.Item2)
                     : null,
             };
         }
@@ -265,29 +265,29 @@ public static class OlcuSnowdon
             // The name is matched after lowercasing and removing spaces, so "Dimension Count"
             // matches "dimensioncount".
             if (ToplamAnahtar.Contains(OlcuPy.PyLower(kv).Replace(" ", "", StringComparison.Ordinal))
-                && sayi is { } istil)
+                && sayi is { } toplamDeger)
             {
                 // The check runs only for fewer than 3000 measure rows.
                 if (olcu.Count < 3000)
                 {
-                    double sz = istil;
-                    if (!double.IsFinite(sz))
-                        throw new InvalidOperationException($"int({sz})");
+                    double toplam = toplamDeger;
+                    if (!double.IsFinite(toplam))
+                        throw new InvalidOperationException($"int({toplam})");
                     // The fractional part is dropped before comparing, so a total of 12.9 matches
                     // 12 rows.
-                    if (Math.Truncate(sz) != olcu.Count)
+                    if (Math.Truncate(toplam) != olcu.Count)
                         a.Ekle("TOPLAM_UYUSMAZ", kv);
                 }
             }
         }
 
-        var tj = new JsonObject();
+        var tablolarJson = new JsonObject();
         foreach (var kv in tablolar)
-            tj[kv.Key] = kv.Value;
+            tablolarJson[kv.Key] = kv.Value;
 
         return new JsonObject(new Dictionary<string, JsonNode?> {
             ["durum"] = "SNOWDON",
-            ["tablolar"] = tj,
+            ["tablolar"] = tablolarJson,
             ["toplamlar"] = toplamJson,
             ["gorunusler"] = gorunusler,
             ["kategoriler"] = katlar,

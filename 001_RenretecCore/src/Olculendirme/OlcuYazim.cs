@@ -148,7 +148,7 @@ public static class OlcuYazim
     /// içeren zincirler atlanır.</summary>
     public static Ayrim Cagrilar(JsonObject plan)
     {
-        var eksen = new List<OlcuCagrisi>(); var atlanan = new List<(string, string)>();
+        var yazilabilir = new List<OlcuCagrisi>(); var atlanan = new List<(string, string)>();
         var gormus = new HashSet<string>(StringComparer.Ordinal);
         foreach (var node in Zincirler(plan))
         {
@@ -173,17 +173,17 @@ public static class OlcuYazim
                 continue;
             }
             var hat = Sayi(z["hat"], $"{zid} hat");
-            double[] yon, yonk;
+            double[] yon, normal;
             // For X, the direction is (1,0) and the offset 'hat' is measured along the normal
             // (0,1). Y swaps them, and H takes both vectors from the plan as given.
-            if (eksenA == "X") { yon = [1, 0]; yonk = [0, 1]; }
-            else if (eksenA == "Y") { yon = [0, 1]; yonk = [1, 0]; }
+            if (eksenA == "X") { yon = [1, 0]; normal = [0, 1]; }
+            else if (eksenA == "Y") { yon = [0, 1]; normal = [1, 0]; }
             else
             {
                 var yonH = Sayilar(z["yon"], $"{zid} yon"); var nrmH = Sayilar(z["normal"], $"{zid} normal");
                 if (yonH.Count != 2 || nrmH.Count != 2)
                     throw new AracHatasi(-32602, $"plan: {zid} yon/normal iki sayı olmalı.");
-                yon = yonH.ToArray(); yonk = nrmH.ToArray();
+                yon = yonH.ToArray(); normal = nrmH.ToArray();
             }
 
             string? neden = null;
@@ -208,9 +208,9 @@ public static class OlcuYazim
             // The line endpoints extend 1 unit past the first and last coordinates, on the offset
             // line. For example, with X, koord [0, 3000] and hat 500, the endpoints are (-1,500)
             // and (3001,500).
-            eksen.Add(new OlcuCagrisi(zid, eksenA, okunacak, yon, yonk, hat, segman, HatNoktasi(koord[0] - 1, yon, yonk, hat), HatNoktasi(koord[^1] + 1, yon, yonk, hat)));
+            yazilabilir.Add(new OlcuCagrisi(zid, eksenA, okunacak, yon, normal, hat, segman, HatNoktasi(koord[0] - 1, yon, normal, hat), HatNoktasi(koord[^1] + 1, yon, normal, hat)));
         }
-        return new Ayrim(eksen, atlanan);
+        return new Ayrim(yazilabilir, atlanan);
     }
     /// <summary>
     /// The point is s·yon + hat·normal.
@@ -228,9 +228,9 @@ public static class OlcuYazim
         if (rl.Any(q => !double.IsFinite(q))) return "segment değeri okunamadı";
         // The read-back may match in plan order or fully reversed. For example, plan [1200, 800]
         // accepts read [800, 1200], but a partly mixed order fails.
-        var iBosenik = pl.Select((x, i) => Math.Abs(x - rl[i]) <= tol).All(q => q);
+        var ayniSirada = pl.Select((x, i) => Math.Abs(x - rl[i]) <= tol).All(q => q);
         var ters = pl.Select((x, i) => Math.Abs(x - rl[rl.Count - 1 - i]) <= tol).All(q => q);
-        if (!iBosenik && !ters)
+        if (!ayniSirada && !ters)
         {
             // Failing the forward match guarantees an index exists, so First cannot throw. The
             // report always uses forward order.
@@ -307,19 +307,19 @@ public static class OlcuYazim
         if (dusen > 0)
         {
             // The reason for a dropped candidate is the text after its last colon.
-            var dny = (c["dusen"] as JsonArray ?? []).Select(x =>
+            var dusmeNedenleri = (c["dusen"] as JsonArray ?? []).Select(x =>
                 ((S(x) ?? "").Split(':')).Last()).GroupBy(x => x, StringComparer.Ordinal)
                 .OrderBy(x => x.Key, StringComparer.Ordinal)
                 .Select(x => (x.Key == "TEKRAR" ? "tekrar" : x.Key == "KARSI_CEPHE" ? "karşı cephe" : x.Key.ToLowerInvariant()) + " " + x.Count());
-            sb.Append($" Gereksiz bulunup düşen aday: {dusen} ({string.Join(", ", dny)}).");
+            sb.Append($" Gereksiz bulunup düşen aday: {dusen} ({string.Join(", ", dusmeNedenleri)}).");
         }
         var bulgu = Say(c["bulgular"]);
         sb.Append($" Bulgu: {bulgu}");
         if (bulgu > 0 && c["bulguDetay"] is JsonArray) sb.Append($" ({Seviyeler(c["bulguDetay"])})");
         sb.Append('.');
-        var ink = Say(c["kotlar"]); var het = Say(c["ozelOlculer"]); var kol = Say(c["kolonEtiketleri"]); var mer = Say(c["merdivenEtiketleri"]);
-        if (ink + het + kol + mer > 0)
-            sb.Append($" Ayrıca önerilen: kot {ink}, yarıçap/yay ölçüsü {het}, kolon etiketi {kol}, merdiven etiketi {mer} (bu sürümde modele yazılmaz).");
+        var kotSayisi = Say(c["kotlar"]); var ozelOlcuSayisi = Say(c["ozelOlculer"]); var kolonEtiketSayisi = Say(c["kolonEtiketleri"]); var merdivenEtiketSayisi = Say(c["merdivenEtiketleri"]);
+        if (kotSayisi + ozelOlcuSayisi + kolonEtiketSayisi + merdivenEtiketSayisi > 0)
+            sb.Append($" Ayrıca önerilen: kot {kotSayisi}, yarıçap/yay ölçüsü {ozelOlcuSayisi}, kolon etiketi {kolonEtiketSayisi}, merdiven etiketi {merdivenEtiketSayisi} (bu sürümde modele yazılmaz).");
         if (ayrim != null)
             sb.Append($" Modele yazılabilir zincir: {ayrim.Yazilabilir.Count}/{zinc.Count}{(ayrim.Yazilamaz.Count > 0 ? $" (yazılamayan {ayrim.Yazilamaz.Count}, nedenleri 'yazim.yazilamaz'da)." : ".")}");
         return sb.ToString();

@@ -60,7 +60,7 @@ public static class Olculendirme {
         List<(double K, string Ref)> kotlar = seviyeler.Select(s => (OlcuPy.F(s["kot"]), OlcuPy.Dize(s["id"]) + ":seviye")).ToList();
         if (OlcuPy.Dogru(ustN)) kotlar.Add((OlcuPy.F(ustN!["kot"]), OlcuPy.Dize(ustN!["id"]) + ":ust"));
 
-        JsonArray disAc = [];
+        JsonArray kotCiktisi = [];
         JsonArray acikliklarN = g["acikliklar"] as JsonArray ?? [];
         List<JsonObject> acikliklar = acikliklarN.Select(x => (JsonObject)x!).ToList();
 
@@ -74,19 +74,19 @@ public static class Olculendirme {
             // first, then head, then sill, then by ref, so the dedupe below keeps the level mark
             // over an opening mark.
             kotlar2 = OlcuPy.Sirali(kotlar2, (a, b) => { int k0 = OlcuPy.DK(a.K, b.K); if (k0 != 0) return k0; int i0 = KotOnceligi(a.Ref).CompareTo(KotOnceligi(b.Ref)); return i0 != 0 ? i0 : OlcuPy.SK(a.Ref, b.Ref); });
-            List<(double K, string Ref)> dis = [];
+            List<(double K, string Ref)> tekilKotlar = [];
             foreach (var (kt, rf) in kotlar2) {
                 // Compares with the last kept mark only, so a run of marks each within tol of the
                 // previous one collapses to the first, even if the run spans more than tol
                 // overall.
-                if (dis.Count > 0 && System.Math.Abs(kt - dis[^1].K) <= tol) continue;
-                dis.Add((kt, rf));
+                if (tekilKotlar.Count > 0 && System.Math.Abs(kt - tekilKotlar[^1].K) <= tol) continue;
+                tekilKotlar.Add((kt, rf));
             }
-            foreach (var (kt, rf) in dis) disAc.Add(new JsonObject { ["ref"] = rf, ["kot"] = OlcuPy.R1(kt), ["metin"] = OlcuPy.KotMetin(kt) });
+            foreach (var (kt, rf) in tekilKotlar) kotCiktisi.Add(new JsonObject { ["ref"] = rf, ["kot"] = OlcuPy.R1(kt), ["metin"] = OlcuPy.KotMetin(kt) });
             return new JsonObject {
                 ["durum"] = "KESIT",
                 ["zincirler"] = new JsonArray(),
-                ["kotlar"] = disAc,
+                ["kotlar"] = kotCiktisi,
                 ["bulgular"] = OlcuPy.Dizi(bulgular.Liste()),
                 ["dusen"] = new JsonArray(),
             };
@@ -146,17 +146,17 @@ public static class Olculendirme {
         // as assigned above.
         zincirler = OlcuPy.Sirali(zincirler, (a, b) => a.Sv.CompareTo(b.Sv));
 
-        foreach (var (kt, rf) in kotlar) disAc.Add(new JsonObject { ["ref"] = rf, ["kot"] = OlcuPy.R1(kt), ["metin"] = OlcuPy.KotMetin(kt) });
-        JsonObject anlat = [];
+        foreach (var (kt, rf) in kotlar) kotCiktisi.Add(new JsonObject { ["ref"] = rf, ["kot"] = OlcuPy.R1(kt), ["metin"] = OlcuPy.KotMetin(kt) });
+        JsonObject metinler = [];
         foreach (Zincir z in zincirler)
-            anlat[z.Id] = OlcuPy.Dizi(OlcuGeo.MetinYerlesim(z.Segmentler, olcek, cfg, z.Id, bulgular));
+            metinler[z.Id] = OlcuPy.Dizi(OlcuGeo.MetinYerlesim(z.Segmentler, olcek, cfg, z.Id, bulgular));
         return new JsonObject {
             ["durum"] = "KESIT",
             ["zincirler"] = new JsonArray(zincirler.Select(z => z.Json()).ToArray()),
-            ["kotlar"] = disAc,
+            ["kotlar"] = kotCiktisi,
             ["bulgular"] = OlcuPy.Dizi(bulgular.Liste()),
             ["dusen"] = OlcuPy.Dizi(OlcuPy.Sirali(kirpilan, OlcuPy.SK)),
-            ["metin"] = anlat,
+            ["metin"] = metinler,
         };
     }
 
@@ -364,14 +364,14 @@ public static class Olculendirme {
         HashSet<string> disDuvarIds = new(plan.Duvarlar.Where(w => w.Dis).Select(w => w.Id), System.StringComparer.Ordinal);
         List<Olcu> uret = plan.Zincirler.Select(z => new Olcu(z.Id, z.Eksen, z.Refs, z.Koord, z.Hat)).ToList();
         List<Olcu> mevcut = Olculer(g["mevcut"] as JsonArray);
-        JsonObject hu = OlcutHesap(uret, plan.Akslar, plan.Acikliklar, disDuvarIds, tol);
-        JsonObject hm = OlcutHesap(mevcut, plan.Akslar, plan.Acikliklar, disDuvarIds, tol);
-        HashSet<string> ru = new(uret.SelectMany(d => d.Refs).Select(OlcuGeo.ElemanId), System.StringComparer.Ordinal);
-        HashSet<string> rm = new(mevcut.SelectMany(d => d.Refs).Select(OlcuGeo.ElemanId), System.StringComparer.Ordinal);
-        HashSet<string> birlik = new(ru, System.StringComparer.Ordinal); birlik.UnionWith(rm);
+        JsonObject uretilenOzet = OlcutHesap(uret, plan.Akslar, plan.Acikliklar, disDuvarIds, tol);
+        JsonObject mevcutOzet = OlcutHesap(mevcut, plan.Akslar, plan.Acikliklar, disDuvarIds, tol);
+        HashSet<string> uretilenRefler = new(uret.SelectMany(d => d.Refs).Select(OlcuGeo.ElemanId), System.StringComparer.Ordinal);
+        HashSet<string> mevcutRefler = new(mevcut.SelectMany(d => d.Refs).Select(OlcuGeo.ElemanId), System.StringComparer.Ordinal);
+        HashSet<string> birlik = new(uretilenRefler, System.StringComparer.Ordinal); birlik.UnionWith(mevcutRefler);
         // Jaccard overlap of referenced element ids: shared ids over ids in either set. Example: 3
         // shared of 5 total gives 0.6.
-        double? refOrtusme = birlik.Count > 0 ? OlcuPy.R3((double)ru.Count(x => rm.Contains(x)) / birlik.Count) : null;
+        double? refOrtusme = birlik.Count > 0 ? OlcuPy.R3((double)uretilenRefler.Count(x => mevcutRefler.Contains(x)) / birlik.Count) : null;
         Dictionary<long, int> segUret = [];
         foreach (Zincir z in plan.Zincirler) foreach (double s in z.Segmentler) {
             long k = OlcuPy.TamYuvarla(System.Math.Abs(s)); segUret[k] = segUret.GetValueOrDefault(k) + 1;
@@ -385,8 +385,8 @@ public static class Olculendirme {
         int ortusen = segMev.Sum(x => System.Math.Min(x.Value, segUret.GetValueOrDefault(x.Key)));
         return new JsonObject {
             ["durum"] = "OLCUT",
-            ["uretilen"] = hu,
-            ["mevcut"] = hm,
+            ["uretilen"] = uretilenOzet,
+            ["mevcut"] = mevcutOzet,
             ["refOrtusme"] = OlcuPy.Sayi(refOrtusme),
             ["segmentOrtusme"] = toplamMev > 0 ? OlcuPy.R3((double)ortusen / toplamMev) : null,
         };
@@ -465,9 +465,9 @@ public static class Olculendirme {
         JsonArray izinliN = g["izinli"] as JsonArray ?? [];
         List<(string Ek, double A, double B)> izinli = izinliN.Select(q => { var (e, a, b) = Aralik(q); return (e, a, b); }).ToList();
 
-        List<string> eksik = gerekli.Where(t => !Kapsanir(t, benzersiz)).Select(Apy).ToList();
+        List<string> eksik = gerekli.Where(t => !Kapsanir(t, benzersiz)).Select(AralikMetni).ToList();
         // A generated segment is extra only when it is neither required nor listed as allowed.
-        List<string> fazla = benzersiz.Where(t => !Kapsanir(t, gerekli) && !Kapsanir(t, izinli)).Select(Apy).ToList();
+        List<string> fazla = benzersiz.Where(t => !Kapsanir(t, gerekli) && !Kapsanir(t, izinli)).Select(AralikMetni).ToList();
         int karsilanan = gerekli.Count - eksik.Count;
         return new JsonObject {
             ["durum"] = "KIYAS",
@@ -492,7 +492,7 @@ public static class Olculendirme {
         return (OlcuPy.Dize(q["eksen"])!, a, b);
     }
 
-    private static string Apy((string Ek, double A, double B) t) => t.Ek + ":" + OlcuPy.FmtSayi(t.A) + "~" + OlcuPy.FmtSayi(t.B);
+    private static string AralikMetni((string Ek, double A, double B) t) => t.Ek + ":" + OlcuPy.FmtSayi(t.A) + "~" + OlcuPy.FmtSayi(t.B);
 
     private static JsonObject KuralIslem(JsonObject g) {
         OlcuBulgular bulgular = new();
