@@ -241,17 +241,17 @@ public static class PaftaArac
         const long sinir = 62500;
         if (YanitButcesi.Olc(yanit) <= sinir) return;
         var seviye = yanit[liste] as JsonArray ?? new JsonArray();
-        var bty = seviye.OfType<JsonObject>()
+        var diziler = seviye.OfType<JsonObject>()
                         .Select(o => (o, d: dizi(o)))
                         .Where(x => x.d is not null)
                         .ToList();
-        // DefaultIfEmpty yields a default tuple whose d is null, so with no nested arrays uz is 0
+        // DefaultIfEmpty yields a default tuple whose d is null, so with no nested arrays enUzun is 0
         // and the search settles on 0 at once.
-        var uz = bty.DefaultIfEmpty().Max(x => x.d?.Count ?? 0);
-        JsonObject btz(int n)
+        var enUzun = diziler.DefaultIfEmpty().Max(x => x.d?.Count ?? 0);
+        JsonObject Kisalt(int n)
         {
             // Each trial works on a deep clone, so a failed length leaves yanit untouched; the
-            // cost is one full rebuild and measurement per probe, about log2(uz) of them.
+            // cost is one full rebuild and measurement per probe, about log2(enUzun) of them.
             var t = (JsonObject)yanit.DeepClone();
             var tl = t[liste] as JsonArray ?? new JsonArray();
             foreach (var o in tl.OfType<JsonObject>())
@@ -270,25 +270,25 @@ public static class PaftaArac
         // written after the size is measured.
         const int pay = 400; // boyutlama payı
         // The search keeps the largest per-list length whose rebuilt response fits within the
-        // limit minus the margin; lo starts at 0, so if even btz(0) is too large the response is
+        // limit minus the margin; lo starts at 0, so if even Kisalt(0) is too large the response is
         // still cut to empty lists and sent over the limit.
-        int lo = 0, hi = uz; // btz(0) bile sığmayabilir
+        int lo = 0, hi = enUzun; // Kisalt(0) bile sığmayabilir
         while (lo < hi)
         {
             // Rounding the midpoint up keeps the loop finite when lo = hi - 1: with lo=3, hi=4 it
             // tests 4, and the lo = orta branch cannot stall on 3.
             var orta = (lo + hi + 1) / 2;
-            if (YanitButcesi.Olc(btz(orta)) <= sinir - pay) lo = orta;
+            if (YanitButcesi.Olc(Kisalt(orta)) <= sinir - pay) lo = orta;
             else hi = orta - 1;
         }
-        var t2 = btz(lo);
-        // Nodes still attached to t2 cannot be given a new parent, so each one is detached from t2
-        // before it is written into yanit; the ToList snapshot lets t2 be modified during the
+        var kisaltilmis = Kisalt(lo);
+        // Nodes still attached to kisaltilmis cannot be given a new parent, so each one is detached from kisaltilmis
+        // before it is written into yanit; the ToList snapshot lets kisaltilmis be modified during the
         // loop.
         yanit.Clear();
-        foreach (var (anah, deger) in t2.ToList())
+        foreach (var (anah, deger) in kisaltilmis.ToList())
         {
-            t2.Remove(anah);
+            kisaltilmis.Remove(anah);
             yanit[anah] = deger;
         }
         yanit["butce"] = $"Yanit {sinir} bayti asiyordu; her listedeki " +

@@ -322,15 +322,15 @@ public static class PaftaDenetim
     // P16
     public static JsonObject P16(JsonObject g)
     {
-        var var_ = new HashSet<string>(PaftaPy.Gez(PaftaPy.Al(g, "paftadakiKatPlanlari")).Select(k => PaftaPy.Anahtar(PaftaPy.Al(k, "seviye"))), StringComparer.Ordinal);
+        var paftadakiSeviyeler = new HashSet<string>(PaftaPy.Gez(PaftaPy.Al(g, "paftadakiKatPlanlari")).Select(k => PaftaPy.Anahtar(PaftaPy.Al(k, "seviye"))), StringComparer.Ordinal);
         var benzer = PaftaPy.Gez(PaftaPy.Ya(g, "benzerKatlar", new JsonArray())).ToList();
         var bulgular = new List<JsonNode>();
         foreach (var s in PaftaPy.Gez(PaftaPy.Al(g, "seviyeler")))
         {
-            if (var_.Contains(PaftaPy.Anahtar(s))) continue;
+            if (paftadakiSeviyeler.Contains(PaftaPy.Anahtar(s))) continue;
             // A missing level counts as represented when another level in one of its similar
             // groups is on a sheet. The first such level is reported as the representative.
-            var temsil = benzer.Where(grp => PaftaPy.Icinde(s, grp)).SelectMany(PaftaPy.Gez).Where(t => var_.Contains(PaftaPy.Anahtar(t))).ToList();
+            var temsil = benzer.Where(grp => PaftaPy.Icinde(s, grp)).SelectMany(PaftaPy.Gez).Where(t => paftadakiSeviyeler.Contains(PaftaPy.Anahtar(t))).ToList();
             if (temsil.Count > 0)
             {
                 var d = Bulgu("P16", "BILGI"); d["seviyeAdi"] = PaftaPy.K(s); d["temsilEden"] = PaftaPy.K(temsil[0]);
@@ -413,13 +413,13 @@ public static class PaftaDenetim
         var asama = PaftaPy.Al(g, "asama");
         // An array or object phase throws before any lookup. A plain "OP" is read as "ÖP", so both
         // spellings reach the same scale table.
-        string ek = asama switch { JsonArray or JsonObject => throw new InvalidCastException("asama hashable degil"), _ => (PaftaPy.MetinMi(asama, out var m) ? AsamaEsi(m) : "") };
+        string asamaKodu = asama switch { JsonArray or JsonObject => throw new InvalidCastException("asama hashable degil"), _ => (PaftaPy.MetinMi(asama, out var m) ? AsamaEsi(m) : "") };
         // A phase that is not a string, or not in EvreOlcek, makes the check report UYGULANMADI
         // with no findings rather than failing.
-        if (!PaftaPy.MetinMi(asama, out var asamaMetin) || !EvreOlcek.TryGetValue(ek, out var olc))
+        if (!PaftaPy.MetinMi(asama, out var asamaMetin) || !EvreOlcek.TryGetValue(asamaKodu, out var olc))
             return new JsonObject { ["durum"] = "UYGULANMADI", ["bulgular"] = new JsonArray() };
         var evre = olc;
-        var sev = EvreSeviye[ek];
+        var sev = EvreSeviye[asamaKodu];
         var gruplar = new SiraliSozluk<List<JsonNode>>();
         foreach (var v in PaftaPy.Gez(PaftaPy.Al(g, "viewportlar")))
         {
@@ -435,7 +435,7 @@ public static class PaftaDenetim
             var ol = PaftaPy.Al(v, "olcek");
             var pd = PaftaPy.Sayi(ol);
             if (evre.Any(z => z == pd)) continue;
-            bool detay = ek is "FP" or "ÖP" or "KP" or "UP";
+            bool detay = asamaKodu is "FP" or "ÖP" or "KP" or "UP";
             // In FP, ÖP, KP and UP, a detail scale finer than the phase's smallest denominator is
             // accepted. For ÖP the minimum is 50, so 1:20 passes while 1:75 is flagged. In SD and
             // ID every scale must be in the phase list itself.
@@ -460,13 +460,13 @@ public static class PaftaDenetim
         var (vazs, catis, katSayisi) = PlanSiniflari(PaftaPy.Al(g, "paftalar"), PaftaPy.Ya(g, "desenler", new JsonObject()));
         bool uzun = PaftaPy.Esit(asama, "UP");
         var bulgular = new List<JsonNode>();
-        JsonObject E(string sev, string eksik, string madde)
+        JsonObject EksikBulgu(string sev, string eksik, string madde)
         {
             var d = Bulgu("P21", sev); d["eksik"] = eksik; d["madde"] = madde; return d;
         }
-        if (vazs.Count == 0) bulgular.Add(E("UYARI", "vaziyet plani", "MO 3/2; " + (uzun ? "14.5.1" : "14.3.1")));
-        if (katSayisi < 1) bulgular.Add(E("UYARI", "kat plani", uzun ? "MO 14.5.3" : "MO 14.3.3"));
-        if (catis.Count == 0) bulgular.Add(E("UYARI", "cati plani", uzun ? "MO 14.5.3" : "MO 14.3.3"));
+        if (vazs.Count == 0) bulgular.Add(EksikBulgu("UYARI", "vaziyet plani", "MO 3/2; " + (uzun ? "14.5.1" : "14.3.1")));
+        if (katSayisi < 1) bulgular.Add(EksikBulgu("UYARI", "kat plani", uzun ? "MO 14.5.3" : "MO 14.3.3"));
+        if (catis.Count == 0) bulgular.Add(EksikBulgu("UYARI", "cati plani", uzun ? "MO 14.5.3" : "MO 14.3.3"));
         var blokBilgi = PaftaPy.Ya(g, "bloklar", null);
         // With no block data, one empty block is assumed. This sends the section check to the
         // overall "at least 2" rule and allows the four-elevation note.
@@ -478,15 +478,15 @@ public static class PaftaDenetim
             foreach (var bl in bloklar)
             {
                 int n = kesitler.Count(k => PaftaPy.Esit(PaftaPy.Ya(k, "blok", null), bl));
-                if (n < 2) bulgular.Add(E("UYARI", "kesit blok " + PaftaPy.Str(bl) + " (" + n + " < 2)", "MO 14.5.4"));
+                if (n < 2) bulgular.Add(EksikBulgu("UYARI", "kesit blok " + PaftaPy.Str(bl) + " (" + n + " < 2)", "MO 14.5.4"));
             }
         else if (kesitler.Count < 2)
-            bulgular.Add(E("UYARI", "kesit (" + kesitler.Count + " < 2)", uzun ? "MO 14.5.4" : "MO 14.3.4"));
+            bulgular.Add(EksikBulgu("UYARI", "kesit (" + kesitler.Count + " < 2)", uzun ? "MO 14.5.4" : "MO 14.3.4"));
         var gorunus = PaftaPy.Al(g, "elevationSayisi");
         var mGor = uzun ? "MO 14.5.3 (gorunusler)" : "MO 14.3.5";
-        if (PaftaPy.Sayi(gorunus) < 1d) bulgular.Add(E("UYARI", "gorunus (0 < 1)", mGor));
+        if (PaftaPy.Sayi(gorunus) < 1d) bulgular.Add(EksikBulgu("UYARI", "gorunus (0 < 1)", mGor));
         else if (bloklar.Count == 1 && PaftaPy.Sayi(gorunus) < 4d)
-            bulgular.Add(E("BILGI", "gorunus (" + PaftaPy.YuzdeD(gorunus) + " < 4)", mGor));
+            bulgular.Add(EksikBulgu("BILGI", "gorunus (" + PaftaPy.YuzdeD(gorunus) + " < 4)", mGor));
         return new JsonObject { ["durum"] = "UYGULANDI", ["bulgular"] = PaftaPy.JDizi(bulgular) };
     }
 }

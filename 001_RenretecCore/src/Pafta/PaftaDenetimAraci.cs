@@ -183,7 +183,7 @@ public sealed partial class PaftaDenetimAraci : IArac
                     Calistir(kod, () => PaftaModeli.P13(d, a)); break;
                 case "P14":
                     var atlanan = new List<string>();
-                    var yerlesim = PaftaModeli.P14(d, atlanan);
+                    var paftaGirdileri = PaftaModeli.P14(d, atlanan);
                     // P14 gets an empty count entry up front, so it appears in seviyeSayimi even
                     // when no sheet yields a finding or every sheet is skipped for lacking a title
                     // block.
@@ -192,7 +192,7 @@ public sealed partial class PaftaDenetimAraci : IArac
                     // P14 returns one output per sheet, and each one is checked and counted
                     // separately; a failure on one sheet lands in calismayan with that sheet's
                     // name and does not stop the rest.
-                    foreach (var (pafta, cikti) in yerlesim)
+                    foreach (var (pafta, cikti) in paftaGirdileri)
                         Calistir(kod, () => cikti, pafta);
                     if (atlanan.Count > 0)
                         notlar.Add($"P14: antet (title block) olmayan {atlanan.Count} " +

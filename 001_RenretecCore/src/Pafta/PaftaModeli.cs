@@ -191,7 +191,7 @@ public static class PaftaModeli
 
     public static JsonObject P16(PaftaDokumu d, PaftaDenetimAyari a)
     {
-        JsonObject sonu = new()
+        JsonObject sonuc = new()
         {
             ["paftadakiKatPlanlari"] = PaftaPy.JDizi(
                 d.Yerlesimler.Where(v => v.Tur == "FloorPlan" && !string.IsNullOrEmpty(v.Seviye)).Select(v => (JsonNode?)new JsonObject
@@ -206,10 +206,10 @@ public static class PaftaModeli
         {
             // benzerKatlar is omitted entirely when not configured, instead of being written as
             // null.
-            sonu["benzerKatlar"] = a.BenzerKatlar.DeepClone();
+            sonuc["benzerKatlar"] = a.BenzerKatlar.DeepClone();
         }
 
-        return sonu;
+        return sonuc;
     }
 
     public static JsonObject P17(PaftaDokumu d) => new()

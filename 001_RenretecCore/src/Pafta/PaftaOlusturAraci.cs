@@ -292,10 +292,10 @@ public sealed class PaftaOlusturAraci : IArac
             // where both the sheet and the top-level title block are missing.
             var tip = x.AntetTipi ?? ustAntet!.Value;
             var no = x.No ?? atadi[i];
-            var yerlesim = PaftaOnerAraci.AntetKutusu(d, tip, null);
+            var antetKutusu = PaftaOnerAraci.AntetKutusu(d, tip, null);
             var girdi = new JsonObject
             {
-                ["antetKutusu"] = PaftaOnerAraci.Kutu(yerlesim),
+                ["antetKutusu"] = PaftaOnerAraci.Kutu(antetKutusu),
                 ["kenar"] = PaftaOnerAraci.Kenar(),
                 ["antetBandi"] = PaftaOnerAraci.AntetBandi(),
                 ["aralik"] = 15L,

@@ -57,43 +57,43 @@ public static class PaftaSonda
         var pa = satir.Where(s => s[0] == "PAFTA").ToList();
         var vp = satir.Where(s => s[0] == "VP").ToList();
         var rev = satir.Where(s => s[0] == "REV").ToList();
-        var pad = new Dictionary<string, string>(StringComparer.Ordinal);
+        var paftaAdlari = new Dictionary<string, string>(StringComparer.Ordinal);
         // If a sheet number appears more than once, the name from the last PAFTA row wins.
-        foreach (var p in pa) pad[p[1]] = p[2];
+        foreach (var p in pa) paftaAdlari[p[1]] = p[2];
 
         var gozlem = new JsonObject();
         // Check codes match ordinally, so "p09" does not select P09.
-        bool cig(string k) => kodlar.Contains(k, StringComparer.Ordinal);
-        void cih(string kod, JsonObject sonuc) => gozlem[kod] = PaftaDenetim.SeviyeSayimi(
+        bool Isteniyor(string k) => kodlar.Contains(k, StringComparer.Ordinal);
+        void GozlemYaz(string kod, JsonObject sonuc) => gozlem[kod] = PaftaDenetim.SeviyeSayimi(
             PaftaPy.Dizi(sonuc["bulgular"])!);
-        // A JsonNode can belong to only one parent. cii therefore builds a fresh array on each
+        // A JsonNode can belong to only one parent. PlanPaftalari therefore builds a fresh array on each
         // call, so P13 and P21 (through pas) each get their own copy.
-        JsonArray cii() => PaftaPy.JDizi(pa.Select(p => (JsonNode)new JsonObject
+        JsonArray PlanPaftalari() => PaftaPy.JDizi(pa.Select(p => (JsonNode)new JsonObject
         {
             ["no"] = p[1], ["ad"] = p[2],
             ["floorPlanlar"] = PaftaPy.JMetinler(vp
                 .Where(v => v[1] == p[1] && v[4] == "FloorPlan").Select(v => v[3])),
         }));
-        JsonObject cik(string[] v) => new JsonObject
+        JsonObject YerlesimNesnesi(string[] v) => new JsonObject
         {
             ["pafta"] = v[1], ["ad"] = v[3],
-            ["paftaAdi"] = pad.TryGetValue(v[1], out var adi)
+            ["paftaAdi"] = paftaAdlari.TryGetValue(v[1], out var adi)
                 ? adi : throw new KeyNotFoundException(v[1]),
             ["tur"] = v[4], ["olcek"] = PaftaPy.TamCoz(v[5]),
         };
 
-        if (cig("P09")) cih("P09", PaftaDenetim.P09(new JsonObject
+        if (Isteniyor("P09")) GozlemYaz("P09", PaftaDenetim.P09(new JsonObject
         {
             ["viewportlar"] = PaftaPy.JDizi(vp.Select(v => (JsonNode)new JsonObject
             {
                 ["pafta"] = v[1], ["uid"] = v[2], ["tur"] = v[4],
             })),
         }));
-        if (cig("P10")) cih("P10", PaftaDenetim.P10(new JsonObject
+        if (Isteniyor("P10")) GozlemYaz("P10", PaftaDenetim.P10(new JsonObject
         {
             ["paftalar"] = PaftaPy.JMetinler(pa.Select(p => p[1])),
         }));
-        if (cig("P11"))
+        if (Isteniyor("P11"))
         {
             var olcek = new JsonObject();
             foreach (var v in vp)
@@ -105,9 +105,9 @@ public static class PaftaSonda
                 olcek[anahtar] ??= new JsonObject();
                 Say((JsonObject)olcek[anahtar]!, v[5]);
             }
-            cih("P11", PaftaDenetim.P11(new JsonObject { ["olcekSayimi"] = olcek }));
+            GozlemYaz("P11", PaftaDenetim.P11(new JsonObject { ["olcekSayimi"] = olcek }));
         }
-        if (cig("P12"))
+        if (Isteniyor("P12"))
         {
             var paftaKullanimi = new JsonObject();
             foreach (var alt in pa)
@@ -118,21 +118,21 @@ public static class PaftaSonda
                 ["uid"] = r[1], ["sira"] = PaftaPy.TamCoz(r[2]), ["no"] = r[3],
                 ["tarih"] = r[4], ["yayinlandi"] = r[6] == "1",
             }));
-            cih("P12", PaftaDenetim.P12(new JsonObject
+            GozlemYaz("P12", PaftaDenetim.P12(new JsonObject
                 { ["revizyonlar"] = revizyonlar, ["paftaKullanimi"] = paftaKullanimi }));
         }
 
-        var pas = cii();
+        var pas = PlanPaftalari();
         int sectionSayisi = vp.Count(v => v[4] == "Section"),
             elevationSayisi = vp.Count(v => v[4] == "Elevation");
         // Only the first element of P13's result is summarised.
-        if (cig("P13")) cih("P13", PaftaDenetim.P13(new JsonObject
+        if (Isteniyor("P13")) GozlemYaz("P13", PaftaDenetim.P13(new JsonObject
         {
-            ["paftalar"] = cii(), ["sectionSayisi"] = sectionSayisi,
+            ["paftalar"] = PlanPaftalari(), ["sectionSayisi"] = sectionSayisi,
             ["elevationSayisi"] = elevationSayisi, ["desenler"] = new JsonObject(),
             ["enAzKesit"] = 2, ["enAzGorunus"] = 1,
         }).Item1);
-        if (cig("P14"))
+        if (Isteniyor("P14"))
         {
             var s = new JsonObject();
             foreach (var p in pa)
@@ -150,29 +150,29 @@ public static class PaftaSonda
                 var g = new JsonObject
                     { ["antetKutusu"] = ant, ["tolerans"] = 0.5, ["viewportlar"] = pvps };
                 // P14 runs once per sheet, so its findings are tallied here across all sheets
-                // instead of through cih.
+                // instead of through GozlemYaz.
                 foreach (var b in PaftaPy.Dizi(PaftaDenetim.P14(g)["bulgular"])!)
                     Say(s, PaftaPy.Metin(PaftaPy.Al(b, "seviye"))!);
             }
             gozlem["P14"] = s;
         }
         // This runs only when P19 or P20 is selected. Any VP row whose sheet number has no
-        // PAFTA row makes cik throw KeyNotFoundException and aborts the whole count.
-        var pvpNesneleri = cig("P19") || cig("P20") ? vp.Select(cik).ToList() : new List<JsonObject>();
+        // PAFTA row makes YerlesimNesnesi throw KeyNotFoundException and aborts the whole count.
+        var pvpNesneleri = Isteniyor("P19") || Isteniyor("P20") ? vp.Select(YerlesimNesnesi).ToList() : new List<JsonObject>();
         // Cloned for the same reason: the objects in pvpNesneleri are shared with P20 and cannot
         // be attached to two arrays.
-        if (cig("P19")) cih("P19", PaftaDenetim.P19(new JsonObject
+        if (Isteniyor("P19")) GozlemYaz("P19", PaftaDenetim.P19(new JsonObject
         {
             ["viewportlar"] = PaftaPy.JDizi(pvpNesneleri.Select(v => v.DeepClone())),
         }));
         // P20 sees only viewports on sheets whose prefix is exactly "A".
-        if (cig("P20")) cih("P20", PaftaDenetim.P20(new JsonObject
+        if (Isteniyor("P20")) GozlemYaz("P20", PaftaDenetim.P20(new JsonObject
         {
             ["asama"] = "UP",
             ["viewportlar"] = PaftaPy.JDizi(pvpNesneleri.Where(v =>
                     Onek(PaftaPy.Metin(v["pafta"])!) == "A").Select(v => v.DeepClone())),
         }));
-        if (cig("P21")) cih("P21", PaftaDenetim.P21(new JsonObject
+        if (Isteniyor("P21")) GozlemYaz("P21", PaftaDenetim.P21(new JsonObject
         {
             ["asama"] = "UP", ["paftalar"] = pas,
             ["kesitler"] = PaftaPy.JDizi(vp.Where(v => v[4] == "Section")

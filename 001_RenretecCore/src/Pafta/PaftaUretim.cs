@@ -179,7 +179,7 @@ public static class PaftaUretim
         var (x0, y0, x1, y1) = Kullanilabilir(g);
         var aralik = PaftaPy.Sayi(PaftaPy.Al(g, "aralik"));
         var baslik = PaftaPy.Al(g, "baslik");
-        var by = PaftaPy.Sayi(PaftaPy.Al(baslik, "yuk"));
+        var baslikYuk = PaftaPy.Sayi(PaftaPy.Al(baslik, "yuk"));
         var ustte = PaftaPy.Esit(PaftaPy.Ya(baslik, "hiza", PaftaPy.M("alt")), "ust");
         var bol = PaftaPy.Dogru(g["bol"]);
         var dizi = Dizi(g);
@@ -194,14 +194,14 @@ public static class PaftaUretim
         foreach (var v in PaftaPy.Gez(PaftaPy.Al(g, "gorunusler")))
         {
             var id = PaftaPy.Al(v, "id");
-            double gen = PaftaPy.Sayi(PaftaPy.Al(v, "gen")), yuk = PaftaPy.Sayi(PaftaPy.Al(v, "yuk")), h = yuk + by;
+            double gen = PaftaPy.Sayi(PaftaPy.Al(v, "gen")), yuk = PaftaPy.Sayi(PaftaPy.Al(v, "yuk")), h = yuk + baslikYuk;
             if (!(gen > 0) || !(yuk > 0)) throw new ArgumentException($"gorunus {PaftaPy.Str(id)}: gen ve yuk pozitif olmali.");
             if (gen > x1 - x0 || h > y1 - y0)
             {
                 buyuk.Add(PaftaPy.Str(id));
                 var payda = v["payda"] is { } pn ? PaftaPy.Sayi(pn) : (double?)null;
                 var oneri = payda is { } pd
-                    ? Sigan(gen * pd, yuk * pd, x1 - x0, y1 - y0 - by, dizi.Where(d => d > pd && (ust is null || d <= ust)))
+                    ? Sigan(gen * pd, yuk * pd, x1 - x0, y1 - y0 - baslikYuk, dizi.Where(d => d > pd && (ust is null || d <= ust)))
                     : null;
                 olcek.Add(new JsonObject { ["id"] = id.DeepClone(), ["payda"] = v["payda"]?.DeepClone(), ["oneri"] = Payda(oneri) });
                 continue;
@@ -217,7 +217,7 @@ public static class PaftaUretim
             merkezler.Add(new JsonObject
             {
                 ["id"] = id.DeepClone(), ["pafta"] = pafta,
-                ["cx"] = PaftaPy.R1J(x + gen / 2), ["cy"] = PaftaPy.R1J((ustte ? tavan - by : tavan) - yuk / 2),
+                ["cx"] = PaftaPy.R1J(x + gen / 2), ["cy"] = PaftaPy.R1J((ustte ? tavan - baslikYuk : tavan) - yuk / 2),
             });
             x += gen + aralik;
             rafYuk = Math.Max(rafYuk, h);
