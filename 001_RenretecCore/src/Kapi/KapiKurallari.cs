@@ -9,7 +9,7 @@ public readonly record struct Nokta(double X, double Y, double Z)
     public static Nokta operator +(Nokta a, Nokta b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Nokta operator *(Nokta a, double k) => new(a.X * k, a.Y * k, a.Z * k);
     public static Nokta operator /(Nokta a, double k) => new(a.X / k, a.Y / k, a.Z / k);
-    public double Nokta_(Nokta b) => X * b.X + Y * b.Y + Z * b.Z;
+    public double IcCarpim(Nokta b) => X * b.X + Y * b.Y + Z * b.Z;
     public double Uzunluk => Math.Sqrt(X * X + Y * Y + Z * Z);
 }
 
@@ -72,13 +72,13 @@ public static class KapiKurallari
             return null;
         Nokta ua = da / la;
         // Accepts either direction; the cosine must be within 1e-3 of plus or minus one.
-        if (Math.Abs(Math.Abs(ua.Nokta_(dbv / lb)) - 1.0) > 1e-3)
+        if (Math.Abs(Math.Abs(ua.IcCarpim(dbv / lb)) - 1.0) > 1e-3)
             return null;
         Nokta d = b0 - a0;
         // Perpendicular distance from b0 to line a, found by removing the component along ua.
-        double mesafe = (d - ua * d.Nokta_(ua)).Uzunluk;
-        double t0 = d.Nokta_(ua);
-        double t1 = (b1 - a0).Nokta_(ua);
+        double mesafe = (d - ua * d.IcCarpim(ua)).Uzunluk;
+        double t0 = d.IcCarpim(ua);
+        double t1 = (b1 - a0).IcCarpim(ua);
         // The overlap of b's projection with [0, la] must exceed 1 unit, so touching or barely
         // overlapping ends return null.
         if (Math.Min(la, Math.Max(t0, t1)) - Math.Max(0, Math.Min(t0, t1)) <= 1.0)

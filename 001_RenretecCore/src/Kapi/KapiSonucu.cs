@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 
 namespace Renretec.Core.Kapi;
 
-/// <summary>Bir değişiklik kümesi için KAPI denetçisinin birleşik hükmü (LIC 05).</summary>
+/// <summary>Bir değişiklik kümesi için KAPI denetçisinin birleşik hükmü.</summary>
 public sealed record KapiSonucu(
     IReadOnlyList<KapiIhlali> Ihlaller,
     IReadOnlyList<string> Denetlenmeyen,

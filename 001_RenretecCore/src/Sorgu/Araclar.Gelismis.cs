@@ -63,8 +63,8 @@ public static class OnBolge
         var n = Normal(k.DuvarYonu);
         var g = (e.Min + e.Max) / 2;
         var d = e.Max - e.Min;
-        return Math.Abs((g - k.Konum).Nokta_(n)) <= k.DuvarKalinlikMm / 2 + 1 &&
-               d.Nokta_(new Nokta(Math.Abs(n.X), Math.Abs(n.Y), 0)) <= k.DuvarKalinlikMm + 2;
+        return Math.Abs((g - k.Konum).IcCarpim(n)) <= k.DuvarKalinlikMm / 2 + 1 &&
+               d.IcCarpim(new Nokta(Math.Abs(n.X), Math.Abs(n.Y), 0)) <= k.DuvarKalinlikMm + 2;
     }
 
     // D10 Serbest bosluk yuksekligi: kat+esik ... en ust {kat+baslik, kutu Zupper} araligi.
@@ -112,7 +112,7 @@ public abstract class OnBolgeAraciTemeli : SorguAraci
         }
     }
     protected static string Isim(string? mark, string yedek) => string.IsNullOrEmpty(mark) ? yedek : mark;
-    protected static JsonArray Kz(double a, double b) => new(Math.Round(a), Math.Round(b));
+    protected static JsonArray ZAraligi(double a, double b) => new(Math.Round(a), Math.Round(b));
 }
 public sealed class KapiOnuAraci : OnBolgeAraciTemeli
 {
@@ -125,15 +125,15 @@ public sealed class KapiOnuAraci : OnBolgeAraciTemeli
         var ist = DuvaraGirenAraci.IstisnaOku(p);
         var katlar = KatSozlugu(o);
         var katId = KatCoz(p, katlar);
-        var kapilar = o.Acikliklar("OST_Doors", katId, out int atlDolay);
+        var kapilar = o.Acikliklar("OST_Doors", katId, out int okumadaAtlanan);
         var b = new List<JsonNode>();
         int uyari = 0, kabul = 0;
-        int atl = 0;
+        int atlanan = 0;
         foreach (var k in kapilar.OrderBy(x => x.Id))
         {
             // A door with zero, negative or missing width, or no floor level, is only counted in
             // "atlanan".
-            if (k.GenislikMm is not > 0 || k.KatKotMm is null) { atl++; continue; }
+            if (k.GenislikMm is not > 0 || k.KatKotMm is null) { atlanan++; continue; }
             var (min, max) = OnBolge.D04Kutu(k);
             foreach (var e in o.KutuyaGirenler(OnBolge.D04Kategoriler, min, max).OrderBy(x => x.Id))
             {
@@ -149,7 +149,7 @@ public sealed class KapiOnuAraci : OnBolgeAraciTemeli
                     ["kategori"] = Kategoriler.AdiniVer(e.Kategori),
                     ["kapi"] = k.Mark + "#" + k.Id,
                     ["kapiId"] = k.Id,
-                    ["zMm"] = Kz(e.Min.Z, e.Max.Z),
+                    ["zMm"] = ZAraligi(e.Min.Z, e.Max.Z),
                 });
             }
         }
@@ -157,7 +157,7 @@ public sealed class KapiOnuAraci : OnBolgeAraciTemeli
         var c = Liste(b, b.Count, sayfa);
         c["kural"] = "D04 kapi onu (RC DEV kutuphane/denetim/D04_kapi_onu.cs): kapi merkezinden duvar boyunca +-genislik/2, duvar normali boyunca +-(duvar yari kalinligi + kapi genisligi), kot kat+10 ... kat+2100 mm. Sinir kutusu tabanli; acilim yonu ayrimi yok (iki yan).";
         c["kapiSayisi"] = kapilar.Count;
-        c["atlanan"] = atl + atlDolay;
+        c["atlanan"] = atlanan + okumadaAtlanan;
         c["kabul"] = kabul;
         c["kat"] = katId is { } ki ? katlar[ki].Ad : null;
         return c;

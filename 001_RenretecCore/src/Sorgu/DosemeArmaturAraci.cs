@@ -6,7 +6,7 @@ using Renretec.Core.Sunucu;
 namespace Renretec.Core.Sorgu;
 
 /// <summary>
-/// renretec_doseme_armatur (RC DEV D13 dilimi): dosemeyle (Floor, UBM) kati olarak kesisen sihhi
+/// renretec_doseme_armatur: dosemeyle (Floor, UBM) kati olarak kesisen sihhi
 /// armatur — vitrifiye govdesi ya da ona bagli boru bir dosemeyle kesisiyor ve dosemede bosluk yok
 /// (dus teknesi, sifon). Seviye uyari; cozum dosemede bosluk acmak (RC DEV komutlar/
 /// armatur_doseme_boslugu_ac). Salt okunur.
@@ -43,7 +43,7 @@ public sealed class DosemeArmaturAraci : OnBolgeAraciTemeli
         // load every fixture.
         var bilgiler = o.ElemanlarKimlikle(sayfa.Al(bulgular).Select(k => k.ArmaturId).Distinct().ToList())
             .ToDictionary(e => e.Id);
-        JsonObject relation = Liste(bulgular.Select(k =>
+        JsonObject sonuc = Liste(bulgular.Select(k =>
         {
             // A fixture missing from the lookup still appears with just its id, so the row is
             // never lost.
@@ -55,12 +55,12 @@ public sealed class DosemeArmaturAraci : OnBolgeAraciTemeli
             bilgi["cozum"] = "dosemede bosluk ac (RC DEV komutlar/armatur_doseme_boslugu_ac)";
             return (JsonNode)bilgi;
         }), bulgular.Count, sayfa);
-        relation["kural"] =
+        sonuc["kural"] =
             "D13 (RC DEV kutuphane/denetim/D13_dosemeye_giren_armatur.cs): her sihhi armatur (aile ornegi) " +
             "ve baglayicilarina bagli MEP egrileri x her doseme (Floor); ElementIntersectsElementFilter (kati " +
             "kesisim). Armatur x doseme basina bir bulgu.";
-        relation["kabul"] = istisnaSayisi;
-        relation["kat"] = kat == null ? null : katlar[(long)kat].Ad;
-        return relation;
+        sonuc["kabul"] = istisnaSayisi;
+        sonuc["kat"] = kat == null ? null : katlar[(long)kat].Ad;
+        return sonuc;
     }
 }

@@ -49,14 +49,14 @@ public sealed class KapiOlcuAraci : OnBolgeAraciTemeli
                 kabul++;
                 continue;
             }
-            var kural = new JsonArray();
+            var kapiIhlalleri = new JsonArray();
             // A missing, zero or negative height is counted as unreadable, not as a violation.
             if (acikUrun.YukseklikMm is double h && h > 0)
             {
                 // The half-millimetre tolerance keeps rounding noise from flagging a 2099.6 mm
                 // door; 2099.4 mm still fails.
                 if (h < ImarKurallari.KapiYukseklikMm - 0.5)
-                    kural.Add(new JsonObject
+                    kapiIhlalleri.Add(new JsonObject
                     {
                         ["kural"] = "IMAR-39-01-01",
                         ["olcuMm"] = Math.Round(h),
@@ -75,7 +75,7 @@ public sealed class KapiOlcuAraci : OnBolgeAraciTemeli
                 // Example: an entrance door of 950 mm fails the 1000 limit, while the same door
                 // elsewhere passes the 900 limit.
                 if (w < sinir - 0.5)
-                    kural.Add(new JsonObject
+                    kapiIhlalleri.Add(new JsonObject
                     {
                         ["kural"] = girisKapisi ? "IMAR-39-03-01" : "IMAR-39-03-02",
                         ["olcuMm"] = Math.Round(w),
@@ -88,7 +88,7 @@ public sealed class KapiOlcuAraci : OnBolgeAraciTemeli
             else
                 genOkunamayan++;
             // Only doors with at least one broken rule are listed; counters still cover all doors.
-            if (kural.Count == 0)
+            if (kapiIhlalleri.Count == 0)
                 continue;
             ihlaller.Add(new JsonObject
             {
@@ -96,7 +96,7 @@ public sealed class KapiOlcuAraci : OnBolgeAraciTemeli
                 ["kapi"] = acikUrun.Mark + "#" + acikUrun.Id,
                 ["kapiId"] = acikUrun.Id,
                 ["kat"] = acikUrun.KatId is long kk && katlar.TryGetValue(kk, out var kat) ? kat.Ad : null,
-                ["ihlaller"] = kural,
+                ["ihlaller"] = kapiIhlalleri,
             });
         }
         // Paging runs over violations only, not over every door.

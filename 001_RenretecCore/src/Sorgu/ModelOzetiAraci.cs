@@ -42,23 +42,23 @@ public sealed class ModelOzetiAraci : SorguAraci
         var katBasina = elemanlar.Where(e => e.KatId.HasValue)
             .GroupBy(e => e.KatId!.Value).ToDictionary(g => g.Key, g => g.Count());
 
-        var kategoriler2 = new JsonArray();
+        var kategoriSatirlari = new JsonArray();
         // Categories are ordered by count, largest first, and ties are broken by key, so repeated
         // calls give the same order.
         foreach (var kat in elemanlar.GroupBy(e => e.Kategori)
                      .OrderByDescending(g => g.Count()).ThenBy(g => g.Key, StringComparer.Ordinal))
-            kategoriler2.Add(new JsonObject {
+            kategoriSatirlari.Add(new JsonObject {
                 ["kategori"] = Kategoriler.AdiniVer(kat.Key),
                 ["anahtar"] = kat.Key,
                 ["sayi"] = kat.Count(),
                 ["etiketsiz"] = kat.Count(e => !e.Etiketli),
                 ["markBos"] = kat.Count(e => string.IsNullOrWhiteSpace(e.Mark))});
 
-        var katlar2 = new JsonArray();
+        var katSatirlari = new JsonArray();
         // A floor with no elements still appears, with a count of 0, because GetValueOrDefault
         // returns zero for a missing id.
         foreach (var k in katlar)
-            katlar2.Add(new JsonObject { ["ad"] = k.Ad, ["kotMm"] = System.Math.Round(k.KotMm, 1),
+            katSatirlari.Add(new JsonObject { ["ad"] = k.Ad, ["kotMm"] = System.Math.Round(k.KotMm, 1),
                 ["sayi"] = katBasina.GetValueOrDefault(k.Id)});
 
         var uyari = o.Uyarilar();
@@ -72,10 +72,10 @@ public sealed class ModelOzetiAraci : SorguAraci
             ["model"] = o.Baslik,
             ["elemanSayisi"] = elemanlar.Count,
             ["katsizEleman"] = elemanlar.Count(e => !e.KatId.HasValue),
-            ["kategoriSayisi"] = kategoriler2.Count,
-            ["kategoriler"] = kategoriler2,
+            ["kategoriSayisi"] = kategoriSatirlari.Count,
+            ["kategoriler"] = kategoriSatirlari,
             ["katSayisi"] = katlar.Count,
-            ["katlar"] = katlar2,
+            ["katlar"] = katSatirlari,
             ["uyarilar"] = new JsonObject {
                 ["toplam"] = uyari.Count,
                 ["hata"] = uyari.Count(u => u.Onem == "hata"),

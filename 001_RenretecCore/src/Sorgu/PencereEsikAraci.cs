@@ -65,14 +65,14 @@ public sealed class PencereEsikAraci : OnBolgeAraciTemeli
             // The box reaches up from the level to at least sill + 1100 mm, or to the head when
             // the head sits above the sill and is higher. With the level at 3000, sill 600 and
             // head 2100: 3000 + max(2100, 1700) = 5100.
-            double derinlik = kot + (w.BaslikMm is { } b && b > esik
+            double ustKot = kot + (w.BaslikMm is { } b && b > esik
                 ? Math.Max(b, esik + 1100)
                 : Math.Max(esik, esik + 1100));
             // The box spans half the window width on each side and half the wall thickness plus
             // 300 mm out from the wall line.
             var (min, max) = OnBolge.Kutu(w.Konum, w.DuvarYonu,
                 gen / 2, w.DuvarKalinlikMm / 2 + 300,
-                zAlt: kot + 10, zUst: derinlik);
+                zAlt: kot + 10, zUst: ustKot);
             var kork = o.KutuyaGirenler(ImarKurallari.KorkulukKategorileri, min, max)
                 .Select(e => e.Id).OrderBy(x => x).ToList();
 

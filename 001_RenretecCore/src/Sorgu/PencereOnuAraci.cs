@@ -7,7 +7,7 @@ using Renretec.Core.Sunucu;
 namespace Renretec.Core.Sorgu;
 
 /// <summary>
-/// renretec_pencere_onu (RC DEV D10 dilimi): pencerenin iki yaninda duvar yuzunden per_boy derinlikte,
+/// renretec_pencere_onu: pencerenin iki yaninda duvar yuzunden per_boy derinlikte,
 /// pencere genisligi boyunca, aciklik yuksekliginde (taban = kat + INSTANCE_SILL_HEIGHT_PARAM, ust =
 /// kat + INSTANCE_HEAD_HEIGHT_PARAM) kalan vitrifiye/ekipman/pano/dolap/mobilya; esigin altindakiler
 /// sayilmaz, uyari seviyesi.
@@ -30,7 +30,7 @@ public sealed class PencereOnuAraci : OnBolgeAraciTemeli
         long? kat = KatCoz(p, katlar);
         var pencereler = o.Acikliklar("OST_Windows", kat, out int duvarSiz);
 
-        var kabul = new List<JsonNode>();
+        var bulgular = new List<JsonNode>();
         int kabulSayisi = 0;
         int atlanan = 0;
 
@@ -54,7 +54,7 @@ public sealed class PencereOnuAraci : OnBolgeAraciTemeli
                 // Excepted elements are counted in 'kabul' but left out of the list and of
                 // 'toplam'.
                 if (istisna.Contains(e.Id)) { kabulSayisi++; continue; }
-                kabul.Add(new JsonObject
+                bulgular.Add(new JsonObject
                 {
                     ["seviye"] = "uyari",
                     ["eleman"] = Isim(e.Mark, e.Aile ?? Kategoriler.AdiniVer(e.Kategori)) + "#" + e.Id,
@@ -62,27 +62,27 @@ public sealed class PencereOnuAraci : OnBolgeAraciTemeli
                     ["kategori"] = Kategoriler.AdiniVer(e.Kategori),
                     ["pencere"] = w.Mark + "#" + w.Id,
                     ["pencereId"] = w.Id,
-                    ["zMm"] = Kz(e.Min.Z, e.Max.Z),
-                    ["aciklikMm"] = Kz(alt, ust),
+                    ["zMm"] = ZAraligi(e.Min.Z, e.Max.Z),
+                    ["aciklikMm"] = ZAraligi(alt, ust),
                 });
             }
         }
 
         // The count passed as the total is the unpaged list size, so 'toplam' and 'sonrakiAtla'
         // describe every finding, not just this page.
-        JsonObject relation = Liste(kabul, kabul.Count, sayfa);
-        relation["kural"] =
+        JsonObject sonuc = Liste(bulgular, bulgular.Count, sayfa);
+        sonuc["kural"] =
             "D10 pencere onu (RC DEV kutuphane/denetim/D10_pencere_onu.cs): duvar yuzunden 300 mm (iki yan), " +
             "pencere genisligi boyunca, aciklik = kat + INSTANCE_SILL_HEIGHT_PARAM ... kat + INSTANCE_HEAD_HEIGHT_PARAM " +
             "(yoksa pencere sinir kutusu), 10 mm iceriden. Yalniz aile ornekleri, ic ice bilesenler atlanir.";
-        relation["pencereSayisi"] = pencereler.Count;
+        sonuc["pencereSayisi"] = pencereler.Count;
         // Openings the reader dropped for having no wall are added to windows skipped here for
         // missing width or box.
-        relation["atlanan"] = duvarSiz + atlanan;
-        relation["kabul"] = kabulSayisi;
+        sonuc["atlanan"] = duvarSiz + atlanan;
+        sonuc["kabul"] = kabulSayisi;
         // When a level was given, KatCoz has already resolved it from this dictionary, so the
         // lookup cannot miss.
-        relation["kat"] = kat == null ? null : katlar[(long)kat].Ad;
-        return relation;
+        sonuc["kat"] = kat == null ? null : katlar[(long)kat].Ad;
+        return sonuc;
     }
 }

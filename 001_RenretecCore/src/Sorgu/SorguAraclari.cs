@@ -62,7 +62,7 @@ public sealed class SayacKotuAraci(OkuyucuCalistirici c) : SorguAraci(c)
         // were measured and found within the limit.
         var olculemeyen = sayaclar.Where(e => altKenar(e) == null).ToList();
 
-        JsonObject dty(ElemanBilgisi e)
+        JsonObject SayacSatiri(ElemanBilgisi e)
         {
             var o = SorguAraci.Eleman(e, katlar);
             if (altKenar(e) is { } a)
@@ -89,8 +89,8 @@ public sealed class SayacKotuAraci(OkuyucuCalistirici c) : SorguAraci(c)
                 "'Yer' = elemanin kendi kat (Level) kotu; doseme kaplamasi kalinligi hesaba katilmaz.",
                 "Alt kenar = elemanin sinir kutusunun en alt noktasi (aile geometrisine gore; parametre degil)."),
             ["sayacSayisi"] = sayaclar.Count,
-            ["ihlal"] = Liste(ihlal.Select(dty), ihlal.Count, sayfa),
-            ["olculemeyen"] = Liste(olculemeyen.Select(dty), olculemeyen.Count, sayfa),
+            ["ihlal"] = Liste(ihlal.Select(SayacSatiri), ihlal.Count, sayfa),
+            ["olculemeyen"] = Liste(olculemeyen.Select(SayacSatiri), olculemeyen.Count, sayfa),
             ["uygun"] = sayaclar.Count - ihlal.Count - olculemeyen.Count,
         };
         return s;
@@ -117,7 +117,7 @@ public sealed class SayacKotuAraci(OkuyucuCalistirici c) : SorguAraci(c)
     }
 }
 
-/// <summary>Kati geometrisi duvarlarla kesisen elemanlar (RC DEV D09). Ev sahibi duvarla
+/// <summary>Kati geometrisi duvarlarla kesisen elemanlar. Ev sahibi duvarla
 /// kesisimler ayri sayilir; 'istisna' ile verilen kimlikler <b>kabul</b> sayisina yazilir,
 /// listelenmez. Kesisim suzgeci kati geometrisi olmayan elemanlari gormez, bu yuzden
 /// 0 sonuc "duvara giren yok" demek degildir.</summary>
@@ -162,11 +162,11 @@ public sealed class DuvaraGirenAraci(OkuyucuCalistirici c) : SorguAraci(c)
         var kat = kategoriler ?? VarsayilanKategoriler;
         var katlar = KatSozlugu(o);
         var katId = KatCoz(p, katlar);
-        var dk = o.DuvarKesisimleri(kat, katId, out var s);
-        var evSahibi = dk.Count(k => k.DuvarHost);
+        var kesisimler = o.DuvarKesisimleri(kat, katId, out var s);
+        var evSahibi = kesisimler.Count(k => k.DuvarHost);
         // Intersections with the host wall are only counted. Every other intersection is either
         // accepted through "istisna" or listed as a violation.
-        var digerleri = dk.Where(k => !k.DuvarHost).ToList();
+        var digerleri = kesisimler.Where(k => !k.DuvarHost).ToList();
         // Counts intersection rows rather than elements, so an excepted element touching three
         // walls adds 3 to "kabul".
         var kabul = digerleri.Count(k => istisna.Contains(k.ElemanId));
@@ -190,21 +190,21 @@ public sealed class DuvaraGirenAraci(OkuyucuCalistirici c) : SorguAraci(c)
             return (JsonNode)n;
         }), gruplar.Count, sayfa);
         // The paged result object is extended in place with the scan totals.
-        var s2 = ihlal;
+        var sonuc = ihlal;
         // This is null when no floor was resolved, which means a whole-model run.
-        s2["kat"] = katId is { } ki ? katlar[ki].Ad : null;
-        s2["evSahibiDuvarHaric"] = evSahibi;
-        s2["kabul"] = kabul;
-        s2["tarama"] = new JsonObject
+        sonuc["kat"] = katId is { } ki ? katlar[ki].Ad : null;
+        sonuc["evSahibiDuvarHaric"] = evSahibi;
+        sonuc["kabul"] = kabul;
+        sonuc["tarama"] = new JsonObject
         {
             ["kategoridekiOrnek"] = s.KategoridekiOrnek,
             ["katDisi"] = s.KatDisi,
             ["olculemeyen"] = s.Olculemeyen,
             ["incelenen"] = s.Incelenen,
         };
-        s2["not"] = "Seviye (hata/uyari) RC DEV D09 kodunda; bulutta tanimi yok, bulgu seviyesiz verilir. " +
+        sonuc["not"] = "Seviye (hata/uyari) RC DEV D09 kodunda; bulutta tanimi yok, bulgu seviyesiz verilir. " +
             "Revit'in kesisim suzgeci kati geometrisi olmayan elemanlari bulmaz.";
-        return s2;
+        return sonuc;
     }
 
     internal static HashSet<long> IstisnaOku(JsonObject p)

@@ -47,14 +47,14 @@ public static class Toplama
         }
         if (alanlar.Distinct(StringComparer.Ordinal).Count() != alanlar.Count) throw BmHata.Parametre("grupla_gecersiz");
         if (olcumler is not JsonArray ol) throw BmHata.Parametre("olcumler_gecersiz");
-        var olc = new List<(string, string)>();
+        var olcumIstekleri = new List<(string, string)>();
         foreach (var oN in ol)
         {
             string? alan = oN is JsonObject oo && oo["alan"] is JsonValue vv && vv.TryGetValue<string>(out var aGot) ? aGot : null;
             if (alan is null || !izinli.Contains(alan)) throw BmHata.Parametre("alan_bilinmiyor");
             string? islem = oN!["islem"] is JsonValue iv && iv.TryGetValue<string>(out var islGot) ? islGot : null;
             if (islem is null || !Islemler.Contains(islem)) throw BmHata.Parametre("islem_gecersiz");
-            olc.Add((alan, islem));
+            olcumIstekleri.Add((alan, islem));
         }
         var k = (int)BmJson.TamSayi(kGirdi, "enCokGrup", 1, 200, 20);
         var sirala = siralaGirdi switch { null => "sayi", JsonValue sv when sv.TryGetValue<string>(out var sg) => sg, _ => throw BmHata.Parametre("sirala_gecersiz") };
@@ -62,7 +62,7 @@ public static class Toplama
         if (sirala.StartsWith("olcu:", StringComparison.Ordinal))
         {
             var parca = sirala.Split(':');
-            if (parca.Length != 3 || !olc.Any(o => o.Item1 == parca[1] && o.Item2 == parca[2]))
+            if (parca.Length != 3 || !olcumIstekleri.Any(o => o.Item1 == parca[1] && o.Item2 == parca[2]))
                 throw BmHata.Parametre("sirala_gecersiz");
             olcuSirala = parca[1] + "." + parca[2];
         }
@@ -72,36 +72,36 @@ public static class Toplama
         }
 
         var olcuAlanlari = new List<string>();
-        foreach (var o in olc)
+        foreach (var o in olcumIstekleri)
         {
             if (!olcuAlanlari.Contains(o.Item1)) olcuAlanlari.Add(o.Item1);
         }
 
         // gruplama (sırayla, ilk görülme sırasıyla)
-        var goz = new Dictionary<string, int>(StringComparer.Ordinal);
-        var birs = new List<(List<JsonNode> anahtar, Birikim b)>();
+        var grupDizini = new Dictionary<string, int>(StringComparer.Ordinal);
+        var birikimler = new List<(List<JsonNode> anahtar, Birikim b)>();
         // satırlar id sırasıyla işlenir.
         foreach (var s in satirlar.OrderBy(x => BmJson.Al(x, "id"), SiraKarsilastirici))
         {
             var anahtar = alanlar.Select(a => BmJson.Al(s, a)).ToList();
             var ayirt = string.Join("\0", anahtar.Select(x => { var p = BmJson.PyAnahtar(x); return p.Length + ":" + p; }));
-            if (!goz.TryGetValue(ayirt, out var idx))
+            if (!grupDizini.TryGetValue(ayirt, out var idx))
             {
-                idx = birs.Count; goz[ayirt] = idx;
-                birs.Add((anahtar, new Birikim(olcuAlanlari)));
+                idx = birikimler.Count; grupDizini[ayirt] = idx;
+                birikimler.Add((anahtar, new Birikim(olcuAlanlari)));
             }
-            Ekle(birs[idx].b, s, olcuAlanlari);
+            Ekle(birikimler[idx].b, s, olcuAlanlari);
         }
 
         // sıralama (kararlı)
         IOrderedEnumerable<(List<JsonNode> anahtar, Birikim b)> sirali =
             sirala switch
             {
-                "sayi" => birs.OrderBy(x => -x.b.Sayi).ThenBy(x => x, Comparer<(List<JsonNode>, Birikim)>.Create(Karsilastir)),
-                "anahtar" => birs.OrderBy(x => x, Comparer<(List<JsonNode>, Birikim)>.Create(Karsilastir)),
-                _ => birs.OrderBy(x => x, Comparer<(List<JsonNode>, Birikim)>.Create((x, y) =>
+                "sayi" => birikimler.OrderBy(x => -x.b.Sayi).ThenBy(x => x, Comparer<(List<JsonNode>, Birikim)>.Create(Karsilastir)),
+                "anahtar" => birikimler.OrderBy(x => x, Comparer<(List<JsonNode>, Birikim)>.Create(Karsilastir)),
+                _ => birikimler.OrderBy(x => x, Comparer<(List<JsonNode>, Birikim)>.Create((x, y) =>
                 {
-                    var a = OlcuDegeri(bni(x.Item2), olcuSirala!); var b = OlcuDegeri(bni(y.Item2), olcuSirala!);
+                    var a = OlcuDegeri(OlcuOzeti(x.Item2), olcuSirala!); var b = OlcuDegeri(OlcuOzeti(y.Item2), olcuSirala!);
                     var c = (a is null ? 1 : 0).CompareTo(b is null ? 1 : 0);
                     if (c == 0 && a is not null) c = (-a.Value).CompareTo(-b!.Value);
                     return c == 0 ? Karsilastir(x, y) : c;
@@ -109,10 +109,10 @@ public static class Toplama
             };
         var sirali2 = sirali.ToList();
 
-        JsonObject bni(Birikim b)
+        JsonObject OlcuOzeti(Birikim b)
         {
             var o = new JsonObject();
-            foreach (var (alan, islem) in olc)
+            foreach (var (alan, islem) in olcumIstekleri)
             {
                 var d = b.Degerler[alan];
                 var sonuc = islem switch
@@ -134,9 +134,9 @@ public static class Toplama
             for (var i = 0; i < alanlar.Count; i++) anh[alanlar[i]] = BmJson.Kopya(anahtar[i]);
             var g = new JsonObject { ["anahtar"] = anh, ["sayi"] = b.Sayi,
                 ["ornekIdler"] = new JsonArray(b.Idler.OrderBy(x => x, SiraKarsilastirici).Take(3).Select(x => BmJson.Kopya(x)).ToArray()) };
-            if (olc.Count > 0)
+            if (olcumIstekleri.Count > 0)
             {
-                g["olcu"] = bni(b);
+                g["olcu"] = OlcuOzeti(b);
                 var bos = new JsonObject();
                 foreach (var a in olcuAlanlari) if (b.Degerler[a].Bos > 0) bos[a] = b.Degerler[a].Bos;
                 if (bos.Count > 0) g["bos"] = bos;
@@ -160,11 +160,11 @@ public static class Toplama
                 }
             }
             diger = new JsonObject { ["grupSayisi"] = kalan.Count, ["sayi"] = alt.Sayi };
-            if (olc.Count > 0) diger["olcu"] = bni(alt);
+            if (olcumIstekleri.Count > 0) diger["olcu"] = OlcuOzeti(alt);
         }
         if (sirali2.Take(k).Sum(x => x.b.Sayi) + (kalan.Count > 0 ? kalan.Sum(x => x.b.Sayi) : 0L) != satirlar.Count)
             throw new InvalidOperationException("toplama degismezi bozuldu");
-        return new JsonObject { ["toplamOge"] = satirlar.Count, ["grupSayisi"] = birs.Count, ["gruplar"] = gruplar, ["diger"] = diger };
+        return new JsonObject { ["toplamOge"] = satirlar.Count, ["grupSayisi"] = birikimler.Count, ["gruplar"] = gruplar, ["diger"] = diger };
     }
 
     private sealed class Deger
