@@ -324,8 +324,8 @@ public sealed partial class BulguSemasi {
         }
         var ids = Kimlikler(metin);
         var kural = ids.Count > 0 ? KuralRef(ids[0]) : null;
-        var taseri = ElemanAlani(eleman, metin, belge);
-        var eleman0 = taseri.Eleman; string? konu = taseri.Konu; var grup = taseri.Grup;
+        var elemanAlani = ElemanAlani(eleman, metin, belge);
+        var eleman0 = elemanAlani.Eleman; string? konu = elemanAlani.Konu; var grup = elemanAlani.Grup;
 
         var onem0 = onem;
         // HATA stays only if at least one referenced id is a "hata"-level rule in the table.
@@ -363,19 +363,19 @@ public sealed partial class BulguSemasi {
         }
 
         var kanit = new JsonArray();
-        var kojson = KanitMetinden(metin, ids.Count > 0 ? ids[0] : null);
-        if (kojson is not null) {
-            kanit.Add(kojson);
+        var kanitNesnesi = KanitMetinden(metin, ids.Count > 0 ? ids[0] : null);
+        if (kanitNesnesi is not null) {
+            kanit.Add(kanitNesnesi);
             // A FAIL or REVIEW_REQUIRED finding whose measured value is zero or negative in a
             // positive unit is turned into UNKNOWN/OLCU_SIFIR. The value is treated as unmeasured,
             // not as a violation.
             if (durum is "FAIL" or "REVIEW_REQUIRED") {
-                var sifirKanit = Sayi((JsonValue)kojson["deger"]!);
-                var sifirBirim = Metin(kojson["birim"]);
-                var sifirSinir = kojson["sinir"] is JsonValue s ? (double?)Sayi(s) : null;
+                var sifirKanit = Sayi((JsonValue)kanitNesnesi["deger"]!);
+                var sifirBirim = Metin(kanitNesnesi["birim"]);
+                var sifirSinir = kanitNesnesi["sinir"] is JsonValue s ? (double?)Sayi(s) : null;
                 // Rules in the zero-valid list keep a zero reading as a real measurement.
                 if (SifirMi(sifirKanit, sifirBirim, sifirSinir, ids.Count > 0 && SifirGecerliKurallar.Contains(ids[0]))) {
-                    kojson["okuma"] = "SIFIR"; durum = "UNKNOWN"; neden = "OLCU_SIFIR";
+                    kanitNesnesi["okuma"] = "SIFIR"; durum = "UNKNOWN"; neden = "OLCU_SIFIR";
                     if (onem2 != "BILGI") degisim = Degisim(onem0, "OLCU_SIFIR");
                     onem2 = "BILGI";
                 }
@@ -523,23 +523,23 @@ public sealed partial class BulguSemasi {
         // The checks run in a fixed precedence: rule missing, not applicable, linked model not
         // loaded, non-numeric rule, no value, unreadable, invalid value, unit mismatch, zero. Each
         // one ends with a BILGI/UNKNOWN or NOT_APPLICABLE finding.
-        if (r0 is null) return Alq("UNKNOWN", "BILGI", "KURAL_TABLODA_YOK", kid + " DOGRULANMIS_KURALLAR.md'de YOK — kontrol atlandi");
-        if (okd == "UYGULANMAZ") { var sagl = Alr(Al(onKosul, "saglanmayan")); return Alq("NOT_APPLICABLE", "BILGI", "ONKOSUL_SAGLANMIYOR", $"{olcuAd}: on kosul saglanmiyor: {(sagl.Length > 0 ? sagl : "-")} [{kid}]"); }
+        if (r0 is null) return OlcumBulgusu("UNKNOWN", "BILGI", "KURAL_TABLODA_YOK", kid + " DOGRULANMIS_KURALLAR.md'de YOK — kontrol atlandi");
+        if (okd == "UYGULANMAZ") { var sagl = ListeMetni(Al(onKosul, "saglanmayan")); return OlcumBulgusu("NOT_APPLICABLE", "BILGI", "ONKOSUL_SAGLANMIYOR", $"{olcuAd}: on kosul saglanmiyor: {(sagl.Length > 0 ? sagl : "-")} [{kid}]"); }
         // Only an explicit false for yuklu counts as not loaded. A null or missing value does not.
         if (elRef["bag"] is JsonObject bag && bag["yuklu"] is JsonValue byu && byu.GetValueKind() == System.Text.Json.JsonValueKind.False) {
             // Bağlı model yüklü değilse ölçü okunmuş sayılmaz.
             kn["okuma"] = "BAG_YUKLU_DEGIL"; kn["deger"] = null;
-            return Als("BAG_YUKLU_DEGIL");
+            return Olculemedi("BAG_YUKLU_DEGIL");
         }
-        if (r0.Islem is null) return Als("KURAL_SAYISAL_DEGIL");
-        if (okuma == "YOK" || okuma == "TAMAM" && o == null) { kn["okuma"] = "YOK"; return Als("OLCU_YOK"); }
-        if (okuma == "OKUNAMADI") return Als("PARAMETRE_OKUNAMADI");
-        if (o is not JsonValue ov || ov.GetValueKind() != System.Text.Json.JsonValueKind.Number || !double.IsFinite(Sayi(ov))) { kn["okuma"] = "GECERSIZ"; return Als("OLCU_GECERSIZ"); }
+        if (r0.Islem is null) return Olculemedi("KURAL_SAYISAL_DEGIL");
+        if (okuma == "YOK" || okuma == "TAMAM" && o == null) { kn["okuma"] = "YOK"; return Olculemedi("OLCU_YOK"); }
+        if (okuma == "OKUNAMADI") return Olculemedi("PARAMETRE_OKUNAMADI");
+        if (o is not JsonValue ov || ov.GetValueKind() != System.Text.Json.JsonValueKind.Number || !double.IsFinite(Sayi(ov))) { kn["okuma"] = "GECERSIZ"; return Olculemedi("OLCU_GECERSIZ"); }
         // The unit must equal the rule's unit exactly. A non-string unit is a mismatch even if the
         // rule has no unit.
-        if (Metin(Al(olcu, "birim")) != r0.Birim || (Al(olcu, "birim") is not null && Metin(Al(olcu, "birim")) is null)) return Als("BIRIM_UYUSMAZ", "birim " + PyStr(Al(olcu, "birim")) + ", kural birimi " + (r0.Birim ?? "None"));
+        if (Metin(Al(olcu, "birim")) != r0.Birim || (Al(olcu, "birim") is not null && Metin(Al(olcu, "birim")) is null)) return Olculemedi("BIRIM_UYUSMAZ", "birim " + PyStr(Al(olcu, "birim")) + ", kural birimi " + (r0.Birim ?? "None"));
         double v = Sayi(ov);
-        if (SifirMi(v, r0.Birim, r0.Deger, !Bos(Al(olcu, "sifirGecerli")))) { kn["okuma"] = "SIFIR"; return Als("OLCU_SIFIR"); }
+        if (SifirMi(v, r0.Birim, r0.Deger, !Bos(Al(olcu, "sifirGecerli")))) { kn["okuma"] = "SIFIR"; return Olculemedi("OLCU_SIFIR"); }
         // Inclusive limits get a tolerance of 0.5 in mm and 1e-6 otherwise, while strict < and >
         // get none. For example, with >= 900 mm a value of 899.6 passes but 899.4 fails.
         double tol = r0.Birim == "mm" ? 0.5 : 1e-6, s = r0.Deger!.Value;
@@ -550,30 +550,30 @@ public sealed partial class BulguSemasi {
         // The value is written with JsYuvarla, so the text form matches the JS-produced lines that
         // KanitMetinden reads back.
         var w = $"{olcuAd} {JsYuvarla(v)} {r0.Birim}; sinir {r0.Kosul} [{kid}]";
-        if (gecti) return Alq("PASS", "BILGI", null, w + " — uygun");
+        if (gecti) return OlcumBulgusu("PASS", "BILGI", null, w + " — uygun");
         var notlar = new List<string>();
         if (r0.Seviye != "hata") notlar.Add("kural seviyesi " + r0.Seviye);
-        if (okd == "BILINMIYOR") { var b = Alr(Al(onKosul, "bilinmeyen")); notlar.Add("on kosul dogrulanamadi: " + (b.Length > 0 ? b : "-")); }
+        if (okd == "BILINMIYOR") { var b = ListeMetni(Al(onKosul, "bilinmeyen")); notlar.Add("on kosul dogrulanamadi: " + (b.Length > 0 ? b : "-")); }
         // Notes follow the Tavanlar order, not the order in the input.
         foreach (var t in Tavanlar) if (tavan.Contains(t)) notlar.Add(TavanNotu[t]);
         var metin = w + string.Concat(notlar.Select(n => " — " + n));
         // After a failure, precedence decides the result. An unknown precondition gives
         // REVIEW_REQUIRED first, then rough measure or guessed name match, then nominal inference
         // as a UYARI FAIL. Only a hata-level rule under a non-SERBEST profile gives a HATA FAIL.
-        if (okd == "BILINMIYOR") return Alq("REVIEW_REQUIRED", "UYARI", "ONKOSUL_BILINMIYOR", metin);
-        foreach (var t in new[] { "KABA_OLCU", "AD_ESLESMESI_TAHMINI" }) if (tavan.Contains(t)) return Alq("REVIEW_REQUIRED", "UYARI", t, metin);
-        if (tavan.Contains("NOMINAL_CIKARIM")) return Alq("FAIL", "UYARI", "NOMINAL_CIKARIM", metin);
-        if (r0.Seviye != "hata") return Alq("FAIL", "UYARI", null, metin);
+        if (okd == "BILINMIYOR") return OlcumBulgusu("REVIEW_REQUIRED", "UYARI", "ONKOSUL_BILINMIYOR", metin);
+        foreach (var t in new[] { "KABA_OLCU", "AD_ESLESMESI_TAHMINI" }) if (tavan.Contains(t)) return OlcumBulgusu("REVIEW_REQUIRED", "UYARI", t, metin);
+        if (tavan.Contains("NOMINAL_CIKARIM")) return OlcumBulgusu("FAIL", "UYARI", "NOMINAL_CIKARIM", metin);
+        if (r0.Seviye != "hata") return OlcumBulgusu("FAIL", "UYARI", null, metin);
         // The SERBEST profile keeps FAIL but lowers it to UYARI, and records that HATA was the
         // severity.
-        if (profil == "SERBEST") return Alq("FAIL", "UYARI", null, metin, Degisim("HATA", "SERBEST"));
-        return Alq("FAIL", "HATA", null, metin);
+        if (profil == "SERBEST") return OlcumBulgusu("FAIL", "UYARI", null, metin, Degisim("HATA", "SERBEST"));
+        return OlcumBulgusu("FAIL", "HATA", null, metin);
 
-        JsonObject Alq(string durum, string onem, string? neden, string metin, JsonObject? degisim = null)
+        JsonObject OlcumBulgusu(string durum, string onem, string? neden, string metin, JsonObject? degisim = null)
             => YeniBulgu(kod, durum, onem, tur, neden, kural, System.Array.Empty<string>(), elRef, null, null, new JsonArray(kn), degisim, null, metin, "OLCUM");
-        static string Alr(JsonNode? n) => Bos(n) ? "" : string.Join(" / ", ((JsonArray)n!).Select(PyStr));
-        JsonObject Als(string neden, string? ek = null)
-            => Alq("UNKNOWN", "BILGI", neden, $"{olcuAd} olculemedi ({ek ?? NedenMetni[neden]}) [{kid}]");
+        static string ListeMetni(JsonNode? n) => Bos(n) ? "" : string.Join(" / ", ((JsonArray)n!).Select(PyStr));
+        JsonObject Olculemedi(string neden, string? ek = null)
+            => OlcumBulgusu("UNKNOWN", "BILGI", neden, $"{olcuAd} olculemedi ({ek ?? NedenMetni[neden]}) [{kid}]");
     }
 
     // ---------------------------------------------------------------- satır eşleme
@@ -709,12 +709,12 @@ public sealed partial class BulguSemasi {
         // the order.
         if (!b.Select(kv => kv.Key).OrderBy(x => x, StringComparer.Ordinal).SequenceEqual(Anahtarlar.OrderBy(x => x, StringComparer.Ordinal))) hata.Add("V-ANAHTAR");
         if (Metin(Al(b, "sema")) != Sema) hata.Add("V-SEMA");
-        if (!Alv(Al(b, "durum"), Durumlar)) hata.Add("V-DURUM");
-        if (!Alv(Al(b, "onem"), Onemler)) hata.Add("V-ONEM");
-        if (!Alv(Al(b, "tur"), Turler)) hata.Add("V-TUR");
+        if (!ListedeMi(Al(b, "durum"), Durumlar)) hata.Add("V-DURUM");
+        if (!ListedeMi(Al(b, "onem"), Onemler)) hata.Add("V-ONEM");
+        if (!ListedeMi(Al(b, "tur"), Turler)) hata.Add("V-TUR");
         // A null reason is allowed here. Lines 615 onward require one only for the non-final
         // statuses.
-        if (Al(b, "neden") is not null && !Alv(Al(b, "neden"), Nedenler)) hata.Add("V-NEDEN");
+        if (Al(b, "neden") is not null && !ListedeMi(Al(b, "neden"), Nedenler)) hata.Add("V-NEDEN");
         var kr = Al(b, "kural");
         var onem = Metin(Al(b, "onem")); var durum = Metin(Al(b, "durum"));
         if (onem == "HATA") {
@@ -727,7 +727,7 @@ public sealed partial class BulguSemasi {
             if (Al(e, "bag") is JsonObject bg && Al(bg, "ornekId") is null && Al(bg, "ornekUid") is null) hata.Add("V-BAG"); }
         // The change reason may come from either list, because SatirNormallestir records both
         // change-only and finding reasons.
-        if (Al(b, "onemDegisimi") is JsonObject d) if (!Alv(Al(d, "eski"), Onemler) || !Alv(Al(d, "neden"), DegisimNedenleri.Concat(Nedenler))) hata.Add("V-DEGISIM");
+        if (Al(b, "onemDegisimi") is JsonObject d) if (!ListedeMi(Al(d, "eski"), Onemler) || !ListedeMi(Al(d, "neden"), DegisimNedenleri.Concat(Nedenler))) hata.Add("V-DEGISIM");
         if (Al(b, "kanit") is not JsonArray || Al(b, "ekKurallar") is not JsonArray) hata.Add("V-LISTE");
         return hata.ToList();
     }
@@ -740,7 +740,7 @@ public sealed partial class BulguSemasi {
         ["KABA_OLCU"] = "kaba olcu (sinir kutusu)", ["AD_ESLESMESI_TAHMINI"] = "ad eslesmesi tahmini (EN)",
         ["NOMINAL_CIKARIM"] = "net olcu yok; nominal deger bile sinirin disinda (net <= nominal)" };
 
-    private static bool Alv(JsonNode? n, IEnumerable<string> l) { var s = Metin(n); return s is not null && l.Contains(s); }
+    private static bool ListedeMi(JsonNode? n, IEnumerable<string> l) { var s = Metin(n); return s is not null && l.Contains(s); }
 
     // ---------------------------------------------------------------- eski biçimden türetme
 
@@ -794,11 +794,11 @@ public sealed partial class BulguSemasi {
         if (kural is null || kural.Islem is null) return null;
         var s = metin.IndexOf(E1Sonek, StringComparison.Ordinal);
         if (s < 0) return null;
-        var golge = metin[..s]; var birim = kural.Birim;
-        if (!golge.EndsWith(" " + birim, StringComparison.Ordinal)) return null;
+        var olcuMetni = metin[..s]; var birim = kural.Birim;
+        if (!olcuMetni.EndsWith(" " + birim, StringComparison.Ordinal)) return null;
         // The unit and its leading space are removed before the number is read. "…" stands for an
         // elided value and gives a null value, as does any grouped finding.
-        var m = SifirKanitSayi.Match(golge[..^(birim.Length + 1)]);
+        var m = SifirKanitSayi.Match(olcuMetni[..^(birim.Length + 1)]);
         if (!m.Success) return null;
         double? deger = grup is null && !m.Groups[2].Value.Contains('…')
             ? double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) : null;
@@ -859,12 +859,12 @@ public sealed partial class BulguSemasi {
         if (kural is null || kural.Islem is null) return null;
         var s = metin.IndexOf("; sinir ", StringComparison.Ordinal);
         if (s < 0) return null;
-        var golge = metin[..s];
+        var olcuMetni = metin[..s];
         var birim = kural.Birim;
-        if (!golge.EndsWith(" " + birim, StringComparison.Ordinal)) return null;
+        if (!olcuMetni.EndsWith(" " + birim, StringComparison.Ordinal)) return null;
         // The value must directly precede " unit; sinir ", so "genislik 850 mm; sinir >= 900 mm"
         // yields 850.
-        var m = KanitSayi.Match(golge[..^(birim.Length + 1)]);
+        var m = KanitSayi.Match(olcuMetni[..^(birim.Length + 1)]);
         if (!m.Success) return null;
         return new JsonObject { ["olcu"] = m.Groups[1].Value, ["deger"] = double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture),
             ["birim"] = birim, ["kaynakParametre"] = null, ["okumaYolu"] = null, ["okuma"] = "TAMAM",

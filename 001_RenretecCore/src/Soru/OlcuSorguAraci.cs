@@ -54,7 +54,7 @@ public sealed class OlcuSorguAraci(OkuyucuCalistirici c) : SorguAraci(c)
         var alan = olcu == "alan";
         // Areas keep two decimals (m2), lengths one (mm); every reported and compared value passes
         // through this.
-        double Auy(double d) => System.Math.Round(d, alan ? 2 : 1);
+        double Yuvarla(double d) => System.Math.Round(d, alan ? 2 : 1);
         sonuc["anlasildi"] = true;
         sonuc["anlasilan"] = new JsonObject
         {
@@ -83,27 +83,27 @@ public sealed class OlcuSorguAraci(OkuyucuCalistirici c) : SorguAraci(c)
             ["kat"] = e.KatId is { } kid && katlar.TryGetValue(kid, out var kat) ? kat.Ad : null,
             ["mark"] = e.Mark,
             ["tip"] = e.Tip,
-            [alan ? "degerM2" : "degerMm"] = Auy(e.Deger!.Value)
+            [alan ? "degerM2" : "degerMm"] = Yuvarla(e.Deger!.Value)
         };
 
         var anahtar = alan ? "degerM2" : "degerMm";
         if (okunan.Count > 0)
         {
-            sonuc["enKucuk"] = Auy(okunan.Min(e => e.Deger!.Value));
-            sonuc["enBuyuk"] = Auy(okunan.Max(e => e.Deger!.Value));
+            sonuc["enKucuk"] = Yuvarla(okunan.Min(e => e.Deger!.Value));
+            sonuc["enBuyuk"] = Yuvarla(okunan.Max(e => e.Deger!.Value));
         }
 
         if (ist.Tur == OlcuSoruTuru.Kosul)
         {
-            // Values are rounded with Auy before comparing, so an element of 89.96 mm counts as
+            // Values are rounded with Yuvarla before comparing, so an element of 89.96 mm counts as
             // 90.0 and is not below a limit of 90; the limit itself is compared unrounded.
             var sinir = ist.Deger!.Value;
             var eslesen = okunan.Where(e => ist.Islec switch
             {
-                "<" => Auy(e.Deger!.Value) < sinir,
-                ">" => Auy(e.Deger!.Value) > sinir,
-                ">=" => Auy(e.Deger!.Value) >= sinir,
-                "<=" => Auy(e.Deger!.Value) <= sinir,
+                "<" => Yuvarla(e.Deger!.Value) < sinir,
+                ">" => Yuvarla(e.Deger!.Value) > sinir,
+                ">=" => Yuvarla(e.Deger!.Value) >= sinir,
+                "<=" => Yuvarla(e.Deger!.Value) <= sinir,
                 _ => throw new InvalidOperationException("islec " + ist.Islec)
             }).ToList();
             // The total passed is the full match count, so paging never changes the reported
@@ -119,7 +119,7 @@ public sealed class OlcuSorguAraci(OkuyucuCalistirici c) : SorguAraci(c)
 
             // Groups by the rounded value, so 899.96 and 900.04 fall into one 900.0 bucket; most
             // frequent buckets come first, ties in ascending value order.
-            var dagilim = okunan.GroupBy(e => Auy(e.Deger!.Value)).OrderByDescending(g => g.Count())
+            var dagilim = okunan.GroupBy(e => Yuvarla(e.Deger!.Value)).OrderByDescending(g => g.Count())
                 .ThenBy(g => g.Key).Select(g => (JsonNode)new JsonObject
                 {
                     [anahtar] = g.Key, ["adet"] = g.Count()
@@ -129,9 +129,9 @@ public sealed class OlcuSorguAraci(OkuyucuCalistirici c) : SorguAraci(c)
             // Sum and average are added only when the question asked for them and at least one
             // value was read; Average would throw on an empty set.
             if (ist.Istenenler.Contains("toplam") && okunan.Count > 0)
-                sonuc["toplam"] = Auy(okunan.Sum(e => e.Deger!.Value));
+                sonuc["toplam"] = Yuvarla(okunan.Sum(e => e.Deger!.Value));
             if (ist.Istenenler.Contains("ortalama") && okunan.Count > 0)
-                sonuc["ortalama"] = Auy(okunan.Average(e => e.Deger!.Value));
+                sonuc["ortalama"] = Yuvarla(okunan.Average(e => e.Deger!.Value));
         }
 
         // Aciklayici not: kapi genisligi nominaldir; net gecis genisligi

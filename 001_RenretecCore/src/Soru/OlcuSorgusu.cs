@@ -137,12 +137,12 @@ public static class OlcuSorgusu
             {
                 olcu = "esik";
             }
-            var (sayi, olcum, uyari) = SayiOku(kosul);
+            var (sayi, binlikAyracli, uyari) = SayiOku(kosul);
             var birim = kosul.Groups["birim"].Value;
             // A thousands-grouped number in metres or m2 is treated as ambiguous and sent back as
             // a question. For "80.000 m" the value read is 80000, but the user may have meant
             // 80,000 m. For mm and cm the grouped value is used as read.
-            if (olcum && birim is "m" or "m2" or "m²")
+            if (binlikAyracli && birim is "m" or "m2" or "m²")
             {
                 var saf = kosul.Groups["sayi"].Value;
                 var normalBicim = birim == "m" ? "m" : "m2";
@@ -206,7 +206,7 @@ public static class OlcuSorgusu
             // "genis degil" (>) becomes <=. Without negation, a trailing "veya esit" adds "=" to
             // the operator. Negation is checked first, so when both appear, only the negation
             // affects the operator.
-            var onek = olumsuz ? (sozcukBilgisi.Op == "<" ? ">=" : "<=") : EsitDeseni.IsMatch(arkaMetin) ? sozcukBilgisi.Op + "=" : sozcukBilgisi.Op;
+            var islec = olumsuz ? (sozcukBilgisi.Op == "<" ? ">=" : "<=") : EsitDeseni.IsMatch(arkaMetin) ? sozcukBilgisi.Op + "=" : sozcukBilgisi.Op;
             // The negation words right after the condition are removed before the next check.
             // Otherwise the negation that was just accepted would be seen again as a misplaced
             // one.
@@ -216,7 +216,7 @@ public static class OlcuSorgusu
             {
                 return OlcuIstegi.SoruDon("Olumsuz ifade kosulun hemen arkasinda degil; anlam belirsiz. Ornek: \"90 cm'den dar olmayan kapilar\".", duzeltmeler);
             }
-            return new OlcuIstegi(OlcuSoruTuru.Kosul, olcu, onek, deger, birimGorunumu, kategoriler, katId, katAd, duzeltmeler, [], null);
+            return new OlcuIstegi(OlcuSoruTuru.Kosul, olcu, islec, deger, birimGorunumu, kategoriler, katId, katAd, duzeltmeler, [], null);
         }
 
         var son = SonOlcu(sozcukler, duzeltmeler);
@@ -534,10 +534,10 @@ public static class OlcuSorgusu
     }
 
     /// <summary>
-    /// Sayıyı okur. Binlik ayırıcılı "80.000" Olcum=true döner (metre birimlerinde belirsiz sayılır);
+    /// Sayıyı okur. Binlik ayırıcılı "80.000" BinlikAyracli=true döner (metre birimlerinde belirsiz sayılır);
     /// "2.5" noktalı ondalık olarak okunur ve uyarı verilir.
     /// </summary>
-    internal static (double Sayi, bool Olcum, string? Uyari) SayiOku(System.Text.RegularExpressions.Match m)
+    internal static (double Sayi, bool BinlikAyracli, string? Uyari) SayiOku(System.Text.RegularExpressions.Match m)
     {
         var sayi = m.Groups["sayi"].Value;
         if (m.Groups["binlik"].Success)

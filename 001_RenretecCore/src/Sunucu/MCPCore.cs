@@ -38,14 +38,14 @@ public static class Sema
     public static JsonObject Nesne(params (string Ad, string Tip, string Aciklama, bool Zorunlu)[] alanlar)
     {
         var ozellik = new JsonObject();
-        var neden = new JsonArray();
+        var zorunlular = new JsonArray();
         foreach (var (ad, tip, aciklama, zorunlu) in alanlar)
         {
             ozellik[ad] = new JsonObject { ["type"] = tip, ["description"] = aciklama };
-            if (zorunlu) neden.Add(ad);
+            if (zorunlu) zorunlular.Add(ad);
         }
         // The "required" array is always present, and it is empty when no field is mandatory.
-        return new JsonObject { ["type"] = "object", ["properties"] = ozellik, ["required"] = neden };
+        return new JsonObject { ["type"] = "object", ["properties"] = ozellik, ["required"] = zorunlular };
     }
 }
 
@@ -68,10 +68,10 @@ public sealed class AracKaydi
     /// <summary>Verilen araçları kaldırır; kayıtlı olmayan adları döner.</summary>
     public List<string> Kapat(IEnumerable<string> adlar)
     {
-        var der = new List<string>();
+        var bulunamayan = new List<string>();
         foreach (var ad in adlar)
-            if (!_araclar.Remove(ad)) der.Add(ad);
-        return der;
+            if (!_araclar.Remove(ad)) bulunamayan.Add(ad);
+        return bulunamayan;
     }
 
     public void Dondur() => _donduruldu = true;
