@@ -1,5 +1,5 @@
 // Elemanlar.cs — stand-in for the Autodesk Revit API, written for this project (not Autodesk code): Element and
-// the element classes 003_RenretecRevit reads, with their stored data. What an API call may change (name, type,
+// the element classes Renretec.Revit reads, with their stored data. What an API call may change (name, type,
 // level, location, box, parameters, visibility, sheet number) lives in ElemanDurumu, which a transaction
 // snapshot copies and a rollback restores.
 using System.Collections;
