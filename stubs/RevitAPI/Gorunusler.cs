@@ -1,5 +1,5 @@
 // Gorunusler.cs — stand-in for the Autodesk Revit API, written for this project (not Autodesk code): views,
-// sheets, viewports, revisions, independent tags and dimensions, with the creation calls 003 makes
+// sheets, viewports, revisions, independent tags and dimensions, with the creation calls Renretec.Revit makes
 // (ViewSheet.Create, Viewport.Create, IndependentTag.Create, Creation.Document.NewDimension).
 using System.Collections;
 

@@ -60,7 +60,7 @@
 //                            category unless given (Element.Category null). Model elements with a box should have one.
 //   "name": "…"              Element.Name (a FamilyInstance without a name shows its type's name)
 //   "typeId", "levelId", "hostId", "groupId", "ownerViewId" (makes it view-specific), "pinned": true
-//                            003 reads FamilyInstance.Symbol and Wall.WallType without null checks: give every
+//                            Renretec.Revit reads FamilyInstance.Symbol and Wall.WallType without null checks: give every
 //                            FamilyInstance a FamilySymbol "typeId" and every Wall a WallType one.
 //   "joins": [[ids at end 0], [ids at end 1]]   LocationCurve.get_ElementsAtJoin (walls, framing)
 //   "joined": [ids]          JoinGeometryUtils.AreElementsJoined (also true for "joins"; both need solids)
@@ -110,7 +110,7 @@
 //   Room          "boundary": [[[x,y,z], …], …]  loops of polygon corners (first loop = outer), "area" (m²; default:
 //                 the polygon area), "height" (mm, default 3000: the default box runs from the level's elevation up
 //                 by it); GetRoomAtPoint: inside the outer loop, outside the others, Z within the box. A room is
-//                 placed when it has a "location" point (003 reads Location != null as placed).
+//                 placed when it has a "location" point (Renretec.Revit reads Location != null as placed).
 //   Stairs        "riserHeight", "treadDepth" (mm), "risers" (int), "runs": [StairsRun ids]; an absent value
 //                 makes the property throw the Revit InvalidOperationException
 //   StairsRun     "runWidth" (mm), "risers" (int)

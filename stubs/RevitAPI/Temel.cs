@@ -1,6 +1,6 @@
 // Temel.cs — stand-in for the Autodesk Revit API, written for this project (not Autodesk code): Revit
 // exceptions, ElementId, units and the enums Renretec.Revit names. Enum member names are Revit's; numbers
-// matter only where 003 or Core relies on them (WallFunction, WallLocationLine, and BuiltInCategory through
+// matter only where Renretec.Revit or Core relies on them (WallFunction, WallLocationLine, and BuiltInCategory through
 // Category.Id.Value == (long)category, kept negative so category ids never meet element ids).
 namespace Autodesk.Revit.Exceptions
 {

@@ -103,6 +103,6 @@ namespace Autodesk.Revit.DB.Electrical
 
 namespace Autodesk.Revit.DB.Mechanical
 {
-    /// <summary>003 imports this namespace without naming a type from it; a duct is a plain MEP curve here.</summary>
+    /// <summary>Renretec.Revit imports this namespace without naming a type from it; a duct is a plain MEP curve here.</summary>
     public class Duct : Autodesk.Revit.DB.MEPCurve { }
 }

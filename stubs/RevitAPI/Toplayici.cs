@@ -1,5 +1,5 @@
 // Toplayici.cs — stand-in for the Autodesk Revit API, written for this project (not Autodesk code): the
-// FilteredElementCollector and the element filters 003 uses, evaluated over the in-memory element table.
+// FilteredElementCollector and the element filters Renretec.Revit uses, evaluated over the in-memory element table.
 using System.Collections;
 
 namespace Autodesk.Revit.DB
