@@ -50,13 +50,12 @@ public sealed class RevitModelYazici : IModelYazici
         var aday = kimlikler.Select(i => new ElementId(i)).ToList();
         // Collecting with the view id keeps only elements visible in that view; the result is the
         // part of the given ids that are visible there.
-        var gorunen = new FilteredElementCollector(_belge, new ElementId(gorunusId))
+        return new FilteredElementCollector(_belge, new ElementId(gorunusId))
             .WhereElementIsNotElementType()
             .WherePasses(new ElementIdSetFilter(aday))
             .ToElementIds()
             .Select(i => i.Value)
             .ToHashSet();
-        return gorunen;
     }
 
     /// <summary>

@@ -238,8 +238,7 @@ public sealed class RevitOlculendirmeKaynagi : IOlculendirmeYazici, IOlculendirm
         }
         // A null offset means the location line could not be turned into an axis shift; the wall
         // is then skipped rather than exported at its location line.
-        var ofs = OlcuDokumYardimci.KonumKaymasi(KonumKodu(w), kalinlikMm, katOz);
-        if (ofs is not { } d) return null;
+        if (OlcuDokumYardimci.KonumKaymasi(KonumKodu(w), kalinlikMm, katOz) is not { } d) return null;
         var j = new JsonObject { ["id"] = Id(w.Id), ["kalinlik"] = OlcuDokumYardimci.R3(kalinlikMm) };
 
         var egri = lc.Curve;
