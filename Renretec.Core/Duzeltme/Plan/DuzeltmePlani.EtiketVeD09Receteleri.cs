@@ -60,11 +60,9 @@ public sealed partial class DuzeltmePlani
         var konumArr = T(el["konum"]) ? A(el["konum"]) : null;
         double px = konumArr != null ? D(konumArr[0]) : (kutu[0] + kutu[3]) / 2,
             py = konumArr != null ? D(konumArr[1]) : (kutu[1] + kutu[4]) / 2;
-        double kx1, ky1, kx2, ky2;
         // Box layout is min x, min y, min z, max x, max y, max z, so indices 3 and 4 are the max
         // corner in plan; a bare position is doubled into a zero-size box.
-        if (kutu != null) { kx1 = kutu[0]; ky1 = kutu[1]; kx2 = kutu[3]; ky2 = kutu[4]; }
-        else { kx1 = px; ky1 = py; kx2 = px; ky2 = py; }
+        double kx1 = kutu[0], ky1 = kutu[1], kx2 = kutu[3], ky2 = kutu[4];
         var ops = new JsonArray(); var yerli = new List<string>(); var yer = new List<string>();
         foreach (var v in hedef)
         {
