@@ -7,6 +7,8 @@ namespace Renretec.Revit.Araclar;
 
 public static class JsonDonusturucu
 {
+    private const int EnCokDugum = 20000;
+
     public static JsonNode? Donustur(object o)
     {
         int sayac = 0;
@@ -17,7 +19,7 @@ public static class JsonDonusturucu
     {
         // The counter is shared across the whole walk by ref and counts every visit, including
         // nulls and cut-off nodes, so the total output stays bounded even for wide trees.
-        if (++sayac > 20000)
+        if (++sayac > EnCokDugum)
             return JsonValue.Create("...(kesildi: 20.000 dugum)");
         if (o == null) return null;
         // Depth is checked after the null test, so a null at any depth still becomes JSON null.
@@ -65,7 +67,7 @@ public static class JsonDonusturucu
                 {
                     obj[Convert.ToString(entry.Key, CultureInfo.InvariantCulture) ?? ""] =
                         Cevir(entry.Value, derinlik + 1, ref sayac);
-                    if (sayac > 20000) break;
+                    if (sayac > EnCokDugum) break;
                 }
                 return obj;
             // Strings never reach this case, because they are matched as text above.
@@ -74,7 +76,7 @@ public static class JsonDonusturucu
                 foreach (var x in en)
                 {
                     dizi.Add(Cevir(x, derinlik + 1, ref sayac));
-                    if (sayac > 20000) break;
+                    if (sayac > EnCokDugum) break;
                 }
                 return dizi;
         }
