@@ -150,12 +150,12 @@ public static partial class OlcuPlan
                 foreach (double x in new[]{hat0+adim,hat0-adim})
                     if (bu+esik-1e-9<=x&&x<=bu2-esik+1e-9) adaylar.Add(x);
                 // The first candidate wins if every placed chain is at least one step away or
-                // overlaps its band by no more than the text threshold; otherwise HAT_CAKISMA is
-                // recorded and the line stays where it was.
+                // overlaps its band by no more than the text threshold (a chain with no band
+                // overlaps none); otherwise HAT_CAKISMA is recorded and the line stays where it was.
                 int i=adaylar.FindIndex(x=>yerlesen.All(y=>
                     OlcuPy.Abs(y.Hat-x)>adim-1e-6
-                    ||(OlcuPy.Min(bu2,y.Bant!.Value.Hi)
-                       -OlcuPy.Max(bu,y.Bant.Value.Lo))<=esik));
+                    ||y.Bant is not {} yb
+                    ||(OlcuPy.Min(bu2,yb.Hi)-OlcuPy.Max(bu,yb.Lo))<=esik));
                 if (i<0) bul.Ekle("HAT_CAKISMA",z.Id);
                 else z.Hat=OlcuPy.R1(adaylar[i]);
             }
@@ -173,7 +173,7 @@ public static partial class OlcuPlan
                 if (Cakisiyor(adaylar[0].H,z))
                     adaylar=[.. adaylar.Skip(1),adaylar[0]];
                 int i=adaylar.FindIndex(a=>yerlesen.All(y=>
-                    OlcuPy.Abs(y.Hat-a.H)>1e-6||OlcuPy.Abs(y.Ofset!.Value-a.Ofs)>1e-6
+                    OlcuPy.Abs(y.Hat-a.H)>1e-6||y.Ofset is not {} yo||OlcuPy.Abs(yo-a.Ofs)>1e-6
                     ||(OlcuPy.Min(a.H,y.Hat.Value)-OlcuPy.Max(a.H,y.Hat.Value))>esik));
                 if (i<0) bul.Ekle("HAT_CAKISMA",z.Id);
                 else{z.Hat=OlcuPy.R1(adaylar[i].H);z.Ofset=OlcuPy.R1(adaylar[i].Ofs);}
